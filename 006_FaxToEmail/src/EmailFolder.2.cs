@@ -1,0 +1,7 @@
+namespace Fax_To_Email
+{
+    /// <summary>
+    /// Has the same sender-and-arguments shape as the other timer and folder delegates.
+    /// </summary>
+    public delegate void EmailFolderHandler(object o, F2MHelper.SSimpleTimerEventArgs e);
+}

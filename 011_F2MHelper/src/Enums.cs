@@ -1,0 +1,603 @@
+namespace F2MHelper
+{
+   /// <summary>
+   /// In enums without explicit values each member's number is its position. Inserting or
+   /// reordering members therefore changes the integers but not the names that ToString() returns.
+   /// </summary>
+   public enum AlarmComponentEnum
+    {
+        Admin =0
+    }
+   public enum AlarmNameEnum
+    {
+        acVaSysActionFailedEvent =0,
+        acVaUsrActionFailedEvent =1
+    }
+
+   /// <summary>
+   /// Numeric order is not severity order: Warning is 4, above Major at 3. Compare members by name,
+   /// not by value.
+   /// </summary>
+   public enum AlarmSeverityEnum
+    {
+        Cleared =0,
+        Indeterminate =1,
+        Minor =2,
+        Major =3,
+        Warning =4,
+        Critical =5
+    }
+
+   public enum AlarmTypeEnum
+    {
+        Event =0
+    }
+
+   
+    public enum CdrDbSchema
+    {
+        services_try,
+        create_time,
+        cli,
+        displayname,
+        dn,
+        headers,
+        id,
+        notes,
+        pages,
+        port,
+        services_status,
+        status,
+        time,
+        email,
+        path,
+        faxid,
+        printer
+
+    }
+    public enum Columns
+    {
+        id,
+        messageId,
+        pages,
+        recipients,
+        fromaddress,
+        from,
+        error,
+        note,
+        callednum,
+        callingnum,
+        retry,
+        remoteid,
+        localid,
+        destinationip,
+        number,
+        date,
+        faxError,
+        path,
+    }
+    /// <summary>
+    /// Each Description holds the default text for the setting of that name. Flags use "0" and "1",
+    /// and lists are comma-separated without dots.
+    /// </summary>
+    public enum ConfigOptionalNames
+    {
+        [System.ComponentModel.Description("localhost")]
+        HTTP_LISTENER_IP,
+       
+         [System.ComponentModel.Description("")]
+        CONVERTER_ORIGINAL_FOLDER,
+        [System.ComponentModel.Description("coverpage")]
+        COVERPAGE_ATTACHMENT_NAME,
+         [System.ComponentModel.Description("fax2mail@dorbevio.com")]
+        EMAIL_FROM,
+         [System.ComponentModel.Description("Send fax result")]
+        SEND_SUCCESS_SUBJECT,
+         [System.ComponentModel.Description("Failed to send fax")]
+        SEND_FAILED_SUBJECT,
+         [System.ComponentModel.Description("30")]
+        STORE_DB_DAYS,
+         [System.ComponentModel.Description("pdf")]
+        FAX_EXTENSION,
+         [System.ComponentModel.Description("1")]
+        ADD_COVERPAGE,
+         [System.ComponentModel.Description("")]
+        SMTP_SERVER_UN,
+         [System.ComponentModel.Description("")]
+        SMTP_SERVER_PASSWORD,
+         [System.ComponentModel.Description("0")]
+        SMTP_SERVER_ENABLE_SSL,
+        [System.ComponentModel.Description("0")]
+        SMTP_SERVER_USE_DEFAULT_CREDENTIAL,
+        [System.ComponentModel.Description("Administrator")]
+        HMAIL_MANAGER_NAME,
+        [System.ComponentModel.Description("")]
+        HMAIL_MANAGER_PASSWORD,
+        [System.ComponentModel.Description("C:\\temp\\upgrade_neevia.txt")]
+        CONVERTER_UPGRADE_FILE,
+         [System.ComponentModel.Description("Start to send fax")]
+        SEND_INFO_SUBJECT,
+         [System.ComponentModel.Description("Preview fax")]
+        SEND_PREVIEW_SUBJECT,
+         [System.ComponentModel.Description("10")]
+        MAX_RECIPIENTS,
+         [System.ComponentModel.Description("FAX=")]
+        FAX_NUMBER_PREFIX,
+          /// <summary>
+          /// From here the Descriptions are result codes kept as strings. A member's integer value
+          /// is its position, unrelated to that code, so convert via the Description and not via a
+          /// cast.
+          /// </summary>
+          [System.ComponentModel.Description("0")]
+        fs_0,
+         [System.ComponentModel.Description("1")]
+        fs_1,
+            [System.ComponentModel.Description("2")]
+        fs_2,
+            [System.ComponentModel.Description("3")]
+        fs_3,
+            [System.ComponentModel.Description("4")]
+        fs_4,
+            [System.ComponentModel.Description("5")]
+        fs_5,
+           [System.ComponentModel.Description("6")]
+        fs_6,
+           [System.ComponentModel.Description("7")]
+        fs_7,
+            [System.ComponentModel.Description("8")]
+        fs_8,
+            [System.ComponentModel.Description("9")]
+        fs_9,
+        [System.ComponentModel.Description("100")]
+        unsupported,
+        [System.ComponentModel.Description("101")]
+        noPermission,
+         [System.ComponentModel.Description("102")]
+         maxRecipients,
+         [System.ComponentModel.Description("103")]
+         invalidRecipients,
+         [System.ComponentModel.Description("104")]
+         noRecipients,
+         [System.ComponentModel.Description("105")]
+         numberInvalid,
+         [System.ComponentModel.Description("106")]
+         mergeFailed,
+         [System.ComponentModel.Description("107")]
+         convertFailed,
+         [System.ComponentModel.Description("108")]
+         saveAttacmentFailed,
+         [System.ComponentModel.Description("109")]
+         invalidEmail,
+         [System.ComponentModel.Description("111")]
+         failed,
+         [System.ComponentModel.Description("112")]
+         unknown,
+         [System.ComponentModel.Description("113")]
+         timeout,
+         [System.ComponentModel.Description("200")]
+         ok,
+         [System.ComponentModel.Description("201")]
+         start,
+         [System.ComponentModel.Description("202")]
+         sending,
+         [System.ComponentModel.Description("203")]
+         merge,
+         [System.ComponentModel.Description("204")]
+         convert,
+         [System.ComponentModel.Description("114")]
+         ERROR_MAX_RETRY,
+         [System.ComponentModel.Description("115")]
+         ERROR_MAX_PAIR_RETRY,
+         [System.ComponentModel.Description("121")]
+         ERROR_UNKNOWN_USER,
+         [System.ComponentModel.Description("122")]
+         ERROR_UNKNOWN_USER_HTTP,
+         [System.ComponentModel.Description("250")]
+         ERROR_TO_ADMIN,
+         [System.ComponentModel.Description("251")]
+         ERROR_TO_RETRY,
+         [System.ComponentModel.Description("252")]
+         ERROR_TO_FAILED,
+         [System.ComponentModel.Description("253")]
+         ERROR_TO_UNKNOWN,
+         [System.ComponentModel.Description("254")]
+         ERROR_NO_PRINTER,
+         [System.ComponentModel.Description("255")]
+         ERROR_PRINT_NO_FILE,
+         [System.ComponentModel.Description("256")]
+         ERROR_PRINT_FAILED,
+         [System.ComponentModel.Description("801")]
+         ERROR_SMTP_DOWN,
+         [System.ComponentModel.Description("802")]
+         ERROR_SMTP,
+         [System.ComponentModel.Description("911")]
+         retrying,
+         /// <summary>
+         /// Unlike the codes around it, this Description is message text, not a number.
+         /// </summary>
+         [System.ComponentModel.Description("Fax successfully sent to printer")]
+         ERROR_PRINT_OK,
+         /// <summary>
+         /// The unit is in the name; the other timeout defaults here carry no unit, which is set by
+         /// the code that reads them.
+         /// </summary>
+         [System.ComponentModel.Description("24")]
+         HMAIL_REMOVE_OLD_AFTER_HOURS,
+         [System.ComponentModel.Description("0")]
+         SEND_EMAIL_CONFIRMATION,
+         [System.ComponentModel.Description(@"C:\F2MAdmin\templates\info.htm")]
+         INFO_PAGE_PATH,
+         [System.ComponentModel.Description(@"C:\F2MAdmin\templates\preview.htm")]
+         PREVIEW_PAGE_PATH,
+         /// <summary>
+         /// A .NET custom format: 24-hour time first, then day/month/year.
+         /// </summary>
+         [System.ComponentModel.Description(@"HH:mm dd/MM/yyyy")]
+         EMAIL_DATETIME_FORMAT,
+         [System.ComponentModel.Description(@"999999")]
+         EMAIL_PREVIEW_NUMBER,
+         [System.ComponentModel.Description(@"1")]
+         SEND_NUMBER_SUBJECT_ADD_PRE_SYMBOL,
+         /// <summary>
+         /// %NUMBER% is replaced by the destination number.
+         /// </summary>
+         [System.ComponentModel.Description(@"Fax to %NUMBER% sent successfully")]
+         SEND_NUMBER_SUCCESS_SUBJECT,
+         [System.ComponentModel.Description(@"Fax to %NUMBER% sent failed")]
+         SEND_NUMBER_FAILED_SUBJECT,
+         [System.ComponentModel.Description(@"Fax to Multi destinations result: ")]
+         SEND_MULTI_NUMBER_SUBJECT,
+         /// <summary>
+         /// A per-destination part of the multi-destination subject; %NUMBER% is replaced as above.
+         /// </summary>
+         [System.ComponentModel.Description(@"(success) %NUMBER%")]
+         SEND_MULTI_NUMBER_SUBJECT_OK_FORMAT,
+         [System.ComponentModel.Description(@"(failed) %NUMBER%")]
+         SEND_MULTI_NUMBER_SUBJECT_FAILED_FORMAT,
+         [System.ComponentModel.Description(@"1")]
+         SEND_DISPLAY_REMOTEID,
+         [System.ComponentModel.Description(@"1")]
+         EMAIL_OUT_APPEND_REAL_SUBJECT,
+        [System.ComponentModel.Description(@"0")]
+         EMAIL_OUT_APPEND_REAL_SUBJECT_SYMBOL,
+         [System.ComponentModel.Description(@"8")]
+         RETRY_COUNT,
+         [System.ComponentModel.Description(@"30")]
+         RETRY_TIMEOUT,
+         [System.ComponentModel.Description(@"60")]
+         RECOVERY_TIMEOUT,
+         [System.ComponentModel.Description(@"Fax to email service")]
+         EMAIL_FROM_DISPLAY_NAME,
+        [System.ComponentModel.Description(@"Fax to email service")]
+         EMAIL_SUBJECT,
+         [System.ComponentModel.Description(@"Fax to email service: invalid fax details.")]
+         EMAIL_ADMIN_SUBJECT,
+             /// <summary>
+             /// Tokens of the form %PH_name% match members of PlaceHolders.
+             /// </summary>
+             [System.ComponentModel.Description("Hello %PH_display_name%. \r\nThis fax has been received from: %PH_from% on %PH_pages% page(s).")]
+         EMAIL_BODY,
+        [System.ComponentModel.Description("Hello Administrator. \r\nThis failed to send fax has been received from: %PH_from% to %PH_to, on %PH_pages% page(s)")]
+         EMAIL_ADMIN_BODY,
+        [System.ComponentModel.Description(@"Administrator")]
+        DEFAULT_SYSTEM_NAME,
+         /// <summary>
+         /// Attachment names come from the same %PH_...% tokens, so the result depends on the
+         /// sender, destination and id values.
+         /// </summary>
+         [System.ComponentModel.Description(@"%PH_from%_%PH_to%_%PH_id%")]
+         FAX_ATTACHMENT_NAME,
+         [System.ComponentModel.Description(@"100")]
+         FAX_SEARCH_PAIR,
+         [System.ComponentModel.Description(@"0")]
+         USE_CONVERTER,
+         /// <summary>
+         /// Printer messages use their own tokens, %PRINTERNAME%, %PRINTERSTATUS% and
+         /// %PRINTERERROR%, not PlaceHolders members.
+         /// </summary>
+         [System.ComponentModel.Description(@"Printer has a problem: %PRINTERNAME%.")]
+         EMAIL_PRINT_PROBLEM_SUBJECT,
+         [System.ComponentModel.Description(@"Successful sent a fax to printer: %PRINTERNAME%. But the printer has a problem: Printer Status: %PRINTERSTATUS%. Detected error state: %PRINTERERROR%.")]
+         EMAIL_PRINT_PROBLEM_BODY,
+         [System.ComponentModel.Description(@"Failed to send the fax to printer: %PRINTERNAME%.")]
+         EMAIL_PRINT_FAILED_SUBJECT,
+         [System.ComponentModel.Description(@"The system was unable to send a fax to a printer (%PRINTERNAME%) for a reason - Printer Status: %PRINTERSTATUS%. Detected error state: %PRINTERERROR%.")]
+         EMAIL_PRINT_FAILED_BODY,
+        [System.ComponentModel.Description(@"The system was unable to send a fax to a printer (%PRINTERNAME%) for a reason - Printer Status: %PRINTERSTATUS%.Detected error state: %PRINTERERROR%. Please fix the printer problem.")]
+         EMAIL_PRINT_FAILED_BODY_ADMIN,
+         [System.ComponentModel.Description(@"1")]
+         CLEAN_UP_PAGE,
+         [System.ComponentModel.Description(@"jpg,jpeg,pdf,tif,tiff,png")]
+         CLEAN_UP_PAGE_IMAGES,
+         [System.ComponentModel.Description(@"4")]
+         CLEAN_UP_PAGE_OFFSET,
+         [System.ComponentModel.Description(@"1")]
+         ROTATE_PAGE,
+         [System.ComponentModel.Description(@"jpg,jpeg,pdf,tif,tiff,png.doc,docx,txt")]
+         ROTATE_PAGE_IMAGES,
+         [System.ComponentModel.Description(@"1")]
+         DELETE_FOLDERS_WAKEUP_HOUR,
+         [System.ComponentModel.Description("")]
+         TEST_FAXSENDER_DESTINATION_IP,
+         [System.ComponentModel.Description(@"5060")]
+         TEST_FAXSENDER_DESTINATION_PORT,
+         [System.ComponentModel.Description(@"3600")]
+         CHECK_DEFAULT_PRINTER_TIMEOUT,
+         [System.ComponentModel.Description(@"C:\F2MAdmin\templates\emptybody.txt")]
+         EMAIL_BODY_EMPTY_INNER_TEXT_FILE_PATH,
+
+         [System.ComponentModel.Description(@"60")]
+         SEND_EMAIL_TIMEOUT,
+         [System.ComponentModel.Description(@"5")]
+         SEND_EMAIL_MAX_COUNT,
+         [System.ComponentModel.Description(@"9434")]
+         FAX_RECEIVER_HTTP_PORT,
+         [System.ComponentModel.Description(@"10")]
+         HTTP_REQUEST_TIMEOUT_SECONDS,
+         [System.ComponentModel.Description(@"Fax")]
+         COMPANY_NAME,
+         [System.ComponentModel.Description(@"0")]
+         WATCHDOG_SEND_TESTCALL_EMAIL,
+         [System.ComponentModel.Description(@"C:\F2MAdmin\log\M2F\m2fhm.log")]
+         M2F_LOG_FILENAME,
+         [System.ComponentModel.Description("20")]
+         M2F_LOG_FILENAME_TIMEOUT_MINUTES,
+         [System.ComponentModel.Description("M2FHM")]
+         M2F_SERVICE_NAME,
+         [System.ComponentModel.Description("http://localhost:8862/api/alarms")]
+         ALARMS_REST_URL,
+         /// <summary>
+         /// Alarm texts use ###NAME### tokens instead of the %...% style, so each text needs the
+         /// replacement that matches its token style.
+         /// </summary>
+         [System.ComponentModel.Description("Fax converter engine failed to convert file. Filename: ###FAX_OUT_FILENAME###.")]
+         ALARM_FAILED_CONVERT_ERR,
+         [System.ComponentModel.Description("###FAX_OUT_FROM### is not a user in the system.")]
+         ALARM_IS_NOT_SYSTEM_USER_ERR,
+         [System.ComponentModel.Description("System failed to merge email converted attachments. User ###FAX_OUT_FROM### destination ###FAX_OUT_TO###.")]
+         ALARM_FAILED_MERGE_ERR
+
+    }
+    public enum DllInitRequiredArgs
+    {
+        exe_path,
+        name_space,
+        log_file_name,
+        log_archive_file_name,
+        log_file_target,
+        level,
+        alarm_name,
+        start_log_name
+
+    }
+    public enum EmailEventState
+    {
+        OK=0,
+        FAILED,
+        RETRYING
+    }
+    public delegate void EmailSentHandler(object o, EmailSentEventArgs e);
+    /// <summary>
+    /// Names match JsonElements, but JsonElements starts with FilePath, so each shared name is one
+    /// higher there. Map between the two by name.
+    /// </summary>
+    public enum FaxElements
+    {
+        retry,
+        locked,
+        search_pair,
+        note,
+        result,
+        error,
+        faxinfo,
+        callednum,
+        callingnum,
+        callingname,
+        remoteid,
+        pages,
+        email,
+        displayname,
+        path,
+        web_loaded,
+        printer,
+        attach_path,
+        valid_result,
+
+    }
+    /// <summary>
+    /// Names carry no leading dot, so ToString() yields "pdf", the same form as the FAX_EXTENSION
+    /// default.
+    /// </summary>
+    public enum FaxExtensions
+    {
+        tiff=0,
+        tif=1,
+        pdf=2,
+        xml =3,
+        txt = 4,
+        eml = 5
+
+    }
+    public enum FaxServices
+    {
+        FaxOut,
+        FaxIn,
+        FaxWatchdog,
+        FaxEmailSender
+    }
+    public enum FileLocation1
+    {
+        FilePath,
+        Root_IdFileName,
+        Root_SubFoldId_IdFileName,
+        Root_SubFoldId_SubFoldNumber_IdNumberFileName
+    }
+    /// <summary>
+    /// Members are prefixed with an underscore because identifiers cannot start with a digit. Each
+    /// value equals its number, so an int cast gives the code.
+    /// </summary>
+    public enum HttpError
+    {
+        _200 = 200,
+        _405 = 405, //not found method
+
+        _400 = 400, //Bad Request
+        _424 = 424, // Failed dependency
+        _408 = 408, //Request Time-out
+        _403 = 403, //Forbidden
+        _503 = 503, // service not available
+        _1068 = 1068,
+
+    }
+    public enum HttpFolders
+    {
+        web_admin_api_ip,
+        web_admin_api_port,
+        web_admin_sub_name,
+        web_service_sub_name
+
+    }
+    public enum HttpMethods
+    {
+        GET,
+        POST
+    }
+    public interface IListInstnceCleaner
+    {
+        void DeleteId(object id);
+        void AddToLict();
+    }
+    public enum IniKeys
+    {
+        inFolder,
+        outFolder
+    }
+    public enum IniSections
+    {
+        Neevia
+    }
+
+    public delegate void JsonChangedEventHandler(object o, JsonChangedEventArgs e);
+    public enum JsonElements
+    {
+        FilePath,
+        retry,
+        locked,
+        search_pair,
+        note,
+        result,
+        error,
+        faxinfo,
+        callednum,
+        callingnum,
+        callingname,
+        remoteid,
+        pages,
+        email,
+        displayname,
+        path,
+        web_loaded,
+        printer,
+        attach_path,
+        valid_result,
+        date,
+        number,
+        destinationip,
+        localid,
+        from, 
+        fromaddress,
+        faxError,
+        recipients,
+        messageId,
+        id,
+        headers,
+        port,
+       
+    }
+    public enum LoadEnum
+    {
+        STARTING,
+        HTTP,
+        RUNNING,
+        CONFIG,
+        SMTP,
+        HMAIL,
+        CONVERTER,
+        FINISHED
+    }
+    public delegate void LoadEventHandler(object o, ALoadEventArgs e);
+    public enum Methods
+    {
+        getStatus,
+        getRoot,
+        setLogLevel,
+        getLogLevel,
+        getLogLevels,
+        getSystemInfo
+    }
+    public enum NlogNames
+    {
+        log_file_name,
+        log_arc_file_name,
+        log_file_target
+
+    }
+    public enum NlogXmlElements
+    {
+        nlog,
+        variable,
+        targets,
+        target,
+        rules,
+        rule,
+        logger,
+        
+        name,
+        minlevel,
+        writeTo,
+       
+
+    }
+    /// <summary>
+    /// Each name is used inside templates wrapped in percent signs, as %PH_from%. Renaming a member
+    /// breaks templates that use the old name.
+    /// </summary>
+    public enum PlaceHolders
+    {
+        PH_company_name,
+        PH_company_href,
+        PH_service_name,
+        PH_date,
+        PH_subject,
+        PH_pages,
+        PH_to_fax,
+        PH_to,
+        PH_id,
+        PH_faxid,
+        PH_from,
+        PH_from_fax,
+        PH_body,
+        PH_from_number,
+        PH_user,
+        PH_result_error,
+        PH_result_trs,
+        PH_remoteid,
+        PH_path,
+        PH_error,
+        PH_save_archive,
+        PH_xml,
+        PH_ready,
+        PH_callednum
+    }
+    public enum PrintResultCode
+    {
+        OK=0,
+        FAILED,
+        NO_PRINTER,
+        PRINT_NO_FILE
+        
+    }
+    
+
+
+}

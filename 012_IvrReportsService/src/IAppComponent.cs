@@ -1,0 +1,9 @@
+namespace IvrReportsService
+{
+    interface IAppComponent
+    {
+        string Name { get; }
+        void Start();
+        void Stop();
+    }
+}
