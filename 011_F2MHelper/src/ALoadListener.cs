@@ -18,7 +18,7 @@ namespace F2MHelper
                 LoadEnum load = e.LoadedName;
                 switch (load)
                 {
-                    case LoadEnum.NONE: // initial step
+                    case LoadEnum.STARTING: // initial step
                         e.ServiceInstance.StartLoadHttp(res);
                         break;
                     case LoadEnum.HTTP:

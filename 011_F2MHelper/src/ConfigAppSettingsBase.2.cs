@@ -10,7 +10,7 @@ namespace F2MHelper
     /// built-in value. Flags such as "0"/"1" and several numbers are stored as strings and must be
     /// parsed where they are used.
     /// </summary>
-    public class ConfigAppSettingsBase
+    public partial class ConfigAppSettingsBase
     {
         #region "Base properties"
 
@@ -265,7 +265,6 @@ namespace F2MHelper
         /// <summary>
         /// (Get/Set) Nlog application rule name.
         /// </summary>
-        public string log_file_target { get; protected set; }
 
         /// <summary>
         /// (Get/Set) Nlog application rule name.
@@ -277,9 +276,7 @@ namespace F2MHelper
 
         public int log_size_limit_KB { get; protected set; }
         public int log_size_limit_KB_default { get; private set; }
-        public string log_file_name { get; protected set; }
         public string log_file_name_default { get; private set; }
-        public string log_arc_file_name { get; protected set; }
         public string log_arc_file_name_default { get; private set; }
         
         #endregion
@@ -331,13 +328,12 @@ namespace F2MHelper
         internal const string PRIAVTE_EVENT_LOG_NAME_ = "QVOutput_x64_SHARE";
 
         /// <summary>
-        /// Init is virtual and is called from this constructor. A subclass override therefore runs
-        /// before that subclass's own constructor body, and must not depend on anything that body
-        /// sets.
+        /// Sets the built-in values; the settings themselves are read by Init, which each
+        /// subclass calls from its own constructor.
         /// </summary>
         public ConfigAppSettingsBase()
         {
-            Init();
+            InitDefaults();
             
         }
         /// <summary>
@@ -384,13 +380,13 @@ namespace F2MHelper
         /// cp_inner_cdata_transfer and cp_inner_cdata_remove have no default twin and are rebuilt
         /// each time Init runs.
         /// </summary>
-        protected virtual void Init()
+        protected virtual void InitDefaults()
         {
             //***************** Base properties ***************//
             capi_connect_count = capi_connect_count_default = "5";
             // Resolved once, when the object is built: the Data\wave\error.wav file under the
             // folder GetCallerExecutablePath returns.
-            error_sound_file = error_sound_file_default = FoldersBase.GetCallerExecutablePath()+ "\\Data\\wave\\error.wav";
+            error_sound_file = error_sound_file_default = FoldersBase.GetExecutablePath()+ "\\Data\\wave\\error.wav";
             wait_thread_random_intervals_ms = wait_thread_random_intervals_ms_default = "300-3000";
             wait_thread_intervals_ms = wait_thread_intervals_ms_default = "3000";
             send_alarm_timeout_ms = send_alarm_timeout_ms_default = "5000";

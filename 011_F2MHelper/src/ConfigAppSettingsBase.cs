@@ -9,7 +9,7 @@ using NLog;
 
 namespace F2MHelper
 {
-    public class ConfigAppSettingsBase : ABase
+    public partial class ConfigAppSettingsBase : ABase
     {
         #region fields
 
@@ -81,14 +81,6 @@ namespace F2MHelper
             {
                 logger.Error("Failed to init. Error: '{0}'.", ex.Message);
             }
-        }
-
-        #endregion
-
-        #region ctors
-
-        public ConfigAppSettingsBase()
-        {
         }
 
         #endregion

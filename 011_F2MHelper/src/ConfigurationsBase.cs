@@ -1,4 +1,3 @@
-using F2MHelper.WSCopy;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,7 +11,9 @@ namespace F2MHelper
    public enum AlarmNameEnum
     {
         acVaSysActionFailedEvent =0,
-        acVaUsrActionFailedEvent =1
+        acVaUsrActionFailedEvent =1,
+        HIGH_FAX_OUTBOUND_FAILED_SEND_TO_EXTERNAL_RECIPIENT,
+        RECIPIENT_ADDRESS_APPLY,
     }
 
    /// <summary>
@@ -30,7 +32,8 @@ namespace F2MHelper
 
    public enum AlarmTypeEnum
     {
-        Event =0
+        Event =0,
+        INFO,
     }
 
    
@@ -174,6 +177,80 @@ namespace F2MHelper
          unknown,
          [System.ComponentModel.Description("113")]
          timeout,
+         [System.ComponentModel.Description(@"803")]
+         smtp_connection_error,
+         [System.ComponentModel.Description(@"804")]
+         smtp_network_error,
+         [System.ComponentModel.Description(@"805")]
+         SMTP_SERVER_FAILED,
+         [System.ComponentModel.Description(@"116")]
+         ABORTED,
+         [System.ComponentModel.Description(@"117")]
+         FAIL,
+         [System.ComponentModel.Description(@"118")]
+         UNKNOWN,
+         [System.ComponentModel.Description(@"119")]
+         UNKNOWN_ERROR,
+         [System.ComponentModel.Description(@"120")]
+         ERROR_UNKNOWN,
+         [System.ComponentModel.Description(@"123")]
+         UNEXPECTED_ERROR,
+         [System.ComponentModel.Description(@"124")]
+         No_Fax,
+         [System.ComponentModel.Description(@"125")]
+         Canceled_Image_File,
+         [System.ComponentModel.Description(@"126")]
+         Rejected_Image_File,
+         [System.ComponentModel.Description(@"127")]
+         No_Image_File,
+         [System.ComponentModel.Description(@"128")]
+         Corrupt_Image_File,
+         [System.ComponentModel.Description(@"129")]
+         Failed_Read_Xml_File,
+         [System.ComponentModel.Description(@"130")]
+         Send_Transmission_Error,
+         [System.ComponentModel.Description(@"131")]
+         PRINTER_FAILED,
+         [System.ComponentModel.Description(@"132")]
+         result_un_permited,
+         [System.ComponentModel.Description(@"133")]
+         ATTACHMENTS_FILE_NAME_LENGTH_ERROR,
+         [System.ComponentModel.Description(@"134")]
+         CUSTFAX_SKIP_ERROR,
+         [System.ComponentModel.Description(@"135")]
+         ConvertFailed_MessageComposeOrStirlingIssue,
+         [System.ComponentModel.Description(@"136")]
+         ConvertFailed_RetryTimout,
+         [System.ComponentModel.Description(@"137")]
+         DB_ROW_SENDING_MAIL_TIMEOUT,
+         [System.ComponentModel.Description(@"138")]
+         FOLDER_DIALED_ID_ERROR,
+         [System.ComponentModel.Description(@"139")]
+         FOLDER_READY_ERROR,
+         [System.ComponentModel.Description(@"140")]
+         MASTER_ERROR_BEFORE_CONVERT,
+         [System.ComponentModel.Description(@"141")]
+         MASTER_ERROR_FAILED_TO_FIND_EMAIL_MESSAGE,
+         [System.ComponentModel.Description(@"142")]
+         MASTER_ERROR_NOTVALID_REGULAR,
+         [System.ComponentModel.Description(@"143")]
+         MAX_RECIPIENTS_COUNT_ERROR,
+         [System.ComponentModel.Description(@"144")]
+         MergeFaild,
+         [System.ComponentModel.Description(@"145")]
+         FailedMergeCp,
+         [System.ComponentModel.Description(@"146")]
+         NO_ATTACHMENTS_ERROR,
+         [System.ComponentModel.Description(@"147")]
+         NO_PERMISSION_ERROR,
+         [System.ComponentModel.Description(@"148")]
+         NO_RECIPIENT_ERROR,
+         [System.ComponentModel.Description(@"149")]
+         RetryErrorNumber,
+         [System.ComponentModel.Description(@"150")]
+         ValidationFailed,
+         [System.ComponentModel.Description(@"151")]
+         WrongCalledNumber,
          [System.ComponentModel.Description("200")]
          ok,
          [System.ComponentModel.Description("201")]
@@ -210,6 +287,34 @@ namespace F2MHelper
          ERROR_SMTP_DOWN,
          [System.ComponentModel.Description("802")]
          ERROR_SMTP,
+         [System.ComponentModel.Description(@"200")]
+         SUCCESS,
+         [System.ComponentModel.Description(@"200")]
+         result_ok,
+         [System.ComponentModel.Description(@"205")]
+         ValuesOk,
+         [System.ComponentModel.Description(@"206")]
+         ConvertFinish,
+         [System.ComponentModel.Description(@"207")]
+         NoError_MergedCoverPage,
+         [System.ComponentModel.Description(@"208")]
+         FaxOutParentImageMergeDoneSendingAsSimple,
+         [System.ComponentModel.Description(@"209")]
+         SEND_BUSY,
+         [System.ComponentModel.Description(@"210")]
+         SEND_PENDING,
+         [System.ComponentModel.Description(@"211")]
+         EMAIL_IN_SEND,
+         [System.ComponentModel.Description(@"212")]
+         status_doing_handle,
+         [System.ComponentModel.Description(@"213")]
+         status_doing_retry,
+         [System.ComponentModel.Description(@"214")]
+         status_ready_to_send,
+         [System.ComponentModel.Description(@"215")]
+         status_retry_handle,
+         [System.ComponentModel.Description(@"216")]
+         status_retry_search_pair,
          [System.ComponentModel.Description("911")]
          retrying,
          /// <summary>
@@ -355,7 +460,77 @@ namespace F2MHelper
          [System.ComponentModel.Description("###FAX_OUT_FROM### is not a user in the system.")]
          ALARM_IS_NOT_SYSTEM_USER_ERR,
          [System.ComponentModel.Description("System failed to merge email converted attachments. User ###FAX_OUT_FROM### destination ###FAX_OUT_TO###.")]
-         ALARM_FAILED_MERGE_ERR
+         ALARM_FAILED_MERGE_ERR,
+         [System.ComponentModel.Description(@"localhost")]
+         HOST_NAME,
+         [System.ComponentModel.Description(@"localhost")]
+         HTTP_FAXIN_WEBSERVICE_IP,
+         [System.ComponentModel.Description(@"")]
+         COMPANY_LOGO_URL,
+         [System.ComponentModel.Description(@"Fax to email service")]
+         SUBJECT,
+         [System.ComponentModel.Description(@"")]
+         ATTACHMENT_NAME,
+         [System.ComponentModel.Description(@"%PH_from%_%PH_to%_%PH_id%")]
+         ATTACHMENT_NAME_FORMAT,
+         [System.ComponentModel.Description(@"pdf")]
+         ATTACHMENT_EXTENSION,
+         [System.ComponentModel.Description(@"60")]
+         SMTP_RECOVERY_TIMER_TIMEOUT,
+         [System.ComponentModel.Description(@"60")]
+         EMAIL_QUEUE_ATIMER,
+         [System.ComponentModel.Description(@"5")]
+         EMAIL_QUEUE_ATTEMPTS,
+         [System.ComponentModel.Description(@"60")]
+         TIMER_TIMEOUT_EMAIL,
+         [System.ComponentModel.Description(@"Send fax result")]
+         SUBJECT_OK,
+         [System.ComponentModel.Description(@"Failed to send fax")]
+         SUBJECT_FAILED,
+         [System.ComponentModel.Description(@"0")]
+         SEND_EMAIL_INFO,
+         [System.ComponentModel.Description(@"fax2mail@dorbevio.com")]
+         SEND_FROM,
+         [System.ComponentModel.Description(@"FAX=")]
+         FaxPrefix,
+         [System.ComponentModel.Description(@"10")]
+         FAX_RECEIVERS,
+         [System.ComponentModel.Description(@"1")]
+         COVERPAGE_ISADD,
+         [System.ComponentModel.Description(@"coverpage")]
+         COVERPAGE_NAME,
+         [System.ComponentModel.Description(@"")]
+         HMAIL_FILE_HTML_BODY,
+         [System.ComponentModel.Description(@"")]
+         IMAGE_PATH,
+         [System.ComponentModel.Description(@"")]
+         SUPPORT_MAIL,
+         [System.ComponentModel.Description(@"30")]
+         RESOURCE_CYCLE,
+         [System.ComponentModel.Description(@"24")]
+         DELETE_MESSAGES_OLDER_AFTER,
+         [System.ComponentModel.Description(@"Fax to %NUMBER% sent successfully")]
+         NO_TIFF_SUBJECT,
+         [System.ComponentModel.Description(@"Failed to convert the e-mail to fax")]
+         NO_TIFF_CONVERT_SUBJECT,
+         [System.ComponentModel.Description(@"Invalid phone number")]
+         INVALID_PHONE_ERROR_MESSAGE,
+         [System.ComponentModel.Description(@"1")]
+         CLEANUP_TEXT_JOB,
+         [System.ComponentModel.Description(@"1")]
+         ROTATE_JOB,
+         [System.ComponentModel.Description(@"")]
+         ROTATE_NET_32,
+         [System.ComponentModel.Description(@"")]
+         ROTATE_NET_64,
+         [System.ComponentModel.Description(@"4")]
+         ROTATION_OFFSET,
+         [System.ComponentModel.Description(@"")]
+         ConvertTextCleanerIn,
+         [System.ComponentModel.Description(@"4")]
+         ConvertTextCleanerOffsetAwakePixels,
+         [System.ComponentModel.Description(@"0")]
+         WorkWithConvertTextCleaner
 
     }
     public enum DllInitRequiredArgs
@@ -374,7 +549,9 @@ namespace F2MHelper
     {
         OK=0,
         FAILED,
-        RETRYING
+        RETRYING,
+        ABORTED,
+        EMAIL_IN_NEW,
     }
     public delegate void EmailSentHandler(object o, EmailSentEventArgs e);
     /// <summary>
@@ -415,15 +592,22 @@ namespace F2MHelper
         pdf=2,
         xml =3,
         txt = 4,
-        eml = 5
-
+        eml = 5,
+        METAFILE = 6,
+        Tif = 7,
+        XML = 8,
+        cfg = 9,
     }
     public enum FaxServices
     {
         FaxOut,
         FaxIn,
         FaxWatchdog,
-        FaxEmailSender
+        FaxEmailSender,
+        HMailServer,
+        DiffusionConverterService,
+        F2MFaxXMLRPCServer = FaxIn,
+        FaxManagerM2F = HMailServer,
     }
     public enum FileLocation1
     {
@@ -447,7 +631,6 @@ namespace F2MHelper
         _403 = 403, //Forbidden
         _503 = 503, // service not available
         _1068 = 1068,
-
     }
     public enum HttpFolders
     {
@@ -470,11 +653,17 @@ namespace F2MHelper
     public enum IniKeys
     {
         inFolder,
-        outFolder
+        outFolder,
+        In,
+        Out,
+        RX_ID,
+        TX_ID,
     }
     public enum IniSections
     {
-        Neevia
+        Neevia,
+        Common,
+        SERVER_BUILD_NUMBER,
     }
 
     public delegate void JsonChangedEventHandler(object o, JsonChangedEventArgs e);
@@ -512,7 +701,8 @@ namespace F2MHelper
         id,
         headers,
         port,
-       
+        FAX_DURATION,
+        ID,
     }
     public enum LoadEnum
     {
@@ -533,7 +723,8 @@ namespace F2MHelper
         setLogLevel,
         getLogLevel,
         getLogLevels,
-        getSystemInfo
+        getSystemInfo,
+        status,
     }
     public enum NlogNames
     {
@@ -594,10 +785,160 @@ namespace F2MHelper
         OK=0,
         FAILED,
         NO_PRINTER,
-        PRINT_NO_FILE
-        
+        PRINT_NO_FILE,
+        BUSY,
+        PENDING,
+        SUCCESS,
     }
     
 
 
+
+    public enum XmlElements
+    {
+        rsp, stat, code, msg, err, data, status, state, result, item, value, root, name, level,
+        serviceName, statusByName, version, dllVersion, uptime, upTime, startTime, workingSet, privateMemory,
+        threads, handles, processor, processorName, systemDirectory, userName, userDomainName, machineName,
+        hostName, ip, isNetworkAvailable, osVersion, operatingSystem, computerSystem, general, mem, wrkMem,
+        f2m, hash, printerName, playable, playableStatus,
+        VERSION, DLL_VERSION, UPTIME, STARTTIME, STATE, STATUS, INFO_WORKING_SET, INFO_PRIVATE_MEMORY, INFO_THREADS, INFO_HANDLE
+    }
+    /// <summary>
+    /// Values of the stat attribute of an rsp answer.
+    /// </summary>
+    public enum XmlStatus
+    {
+        ok,
+        fail,
+        VERSION,
+        VERSION_0
+    }
+    /// <summary>
+    /// Query string names of the HTTP control API and of the web admin requests.
+    /// </summary>
+    public enum RequestParameters
+    {
+        method,
+        serviceName,
+        logLevel,
+        printerName,
+        hash,
+        phone,
+        error,
+        M
+    }
+    public enum ServiceFolders
+    {
+        service,
+        faxes,
+        email,
+        json,
+        ready,
+        temp,
+        logs,
+        archive,
+        Faxes,
+        Ready,
+        Failed,
+        Retry,
+        Unknown,
+        Trash
+    }
+    public enum ServiceNames
+    {
+        FaxOut,
+        FaxIn,
+        Regular,
+        NORMAL
+    }
+    public enum SendLevel
+    {
+        Normal,
+        Process,
+        Final,
+        Status,
+        Cdr
+    }
+    /// <summary>
+    /// Who an e-mail goes to.
+    /// </summary>
+    public enum Send2
+    {
+        User,
+        Admin,
+        SourceAddress,
+        INBOX_ONLY
+    }
+    public enum ServiceControlAction
+    {
+        start,
+        stop,
+        restart
+    }
+    /// <summary>
+    /// The method names of the web admin and fax receiver HTTP APIs, sent as ?method=name.
+    /// </summary>
+    public enum RequestMethods
+    {
+        faxServiceGetConfig,
+        getWatchServiceConfig,
+        getHMailServerConfig,
+        getuser,
+        validateFaxSender,
+        faxstatus,
+        getlicense,
+        getFaxDetails,
+        getDeleteInfo,
+        deletefaxout,
+        deletefaxoutchild,
+        faxsendstart,
+        faxreceivefail,
+        stopreceive,
+        m2fStatus,
+        testSendFaxResult,
+        update_fax_out_status
+    }
+    /// <summary>
+    /// WMI Win32_Printer PrinterStatus values; Ok stands for a printer with nothing to report.
+    /// </summary>
+    public enum PrinterStatus
+    {
+        Ok = 0,
+        Other = 1,
+        Unknown = 2,
+        Idle = 3,
+        Printing = 4,
+        WarmingUp = 5,
+        StoppedPrinting = 6,
+        Offline = 7,
+        Deleting = 8
+    }
+    /// <summary>
+    /// WMI Win32_Printer DetectedErrorState values; above No_Error the printer has a problem.
+    /// </summary>
+    public enum PrinterDetectedErrorState
+    {
+        Unknown = 0,
+        Other = 1,
+        No_Error = 2,
+        Low_Paper = 3,
+        No_Paper = 4,
+        Low_Toner = 5,
+        No_Toner = 6,
+        Door_Open = 7,
+        Jammed = 8,
+        Offline = 9,
+        Service_Requested = 10,
+        Output_Bin_Full = 11,
+        NotAvailable = 12
+    }
+    /// <summary>
+    /// WMI classes read for the system information.
+    /// </summary>
+    public enum Win32SystemInfo
+    {
+        Win32_Processor,
+        Win32_OperatingSystem,
+        Win32_ComputerSystem
+    }
 }

@@ -23,10 +23,8 @@ using NLog.Targets;
 using System.Windows.Forms;
 using System.Net.Mime;
 using System.Web;
-using JetPaperSizes;
 using System.Management;
 using PdfSharp.Drawing;
-using Neevia.M2FServer;
 using System.Security;
 
 
@@ -540,7 +538,7 @@ namespace F2MHelper
             {
                 // The directory list is a snapshot taken under _lockDir. Folders created after it
                 // are picked up on the next call. Each directory name is used as the email ID.
-                diArray2 = Utils.GetDirectoriesInfo(this.Folder);
+                diArray2 = Utils.GetDirectoriesInfo(this.Folder, null);
             }
             if (diArray2 != null && diArray2.Length > 0)
             {
@@ -1096,7 +1094,7 @@ namespace F2MHelper
             {
                 try
                 {
-                    Attachment attached_data = MailData.GetAttacment(JsonEmail.Path);
+                    Attachment attached_data = MailData.GetAttacment(JsonEmail.Path, null);
                     msg.Attachments.Add(attached_data);
                 }
                 catch (Exception ex)

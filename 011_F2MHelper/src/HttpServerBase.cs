@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
+using NLog;
 
 
 namespace F2MHelper

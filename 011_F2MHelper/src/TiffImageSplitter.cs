@@ -180,7 +180,11 @@ namespace F2MHelper
                     {
                         PdfPage pdfPage = new PdfPage();
                         Image gdiImage = spliter.getTiffImage(tiffFilePath, page);
-                        XImage ximg = XImage.FromGdiPlusImage(gdiImage);
+                        // PDFsharp 6 takes the page image as a PNG stream.
+                        var png = new MemoryStream();
+                        gdiImage.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                        png.Position = 0;
+                        XImage ximg = XImage.FromStream(png);
 
                         // The page takes the image size in points, so drawing at 0,0 fills exactly
                         // one page.
