@@ -340,9 +340,9 @@ Note: - Most ACD parameters (queue, group, etc.) are set by custom GUI and API",
             // member that has no ActionMetadata entry.
             foreach (IvrActions action in Enum.GetValues(typeof(IvrActions)))
             {
-                // Unknown is the only member allowed to have no metadata. Every other member, the
+                // Invalid is the only member allowed to have no metadata. Every other member, the
                 // TempDevel ones included, needs an entry.
-                if (action == IvrActions.Unknown)
+                if (action == IvrActions.Invalid)
                 {
                     continue;
                 }
