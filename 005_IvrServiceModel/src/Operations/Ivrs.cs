@@ -71,6 +71,14 @@ namespace Ivr.ServiceModel.Operations
 
     }
     /// <summary>
+    /// Carries the answer that IvrValidateEvent handlers check and fill in.
+    /// </summary>
+    public class IvrValidateEventArgs : EventArgs
+    {
+        public IvrValidatorAnswer IvrToValidate { get; set; }
+    }
+
+    /// <summary>
     /// Groups the validation messages for one tree node, keyed by NodeName with a display name
     /// beside it.
     /// </summary>

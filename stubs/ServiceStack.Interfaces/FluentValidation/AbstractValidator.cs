@@ -36,7 +36,7 @@ namespace ServiceStack.FluentValidation
         bool CanValidateInstancesOfType(Type type);
     }
 
-    public interface IValidator<T> : IValidator
+    public interface IValidator<in T> : IValidator
     {
         ValidationResult Validate(T instance);
     }

@@ -6,15 +6,15 @@ using ServiceStack.FluentValidation.Validators;
 
 namespace ServiceStack.FluentValidation
 {
-    public interface IRuleBuilder<T, TProperty>
+    public interface IRuleBuilder<T, out TProperty>
     {
         IRuleBuilderOptions<T, TProperty> SetValidator(IPropertyValidator validator);
         IRuleBuilderOptions<T, TProperty> SetValidator(IValidator<TProperty> validator);
     }
 
-    public interface IRuleBuilderInitial<T, TProperty> : IRuleBuilder<T, TProperty> { }
+    public interface IRuleBuilderInitial<T, out TProperty> : IRuleBuilder<T, TProperty> { }
 
-    public interface IRuleBuilderOptions<T, TProperty> : IRuleBuilder<T, TProperty>
+    public interface IRuleBuilderOptions<T, out TProperty> : IRuleBuilder<T, TProperty>
     {
         PropertyRule Rule { get; }
     }
@@ -99,8 +99,7 @@ namespace ServiceStack.FluentValidation
             return ruleBuilder.SetValidator(new PredicateValidator((instance, value) => predicate((TProperty)value)));
         }
 
-        public static IRuleBuilderOptions<T, TCollection> SetCollectionValidator<T, TCollection, TElement>(this IRuleBuilder<T, TCollection> ruleBuilder, IValidator<TElement> validator)
-            where TCollection : IEnumerable<TElement>
+        public static IRuleBuilderOptions<T, IEnumerable<TCollectionElement>> SetCollectionValidator<T, TCollectionElement>(this IRuleBuilder<T, IEnumerable<TCollectionElement>> ruleBuilder, IValidator<TCollectionElement> validator)
         {
             return ruleBuilder.SetValidator(new ChildValidatorAdaptor(validator, true));
         }
