@@ -34,13 +34,16 @@ namespace ServiceStack.Text
         public static JsonTimeSpanHandler TimeSpanHandler = JsonTimeSpanHandler.DurationFormat;
         public static bool ThrowOnDeserializationError = false;
 
-        internal static JsonSerializerSettings Settings()
+        /// <summary>
+        /// Settings for the current values; reading swallows errors unless ThrowOnDeserializationError.
+        /// </summary>
+        internal static JsonSerializerSettings Settings(bool reading = false)
         {
             var settings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore,
                 DateFormatHandling = DateHandler == JsonDateHandler.ISO8601 ? DateFormatHandling.IsoDateFormat : DateFormatHandling.MicrosoftDateFormat,
-                Error = (sender, e) => e.ErrorContext.Handled = !ThrowOnDeserializationError,
+                Error = (sender, e) => e.ErrorContext.Handled = reading && !ThrowOnDeserializationError,
             };
             settings.Converters.Add(new StringEnumConverter());
             if (TimeSpanHandler == JsonTimeSpanHandler.DurationFormat)
@@ -74,7 +77,7 @@ namespace ServiceStack.Text
 
         public static object DeserializeFromString(string json, Type type)
         {
-            return JsonConvert.DeserializeObject(json, type, JsConfig.Settings());
+            return JsonConvert.DeserializeObject(json, type, JsConfig.Settings(true));
         }
     }
 
@@ -98,7 +101,7 @@ namespace ServiceStack.Text
                 return default(T);
             }
             int pos = 0;
-            return Read(jsv, ref pos, true).ToObject<T>(Newtonsoft.Json.JsonSerializer.Create(JsConfig.Settings()));
+            return Read(jsv, ref pos, true).ToObject<T>(Newtonsoft.Json.JsonSerializer.Create(JsConfig.Settings(true)));
         }
 
         /// <summary>
@@ -211,7 +214,7 @@ namespace ServiceStack.Text
 
         public static T FromJson<T>(this string json)
         {
-            return JsonConvert.DeserializeObject<T>(json, JsConfig.Settings());
+            return JsonConvert.DeserializeObject<T>(json, JsConfig.Settings(true));
         }
 
         public static string ToJsv<T>(this T value)
