@@ -161,6 +161,10 @@ namespace F2MHelper
         time,
         tsid,
         xmlName,
+        partId,
+        count,
+        pagecount,
+        resource,
     }
     /// <summary>
     /// Each Description holds the default text for the setting of that name. Flags use "0" and "1",
@@ -546,8 +550,6 @@ namespace F2MHelper
          ALARM_FAILED_MERGE_ERR,
          [System.ComponentModel.Description(@"localhost")]
          HOST_NAME,
-         [System.ComponentModel.Description(@"localhost")]
-         HTTP_FAXIN_WEBSERVICE_IP,
          [System.ComponentModel.Description(@"")]
          COMPANY_LOGO_URL,
          [System.ComponentModel.Description(@"Fax to email service")]

@@ -202,7 +202,7 @@ namespace M2FHM
                         // so the name taken from the message is kept.
                         if (node.Equals(Columns.senderName.ToString()))
                         {
-                            var s = Utils.GetString(value);
+                            var s = Utils.GetString(value, "");
                             if (string.IsNullOrEmpty(s) || s.Equals("*"))
                             {
                                 logger.Info("User passed validation as an anonymous user ( *@vendor.example ). Don't change from name to new value: {0}", s);

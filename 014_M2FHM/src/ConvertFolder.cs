@@ -40,7 +40,7 @@ namespace M2FHM
         /// </summary>
         protected override bool Handle(hMailServer.Message _msg)
         {
-            System.IO.DirectoryInfo[] dirs = Utils.GetDirectoriesInfo(Folder);
+            System.IO.DirectoryInfo[] dirs = Utils.GetDirectoriesInfo(Folder, null);
             if (dirs != null)
             {
                 foreach (System.IO.DirectoryInfo dir in dirs)
@@ -76,7 +76,7 @@ namespace M2FHM
                 if (!FoldersManager.Instance.IsValidDirectory(dir)) return;
 
                 string Name = dir.Name;
-                int id = Utils.GetInt(Name);
+                int id = Utils.GetInt(Name, 0);
 
                 System.IO.FileInfo[] files = Utils.GetFilesInfo(dir.FullName);
                 if (files == null || files.Length == 0) return;

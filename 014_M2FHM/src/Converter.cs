@@ -160,7 +160,7 @@ namespace M2FHM
         {
             NeeviaRegFolder = SearchNeevia();
             Configurations conf = Configurations.Instance;
-            upgrade_file = conf.GetString(ConfigOptionalNames.CONVERT_UPGRADE_FILE);
+            upgrade_file = conf.GetString(ConfigOptionalNames.CONVERTER_UPGRADE_FILE);
             Utils.GetRealServiceName("dcstart");
             exe_dir = FoldersBase.GetExecutablePath();
             install_bat = FoldersBase.GetPath(exe_dir, "installConverter.bat");

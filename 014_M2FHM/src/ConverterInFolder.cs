@@ -87,7 +87,7 @@ namespace M2FHM
             long id;
             string Name, FName, FNameNoExt, FNameNew;
 
-            DirectoryInfo[] dirs = Utils.GetDirectoriesInfo(out_temp_folder);
+            DirectoryInfo[] dirs = Utils.GetDirectoriesInfo(out_temp_folder, null);
             int count = dirs == null ? 0 : dirs.Length;
             if (count > 0)
             {
@@ -107,7 +107,7 @@ namespace M2FHM
                         Name = dir.Name;
                         FNameNoExt = FoldersBase.GetFileNameNoExtension(Name);
                         // The id is parsed from the directory name with its extension stripped.
-                        id = Utils.GetInt(FNameNoExt);
+                        id = Utils.GetInt(FNameNoExt, 0);
 
                         // The error folder is checked first, so a recorded failure wins over a
                         // copy still sitting in the converter input.

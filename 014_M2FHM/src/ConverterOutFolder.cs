@@ -65,7 +65,7 @@ namespace M2FHM
             bool found_in_process = false;
             try
             {
-                DirectoryInfo[] dirs = Utils.GetDirectoriesInfo(Folder);
+                DirectoryInfo[] dirs = Utils.GetDirectoriesInfo(Folder, null);
 
                 int Count = dirs == null ? 0 : dirs.Length;
                 if (Count > 0)

@@ -105,7 +105,7 @@ namespace M2FHM
         {
             // Columns follow the Columns enum order, e.g. "CREATE TABLE [T] ([id] INTEGER  NOT
             // NULL PRIMARY KEY AUTOINCREMENT,[time] DATETIME NULL,...)".
-            var lst = F2MHelper.DllEnums.GetValues<F2MHelper.Columns>();
+            var lst = GetTableColumns();
             var table = new StringBuilder();
             table.Append("CREATE TABLE ");
             table.Append(GetSquaredName(Table.ToString()));
@@ -174,6 +174,24 @@ namespace M2FHM
         /// <summary>
         /// Brackets make SQLite read the name as an identifier even if it matches an SQL keyword.
         /// </summary>
+        /// <summary>
+        /// The table's columns: id, time and the columns a FaxDbRow has a cell for. Columns also
+        /// names XML and CDR fields, which are not columns.
+        /// </summary>
+        protected static List<F2MHelper.Columns> GetTableColumns()
+        {
+            var row = new FaxDbRow();
+            var lst = new List<F2MHelper.Columns>();
+            foreach (var col in F2MHelper.DllEnums.GetValues<F2MHelper.Columns>())
+            {
+                if (col == F2MHelper.Columns.id || col == F2MHelper.Columns.time || row.GetProp(col) != null)
+                {
+                    lst.Add(col);
+                }
+            }
+            return lst;
+        }
+
         protected string GetSquaredName(string name)
         {
             return "[" + name + "]";
@@ -206,7 +224,7 @@ namespace M2FHM
                         using (var rdr = cmd.ExecuteReader())
                         {
                             logger.Info("DB table exists: {0}", Table);
-                            var lst = F2MHelper.DllEnums.GetValues<F2MHelper.Columns>();
+                            var lst = GetTableColumns();
                             foreach (var column in lst)
                             {
                                 if (!ColumnExists(rdr, column))

@@ -75,12 +75,12 @@ namespace M2FHM
             //pre subject for all!
             _send_info_subject = configs.GetString(ConfigOptionalNames.SEND_INFO_SUBJECT);
 
-            _send_ok_number_subject = configs.GetString(ConfigOptionalNames.SEND_OK_NUMBER_SUBJECT);
-            _send_failed_number_subject = configs.GetString(ConfigOptionalNames.SEND_FAILED_NUMBER_SUBJECT);
+            _send_ok_number_subject = configs.GetString(ConfigOptionalNames.SEND_NUMBER_SUCCESS_SUBJECT);
+            _send_failed_number_subject = configs.GetString(ConfigOptionalNames.SEND_NUMBER_FAILED_SUBJECT);
             _send_multi_number_subject = configs.GetString(ConfigOptionalNames.SEND_MULTI_NUMBER_SUBJECT);
             _send_multi_number_subject_ok_format = configs.GetString(ConfigOptionalNames.SEND_MULTI_NUMBER_SUBJECT_OK_FORMAT);
             _send_multi_number_subject_failed_format = configs.GetString(ConfigOptionalNames.SEND_MULTI_NUMBER_SUBJECT_FAILED_FORMAT);
-            _append_source_subject_symbol = configs.GetBool(ConfigOptionalNames.APPEND_SOURCE_SUBJECT_SYMBOL);
+            _append_source_subject_symbol = configs.GetBool(ConfigOptionalNames.EMAIL_OUT_APPEND_REAL_SUBJECT_SYMBOL);
 
             // Symbols are added to the configured subjects only here, so they stay empty strings
             // when the option is off. The mail symbol also needs the source-subject-symbol option.
@@ -111,7 +111,7 @@ namespace M2FHM
                     _send_multi_number_subject_failed_format = symbol_failed + _send_multi_number_subject_failed_format;
                 }
             }
-            _append_source_subject = configs.GetBool(ConfigOptionalNames.APPEND_SOURCE_SUBJECT);
+            _append_source_subject = configs.GetBool(ConfigOptionalNames.EMAIL_OUT_APPEND_REAL_SUBJECT);
         }
         /// <summary>
         /// The info message goes out at Normal level without images.
@@ -125,7 +125,7 @@ namespace M2FHM
             SendEmail(source, _send_info_subject, body, SendLevel.Normal,false);
         }
 
-        public void SendEmailFailed(hMailServer.Message source, ErrorItem item,string failedFiles)
+        public void SendEmailFailed(hMailServer.Message source, ErrorItem item, string failedFiles = null)
         {
             logger.Info("Start to send failed ({0}) email {1}!!!! .", item != null ? item.Note : null, source.FromAddress);
             // If building the body throws, this text is still sent, because the send below is

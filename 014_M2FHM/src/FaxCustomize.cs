@@ -30,7 +30,7 @@ namespace M2FHM
         {
             ok_error = F2MHelper.Errors.Instance.ErrorOk;
             failed_error = F2MHelper.Errors.Instance.ErrorFailed;
-            _display_remoteid = Configurations.Instance.GetBool(ConfigOptionalNames.CUSTFAX_DISPLAY_REMOTE_ID);
+            _display_remoteid = Configurations.Instance.GetBool(ConfigOptionalNames.SEND_DISPLAY_REMOTEID);
         }
 
         public string GetSentPageBody(Message msg, List<SentResultData> ok, List<SentResultData> failed, List<SentResultData> convertFailed)

@@ -22,24 +22,24 @@ namespace M2FHM
 
 		protected static Logger logger = LogManager.GetCurrentClassLogger();
 
-		public FaxDbCell callednum = new FaxDbCell(DbType.String, Columns.Destination, "", "''");
-		public FaxDbCell callingnum = new FaxDbCell(DbType.String, Columns.Caller, "", "''");
-		public FaxDbCell retry = new FaxDbCell(DbType.Int32, Columns.Retry, 0, 0);
-		public FaxDbCell localid = new FaxDbCell(DbType.String, Columns.Id, "", "''");
-		public FaxDbCell destinationip = new FaxDbCell(DbType.String, Columns.DestIP, "", "''");
-		public FaxDbCell id = new FaxDbCell(DbType.Int32, Columns.ID, 0, 0);
-		public FaxDbCell messageId = new FaxDbCell(DbType.Int64, Columns.MessageID, 0, 0);
-		public FaxDbCell fromaddress = new FaxDbCell(DbType.String, Columns.FromAddress, "", "''");
-		public FaxDbCell from = new FaxDbCell(DbType.String, Columns.From, "", "''");
-		public FaxDbCell error = new FaxDbCell(DbType.Int32, Columns.Error, 201, -1);
-		public FaxDbCell pages = new FaxDbCell(DbType.Int32, Columns.Pages, 0, 0);
-		public FaxDbCell number = new FaxDbCell(DbType.String, Columns.Number, "", "''");
-		public FaxDbCell date = new FaxDbCell(DbType.DateTime, Columns.Date, DateTime.Now, DateTime.Now);
-		public FaxDbCell recipients = new FaxDbCell(DbType.Int32, Columns.Recipients, 0, 0);
-		public FaxDbCell note = new FaxDbCell(DbType.String, Columns.Note, "", "''");
-		public FaxDbCell faxError = new FaxDbCell(DbType.Int32, Columns.FaxError, -1, -1);
-		public FaxDbCell path = new FaxDbCell(DbType.String, Columns.Path, "", "''");
-		public FaxDbCell remoteid = new FaxDbCell(DbType.String, Columns.RemoteId, "", "''");
+		public FaxDbCell callednum = new FaxDbCell(DbType.String, Columns.callednum, "", "''");
+		public FaxDbCell callingnum = new FaxDbCell(DbType.String, Columns.callingnum, "", "''");
+		public FaxDbCell retry = new FaxDbCell(DbType.Int32, Columns.retry, 0, 0);
+		public FaxDbCell localid = new FaxDbCell(DbType.String, Columns.localid, "", "''");
+		public FaxDbCell destinationip = new FaxDbCell(DbType.String, Columns.destinationip, "", "''");
+		public FaxDbCell id = new FaxDbCell(DbType.Int32, Columns.id, 0, 0);
+		public FaxDbCell messageId = new FaxDbCell(DbType.Int64, Columns.messageId, 0, 0);
+		public FaxDbCell fromaddress = new FaxDbCell(DbType.String, Columns.fromaddress, "", "''");
+		public FaxDbCell from = new FaxDbCell(DbType.String, Columns.from, "", "''");
+		public FaxDbCell error = new FaxDbCell(DbType.Int32, Columns.error, 201, -1);
+		public FaxDbCell pages = new FaxDbCell(DbType.Int32, Columns.pages, 0, 0);
+		public FaxDbCell number = new FaxDbCell(DbType.String, Columns.number, "", "''");
+		public FaxDbCell date = new FaxDbCell(DbType.DateTime, Columns.date, DateTime.Now, DateTime.Now);
+		public FaxDbCell recipients = new FaxDbCell(DbType.Int32, Columns.recipients, 0, 0);
+		public FaxDbCell note = new FaxDbCell(DbType.String, Columns.note, "", "''");
+		public FaxDbCell faxError = new FaxDbCell(DbType.Int32, Columns.faxError, -1, -1);
+		public FaxDbCell path = new FaxDbCell(DbType.String, Columns.path, "", "''");
+		public FaxDbCell remoteid = new FaxDbCell(DbType.String, Columns.remoteid, "", "''");
 
 
 		#endregion
@@ -139,75 +139,75 @@ namespace M2FHM
 		/// </summary>
 		public FaxDbCell GetProp(Columns column)
 		{
-			if (column == Columns.Destination)
+			if (column == Columns.callednum)
 			{
 				return callednum;
 			}
-			if (column == Columns.Caller)
+			if (column == Columns.callingnum)
 			{
 				return callingnum;
 			}
-			if (column == Columns.Retry)
+			if (column == Columns.retry)
 			{
 				return retry;
 			}
-			if (column == Columns.RemoteId)
+			if (column == Columns.remoteid)
 			{
 				return remoteid;
 			}
-			if (column == Columns.Id)
+			if (column == Columns.localid)
 			{
 				return localid;
 			}
-			if (column == Columns.DestIP)
+			if (column == Columns.destinationip)
 			{
 				return destinationip;
 			}
-			if (column == Columns.ID)
+			if (column == Columns.id)
 			{
 				return id;
 			}
-			if (column == Columns.MessageID)
+			if (column == Columns.messageId)
 			{
 				return messageId;
 			}
-			if (column == Columns.FromAddress)
+			if (column == Columns.fromaddress)
 			{
 				return fromaddress;
 			}
-			if (column == Columns.From)
+			if (column == Columns.from)
 			{
 				return from;
 			}
-			if (column == Columns.Error)
+			if (column == Columns.error)
 			{
 				return error;
 			}
-			if (column == Columns.Pages)
+			if (column == Columns.pages)
 			{
 				return pages;
 			}
-			if (column == Columns.Number)
+			if (column == Columns.number)
 			{
 				return number;
 			}
-			if (column == Columns.Date)
+			if (column == Columns.date)
 			{
 				return date;
 			}
-			if (column == Columns.Recipients)
+			if (column == Columns.recipients)
 			{
 				return recipients;
 			}
-			if (column == Columns.Note)
+			if (column == Columns.note)
 			{
 				return note;
 			}
-			if (column == Columns.FaxError)
+			if (column == Columns.faxError)
 			{
 				return faxError;
 			}
-			if (column == Columns.Path)
+			if (column == Columns.path)
 			{
 				return path;
 			}
@@ -219,75 +219,75 @@ namespace M2FHM
 		/// </summary>
 		public FaxDbCell GetProp(string column)
 		{
-			if (column.Equals(Columns.Destination.ToString()))
+			if (column.Equals(Columns.callednum.ToString()))
 			{
 				return callednum;
 			}
-			if (column.Equals(Columns.Caller.ToString()))
+			if (column.Equals(Columns.callingnum.ToString()))
 			{
 				return callingnum;
 			}
-			if (column.Equals(Columns.Retry.ToString()))
+			if (column.Equals(Columns.retry.ToString()))
 			{
 				return retry;
 			}
-			if (column.Equals(Columns.RemoteId.ToString()))
+			if (column.Equals(Columns.remoteid.ToString()))
 			{
 				return remoteid;
 			}
-			if (column.Equals(Columns.Id.ToString()))
+			if (column.Equals(Columns.localid.ToString()))
 			{
 				return localid;
 			}
-			if (column.Equals(Columns.DestIP.ToString()))
+			if (column.Equals(Columns.destinationip.ToString()))
 			{
 				return destinationip;
 			}
-			if (column.Equals(Columns.ID.ToString()))
+			if (column.Equals(Columns.id.ToString()))
 			{
 				return id;
 			}
-			if (column.Equals(Columns.MessageID.ToString()))
+			if (column.Equals(Columns.messageId.ToString()))
 			{
 				return messageId;
 			}
-			if (column.Equals(Columns.FromAddress.ToString()))
+			if (column.Equals(Columns.fromaddress.ToString()))
 			{
 				return fromaddress;
 			}
-			if (column.Equals(Columns.From.ToString()))
+			if (column.Equals(Columns.from.ToString()))
 			{
 				return from;
 			}
-			if (column.Equals(Columns.Error.ToString()))
+			if (column.Equals(Columns.error.ToString()))
 			{
 				return error;
 			}
-			if (column.Equals(Columns.Pages.ToString()))
+			if (column.Equals(Columns.pages.ToString()))
 			{
 				return pages;
 			}
-			if (column.Equals(Columns.Number.ToString()))
+			if (column.Equals(Columns.number.ToString()))
 			{
 				return number;
 			}
-			if (column.Equals(Columns.Date.ToString()))
+			if (column.Equals(Columns.date.ToString()))
 			{
 				return date;
 			}
-			if (column.Equals(Columns.Recipients.ToString()))
+			if (column.Equals(Columns.recipients.ToString()))
 			{
 				return recipients;
 			}
-			if (column.Equals(Columns.Note.ToString()))
+			if (column.Equals(Columns.note.ToString()))
 			{
 				return note;
 			}
-			if (column.Equals(Columns.FaxError.ToString()))
+			if (column.Equals(Columns.faxError.ToString()))
 			{
 				return faxError;
 			}
-			if (column.Equals(Columns.Path.ToString()))
+			if (column.Equals(Columns.path.ToString()))
 			{
 				return path;
 			}
@@ -299,75 +299,75 @@ namespace M2FHM
 		/// </summary>
 		public void SetPropValue(Columns column, object value)
 		{
-			if (column == Columns.Destination)
+			if (column == Columns.callednum)
 			{
 				callednum.CellValue = value;
 			}
-			if (column == Columns.Caller)
+			if (column == Columns.callingnum)
 			{
 				callingnum.CellValue = value;
 			}
-			if (column == Columns.Retry)
+			if (column == Columns.retry)
 			{
 				retry.CellValue = value;
 			}
-			if (column == Columns.RemoteId)
+			if (column == Columns.remoteid)
 			{
 				remoteid.CellValue = value;
 			}
-			if (column == Columns.Id)
+			if (column == Columns.localid)
 			{
 				localid.CellValue = value;
 			}
-			if (column == Columns.DestIP)
+			if (column == Columns.destinationip)
 			{
 				destinationip.CellValue = value;
 			}
-			if (column == Columns.ID)
+			if (column == Columns.id)
 			{
 				id.CellValue = value;
 			}
-			if (column == Columns.MessageID)
+			if (column == Columns.messageId)
 			{
 				messageId.CellValue = value;
 			}
-			if (column == Columns.FromAddress)
+			if (column == Columns.fromaddress)
 			{
 				fromaddress.CellValue = value;
 			}
-			if (column == Columns.From)
+			if (column == Columns.from)
 			{
 				from.CellValue = value;
 			}
-			if (column == Columns.Error)
+			if (column == Columns.error)
 			{
 				error.CellValue = value;
 			}
-			if (column == Columns.Pages)
+			if (column == Columns.pages)
 			{
 				pages.CellValue = value;
 			}
-			if (column == Columns.Number)
+			if (column == Columns.number)
 			{
 				number.CellValue = value;
 			}
-			if (column == Columns.Date)
+			if (column == Columns.date)
 			{
 				date.CellValue = value;
 			}
-			if (column == Columns.Recipients)
+			if (column == Columns.recipients)
 			{
 				recipients.CellValue = value;
 			}
-			if (column == Columns.Note)
+			if (column == Columns.note)
 			{
 				note.CellValue = value;
 			}
-			if (column == Columns.FaxError)
+			if (column == Columns.faxError)
 			{
 				faxError.CellValue = value;
 			}
-			if (column == Columns.Path)
+			if (column == Columns.path)
 			{
 				path.CellValue = value;
 			}

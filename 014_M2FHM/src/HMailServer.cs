@@ -93,11 +93,11 @@ namespace M2FHM
             {
                 IsValid = false;
                 Configurations config = Configurations.Instance;
-                ManagerName = config.GetString(ConfigOptionalNames.HMAIL_MANAGER_NMAE);
+                ManagerName = config.GetString(ConfigOptionalNames.HMAIL_MANAGER_NAME);
                 // The manager name setting is optional; empty or missing falls back to this
                 // default.
                 if (string.IsNullOrEmpty(ManagerName)) { ManagerName = "Administrator"; }
-                ManagerPassword = config.GetString(ConfigOptionalNames.HMAIL_MANAGER_PWD);
+                ManagerPassword = config.GetString(ConfigOptionalNames.HMAIL_MANAGER_PASSWORD);
                 Address = config.GetString(ConfigRequiredNames.HMAIL_ADDRESS);
                 DomainName = config.GetString(ConfigRequiredNames.HMAIL_DOMAIN);
                 string file_html_body = config.GetString(ConfigOptionalNames.HMAIL_FILE_HTML_BODY);

@@ -45,7 +45,7 @@ namespace M2FHM
             string _event = string.Empty;
             try
             {
-                _event = request.QueryString[RequestParameters.M.ToString()];
+                _event = request.QueryString[RequestParameters.method.ToString()];
                 if (!string.IsNullOrEmpty(_event))
                 {
                     _response = base.GetResponse(request);
@@ -69,7 +69,7 @@ namespace M2FHM
             try
             {
                 var s = Status.Instance;
-                s.ServiceName = SERVICE_NAME;
+                s.ServiceName = AServiceBase.SERVICE_NAME;
                 XDocument doc = new XDocument(new object[] {
                     new XElement( new XElement(XmlElements.STATUS.ToString(), 
                         new XAttribute(XmlStatus.VERSION.ToString(), XmlStatus.VERSION_0.ToString()),

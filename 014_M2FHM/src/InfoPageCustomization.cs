@@ -34,7 +34,7 @@ namespace M2FHM
             var conf = Configurations.Instance;
 
             base.Load(
-                conf.GetString(ConfigOptionalNames.INFOPAGE_PATH),
+                conf.GetString(ConfigOptionalNames.INFO_PAGE_PATH),
                 conf.GetString(ConfigRequiredNames.COMPANY_NAME),
                 conf.GetString(ConfigRequiredNames.COMPANY_HREF),
                 conf.GetString(ConfigRequiredNames.SERVICE_NAME),

@@ -72,7 +72,7 @@ namespace M2FHM
 
         protected void LoadLicense()
         {
-            string url = Configurations.Instance.WebAdminUriBuilder;
+            UriBuilder url = Configurations.Instance.WebAdminUriBuilder;
             XDocument xDoc = WebRequestManager.GetLicense(url);
             // A null document means nothing was fetched, so the defaults stay.
             if (null == xDoc)

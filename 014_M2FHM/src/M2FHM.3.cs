@@ -72,8 +72,8 @@ namespace M2FHM
             Clean = c.GetBool(ConfigOptionalNames.CLEANUP_TEXT_JOB);
             Rotate = c.GetBool(ConfigOptionalNames.ROTATE_JOB);
 
-            CImages = c.GetString(ConfigOptionalNames.CLEANUP_TEXT_IMAGES);
-            RImages = c.GetString(ConfigOptionalNames.ROTATE_IMAGES);
+            CImages = c.GetString(ConfigOptionalNames.CLEAN_UP_PAGE_IMAGES);
+            RImages = c.GetString(ConfigOptionalNames.ROTATE_PAGE_IMAGES);
 
             CExtensions = GetImages(CImages);
             RExtensions = GetImages(RImages);
@@ -329,7 +329,9 @@ namespace M2FHM
         MailTimer,
         ConverterIn,
         ConverterOut,
+        ConverterErr,
         ConvertTimer,
+        CoverPageTimer,
         SourceTimer,
         SentTimer,
         ResourcesTimer,
@@ -460,7 +462,8 @@ namespace M2FHM
         license,
         param,
         licenseInfo,
-        Neevia
+        Neevia,
+        Belnorio
     }
 
     public enum M2FHMRequestParameters
@@ -548,6 +551,12 @@ namespace M2FHM
         displayPages,
         displayFaxNumbers,
         displayCoverpageBody,
+        faxToOkBody,
+        faxToFailedBody,
+        metadataOkBody,
+        metadataFailedBody,
+        sentOkResultsBody,
+        sentFailedResultsBody,
         nothing
     }
 

@@ -41,7 +41,7 @@ namespace M2FHM
             }
             Load();
 
-            AlarmHttpRequest ar = new AlarmHttpRequest(AlarmNameEnum.HIGH_FAX_OUTBOUND_FAILED_SEND_TO_EXTERNAL_RECIPIENT, AlarmSeverityEnum.MAJOR, AlarmTypeEnum.INFO); 
+            AlarmHttpRequest ar = new AlarmHttpRequest(AlarmNameEnum.HIGH_FAX_OUTBOUND_FAILED_SEND_TO_EXTERNAL_RECIPIENT, AlarmSeverityEnum.Major, AlarmTypeEnum.INFO); 
             ar.Text = ReplaceTemplates(msg, merge_failed, "");
             ar.AdditionalInfo1 = GetAdditionalInfo(msg);
             logger.Trace("Start send request alarm notification failed to merge for {0}. URL: {1}. Text: {2}, Additional info: {3}", msg.FromAddress, webUrl, ar.Text, ar.AdditionalInfo1);
@@ -55,7 +55,7 @@ namespace M2FHM
             }
             Load();
 
-            AlarmHttpRequest ar = new AlarmHttpRequest(AlarmNameEnum.HIGH_FAX_OUTBOUND_FAILED_SEND_TO_EXTERNAL_RECIPIENT, AlarmSeverityEnum.MAJOR, AlarmTypeEnum.INFO);
+            AlarmHttpRequest ar = new AlarmHttpRequest(AlarmNameEnum.HIGH_FAX_OUTBOUND_FAILED_SEND_TO_EXTERNAL_RECIPIENT, AlarmSeverityEnum.Major, AlarmTypeEnum.INFO);
             ar.Text = ReplaceTemplates(msg, convert_failed, _filename);
             ar.AdditionalInfo1 = GetAdditionalInfo(msg);
             logger.Trace("Start send request alarm notification failed to convert for {0}. URL: {1}. Text: {2}, Additional info: {3}", msg.FromAddress, webUrl, ar.Text, ar.AdditionalInfo1);
@@ -72,7 +72,7 @@ namespace M2FHM
             }
             Load();
 
-            AlarmHttpRequest ar = new AlarmHttpRequest(AlarmNameEnum.RECIPIENT_ADDRESS_APPLY, AlarmSeverityEnum.CRITICAL, AlarmTypeEnum.INFO);
+            AlarmHttpRequest ar = new AlarmHttpRequest(AlarmNameEnum.RECIPIENT_ADDRESS_APPLY, AlarmSeverityEnum.Critical, AlarmTypeEnum.INFO);
             ar.Text = ReplaceTemplates(msg, not_system_user_failed, "");
             ar.AdditionalInfo1 = GetAdditionalInfo(msg);
             logger.Trace("Start send request alarm notification no permission for {0}. URL: {1}. Text: {2}, Additional info: {3}", msg.FromAddress, webUrl, ar.Text, ar.AdditionalInfo1);
@@ -169,10 +169,10 @@ namespace M2FHM
                 try
                 {
                     Configurations conf = Configurations.Instance;
-                    webUrl = conf.GetString(ConfigOptionalNames.ALARMS_API);
-                    convert_failed = conf.GetString(ConfigOptionalNames.ALARM_CONVERT_FAILED);
-                    not_system_user_failed = conf.GetString(ConfigOptionalNames.ALARM_NOT_SYSTEM_USER);
-                    merge_failed = conf.GetString(ConfigOptionalNames.ALARM_MERGE_FAILED);
+                    webUrl = conf.GetString(ConfigOptionalNames.ALARMS_REST_URL);
+                    convert_failed = conf.GetString(ConfigOptionalNames.ALARM_FAILED_CONVERT_ERR);
+                    not_system_user_failed = conf.GetString(ConfigOptionalNames.ALARM_IS_NOT_SYSTEM_USER_ERR);
+                    merge_failed = conf.GetString(ConfigOptionalNames.ALARM_FAILED_MERGE_ERR);
                     _loaded = true;
                 }
                 catch (Exception ex)

@@ -67,7 +67,7 @@ namespace M2FHM
 			              config.GetInt(ConfigRequiredNames.TIMER_TIMEOUT));
 			
 			Root = Folders.Instance.MailsFolder;
-			_max_recipiens_count = config.GetInt(ConfigOptionalNames.MAX_RECIPIENTS_COUNT);
+			_max_recipiens_count = config.GetInt(ConfigOptionalNames.MAX_RECIPIENTS);
 
 			deleteOldAfter = config.GetInt(ConfigOptionalNames.DELETE_MESSAGES_OLDER_AFTER);
 			
@@ -103,7 +103,7 @@ namespace M2FHM
         {
             JsonFax j = new JsonFax(12345, "42342");
             j.UpdatePropValue(JsonElements.FAX_DURATION, 222);
-			JsonElements elem = Json2Cdr.GetCdrColumn(JsonElements.ID);
+			CdrDbSchema elem = Json2Cdr.GetCdrColumn(JsonElements.ID);
 			j.error = 200;
 		}
         protected void test_1()

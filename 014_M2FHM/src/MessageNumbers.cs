@@ -86,7 +86,7 @@ namespace M2FHM
         public void DeleteId(Object id)
         {
             // Only positive ids are deleted; zero and negative results are ignored.
-            long lID = Utils.GetLong(id);
+            long lID = Utils.GetLong(id, 0);
             if (lID > 0)
             {
                 Delete(lID);
@@ -254,7 +254,7 @@ namespace M2FHM
 
         public void DeleteId(Object id)
         {
-            long lID = Utils.GetLong(id);
+            long lID = Utils.GetLong(id, 0);
             if (lID > 0)
             {
                 Delete(lID);

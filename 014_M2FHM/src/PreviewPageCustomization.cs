@@ -33,7 +33,7 @@ namespace M2FHM
             var conf = Configurations.Instance;
 
             base.Load(
-                conf.GetString(ConfigOptionalNames.PREVIEWPAGE_PATH),
+                conf.GetString(ConfigOptionalNames.PREVIEW_PAGE_PATH),
                 conf.GetString(ConfigRequiredNames.COMPANY_NAME),
                 conf.GetString(ConfigRequiredNames.COMPANY_HREF),
                 conf.GetString(ConfigRequiredNames.SERVICE_NAME),

@@ -42,8 +42,8 @@ namespace M2FHM
 
 		public override void CreateHandler ()
 		{
-			_timerHandler		+= new SentTimerHandler(this.HandleTimer);
-			_folderHandler		+= new SentFolderHandler(this.HandleFolder);
+			_timerHandler		+= new SentTimerHandler(this.sel.HandleTimer);
+			_folderHandler		+= new SentFolderHandler(this.fol.HandleFolder);
 		}
 
 		/// <summary>
@@ -52,8 +52,8 @@ namespace M2FHM
 		/// </summary>
 		public override void DisposeHandler ()
 		{
-			_timerHandler		-= new SentTimerHandler(this.HandleTimer);
-			_folderHandler		-= new SentFolderHandler(this.HandleFolder);
+			_timerHandler		-= new SentTimerHandler(this.sel.HandleTimer);
+			_folderHandler		-= new SentFolderHandler(this.fol.HandleFolder);
 		}
 
 		/// <summary>
