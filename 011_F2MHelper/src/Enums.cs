@@ -925,6 +925,7 @@ namespace F2MHelper
         fromname,
         id,
         sentfrom,
+        PH_company_logo,
     }
     public enum PrintResultCode
     {
