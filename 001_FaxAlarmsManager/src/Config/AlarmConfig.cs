@@ -7,7 +7,8 @@ namespace FaxAlarmsManager.Config
     public enum AlarmType
     {
         Alarm,
-        Event
+        Event,
+        Critical
     }
 
     public enum AlarmAlertCond

@@ -5,7 +5,7 @@ using FluentValidation;
 using System.Reflection;
 namespace FaxAlarmsManager.WebServerForACS
 {
-    public class AutofacFluentValidationModule : Module
+    public class AutofacFluentValidationModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

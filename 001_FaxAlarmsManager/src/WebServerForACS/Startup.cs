@@ -61,6 +61,7 @@ namespace FaxAlarmsManager.WebServerForACS
             // Order matters: the Autofac scope comes first so later stages share it.
             // LoggingMiddleware sits before UseWebApi so it sees Web API's final status.
             appBuilder.UseAutofacMiddleware(container);
+            ConfigureAuth(appBuilder, authUsersManager);
             appBuilder.UseAutofacWebApi(httpConfig);
             appBuilder.Use(typeof(LoggingMiddleware));
             appBuilder.UseWebApi(httpConfig);
