@@ -70,10 +70,10 @@ namespace Fax_To_Email
                 // notice does not update the status record.
                 if (printerStatus == PrinterStatus.Deleting || printerDetectedErrorState == PrinterDetectedErrorState.NotAvailable || (int)printerDetectedErrorState > 2)
                 {
-                    string @string = instance2.GetString(ConfigOptionalNames.PRINT_SUCCESS_SUBJECT);
+                    string @string = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_SUBJECT);
                     @string = @string.Replace("%PRINTERNAME%", printer_name);
                     @string = F2MCustomize.Instance.symbol_ok + @string;
-                    string value = instance2.GetString(ConfigOptionalNames.PRINT_SUCCESS_BODY);
+                    string value = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_BODY);
                     value = this.GetPrintResultBody(value, printer_name, text, text2);
                     this.TrySend(attacment, false, @string, value);
                 }
@@ -94,12 +94,12 @@ namespace Fax_To_Email
                 }
                 // The result is stored on the fax before the notices are built.
                 this.Fax.ValidResult = result;
-                string string2 = instance2.GetString(ConfigOptionalNames.PRINT_ERROR_SUBJECT);
+                string string2 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_SUBJECT);
                 string2 = string2.Replace("%PRINTERNAME%", printer_name);
                 string2 = F2MCustomize.Instance.symbol_failed + string2;
-                string value2 = instance2.GetString(ConfigOptionalNames.PRINT_ERROR_BODY);
+                string value2 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY);
                 value2 = this.GetPrintResultBody(value2, printer_name, text, text2);
-                string value3 = instance2.GetString(ConfigOptionalNames.ADMIN_PRINT_ERROR_BODY);
+                string value3 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY_ADMIN);
                 value3 = this.GetPrintResultBody(value3, printer_name, text, text2);
                 // The admin notice goes first. Both sends use the same Mail object, and
                 // SetMailMessage adds a body only once.
@@ -120,7 +120,7 @@ namespace Fax_To_Email
             this.Fax.UpdateNodeValue(FaxElements.ERROR_OCCURED, errorOk.Error);
             dictionary.Add(CdrDbSchema.F2M_OPTION_2, errorOk.Error);
             string text = errorOk.Note;
-            text = Configurations.Instance.GetString(ConfigOptionalNames.PRINTED_MESSAGE);
+            text = Configurations.Instance.GetString(ConfigOptionalNames.ERROR_PRINT_OK);
             dictionary.Add(CdrDbSchema.F2M_OPTION_7, text);
             FaxStatus.Instance.Update(this.Fax, dictionary);
             Utils.CleanFolders(this.Fax.ID, true);
@@ -229,8 +229,8 @@ namespace Fax_To_Email
         {
             ErrorItem errorItem = Errors.Instance.GetErrorItem(error);
             Configurations instance = Configurations.Instance;
-            string @string = instance.GetString(ConfigOptionalNames.SUBJECT_2_ADMIN);
-            string string2 = instance.GetString(ConfigOptionalNames.BODY_2_ADMIN);
+            string @string = instance.GetString(ConfigOptionalNames.EMAIL_ADMIN_SUBJECT);
+            string string2 = instance.GetString(ConfigOptionalNames.EMAIL_ADMIN_BODY);
             this.SetMailMessage(@string, string2);
             FaxXml faxXml = new FaxXml(xmlFileUrl);
             EmailData emailData = new EmailData(faxXml.ID, this.Mail, xmlFileUrl, @string, Folders.Instance.EmailFolder, ServiceNames.Regular, SendLevel.Cdr);

@@ -35,7 +35,7 @@ namespace Fax_To_Email
             string @string = instance.GetString(this.IsAdmin ? ConfigRequiredNames.EMAIL_2_ADMIN_HTML : ConfigRequiredNames.EMAIL_HTML);
             string path = FoldersBase.GetPath(instance.GetString(ConfigRequiredNames.TEMPLATES_PATH), @string);
             base.Load(path, instance.GetString(ConfigOptionalNames.COMPANY_LOGO_URL), instance.GetString(ConfigRequiredNames.COMPANY_HREF), instance.GetString(ConfigRequiredNames.SERVICE_NAME), instance.GetString(ConfigOptionalNames.ATTACHMENT_EXTENSION));
-            this.Subject = instance.GetString(this.IsAdmin ? ConfigOptionalNames.SUBJECT_2_ADMIN : ConfigOptionalNames.SUBJECT);
+            this.Subject = instance.GetString(this.IsAdmin ? ConfigOptionalNames.EMAIL_ADMIN_SUBJECT : ConfigOptionalNames.SUBJECT);
             this._attachment_name = instance.GetString(ConfigOptionalNames.ATTACHMENT_NAME);
             // With no ATTACHMENT_NAME, the format string is used as it is. Otherwise the fax
             // extension is added, e.g. "fax" with "pdf" gives "fax.pdf".

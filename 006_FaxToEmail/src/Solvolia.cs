@@ -344,7 +344,7 @@ namespace Fax_To_Email {
         /// <summary>
         /// Service nodes are appended once per file name, and FaxInXmlReadyArray remembers names
         /// already done. Counters, ErrorOk and ID start at 0 and other nodes start empty.
-        /// ServiceNodes itself is the container and gets no child.
+        /// ServiceNodes gets no node; the nodes go under faxinfo, where the service reads them.
         /// </summary>
         protected void AppendServiceNodes(string xmlFileUrl) {
             try {
@@ -371,7 +371,7 @@ namespace Fax_To_Email {
                             break;
                     }
                 }
-                F2MHelper.Utils.AppendNodeValues(xmlFileUrl, FaxElements.ServiceNodes, nodes);
+                F2MHelper.Utils.AppendNodeValues(xmlFileUrl, FaxElements.faxinfo, nodes);
                 ChangeStatus(xmlFileUrl, ConfigOptionalNames.status_doing_handle);
 
                 // Recorded only after the append and the status change succeed, so a failed append
