@@ -87,6 +87,9 @@ namespace IvrLogMonitor.Tests
             Task.Factory.StartNew(() => logger.Run(), TaskCreationOptions.LongRunning);
             try
             {
+                var listening = DateTime.UtcNow.AddSeconds(10);
+                while (!memory.Logs.Any(l => l.Contains("Listening for messages")) && DateTime.UtcNow < listening)
+                    Thread.Sleep(50);
                 using (var sender = new UdpClient())
                 {
                     foreach (var line in new[] { "0012 Warn disk low", "0013 Error link down", "no level here" })
