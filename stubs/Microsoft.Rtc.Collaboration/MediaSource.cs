@@ -14,6 +14,9 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
 
     public abstract class MediaSource
     {
+        /// <summary>How long the source plays.</summary>
+        internal abstract TimeSpan Duration { get; }
+
         public abstract IAsyncResult BeginPrepareSource(MediaSourceOpenMode mode, AsyncCallback userCallback, object state);
         public abstract void EndPrepareSource(IAsyncResult result);
         public abstract void Close();
@@ -31,6 +34,16 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
 
         public string FileName { get; }
         public bool IsPrepared { get; private set; }
+
+        /// <summary>Estimated from the file size at a 64 kbit/s WMA rate, at least one second.</summary>
+        internal override TimeSpan Duration
+        {
+            get
+            {
+                long length = File.Exists(FileName) ? new FileInfo(FileName).Length : 0;
+                return TimeSpan.FromSeconds(Math.Max(1.0, length / 8000.0));
+            }
+        }
 
         public override IAsyncResult BeginPrepareSource(MediaSourceOpenMode mode, AsyncCallback userCallback, object state)
         {
