@@ -301,12 +301,12 @@ namespace Ivr.ServiceInterface
             var sb = new StringBuilder(200);
             var args = new List<object>();
             string leadString = "";
-            if (request.Operand.Equals(EOperand.And))
+            if (request.Operand.Equals(EOperand.and))
             {
                 sb.Append("1=1 ");
                 leadString = " AND ";
             }
-            else if (request.Operand.Equals(EOperand.Or))
+            else if (request.Operand.Equals(EOperand.or))
             {
                 sb.Append("0=1 ");
                 leadString = " OR ";

@@ -6,6 +6,7 @@ using ServiceStack.ServiceHost;
 using System;
 using System.Net;
 using Ivr.Common.Config;
+using Ivr.Common.Logging;
 
 namespace Ivr.ServiceInterface
 {

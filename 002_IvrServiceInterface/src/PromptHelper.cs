@@ -235,7 +235,7 @@ namespace Ivr.ServiceInterface
             foreach (var prompt in prompts)
             {
                 MyFileInfo myFileInfo = null;
-                if (prompt.Type == PType.Static)
+                if (prompt.Type == PType.File)
                 {
                     try
                     {

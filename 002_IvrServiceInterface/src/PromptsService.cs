@@ -219,7 +219,7 @@ namespace Ivr.ServiceInterface
                             // The row is deleted before the file, so a failed file delete still
                             // reaches the rollback and the row comes back. Text prompts have no
                             // file to remove.
-                            if (promptById.Type == PType.FILE)
+                            if (promptById.Type == PType.File)
                             {
                                 string filePath = promptHelper.CreateFilePath(promptById.Name, promptById.Language);
                                 promptHelper.DeleteFile(filePath);
@@ -413,7 +413,7 @@ namespace Ivr.ServiceInterface
                             Name = request.Name,
                             Description = request.Description,
                             Language = request.Language,
-                            Type = PType.FILE
+                            Type = PType.File
                         };
                         Db.Insert(promptFileToInsert);
                         // The last insert id is read inside the same transaction and connection as
@@ -545,7 +545,7 @@ namespace Ivr.ServiceInterface
                 Name = request.Name,
                 Text = request.Text,
                 Language = request.Language,
-                Type = PType.TEXT,
+                Type = PType.Text,
                 Description = request.Description
             };
             textToInsertList.Add(textToInsert);
@@ -582,7 +582,7 @@ namespace Ivr.ServiceInterface
             TablePrompt promptToUpdate = new TablePrompt()
             {
                 Id = request.Id,                
-                Type = PType.TEXT,
+                Type = PType.Text,
                 Text = request.Text,
                 Description = request.Description                
             };
@@ -594,7 +594,7 @@ namespace Ivr.ServiceInterface
                     TablePrompt dbTablePrompt = Db.GetByIdOrDefault<TablePrompt>(promptToUpdate.Id);
                     // Only existing rows of type TEXT can be changed here. File prompts need the
                     // file-update endpoints.
-                    if (dbTablePrompt != null && dbTablePrompt.Type == PType.TEXT)
+                    if (dbTablePrompt != null && dbTablePrompt.Type == PType.Text)
                     {
                         dbTablePrompt.Description = promptToUpdate.Description;
                         dbTablePrompt.Text = promptToUpdate.Text;

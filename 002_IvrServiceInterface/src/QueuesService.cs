@@ -312,10 +312,10 @@ namespace Ivr.ServiceInterface
         private void CheckOtherQueueIdExists(Queue queue)
         {
             // The timeout target is checked only when the timeout is enabled and its action is
-            // TransferQueue. Otherwise the stored TimeOutQueueId is not validated.
+            // OtherQueue. Otherwise the stored TimeOutQueueId is not validated.
             if (queue.QueueData.IsEnabledTimeOutPeriod)
             {
-                if (queue.QueueData.TimeOutPeriodAction.Equals(EAction.TransferQueue))
+                if (queue.QueueData.TimeOutPeriodAction.Equals(EAction.OtherQueue))
                 {
                     Queue tempQueue = Db.IdOrDefault<Queue>(queue.QueueData.TimeOutQueueId);
                     if (tempQueue == null)
@@ -328,7 +328,7 @@ namespace Ivr.ServiceInterface
             // The same rule holds for the overflow target.
             if (queue.QueueData.IsEnabledOverFlow)
             {
-                if (queue.QueueData.OverFlowAction.Equals(EAction.TransferQueue))
+                if (queue.QueueData.OverFlowAction.Equals(EAction.OtherQueue))
                 {
                     Queue tempQueue = Db.IdOrDefault<Queue>(queue.QueueData.OverflowQueueId);
                     if (tempQueue == null)

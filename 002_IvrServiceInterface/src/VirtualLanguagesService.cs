@@ -366,7 +366,7 @@ namespace Ivr.ServiceInterface
 			// The default is checked only when the "Language" metadata entry exists, is flagged as
 			// a language and holds a string. In any other case deletion is not blocked by it.
 			if (IvrConfigMetadata.ConfigValueMetadata.TryGetValue("Language", out defaultLan) &&
-				defaultLan != null && defaultLan.IsLanguage && defaultLan.ValType == ConfigValueTypes.String)
+				defaultLan != null && defaultLan.IsLanguage && defaultLan.ValType == ConfigValueTypes.StringVal)
 			{
 				//check if default language is used
 				if (((string)defaultLan.SystemValue).Equals(virtualLangDb.Name, StringComparison.OrdinalIgnoreCase))
@@ -390,7 +390,7 @@ namespace Ivr.ServiceInterface
 					{
 						ConfigValueObject langauge;
 						if (ivrNodeConfig != null && ivrNodeConfig.Config != null && ivrNodeConfig.Config.TryGetValue("Language", out langauge) &&
-							langauge.ValueType == ConfigValueTypes.String &&
+							langauge.ValueType == ConfigValueTypes.StringVal &&
 							String.Compare(langauge.StringVal, virtualLanguage.Name, StringComparison.OrdinalIgnoreCase) == 0)
 						{
 							throw new ArgumentException(String.Format("Cannot delete virtual language '{0}' because it used in Ivr '{1}' in Node '{2}'",

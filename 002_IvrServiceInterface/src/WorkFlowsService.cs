@@ -362,7 +362,7 @@ namespace Ivr.ServiceInterface
         {
             foreach (var ivrNodeConfig in ivrNodeConfigList)
             {
-                IvrConfig.ConfigValueObject configValueObject;
+                Common.IvrConfig.ConfigValueObject configValueObject;
                 // Menu nodes refer to a workflow by its name under the key "RgsWorkflowDbName",
                 // matched here without regard to case. Null nodes and empty values are skipped.
                 if (ivrNodeConfig != null &&

@@ -452,7 +452,7 @@ namespace Ivr.DbServices
                 List<TableGroup> groups = new List<TableGroup>();
                 for (int i = 0; i < 30; i++)
                 {
-                    var group = new TableGroup { Name = "group" + i, Description = "group" + i, RoutingMethod = RoutingMethod.Parallel };
+                    var group = new TableGroup { Name = "group" + i, Description = "group" + i, RoutingMethod = RoutingMethod.parallel };
                     groups.Add(group);
                 }
                 db.InsertAll(groups);
@@ -467,7 +467,7 @@ namespace Ivr.DbServices
                 for (int i = 0; i < 20; i++)
                 {
                     // Every queue gets the same timeout settings, pointing to queue id 10.
-                    var group = new Queue { Name = "queue" + i, Description = "queue" + i, QueueData = new QueueData { IsEnabledTimeOutPeriod = true, TimeOutPeriod = 10, TimeOutPeriodAction = EAction.SendToInternalUri, TimeOutQueueId = 10} };
+                    var group = new Queue { Name = "queue" + i, Description = "queue" + i, QueueData = new QueueData { IsEnabledTimeOutPeriod = true, TimeOutPeriod = 10, TimeOutPeriodAction = EAction.SipAddress, TimeOutQueueId = 10} };
                     queues.Add(group);
                 }
                 db.InsertAll(queues);
@@ -481,7 +481,7 @@ namespace Ivr.DbServices
                 List<TablePrompt> prompts = new List<TablePrompt>();
                 for (int i = 0; i < 1000; i++)
                 {
-                    var prompt = new TablePrompt { Name = "Prompt Test" + i, Description = "Prompt Test" + i, Text = "Test Test Test", Type = PType.Phonemes, Language = "ru-ru" };
+                    var prompt = new TablePrompt { Name = "Prompt Test" + i, Description = "Prompt Test" + i, Text = "Test Test Test", Type = PType.Text, Language = "ru-ru" };
                     prompts.Add(prompt);
                 }
                 db.InsertAll(prompts);
@@ -640,7 +640,7 @@ namespace Ivr.DbServices
                             // e_1 and e_2 are reused by both trees below, and e_1 again in the
                             // third tree, so these node rows share config instances.
                             Name = "test", 
-                            Action = IvrActions.AGENT_STATUS, 
+                            Action = IvrActions.Rgs, 
                             Config = e_1 
                             },
                         new IvrNodeConfig { 
@@ -653,7 +653,7 @@ namespace Ivr.DbServices
                 var nodesIvr_2 = new List<IvrNodeConfig>() { 
                         new IvrNodeConfig { 
                             Name = "test", 
-                            Action = IvrActions.AGENT_STATUS, 
+                            Action = IvrActions.Rgs, 
                             Config = e_1 
                         },
                         new IvrNodeConfig { 
@@ -667,17 +667,17 @@ namespace Ivr.DbServices
                 var nodesIvr_3 = new List<IvrNodeConfig>() { 
                         new IvrNodeConfig { 
                             Name = "test", 
-                            Action = IvrActions.AGENT_STATUS, 
+                            Action = IvrActions.Rgs, 
                             Config = e_3 
                         },
                         new IvrNodeConfig { 
                             Name = "test1", 
-                            Action = IvrActions.AGENT_STATUS,
+                            Action = IvrActions.Rgs,
                             Config = e_4 
                         },
                         new IvrNodeConfig { 
                             Name = "test1", 
-                            Action = IvrActions.AGENT_STATUS,
+                            Action = IvrActions.Rgs,
                             Config = e_1 
                         }
                 };

@@ -99,7 +99,7 @@ namespace Ivr.DbServices
                 // For create and update, each interface is sent with its certificate. The
                 // certificate is looked up by thumbprint only when one is set; otherwise it is
                 // left unset.
-                if (e.ChangeType == EChangeType.Create || e.ChangeType == EChangeType.Update)
+                if (e.ChangeType == EChangeType.Post || e.ChangeType == EChangeType.Put)
                 {
                     foreach (SipInterface sipInterface in e.SipInterfaces.DataObjects)
                     {
@@ -186,13 +186,13 @@ namespace Ivr.DbServices
         void AddDefaultPromptsToDB()
         {
 
-            List<PropertyInfo> configurableProperties = AppConfig.Instance.IvrGlobalConfig.GetConfigurableNonPublicPropeties();
+            List<PropertyInfo> configurableProperties = AppConfig.Instance.IvrGlobalConfig.GetConfigurableNonPublicPropeties().ToList();
             foreach (PropertyInfo configurableProperty in configurableProperties)
             {
                 ConfigurationPropertyAttribute configAttr = Attribute.GetCustomAttribute(configurableProperty, typeof(ConfigurationPropertyAttribute)) as ConfigurationPropertyAttribute;
-                IvrConfig.IvrConfigValueMetadata metadata;
+                Common.IvrConfig.IvrConfigValueMetadata metadata;
                 // Properties that have no metadata entry are skipped without error.
-                if (IvrConfig.IvrConfigMetadata.ConfigValueMetadata.TryGetValue(configAttr.Name, out metadata))
+                if (Common.IvrConfig.IvrConfigMetadata.ConfigValueMetadata.TryGetValue(configAttr.Name, out metadata))
                 {
                     if (metadata.IsPrompt)
                     {
@@ -1255,7 +1255,7 @@ namespace Ivr.DbServices
                         {
                             IsEnabled = true,
                             Name = "testName" + i,
-                            MediaEncryption = EMediaEncryption.None,
+                            MediaEncryption = EMediaEncryption.NotSupported,
                             PrimaryProxyId = i,
                             ListeningPort = 22 + i,
                             ListeningIpAddressA = "10.21.0.22" + i,
