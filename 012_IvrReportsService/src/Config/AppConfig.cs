@@ -1,7 +1,7 @@
 using System;
 using System.Configuration;
 using System.ServiceProcess;
-using IvrReportsService.Extensions;
+using FaxAlarmsManager.Extensions;
 using Ivr.Common.Config;
 using NLog;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Reflection;
 using System.ServiceProcess;
-using IvrReportsService.Extensions;
 
 namespace IvrReportsService.Config
 {

@@ -4,7 +4,7 @@ using NLog;
 using System;
 using System.Threading.Tasks;
 using System.Web.Http;
-using IvrReportsService.WebServerForACS.Validation;
+using FaxAlarmsManager.WebServerForACS.Validation;
 
 namespace IvrReportsService.Controllers
 {

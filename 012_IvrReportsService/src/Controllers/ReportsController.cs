@@ -1,4 +1,3 @@
-using IvrReportsService.Extensions;
 using IvrReportsService.Model.Rest.Requets;
 using IvrReportsService.ServerLogic;
 using NLog;
@@ -7,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
-using IvrReportsService.WebServerForACS.Validation;
+using FaxAlarmsManager.WebServerForACS.Validation;
 
 namespace IvrReportsService.Controllers
 {

@@ -9,13 +9,10 @@ using IvrReportsService.Model.Reports;
 using NLog;
 
 using System.Timers;
-using Autofac;
 using Ivr.ServiceModel.Types;
 using IvrReportsService.Model.Rest.Requets;
 using System.IO;
 using System.Linq;
-using Ivr.ServiceModel.Contracts;
-using Ivr.ServiceModel.Types.Messages.Common;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.Presence;
 
