@@ -75,14 +75,15 @@ namespace M2FHM
         public string NeeviaRegFolder { get; protected set; }
         /// <summary>
         /// Returns the name of the last subkey whose name starts with searchKey, not the first, or
-        /// an empty string when none matches. The match is case-sensitive.
+        /// an empty string when none matches. Registry key names ignore case (Mono's registry
+        /// lists them in lower case), and so does the match.
         /// </summary>
         public static string FindSubFolder(Microsoft.Win32.RegistryKey root, string searchKey)
         {
             string regFolder = string.Empty;
             foreach (string sk in root.GetSubKeyNames())
             {
-                if (sk.StartsWith(searchKey))
+                if (sk.StartsWith(searchKey, StringComparison.OrdinalIgnoreCase))
                 {
                     logger.Info("Found Registry folder {0}, which starts with : {1}", sk, searchKey);
                     regFolder = sk;

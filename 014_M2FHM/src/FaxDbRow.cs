@@ -34,7 +34,7 @@ namespace M2FHM
 		public FaxDbCell error = new FaxDbCell(DbType.Int32, Columns.error, 201, -1);
 		public FaxDbCell pages = new FaxDbCell(DbType.Int32, Columns.pages, 0, 0);
 		public FaxDbCell number = new FaxDbCell(DbType.String, Columns.number, "", "''");
-		public FaxDbCell date = new FaxDbCell(DbType.DateTime, Columns.date, DateTime.Now, DateTime.Now);
+		public FaxDbCell date = new FaxDbCell(DbType.DateTime, Columns.date, DateTime.Now, "CURRENT_TIMESTAMP");
 		public FaxDbCell recipients = new FaxDbCell(DbType.Int32, Columns.recipients, 0, 0);
 		public FaxDbCell note = new FaxDbCell(DbType.String, Columns.note, "", "''");
 		public FaxDbCell faxError = new FaxDbCell(DbType.Int32, Columns.faxError, -1, -1);
