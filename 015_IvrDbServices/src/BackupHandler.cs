@@ -781,8 +781,8 @@ namespace Ivr.DbServices
             }
             if (string.IsNullOrEmpty(dbPath) == false)
             {
-                //then we split by \ in order to get the dir and db name files
-                string[] splittedBySlash = dbPath.Split('\\');
+                //then we split by \ or / in order to get the dir and db name files
+                string[] splittedBySlash = dbPath.Split('\\', '/');
                 if (splittedBySlash.Length > 2)
                 {
                     //skip index 0 since its data source
@@ -959,7 +959,7 @@ namespace Ivr.DbServices
 
         private string AddPostFixToDbMainDir(string dbPath)
         {
-            var dirs = dbPath.Split('\\');
+            var dirs = dbPath.Split('\\', '/');
             if (dirs.Length > 1)
             {
                 dirs[0] += "TempIvrFolder";
@@ -986,8 +986,8 @@ namespace Ivr.DbServices
             BackupsService.PerformRestoreCallback = new BackupRestoreDelegate(this.PerformRestore);
             BackupsService.RestoreRunningCallback = new BackupRestoreRunningDelegate(this.IsRestoreInProgress);
             BackupsService.GetBackupsCallback = new GetBAckupsDelegate(this.GetAllBackups);
-            BackupsService.IsBackupProcessFinishedCallback = new InputStringReturnBoolDelegate(this.IsRestoreProcessFinished);
-            BackupsService.IsRestoreProcessFinishedCallback = new InputStringReturnBoolDelegate(this.IsBackupProcessFinished);
+            BackupsService.IsBackupProcessFinishedCallback = new InputStringReturnBoolDelegate(this.IsBackupProcessFinished);
+            BackupsService.IsRestoreProcessFinishedCallback = new InputStringReturnBoolDelegate(this.IsRestoreProcessFinished);
             BackupsService.IsBackupUploadFileNameValidCallback = new InputStringReturnBoolDelegate(this.IsValidBackupFileName);
             BackupsService.GetServiceNameCallback = new GetServiceNameDelegate(this.GetServiceName);
             BackupsService.RestartBackupTimerCallback = new RestartBackupTimerDelegate(this.RestartTimerAsync);

@@ -543,7 +543,7 @@ namespace Ivr.DbServices
         {
             try
             {
-                // Takes the first ';' part of the connection string and splits it on '\'. Example:
+                // Takes the first ';' part of the connection string and splits it on '\' or '/'. Example:
                 // "Data Source=C:\db\ivr\r.sqlite" gives ["Data Source=C:", "db", "ivr",
                 // "r.sqlite"]. The loop skips the first part (key and drive) and the last (file
                 // name), so it creates "db" and then "db\ivr", relative to the current directory.
@@ -554,7 +554,7 @@ namespace Ivr.DbServices
                     dataSorce = conStringArr[0];
                     if (!string.IsNullOrEmpty(dataSorce))
                     {
-                        string[] dataSorceArr = dataSorce.Split('\\');
+                        string[] dataSorceArr = dataSorce.Split('\\', '/');
                         // A data source with no '\' at all throws, and the outer catch logs and
                         // rethrows, which stops startup. An empty first part is skipped without
                         // error.

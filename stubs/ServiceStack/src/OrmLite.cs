@@ -188,7 +188,7 @@ namespace ServiceStack.OrmLite
             {
                 var p = cmd.CreateParameter();
                 p.ParameterName = "@p" + i;
-                p.Value = args[i] == null ? DBNull.Value : OrmLiteConverter.ToDb(args[i], args[i].GetType());
+                p.Value = args[i] == null || args[i] is DBNull ? DBNull.Value : OrmLiteConverter.ToDb(args[i], args[i].GetType());
                 cmd.Parameters.Add(p);
             }
             return cmd;

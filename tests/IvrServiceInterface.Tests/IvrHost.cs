@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Ivr.Common.Config;
+using Ivr.DbServices;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IvrServiceInterface.Tests
+{
+    /// <summary>
+    /// Starts the DB context, the backup handler and the REST host with the calls and in the order
+    /// 016's Application.Start uses, in a fresh working folder, on a free loopback port.
+    /// </summary>
+    public class IvrHost : IDisposable
+    {
+        public readonly string BaseUrl;
+        public readonly Context DbContext;
+        public readonly RestServices RestServices;
+        readonly BackupHandler backupHandler;
+
+        public IvrHost()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "ivr-rest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.CurrentDirectory = dir;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+
+            DbContext = new Context();
+            backupHandler = new BackupHandler("IvrTests");
+            backupHandler.Start();
+            DbContext.Start();
+            // Set last: starting the DB context reloads the configuration.
+            AppConfig.Instance.SystemRestrictedConfig.listeningUrl = BaseUrl;
+            RestServices = new RestServices();
+            RestServices.Start();
+        }
+
+        /// <summary>Sends one request (JSON body when given) and returns the status and the parsed reply.</summary>
+        public (int Status, JToken Body, string Text) Call(string method, string path, object body = null, string contentType = "application/json")
+        {
+            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/'));
+            request.Method = method;
+            if (body != null)
+            {
+                var bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body as string ?? JToken.FromObject(body).ToString());
+                request.ContentType = contentType;
+                using (var stream = request.GetRequestStream())
+                    stream.Write(bytes, 0, bytes.Length);
+            }
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                var text = reader.ReadToEnd();
+                JToken json = null;
+                try { json = text.Length > 0 ? JToken.Parse(text) : null; } catch (Exception) { }
+                return ((int)response.StatusCode, json, text);
+            }
+        }
+
+        /// <summary>Call that must succeed (2xx); returns the parsed reply.</summary>
+        public JToken Ok(string method, string path, object body = null, string contentType = "application/json")
+        {
+            var reply = Call(method, path, body, contentType);
+            Assert.True(reply.Status >= 200 && reply.Status < 300, method + " " + path + ": " + reply.Status + " " + reply.Text);
+            return reply.Body;
+        }
+
+        public void Dispose()
+        {
+            RestServices.Stop();
+            DbContext.Stop();
+        }
+    }
+
+    [CollectionDefinition("ivr")]
+    public class IvrCollection : ICollectionFixture<IvrHost> { }
+}
