@@ -26,15 +26,15 @@ namespace Microsoft.Rtc.Collaboration
         public string DisplayName { get; }
     }
 
-    public enum ParticipantEndpointType
+    public enum EndpointType
     {
         User,
-        Application
+        Server
     }
 
     public class ParticipantEndpoint
     {
-        internal ParticipantEndpoint(ConversationParticipant participant, ParticipantEndpointType type)
+        internal ParticipantEndpoint(ConversationParticipant participant, EndpointType type)
         {
             Participant = participant;
             EndpointType = type;
@@ -42,7 +42,15 @@ namespace Microsoft.Rtc.Collaboration
 
         public ConversationParticipant Participant { get; }
         public string Uri => Participant.Uri;
-        public ParticipantEndpointType EndpointType { get; }
+        public EndpointType EndpointType { get; }
+    }
+
+    public enum ConversationState
+    {
+        Idle,
+        Established,
+        Terminating,
+        Terminated
     }
 
     public class Conversation
@@ -57,6 +65,20 @@ namespace Microsoft.Rtc.Collaboration
 
         public LocalEndpoint Endpoint { get; }
         public ConversationParticipant LocalParticipant { get; private set; }
+
+        /// <summary>Established while one of its calls is established.</summary>
+        public ConversationState State
+        {
+            get
+            {
+                lock (s_calls)
+                {
+                    var calls = s_calls.Where(c => c.Conversation == this).ToList();
+                    if (calls.Any(c => c.State == CallState.Established)) return ConversationState.Established;
+                    return calls.Count == 0 ? ConversationState.Terminated : ConversationState.Idle;
+                }
+            }
+        }
 
         /// <summary>Calls of this conversation appear to come from the given identity.</summary>
         public void Impersonate(string uri, string phoneUri, string displayName)
@@ -97,7 +119,7 @@ namespace Microsoft.Rtc.Collaboration
 
     public class CallEstablishOptions
     {
-        public ICollection<SignalingHeader> Headers { get; } = new List<SignalingHeader>();
+        public List<SignalingHeader> Headers { get; } = new List<SignalingHeader>();
         public ConnectionContext ConnectionContext { get; set; }
         public string Transferor { get; set; }
     }
@@ -123,7 +145,7 @@ namespace Microsoft.Rtc.Collaboration
 
     public class CallTerminateOptions
     {
-        public ICollection<SignalingHeader> Headers { get; } = new List<SignalingHeader>();
+        public List<SignalingHeader> Headers { get; } = new List<SignalingHeader>();
         public DiagnosticsInformation DiagnosticsInformation { get; set; }
     }
 
@@ -136,7 +158,7 @@ namespace Microsoft.Rtc.Collaboration
 
         public int ResponseCode { get; }
         public DiagnosticsInformation DiagnosticsInformation { get; set; }
-        public ICollection<SignalingHeader> Headers { get; } = new List<SignalingHeader>();
+        public List<SignalingHeader> Headers { get; } = new List<SignalingHeader>();
     }
 
     public class CallTransferNotificationOptions
@@ -336,8 +358,8 @@ namespace Microsoft.Rtc.Collaboration
             Call incoming = CreateIncomingPeer(new Conversation(target));
             incoming.CallId = CallId;
             incoming.SetState(CallState.Incoming, CallStateTransitionReason.None);
-            incoming.RemoteEndpoint = new ParticipantEndpoint(identity, ParticipantEndpointType.Application);
-            RemoteEndpoint = new ParticipantEndpoint(incoming.LocalIdentity, ParticipantEndpointType.Application);
+            incoming.RemoteEndpoint = new ParticipantEndpoint(identity, EndpointType.Server);
+            RemoteEndpoint = new ParticipantEndpoint(incoming.LocalIdentity, EndpointType.Server);
             incoming.Peer = this;
             Peer = incoming;
             _answer = new TaskCompletionSource<bool>();

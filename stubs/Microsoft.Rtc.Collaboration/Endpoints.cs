@@ -70,6 +70,8 @@ namespace Microsoft.Rtc.Collaboration
         public string OwnerUri { get; }
         public string ProxyHost { get; }
         public int ProxyPort { get; }
+        public string OwnerPhoneUri { get; set; }
+        public string OwnerDisplayName { get; set; }
         public bool IsDefaultRoutingEndpoint { get; set; }
         public bool UseRegistration { get; set; } = true;
         public bool ProvisioningDataQueryDisabled { get; set; }
@@ -137,6 +139,7 @@ namespace Microsoft.Rtc.Collaboration
 
         public CollaborationPlatform Platform { get; }
         public string OwnerUri { get; }
+        public string EndpointUri => OwnerUri;
         public string OwnerPhoneUri { get; protected set; }
         public string OwnerDisplayName { get; protected set; }
         public string DefaultDomain { get; }
@@ -278,12 +281,15 @@ namespace Microsoft.Rtc.Collaboration
 
     public class ApplicationEndpoint : LocalEndpoint
     {
-        private readonly RealTimeEndpoint _innerEndpoint = new SipEndpoint();
+        private readonly RealTimeEndpoint _innerEndpoint;
 
         public ApplicationEndpoint(CollaborationPlatform platform, ApplicationEndpointSettings settings)
             : base(platform, settings.OwnerUri)
         {
             Settings = settings;
+            OwnerPhoneUri = settings.OwnerPhoneUri ?? OwnerPhoneUri;
+            OwnerDisplayName = settings.OwnerDisplayName;
+            _innerEndpoint = new SipEndpoint(settings.OwnerUri, settings.ProxyHost, settings.ProxyPort);
         }
 
         public ApplicationEndpointSettings Settings { get; }
@@ -293,12 +299,13 @@ namespace Microsoft.Rtc.Collaboration
 
     public class UserEndpoint : LocalEndpoint
     {
-        private readonly SipEndpoint _innerEndpoint = new SipEndpoint();
+        private readonly SipEndpoint _innerEndpoint;
 
         public UserEndpoint(CollaborationPlatform platform, UserEndpointSettings settings)
             : base(platform, settings.OwnerUri)
         {
             Settings = settings;
+            _innerEndpoint = new SipEndpoint(settings.OwnerUri, settings.ServerName, settings.ServerPort);
         }
 
         public UserEndpointSettings Settings { get; }

@@ -209,6 +209,13 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
         }
     }
 
+    public enum WmaEncodingFormat
+    {
+        Pcm8Khz,
+        Pcm16Khz,
+        Wma48Kbps
+    }
+
     public abstract class MediaSink
     {
         internal abstract void Open();
@@ -227,6 +234,7 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
         }
 
         public string FileName { get; }
+        public WmaEncodingFormat EncodingFormat { get; set; } = WmaEncodingFormat.Pcm16Khz;
 
         internal override void Open()
         {

@@ -303,9 +303,9 @@ namespace Microsoft.Rtc.Collaboration.Presence
         public event EventHandler<RemoteSubscriptionStateChangedEventArgs> SubscriptionStateChanged;
         public event EventHandler<RemotePresentitiesNotificationEventArgs> PresenceNotificationReceived;
 
-        public ICollection<RealTimeAddress> GetPresentities()
+        public System.Collections.ObjectModel.Collection<string> GetPresentities()
         {
-            lock (_targets) return _targets.Values.ToList();
+            lock (_targets) return new System.Collections.ObjectModel.Collection<string>(_targets.Values.Select(a => a.Uri).ToList());
         }
 
         public void StartSubscribingToPresentities(IEnumerable<RemotePresentitySubscriptionTarget> targets)

@@ -227,6 +227,17 @@ namespace Microsoft.Rtc.Signaling
 
     public class SipEndpoint : RealTimeEndpoint
     {
+        public SipEndpoint(string ownerUri, string server, int serverPort)
+        {
+            OwnerUri = ownerUri;
+            Server = server;
+            ServerPort = serverPort;
+        }
+
+        public string OwnerUri { get; }
+        public string Server { get; }
+        public int ServerPort { get; }
+
         public event EventHandler<RegistrationStateChangedEventArgs> RegistrationStateChanged;
 
         internal void RaiseRegistrationStateChanged(RegistrationStateChangedEventArgs e) => RegistrationStateChanged?.Invoke(this, e);
@@ -273,5 +284,7 @@ namespace Microsoft.Rtc.Signaling
     public class RealTimeServerTlsConnectionManager : ConnectionManager
     {
         public System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate { get; set; }
+        public string LocalCertificateIssuerName => Certificate?.Issuer;
+        public byte[] GetLocalCertificateSerialNumber() => Certificate?.GetSerialNumber();
     }
 }

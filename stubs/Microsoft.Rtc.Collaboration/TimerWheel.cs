@@ -1,9 +1,9 @@
-// Part of the UCMA stand-in (Microsoft.Rtc.Collaboration.ComponentModel): the timer wheel and its timer
+// Part of the UCMA stand-in (Microsoft.Rtc.Signaling): the timer wheel and its timer
 // items. An item started on a wheel raises Expired once its span has passed, unless stopped or reset.
 using System;
 using System.Threading;
 
-namespace Microsoft.Rtc.Collaboration.ComponentModel
+namespace Microsoft.Rtc.Signaling
 {
     public class TimerWheel
     {
@@ -27,7 +27,7 @@ namespace Microsoft.Rtc.Collaboration.ComponentModel
         }
 
         public TimerWheel TimerWheel { get; }
-        public TimeSpan Span { get; }
+        public TimeSpan Span { get; private set; }
 
         public event EventHandler Expired;
 
@@ -60,9 +60,16 @@ namespace Microsoft.Rtc.Collaboration.ComponentModel
 
         public void Reset()
         {
+            Reset(Span);
+        }
+
+        /// <summary>Restarts the item with a new span.</summary>
+        public void Reset(TimeSpan span)
+        {
             lock (_sync)
             {
                 Disarm();
+                Span = span;
                 Arm();
             }
         }
@@ -95,5 +102,21 @@ namespace Microsoft.Rtc.Collaboration.ComponentModel
             }
             Expired?.Invoke(this, EventArgs.Empty);
         }
+    }
+}
+
+namespace Microsoft.Rtc.Signaling
+{
+    /// <summary>A state change from one value to another.</summary>
+    public class StateChangedEventArgs<TState> : EventArgs
+    {
+        public StateChangedEventArgs(TState previousState, TState state)
+        {
+            PreviousState = previousState;
+            State = state;
+        }
+
+        public TState PreviousState { get; }
+        public TState State { get; }
     }
 }

@@ -12,6 +12,8 @@ namespace ServiceStack.ServiceInterface.ServiceModel
     {
         public ResponseStatus() { }
 
+        public ResponseStatus(string errorCode) : this(errorCode, errorCode) { }
+
         public ResponseStatus(string errorCode, string message)
         {
             ErrorCode = errorCode;

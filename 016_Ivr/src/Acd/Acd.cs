@@ -371,7 +371,7 @@ namespace Ivr.Acd
             HandleQueueOverflow(acdQueueEntry);
             // Datefrom picks the new call as the overflow victim, so it is not enqueued. With
             // Hangup the oldest call was removed instead, and the new one still goes in.
-            if (_dbQueueData.QueueData.ForwardCall == Ivr.ServiceModel.Types.ForwardType.Datefrom)
+            if (_dbQueueData.QueueData.ForwardCall == Ivr.ServiceModel.Types.ForwardType.NewCall)
               return;
           }
 
@@ -409,7 +409,7 @@ namespace Ivr.Acd
     {
       AvCallReceiveSession callToForward = qEntry.CallSession;
       switch (_dbQueueData.QueueData.ForwardCall) {
-        case Ivr.ServiceModel.Types.ForwardType.Hangup:
+        case Ivr.ServiceModel.Types.ForwardType.OldCall:
           log.Debug("Overflow call is oldest call");
           // Hangup picks the oldest queued call as the one to act on. Datefrom picks the call
           // being added.
@@ -419,7 +419,7 @@ namespace Ivr.Acd
           else
             callToForward = entry.CallSession;
           break;
-        case Ivr.ServiceModel.Types.ForwardType.Datefrom:
+        case Ivr.ServiceModel.Types.ForwardType.NewCall:
           log.Debug("Overflow call is newest call");
           break;
         default:
@@ -435,11 +435,11 @@ namespace Ivr.Acd
           callToForward.InCall.TerminateAsync(IvrReasons.IvrAcdCallOverflowTransferStart, reason);
           break;
 
-        case EAction.Directto:
-        case EAction.Voicemail:
-        case EAction.User:
+        case EAction.TelNumber:
+        case EAction.VoiceMail:
+        case EAction.SipAddress:
           string forwardDest = _dbQueueData.QueueData.OverflowDest;
-          bool isVoicemail = _dbQueueData.QueueData.OverFlowAction == EAction.Voicemail;
+          bool isVoicemail = _dbQueueData.QueueData.OverFlowAction == EAction.VoiceMail;
           log.Info("Transferring overflow out call to '{0}', voicemail: {1}", forwardDest, isVoicemail);
           try {
             RunQueueFaultTransferAsync(callToForward, forwardDest, isVoicemail)
@@ -548,7 +548,7 @@ namespace Ivr.Acd
       AcdParallelCaller acdParallelCaller = new AcdParallelCaller(qEntry, agents,
         maxCallTime);
       try {
-        AcdParallelCallResult pcResult = await acdParallelCaller.RunAsync(qEntry.DtmfExitCancelToken);
+        AcdAgent pcResult = await acdParallelCaller.RunAsync(qEntry.DtmfExitCancelToken);
         pcResult.SetStartQueueEntry(qEntry);
       }
       catch (AcdParallelCallException e) {

@@ -1,7 +1,6 @@
 using Ivr.Helpers;
 using ServiceStack.Text;
 using Ivr.ProgressEvent;
-using Ivr.Service;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Signaling;
 using System;

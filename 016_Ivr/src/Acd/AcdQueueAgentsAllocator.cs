@@ -230,14 +230,14 @@ namespace Ivr.Acd
                     // they can be sorted in place.
                     switch (group.GroupPriority.RoutingMethod)
                     {
-                        case RoutingMethod.priority:
+                        case RoutingMethod.serial:
                             orderedAgents = group.AgentsAndPriorities
                                                 .Where(a => _remainingAgentsDict.ContainsKey(a.GetUri()))
                                                 .OrderBy(a => a.Priority)
                                                 .Select(a => _remainingAgentsDict[a.GetUri()]);
                             break;
 
-                        case RoutingMethod.simultaneous:
+                        case RoutingMethod.parallel:
                             orderedAgents = group.AgentsAndPriorities
                                                 .Where(a => _remainingAgentsDict.ContainsKey(a.GetUri()))
                                                 .Select(a => _remainingAgentsDict[a.GetUri()]);
@@ -276,7 +276,7 @@ namespace Ivr.Acd
                         if (agent.TryAllocateImmediate())
                         {
                             res.Add(agent);
-                            if (group.GroupPriority.RoutingMethod != RoutingMethod.simultaneous)
+                            if (group.GroupPriority.RoutingMethod != RoutingMethod.parallel)
                             {
                                 break;
                             }

@@ -2,7 +2,6 @@ using Ivr.Helpers;
 using Ivr.Platform;
 using ServiceStack.Text;
 using Ivr.ProgressEvent;
-using Ivr.Service;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Signaling;
 using System;
@@ -305,21 +304,21 @@ namespace Ivr.Acd
 
                 switch (dbQueue.QueueData.TimeOutPeriodAction)
                 {
-                    case EAction.HungUp:
+                    case EAction.Disconnect:
                         reason = "Disconnecting expired queue call";
                         log.Debug(reason);
                         await DisconnectCallAsync(IvrReasons.IvrAcdExprired, reason);
                         break;
 
-                    case EAction.QueueFault:
-                    case EAction.Forward:
-                    case EAction.QueueFaultNoAnswer:
+                    case EAction.TelNumber:
+                    case EAction.SipAddress:
+                    case EAction.VoiceMail:
                         // TimeOutDest is the transfer target; reason holds it for both the
                         // transfer and the error text.
                         reason = dbQueue.QueueData.TimeOutDest;
                         // Only QueueFaultNoAnswer asks for voicemail; QueueFault and Forward
                         // transfer without it.
-                        bool goToVoiceMail = (dbQueue.QueueData.TimeOutPeriodAction == EAction.QueueFaultNoAnswer);
+                        bool goToVoiceMail = (dbQueue.QueueData.TimeOutPeriodAction == EAction.VoiceMail);
 
                         Exception transferException = null;
                         try
@@ -341,7 +340,7 @@ namespace Ivr.Acd
 
                         break;
 
-                    case EAction.QueueFaultAnother:
+                    case EAction.OtherQueue:
                         Exception otherQueueException = null;
                         try
                         {

@@ -28,18 +28,18 @@ namespace Ivr.Helpers {
       }
 
       switch (src.ValueType) {
-        case ConfigValueTypes.NotAssigned:
+        case ConfigValueTypes.Invalid:
           throw new ArgumentException("ValueType");
-        case ConfigValueTypes.String:
+        case ConfigValueTypes.StringVal:
           shouldExpand = VarExpander.ShouldTryExpand(src.StringVal);
           break;
         case ConfigValueTypes.StringList:
           shouldExpand = src.StringList.Any(VarExpander.ShouldTryExpand);
           break;
-        case ConfigValueTypes.StringDictionary:
+        case ConfigValueTypes.StringDict:
           shouldExpand = src.StringDict.Values.Any(VarExpander.ShouldTryExpand);
           break;
-        case ConfigValueTypes.StringDictionaryDict:
+        case ConfigValueTypes.StringDictDict:
           foreach (Dictionary<string, ConfigValueObject> srcs in src.StringDictDict.Values) {
             // Inner entries with a null StringVal are skipped, so inner values of other types
             // never cause expansion. The first matching entry returns at once.
@@ -78,9 +78,9 @@ namespace Ivr.Helpers {
       ConfigValueObject cvo = null;
 
       switch (src.ValueType) {
-        case ConfigValueTypes.NotAssigned:
+        case ConfigValueTypes.Invalid:
           throw new ArgumentException("dataType");
-        case ConfigValueTypes.String:
+        case ConfigValueTypes.StringVal:
           cvo = ConfigValueObjectHelper.Create(VarExpander.Expand(src.StringVal, replacements));
           break;
         case ConfigValueTypes.StringList: {
@@ -92,7 +92,7 @@ namespace Ivr.Helpers {
 
             cvo = ConfigValueObjectHelper.Create(values);
           } break;
-        case ConfigValueTypes.StringDictionary: {
+        case ConfigValueTypes.StringDict: {
             Dictionary<string, string> dict = new Dictionary<string, string>(src.StringDict.Count);
 
             foreach (KeyValuePair<string, string> kvp in src.StringDict) {
@@ -103,7 +103,7 @@ namespace Ivr.Helpers {
             cvo = ConfigValueObjectHelper.Create(dict);
           }
           break;
-        case ConfigValueTypes.StringDictionaryDict: {
+        case ConfigValueTypes.StringDictDict: {
             Dictionary<string, Dictionary<string, ConfigValueObject>> finalDict = new Dictionary<string, Dictionary<string, ConfigValueObject>>(src.StringDictDict.Count);
             foreach (KeyValuePair<string, Dictionary<string, ConfigValueObject>> dicts in src.StringDictDict) {
               Dictionary<string, ConfigValueObject> innerDict = new Dictionary<string, ConfigValueObject>(dicts.Value.Count);

@@ -21,7 +21,7 @@ namespace Ivr.Helpers {
     /// <summary>
     /// Log \ Print the Exception + the well known diagmanager object (that is rumored to contain info!)
     /// </summary>
-    public static void WarnException(FailureResponseException fre, string text) {
+    public static void WarnException(this FailureResponseException fre, string text) {
       // The message is laid out as text, then a newline with the response code and optional
       // response text, then a comma and the diagnostics. Example: text "Transfer failed", code 486
       // and response text "Busy Here" give "Transfer failed\n486 Busy Here," followed by the
@@ -50,16 +50,16 @@ namespace Ivr.Helpers {
     /// <summary>
     /// Log \ Print the Exception + the well known diagmanager object (that is rumored to contain info!)
     /// </summary>
-    public static void WarnException(FailureResponseException fre, string format, object arg1) { WarnException(fre: fre, text: string.Format(format: format, arg0: arg1)); }
+    public static void WarnException(this FailureResponseException fre, string format, object arg1) { WarnException(fre: fre, text: string.Format(format: format, arg0: arg1)); }
 
     /// <summary>
     /// Log \ Print the Exception + the well known diagmanager object (that is rumored to contain info!)
     /// </summary>
-    public static void WarnException(FailureResponseException fre, string format, object arg1, object arg2) { WarnException(fre: fre, text: string.Format(format: format, arg0: arg1, arg1: arg2)); }
+    public static void WarnException(this FailureResponseException fre, string format, object arg1, object arg2) { WarnException(fre: fre, text: string.Format(format: format, arg0: arg1, arg1: arg2)); }
 
     /// <summary>
     /// Log \ Print the Exception + the well known diagmanager object (that is rumored to contain info!)
     /// </summary>
-    public static void WarnException(FailureResponseException fre, string format, params object[] args) { WarnException(fre: fre, text: string.Format(format: format, args: args)); }
+    public static void WarnException(this FailureResponseException fre, string format, params object[] args) { WarnException(fre: fre, text: string.Format(format: format, args: args)); }
   }
 }

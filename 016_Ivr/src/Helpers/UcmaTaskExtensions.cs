@@ -87,7 +87,7 @@ namespace Ivr.Helpers
         /// <summary>
         /// Terminates the signaling dialog associated with the specified call.
         /// </summary>
-        public static Task TerminateAsync(this Call call, IvrReasons ivrReasonCode, string reason, string description)
+        public static Task TerminateAsync(this Call call, IvrReasons ivrReasonCode, string reason, string description = null)
         {
             // A call that is already terminated gets no second terminate request; the shared
             // completed task is returned instead.
@@ -132,7 +132,7 @@ namespace Ivr.Helpers
         /// <param name="ivrReasonCode">Header to send</param>
         /// <param name="reason">Reasn for the header</param>
         /// <param name="description">Description for the header</param>
-        public static void DeclineWithReason(this Call incomingCall, int responseCode, IvrReasons ivrReasonCode, string reason, string description)
+        public static void DeclineWithReason(this Call incomingCall, int responseCode, IvrReasons ivrReasonCode, string reason, string description = null)
         {
             // Unlike the other helpers this is synchronous. It declines the call at once with the
             // given SIP response code and returns nothing to await.

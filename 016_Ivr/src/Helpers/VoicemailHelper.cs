@@ -18,7 +18,7 @@ namespace Ivr.Helpers
         /// Ensures Exchange-specific handling of "voicemail" messages.
         /// Exchange needs voicemail addresses with ';opaque=app:voicemail' added.
         /// </summary>
-        public static string GetVoicemailUriFromUri(string sipUri)
+        public static string GetVoicemailUriFromUri(this string sipUri)
         {
             SipUriParser sipUriParser;
 

@@ -1,6 +1,5 @@
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
-using Microsoft.Rtc.Collaboration.ComponentModel;
 using Microsoft.Rtc.Signaling;
 using Ivr.Common.IvrConfig;
 using Ivr.Platform;
@@ -24,8 +23,8 @@ namespace Ivr.IvrTree
         
         static Logger log = LogManager.GetCurrentClassLogger();
 
-        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.Accept].MandatoryConfig;
-        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.Accept].OptionalConfig;
+        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Accept].MandatoryConfig;
+        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Accept].OptionalConfig;
 
         string _nextId;
 
@@ -33,11 +32,11 @@ namespace Ivr.IvrTree
 
         #region properties
 
-        public override IvrConfig.IvrActions NodeType
+        public override Common.IvrConfig.IvrActions NodeType
         {
             get
             {
-                return IvrConfig.IvrActions.Accept;
+                return Common.IvrConfig.IvrActions.Accept;
             }
         }
 

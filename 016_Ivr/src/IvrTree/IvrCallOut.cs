@@ -7,7 +7,6 @@ using Ivr.ProgressEvent;
 using Ivr.ServiceModel.Types;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
-using Microsoft.Rtc.Collaboration.ComponentModel;
 using Microsoft.Rtc.Signaling;
 using NLog;
 using System;

@@ -7,7 +7,6 @@ using Ivr.Common;
 using Ivr.Common.Config;
 using Ivr.Common.Extensions;
 using Ivr.Common.IvrConfig;
-using Ivr.Common.MsSpeech;
 using Ivr.DbServices;
 using Ivr.Helpers;
 using Ivr.Platform;
@@ -264,8 +263,8 @@ namespace Ivr.IvrTree
                 // branch. NotExist is rejected by name.
                 switch (nodeConfig.Action)
                 {
-                    case IvrActions.NotExist:
-                        throw new ArgumentException("Invalid tree action: " + IvrActions.NotExist);
+                    case IvrActions.Invalid:
+                        throw new ArgumentException("Invalid tree action: " + IvrActions.Invalid);
 
                     case IvrActions.Accept:
                         node = new IvrAccept(callSession, nodeConfig);
@@ -283,7 +282,7 @@ namespace Ivr.IvrTree
                         node = new IvrMenu(callSession, nodeConfig);
                         break;
 
-                    case IvrActions.TransferCall:
+                    case IvrActions.Transfer:
                         node = new IvrTransfer(callSession, nodeConfig);
                         break;
 
@@ -291,7 +290,7 @@ namespace Ivr.IvrTree
                         node = new IvrPlayPrompt(callSession, nodeConfig);
                         break;
 
-                    case IvrActions.HolidaysBuisnessHours:
+                    case IvrActions.CheckHolidayBH:
                         node = new IvrHolidaysBusinessHours(callSession, nodeConfig);
                         break;
 

@@ -24,20 +24,20 @@ namespace Ivr.IvrTree
 
         public override IvrActions NodeType
         {
-            get { return IvrActions.Holidays; }
+            get { return IvrActions.CheckHolidayBH; }
         }
 
         public override string[] MandatoryArgs
         {
             get { return s_mandatoryArgs; }
         }
-        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrActions.Holidays].MandatoryConfig;
+        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrActions.CheckHolidayBH].MandatoryConfig;
 
         public override string[] OptionalArgs
         {
             get { return s_optionalArgs; }
         }
-        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrActions.Holidays].OptionalConfig;
+        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrActions.CheckHolidayBH].OptionalConfig;
 
         /// <summary>
         /// Needs at least one of the two set ids. It also needs either the general next node or

@@ -90,8 +90,8 @@ namespace Ivr.IvrTree
         /// </summary>
         static IvrMenu()
         {
-            s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrActions.IvrMenu].MandatoryConfig;
-            s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrActions.IvrMenu].OptionalConfig;
+            s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrActions.Menu].MandatoryConfig;
+            s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrActions.Menu].OptionalConfig;
             var tcs = new TaskCompletionSource<bool>();
             tcs.TrySetResult(true);
             s_CompletedTask = tcs.Task;
@@ -104,7 +104,7 @@ namespace Ivr.IvrTree
 
         public override IvrActions NodeType
         {
-            get { return IvrActions.IvrMenu; }
+            get { return IvrActions.Menu; }
         }
 
         public override string[] MandatoryArgs
@@ -179,7 +179,7 @@ namespace Ivr.IvrTree
                             if (configValueMetadata.IsIvrId)
                             {
                                 // n0, ..., n9 / NoInput / NoMatch
-                                if (stringDictItem.Value == null || stringDictItem.Value.ValueType != ConfigValueTypes.String ||
+                                if (stringDictItem.Value == null || stringDictItem.Value.ValueType != ConfigValueTypes.StringVal ||
                                     string.IsNullOrEmpty(stringDictItem.Value.StringVal))
                                 {
                                     throw new ArgumentException(string.Format("Null/empty/non-string StringDictDict key '{0}' value", stringDictItem.Key));
@@ -213,7 +213,7 @@ namespace Ivr.IvrTree
                         autoTransferNode.Id = uniqueNodeId;
                         autoTransferNode.Name = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].FriendlyName;
                         autoTransferNode.Description = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].Description;
-                        autoTransferNode.Action = IvrActions.IvrTransfer;
+                        autoTransferNode.Action = IvrActions.Transfer;
                         autoTransferNode.Config = new Dictionary<string, ConfigValueObject>();
                         autoTransferNode.Config.Add("TransferUri", ConfigValueObjectHelper.Create(menuChoiceValue));
                         mainNodeConfigList.Add(autoTransferNode);
@@ -226,7 +226,7 @@ namespace Ivr.IvrTree
                         autoAcdNode.Id = uniqueNodeId;
                         autoAcdNode.Name = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].FriendlyName;
                         autoAcdNode.Description = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].Description;
-                        autoAcdNode.Action = IvrActions.IvrAcd;
+                        autoAcdNode.Action = IvrActions.Rgs;
                         autoAcdNode.Config = new Dictionary<string, ConfigValueObject>();
                         autoAcdNode.Config.Add("RgsWorkflowDbName", ConfigValueObjectHelper.Create(menuChoiceValue));
                         mainNodeConfigList.Add(autoAcdNode);
@@ -239,7 +239,7 @@ namespace Ivr.IvrTree
                         autoTransferAndFailReturnNode.Id = uniqueNodeId;
                         autoTransferAndFailReturnNode.Name = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].FriendlyName;
                         autoTransferAndFailReturnNode.Description = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].Description;
-                        autoTransferAndFailReturnNode.Action = IvrActions.IvrTransfer;
+                        autoTransferAndFailReturnNode.Action = IvrActions.Transfer;
                         autoTransferAndFailReturnNode.Config = new Dictionary<string, ConfigValueObject>();
                         autoTransferAndFailReturnNode.Config.Add("TransferUri", ConfigValueObjectHelper.Create(menuChoiceValue));
                         // A failed transfer returns the caller to this menu.
@@ -254,7 +254,7 @@ namespace Ivr.IvrTree
                         autoPlayPromptAndDisconnectNode.Id = uniqueNodeId;
                         autoPlayPromptAndDisconnectNode.Name = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].FriendlyName;
                         autoPlayPromptAndDisconnectNode.Description = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].Description;
-                        autoPlayPromptAndDisconnectNode.Action = IvrActions.IvrPlay;
+                        autoPlayPromptAndDisconnectNode.Action = IvrActions.PlayPrompt;
                         autoPlayPromptAndDisconnectNode.Config = new Dictionary<string, ConfigValueObject>();
                         var promptList = new List<string>(1);
                         promptList.Add(menuChoiceValue);
@@ -270,7 +270,7 @@ namespace Ivr.IvrTree
                         terminateNode.Id = terminateNodeId;
                         terminateNode.Name = "Virtual terminate";
                         terminateNode.Description = terminateNode.Name;
-                        terminateNode.Action = IvrActions.IvrTerminate;
+                        terminateNode.Action = IvrActions.Disconnect;
                         terminateNode.Config = new Dictionary<string, ConfigValueObject>();
                         mainNodeConfigList.Add(terminateNode);
                     }
@@ -282,7 +282,7 @@ namespace Ivr.IvrTree
                         autoPlayPromptAndReturnNode.Id = uniqueNodeId;
                         autoPlayPromptAndReturnNode.Name = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].FriendlyName;
                         autoPlayPromptAndReturnNode.Description = MenuVirtualNextId.MenuVirtualNextIds[virtualNodeId].Description;
-                        autoPlayPromptAndReturnNode.Action = IvrActions.IvrPlay;
+                        autoPlayPromptAndReturnNode.Action = IvrActions.PlayPrompt;
                         autoPlayPromptAndReturnNode.Config = new Dictionary<string, ConfigValueObject>();
                         var promptList = new List<string>(1);
                         promptList.Add(menuChoiceValue);

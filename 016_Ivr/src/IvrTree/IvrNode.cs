@@ -197,7 +197,7 @@ namespace Ivr.IvrTree
             foreach (KeyValuePair<string, ConfigValueObject> kvp in this.NodeConfig.Config)
             {
                 // Expect one of the ValueTypes with dict-of-dict
-                if (kvp.Value.ValueType == ConfigValueTypes.StringToStringDictDictVal)
+                if (kvp.Value.ValueType == ConfigValueTypes.StringDictDict)
                 {
                     if (kvp.Value.StringDictDict == null)
                     {

@@ -21,8 +21,8 @@ namespace Ivr.IvrTree
     class IvrRecord : IvrNode
     {
         private static Logger log = LogManager.GetCurrentClassLogger();
-        private static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.IvrActionRecord].MandatoryConfig;
-        private static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.IvrActionRecord].OptionalConfig;
+        private static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Record].MandatoryConfig;
+        private static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Record].OptionalConfig;
 
         private const string RecordingDir = "Recordings";
 
@@ -51,9 +51,9 @@ namespace Ivr.IvrTree
 
         #region IvrNode members
 
-        public override IvrConfig.IvrActions NodeType
+        public override Common.IvrConfig.IvrActions NodeType
         {
-            get { return IvrConfig.IvrActions.IvrActionRecord; }
+            get { return Common.IvrConfig.IvrActions.Record; }
         }
 
         public override string[] MandatoryArgs

@@ -33,8 +33,8 @@ namespace Ivr.IvrTree
 
         private static Logger log = LogManager.GetCurrentClassLogger();
 
-        private static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.IvrActionIvrRGS].MandatoryConfig;
-        private static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.IvrActionIvrRGS].OptionalConfig;
+        private static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Rgs].MandatoryConfig;
+        private static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Rgs].OptionalConfig;
 
         private WorkflowResponse _rgsWorkflow;
         private string _dtmfExitNextNodeId;
@@ -51,9 +51,9 @@ namespace Ivr.IvrTree
 
         #region IvrNode members
 
-        public override IvrConfig.IvrActions NodeType
+        public override Common.IvrConfig.IvrActions NodeType
         {
-            get { return IvrConfig.IvrActions.IvrActionIvrRGS; }
+            get { return Common.IvrConfig.IvrActions.Rgs; }
         }
 
         public override bool IsLast

@@ -27,8 +27,8 @@ namespace Ivr.IvrTree
     {
         static Logger log = LogManager.GetCurrentClassLogger();
         private const int s_debuggerWaitSeconds = 10;
-        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.Script].MandatoryConfig;
-        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.Script].OptionalConfig;
+        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Script].MandatoryConfig;
+        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.Script].OptionalConfig;
 
         string _scriptFullPath;
         V8ScriptEngine _engine;
@@ -44,9 +44,9 @@ namespace Ivr.IvrTree
         {
         }
 
-        public override IvrConfig.IvrActions NodeType
+        public override Common.IvrConfig.IvrActions NodeType
         {
-            get { return IvrConfig.IvrActions.Script; }
+            get { return Common.IvrConfig.IvrActions.Script; }
         }
 
         public override string[] MandatoryArgs

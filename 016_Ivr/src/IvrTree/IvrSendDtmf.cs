@@ -21,17 +21,17 @@ namespace Ivr.IvrTree
     class IvrSendDtmf : IvrNode
     {
         static Logger log = LogManager.GetCurrentClassLogger();
-        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.SendDtmf].MandatoryConfig;
-        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[IvrConfig.IvrActions.SendDtmf].OptionalConfig;
+        static string[] s_mandatoryArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.SendDtmf].MandatoryConfig;
+        static string[] s_optionalArgs = IvrConfigMetadata.ActionMetadata[Common.IvrConfig.IvrActions.SendDtmf].OptionalConfig;
 
         public IvrSendDtmf(AvCallReceiveSession callSession, IvrNodeConfig nodeConfig)
             : base(callSession, nodeConfig)
         {
         }
 
-        public override IvrConfig.IvrActions NodeType
+        public override Common.IvrConfig.IvrActions NodeType
         {
-            get { return IvrConfig.IvrActions.SendDtmf; }
+            get { return Common.IvrConfig.IvrActions.SendDtmf; }
         }
 
         public override string[] MandatoryArgs

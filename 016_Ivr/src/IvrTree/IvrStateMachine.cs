@@ -92,9 +92,9 @@ namespace Ivr.IvrTree {
         // Any failure while building or verifying the tree stops the call session with
         // IvrTreeInitError, and no node is started.
         _IvrStateMachineConfiguration = IvrCreateAndVerify.CreateAndVerifyIvrTree(
-          TreeConfig : _treeConfig,
+          treeConfig : _treeConfig,
           callSession : _avCallSession,
-          context : context
+          dbContext : context
         );
 
         _ivrNodes = _IvrStateMachineConfiguration.IvrNodesList;
@@ -263,7 +263,7 @@ namespace Ivr.IvrTree {
       IvrNode firstNode = this._ivrNodes[0];
 
       bool? ringbackEnabled = ConfigValueHelper.GetSafeBool(
-        ivrConfigKey: IvrConfigKeyNames.EnableRingback, 
+        ivrConfigKey: IvrConfigKeys.EnableRingback, 
         configDict: firstNode.NodeConfig.Config
       );
 
@@ -272,7 +272,7 @@ namespace Ivr.IvrTree {
       // as it was.
       if (!ringbackEnabled.HasValue) {
         ringbackEnabled = ConfigValueHelper.GetSafeBool(
-          ivrConfigKey : IvrConfigKeyNames.EnableRingback, 
+          ivrConfigKey : IvrConfigKeys.EnableRingback, 
           configDict : _IvrStateMachineConfiguration.StaticIvrTreeDefaultValues
         );
       }

@@ -66,12 +66,12 @@ namespace Ivr.IvrTree {
     public override void Validate() {
       base.Validate();
 
-      ValidateSipUriConfig(IvrConfigKeyNames.TransferUri);
+      ValidateSipUriConfig(IvrConfigKeys.TransferUri);
 
       bool blindTransfer;
       // The check applies only when TransferBlind is explicitly set. A missing TransferBlind falls
       // back to false and GetBoolOrDefault returns false, so the check is skipped.
-      if (NodeConfig.Config.ContainsKey(IvrConfigKeyNames.TransferFailNextId) && ConfigValueHelper.GetBoolOrDefault(IvrConfigKeyNames.TransferBlind, NodeConfig.Config, false, out blindTransfer)) {
+      if (NodeConfig.Config.ContainsKey(IvrConfigKeys.TransferFailNextId) && ConfigValueHelper.GetBoolOrDefault(IvrConfigKeys.TransferBlind, NodeConfig.Config, false, out blindTransfer)) {
         if (blindTransfer) {
           throw new ArgumentException(string.Format("Cannot set a transfer fail handler for blind transfer type"));
         }
@@ -85,11 +85,11 @@ namespace Ivr.IvrTree {
     public override Task<IvrNodeResult> RunAsync() {
       TaskCompletionSource<IvrNodeResult> tcs = new TaskCompletionSource<IvrNodeResult>();
 
-      string destination = _runtimeConfig[IvrConfigKeyNames.TransferUri].StringVal;
-      bool blindTransfer = _runtimeConfig[IvrConfigKeyNames.TransferBlind].BoolVal.Value;
+      string destination = _runtimeConfig[IvrConfigKeys.TransferUri].StringVal;
+      bool blindTransfer = _runtimeConfig[IvrConfigKeys.TransferBlind].BoolVal.Value;
       try {
         // Normalize, if possible
-        if (_runtimeConfig[IvrConfigKeyNames.NormalizePhoneNumbers].BoolVal.Value) {
+        if (_runtimeConfig[IvrConfigKeys.NormalizePhoneNumbers].BoolVal.Value) {
           string normalizedDestination = CallSession.IvrEndpoint.NormalizeDestination(destination);
           // Both the original and the normalized number are reported before the destination is
           // replaced.
@@ -142,7 +142,7 @@ namespace Ivr.IvrTree {
     private IvrNodeResult GetHandledExceptionResults(Exception ex) {
       ConfigValueObject cvo;
       // A missing, null or empty TransferFailNextId all count as no handler, and null is returned.
-      if (this._runtimeConfig.TryGetValue(IvrConfigKeyNames.TransferFailNextId, out cvo) && cvo != null && !String.IsNullOrEmpty(cvo.StringVal)) {
+      if (this._runtimeConfig.TryGetValue(IvrConfigKeys.TransferFailNextId, out cvo) && cvo != null && !String.IsNullOrEmpty(cvo.StringVal)) {
         return new IvrNodeResult(this.SessionVars, cvo.StringVal);
       }
 

@@ -40,7 +40,7 @@ namespace Ivr.Platform
            _alarmStates = new ESeverityType[Enum.GetNames(typeof(IvrAlarmType)).Length];
 
             for (int i=0; i < _alarmStates.Length; i++)
-                _alarmStates[i] = ESeverityType.cleared;
+                _alarmStates[i] = ESeverityType.Cleared;
 
             _activeAlarms = new List<ActiveAlarm>();
 
@@ -173,7 +173,7 @@ namespace Ivr.Platform
         }
         public void HandleApplicationEndpointFailure(string source, bool bSuccess)
         {
-            AlarmConfig ac = _adminMonitor.AdminAlarms[IvrAlarmType.ApplicationEndpointFailure];
+            AlarmConfig ac = _adminMonitor.AdminAlarms[IvrAlarmType.AppEndPointFailure];
             if (!ac.IsOn)
             {
                 return;
@@ -182,18 +182,18 @@ namespace Ivr.Platform
 
             // bool.ToString yields "True" or "False", and Equal/NotEqual compare ordinally and
             // case-sensitively.
-            HandleAlarm(bSuccess.ToString(), ac, IvrAlarmType.ApplicationEndpointFailure);
+            HandleAlarm(bSuccess.ToString(), ac, IvrAlarmType.AppEndPointFailure);
         }
         public void HandleUserEndpointFailure(bool bSuccess)
         {
-            AlarmConfig ac = _adminMonitor.AdminAlarms[IvrAlarmType.UserEndpointFailure];
+            AlarmConfig ac = _adminMonitor.AdminAlarms[IvrAlarmType.UserEndPointFailure];
             if (!ac.IsOn)
             {
                 return;
             }
             log.Info("AlarmsManager: HandleApplicationEndpointFailure User endpoint {0}.", bSuccess ? "Active" : "Failed");
 
-            HandleAlarm(bSuccess.ToString(), ac, IvrAlarmType.UserEndpointFailure);
+            HandleAlarm(bSuccess.ToString(), ac, IvrAlarmType.UserEndPointFailure);
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace Ivr.Platform
         private void HandleAlarm(object value, AlarmConfig alarmConfig, IvrAlarmType eAlarmType)
         {
             log.Debug("AlarmsManager: HandleAlarm {0}", eAlarmType.ToString());
-            ESeverityType eSeverity = ESeverityType.cleared;
+            ESeverityType eSeverity = ESeverityType.Cleared;
             string strText = alarmConfig.Text;
             bool breakLoop = false;
 
@@ -227,7 +227,7 @@ namespace Ivr.Platform
             {
                 switch (alarmConfig.AlertWhen)
                 {
-                    case AlarmAlertCond.GreaterThan:
+                    case AlarmAlertCond.Above:
                         // Threshold must be numeric text. A FormatException here is not caught.
                         int valueInt = Int32.Parse(tasObj.Threshold);
                         // value must be a boxed int, as HandleLicenseExpiration passes.
@@ -236,14 +236,14 @@ namespace Ivr.Platform
                             eSeverity = tasObj.Severity;
                         }
                         break;
-                    case AlarmAlertCond.LessThan:
+                    case AlarmAlertCond.Below:
                         int valueInt2 = Int32.Parse(tasObj.Threshold);
                         if (((int)value < valueInt2) && (eSeverity < tasObj.Severity))
                         {
                             eSeverity = tasObj.Severity;
                         }
                         break;
-                    case AlarmAlertCond.NotEqual:
+                    case AlarmAlertCond.Diff:
                         if (value.ToString() != tasObj.Threshold)
                         {
                             eSeverity = tasObj.Severity;
@@ -257,7 +257,7 @@ namespace Ivr.Platform
                         }
                         breakLoop = true;
                         break;
-                    case AlarmAlertCond.OnValue:
+                    case AlarmAlertCond.HasError:
                         if(value != null)
                         {
                             eSeverity = tasObj.Severity;
@@ -336,7 +336,7 @@ namespace Ivr.Platform
                     if (alarm.Name.Equals(newAlarm.Name) && (alarm.Source.Equals(newAlarm.Source)))
                     {
                         bFound = true;
-                        if (newAlarm.Severity == ESeverityType.cleared)
+                        if (newAlarm.Severity == ESeverityType.Cleared)
                         {
                             // The break right after Remove is required. Continuing the foreach
                             // over the changed list would throw.
@@ -352,7 +352,7 @@ namespace Ivr.Platform
 
                 if (!bFound)
                 {
-                    if (newAlarm.Severity == ESeverityType.cleared)
+                    if (newAlarm.Severity == ESeverityType.Cleared)
                     {
                         log.Error("AlarmsManager: UpdateActiveAlarmsList alarm {0} {1} cleared arrived for missing alarm.", newAlarm.Name, newAlarm.Source);
                     }

@@ -478,7 +478,7 @@ namespace Ivr.Platform
                 // has peer-call? adjust durations
                 if (B2bSession != null && B2bSession.EstablishTime != default(DateTime))
                 {
-                    _ivrCallSessionManager.IncrementCallDuration(IvrCallSessionManager.CallCounter.SessionBridgeDurationTicks, endTimeTicks - this.B2bSession.EstablishTime.Ticks);
+                    _ivrCallSessionManager.IncrementCallDuration(IvrCallSessionManager.CallCounter.OutCallDurationTicks, endTimeTicks - this.B2bSession.EstablishTime.Ticks);
                 }                    
             }
 
@@ -505,7 +505,7 @@ namespace Ivr.Platform
             }
         }
 
-        public async Task TransferDirectAsync(string destUri, bool isBlindTransfer, System.Collections.Generic.IEnumerable<SignalingHeader> headers)
+        public async Task TransferDirectAsync(string destUri, bool isBlindTransfer, System.Collections.Generic.IEnumerable<SignalingHeader> headers = null)
         {
             CallTransferOptions cto;
             if (isBlindTransfer)

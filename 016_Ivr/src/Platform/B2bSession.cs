@@ -4,7 +4,6 @@ using Microsoft.Rtc.Signaling;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using Ivr.Common.Extensions;
-using Ivr.Common.Protocols;
 using Ivr.Helpers;
 using Ivr.ProgressEvent;
 using Ivr.Util;

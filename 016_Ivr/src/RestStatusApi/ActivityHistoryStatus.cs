@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using ServiceStack.ServiceHost;
 using ServiceStack.ServiceInterface.ServiceModel;
-using ServiceStack.Redis.Generic;
 using ServiceStack.Common.Web;
 using ServiceStack.Common;
 using NLog;

@@ -1,7 +1,6 @@
 using System;
 using ServiceStack.ServiceHost;
 using ServiceStack.ServiceInterface.ServiceModel;
-using ServiceStack.Redis.Generic;
 using ServiceStack.Common.Web;
 using ServiceStack.Common.Extensions;
 using NLog;

@@ -1,6 +1,7 @@
 using Ivr.Acd;
 using ServiceStack.Common;
 using System;
+using System.Linq;
 
 namespace Ivr.RestStatusApi
 {
@@ -64,7 +65,7 @@ namespace Ivr.RestStatusApi
                     foundQueue = true;
                     // Each waiting call in a matched queue adds one entry, so with no filter the
                     // list holds the calls of all queues.
-                    AcdQueueEntry[] queueEntries = queue.GetSnapshot();
+                    AcdQueueEntry[] queueEntries = queue.GetSnapshot().ToArray();
                     foreach (AcdQueueEntry queueEntry in queueEntries)
                     {
                         QueueDetailsDto detailsDto = queueEntry.TranslateTo<QueueDetailsDto>();

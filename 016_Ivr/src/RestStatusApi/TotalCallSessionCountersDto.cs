@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using ServiceStack.ServiceHost;
 using ServiceStack.ServiceInterface.ServiceModel;
-using ServiceStack.Redis.Generic;
 using ServiceStack.Common.Web;
 using ServiceStack.Common;
 using ServiceStack.Common.Extensions;

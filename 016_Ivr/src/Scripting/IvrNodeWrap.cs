@@ -14,7 +14,7 @@ using Ivr.ProgressEvent;
 using Ivr.ServiceModel.Types;
 using Ivr.IvrTree;
 using Ivr.Common.IvrConfig;
-using Ivr.Common.Extensions.NlogExtensions;
+using static Ivr.Common.Extensions.NlogExtensions;
 using System.Runtime.Remoting.Messaging;
 
 namespace Ivr.Scripting
@@ -106,7 +106,7 @@ namespace Ivr.Scripting
 
         public IvrNodeConfig CreatePlayPromptTextNode(string promptText)
         {
-            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.IvrActionPlayPrompt, "Script prompt");
+            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.PlayPrompt, "Script prompt");
 
             nodeConfig.Config.Add("NextId", ConfigValueObjectHelper.Create(s_unusedScriptId));
 
@@ -124,7 +124,7 @@ namespace Ivr.Scripting
         /// </summary>
         public IvrNodeConfig CreatePlayPromptNode(string dbPrompt)
         {
-            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.IvrActionPlayPrompt, "Script prompt");
+            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.PlayPrompt, "Script prompt");
 
             nodeConfig.Config.Add("NextId", ConfigValueObjectHelper.Create(s_unusedScriptId));
 
@@ -138,7 +138,7 @@ namespace Ivr.Scripting
 
         public IvrNodeConfig CreateMenuNumberInputNode(string promptText, int minNumberLength, int maxNumberLength)
         {
-            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.IvrActionMenu, "Script menu number input node");
+            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.Menu, "Script menu number input node");
 
             Dictionary<string, ConfigValueObject> dict = nodeConfig.Config;
             dict.Add("NextId", ConfigValueObjectHelper.Create(s_unusedScriptId));
@@ -159,7 +159,7 @@ namespace Ivr.Scripting
 
         public IvrNodeConfig CreateMenuChoiceNode(string promptText, string jsonMenuChoice)
         {
-            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.IvrActionMenu, "Script menu choice node");
+            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.Menu, "Script menu choice node");
 
             Dictionary<string, ConfigValueObject> dict = nodeConfig.Config;
 
@@ -222,7 +222,7 @@ namespace Ivr.Scripting
 
         public IvrNodeConfig CreateTransferNode(string dest, bool isBlind = true)
         {
-            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.IvrActionTransfer, "Script transfer node");
+            var nodeConfig = CreateEmptyIvrNodeConfigWithAction(IvrActions.Transfer, "Script transfer node");
 
             Dictionary<string, ConfigValueObject> dict = nodeConfig.Config;
 

@@ -1,13 +1,8 @@
 using Ivr.Acd;
-using Ivr.Authentication;
-using Ivr.CallSession;
 using Ivr.DbServices;
 using Ivr.Platform;
 using Ivr.ProgressEvent;
 using Ivr.Scripting;
-using Ivr.Sessions;
-using Ivr.Sessions.Ivr;
-using Ivr.StaticContent;
 using Ivr.Util;
 using Microsoft.ClearScript;
 using Microsoft.ClearScript.JavaScript;

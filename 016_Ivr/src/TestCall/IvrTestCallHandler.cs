@@ -14,7 +14,6 @@ using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Signaling;
 using Ivr.ServiceModel;
 using Ivr.Common;
-using Ivr.ServiceModel.Reply;
 
 namespace Ivr.TestCall
 {

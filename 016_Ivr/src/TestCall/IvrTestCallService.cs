@@ -20,7 +20,7 @@ namespace Ivr.TestCall
             try
             {
 
-                if (Interlocked.CompareExchange(ref Ivr.Common.IvrTestCallHandler.IsTestRunning, value: 1, comparand: 0) != 0)
+                if (Interlocked.CompareExchange(ref IvrTestCallHandler.IsTestRunning, value: 1, comparand: 0) != 0)
                 {
                     var error = "Test call already running, can't run more than 1 tests in parallel";
                     log.Warn(error);

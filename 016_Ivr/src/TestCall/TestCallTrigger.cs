@@ -30,11 +30,11 @@ namespace Ivr.TestCall
             _timer = new System.Timers.Timer(INTERVAL);
             if (!string.IsNullOrEmpty(impersonateUserSipUri) || !string.IsNullOrEmpty(impersonateUserTelUri))
             {
-                _testCallHandler = new IvrTestCallHandler(application, this, ivrSipUri, impersonateUserSipUri, impersonateUserTelUri, impersonateUserDisplayName, isImpersonateUserSet: true, dtmfString: dtmfString);
+                _testCallHandler = new IvrTestCallHandler(application, this, ivrSipUri, impersonateUserSipUri, impersonateUserTelUri, impersonateUserDisplayName, isImpersonate: true, dtmfString: dtmfString);
             }
             else
             {
-                _testCallHandler = new IvrTestCallHandler(application, this, ivrSipUri, impersonateUserSipUri, impersonateUserTelUri, impersonateUserDisplayName, isImpersonateUserSet: false, dtmfString: dtmfString);
+                _testCallHandler = new IvrTestCallHandler(application, this, ivrSipUri, impersonateUserSipUri, impersonateUserTelUri, impersonateUserDisplayName, isImpersonate: false, dtmfString: dtmfString);
             }
             _mre = new ManualResetEvent(false);
             _sync = new object();

@@ -35,6 +35,7 @@ namespace Microsoft.Speech.Synthesis
 
         public string Name { get; }
         public string Id { get; }
+        public string Description => Name;
         public CultureInfo Culture { get; }
         public VoiceGender Gender { get; }
     }

@@ -44,6 +44,7 @@ namespace ServiceStack.WebHost.Endpoints
         List<Action<IHttpRequest, IHttpResponse, object>> RequestFilters { get; }
         List<Action<IHttpRequest, IHttpResponse, object>> ResponseFilters { get; }
         void RegisterService(Type serviceType, params string[] atRestPaths);
+        T TryResolve<T>();
     }
 
     public class EndpointHostConfig
@@ -149,6 +150,11 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         public string ServiceName { get; private set; }
         public Container Container { get; private set; }
+
+        public T TryResolve<T>()
+        {
+            return Container.TryResolve<T>();
+        }
         public List<IPlugin> Plugins { get; private set; }
         public IContentTypeFilter ContentTypeFilters { get; private set; }
         public List<Action<IHttpRequest, IHttpResponse, object>> RequestFilters { get; private set; }

@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using Ivr.Util;
 using ARSoft.Tools.Net;
-using Ivr.Platform.Base;
 using ARSoft.Tools.Net.Dns;
 
 

@@ -4,11 +4,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Ivr.Common.Config;
-using Ivr.Common.Types.Config;
 using Ivr.DbServices;
-using Ivr.DbServices.Entities;
 using Ivr.Helpers;
-using Ivr.RestServiceLib;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using Microsoft.Rtc.Signaling;
@@ -20,7 +17,6 @@ namespace Ivr.Platform.Lync
     using System.Security.Cryptography.X509Certificates;
     using Ivr.Common.Extensions;
     using License;
-    using Microsoft.Rtc.Signaling.Headers;
     using ServiceStack.Text;
 
     internal class UserEndpointSettinngsEnumerator

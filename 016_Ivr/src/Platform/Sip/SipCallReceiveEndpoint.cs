@@ -10,7 +10,6 @@ using Ivr.Common.Extensions;
 using Ivr.DbServices;
 using Ivr.ServiceModel.Types;
 using Ivr.Platform.Sip;
-using Ivr.Adapters;
 
 namespace Ivr.Platform.Sip
 {

@@ -10,7 +10,6 @@ using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using Microsoft.Rtc.Signaling;
 using NLog;
-using Ivr.Adapters;
 using Ivr.Common.Extensions;
 using Ivr.DbServices;
 using Ivr.Helpers;
@@ -79,7 +78,7 @@ namespace Ivr.Platform.Sip
             // An unknown encryption setting fails at construction instead of on each call.
             switch (sipInterfaceSettingAndCert.SipInterface.MediaEncryption)
             {
-                case EMediaEncryption.Disabled:
+                case EMediaEncryption.NotSupported:
                     _sipMediaEncryption = MediaEncryption.DoNotSupport;
                     break;
                 case EMediaEncryption.Required:

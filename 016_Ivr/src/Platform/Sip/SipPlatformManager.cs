@@ -282,11 +282,11 @@ namespace Ivr.Platform.Sip
                     DeleteSipInterfaces(e.SipInterfaces.DeletetedIds);
                 }
             }
-            else if (e.SipTrunkChangeType == EChangeType.Update || e.SipTrunkChangeType == EChangeType.Add)
+            else if (e.SipTrunkChangeType == EChangeType.Put || e.SipTrunkChangeType == EChangeType.Post)
             {
                 // Delete updated interfaces first and then add them again, to avoid overlap
                 //
-                if (e.SipTrunkChangeType == EChangeType.Update && e.SipInterfaces != null && e.SipInterfaces.DataObjects != null)
+                if (e.SipTrunkChangeType == EChangeType.Put && e.SipInterfaces != null && e.SipInterfaces.DataObjects != null)
                 {
                     // The updated IDs are removed first, because the re-add below would otherwise
                     // throw on the existing keys.
