@@ -17,7 +17,7 @@ namespace Fax_To_Email
         /// Set by the derived Init. Each tick calls HandleFiles on it.
         /// </summary>
         protected BaseFolder folder = null;
-        private ConfigOptionalNames _Error;
+        private ConfigOptionalNames _Error = ConfigOptionalNames.UNKNOWN;
         /// <summary>
         /// Holds the last HandleFiles result, where UNKNOWN means no error.
         /// </summary>

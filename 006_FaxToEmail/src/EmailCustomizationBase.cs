@@ -80,9 +80,9 @@ namespace Fax_To_Email
                 text = this.GetNodeValue(fax, FaxElements.RECEIVER, fax.ToD);
                 text = (string.IsNullOrEmpty(text) ? this.unknown : text);
                 dictionary.Add(PlaceHolders.TO_FAX, text);
-                // Only a fax with a SUCCESS result has its page count read from the fax data. Any
+                // Only a fax with a result_ok result has its page count read from the fax data. Any
                 // other fax is counted from its image file.
-                text = ((fax.ValidResult == ConfigOptionalNames.SUCCESS) ? this.GetNodeValue(fax, FaxElements.PAGES, fax.Pages.ToString()) : this.GetImagePageCount(fax).ToString());
+                text = ((fax.ValidResult == ConfigOptionalNames.result_ok) ? this.GetNodeValue(fax, FaxElements.PAGES, fax.Pages.ToString()) : this.GetImagePageCount(fax).ToString());
                 dictionary.Add(PlaceHolders.COUNT_PAGES, text);
                 dictionary.Add(PlaceHolders.FAX_ID, fax.ID.ToString());
                 text = "";

@@ -93,10 +93,8 @@ namespace Fax_To_Email
             Email = GetNodeValue(FaxElements.email);
             UserName = GetNodeValue(FaxElements.displayname);
             PrinterName = GetNodeValue(FaxElements.printer);
-            object stored = DllEnums.GetValueOf(typeof(ConfigOptionalNames), GetNodeValue(FaxElements.valid_result));
-            if (stored != null)
+            if (Enum.TryParse(GetNodeValue(FaxElements.valid_result), out _validResult))
             {
-                _validResult = (ConfigOptionalNames)stored;
                 return;
             }
             _validResult = ConfigOptionalNames.result_un_permited;

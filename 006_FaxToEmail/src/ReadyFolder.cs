@@ -15,11 +15,11 @@ namespace Fax_To_Email {
         /// <summary>
         /// Each subfolder of the ready folder holds one fax, and the subfolder is removed only
         /// after its email is sent. A folder still present, or one whose files are locked, is
-        /// picked up again on a later pass. The result is always result_ok.
+        /// picked up again on a later pass. The result is always UNKNOWN, no error.
         /// </summary>
         public override ConfigOptionalNames HandleFiles() {            
             DirectoryInfo[] dirInfos = F2MHelper.Utils.GetDirectoriesInfo(this.Folder, null);
-            ConfigOptionalNames OK = ConfigOptionalNames.result_ok;
+            ConfigOptionalNames OK = ConfigOptionalNames.UNKNOWN;
             try {
                 if(null == dirInfos || dirInfos.Length == 0) {
                     return OK;

@@ -56,7 +56,7 @@ namespace Fax_To_Email
                 if (SMTP.Instance.IsValidServer())
                 {
                     SmtpRecovery.logger.Info("SMTP recovery state = OK. Start handle folders.");
-                    base.Error = ConfigOptionalNames.SUCCESS;
+                    base.Error = ConfigOptionalNames.UNKNOWN;
                 }
                 else
                 {
@@ -70,11 +70,11 @@ namespace Fax_To_Email
             }
         }
         /// <summary>
-        /// The loop ends here. A new timer starts only while the last check did not report SUCCESS.
+        /// The loop ends here. A new timer starts only while the last check found an error (UNKNOWN is no error).
         /// </summary>
         public override void StartNewTimer()
         {
-            if (base.Error != ConfigOptionalNames.SUCCESS)
+            if (base.Error != ConfigOptionalNames.UNKNOWN)
             {
                 base.StartNewTimer();
             }

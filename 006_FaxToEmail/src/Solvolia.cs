@@ -49,7 +49,7 @@ namespace Fax_To_Email {
                     logger.Error("Failed to handle sending files. Error: '{0}'.", e.Message);
                 }
             }
-            return ConfigOptionalNames.result_ok;
+            return ConfigOptionalNames.UNKNOWN;
         }
         /// <summary>
         /// Steps per file: skip a locked file, then drop canceled, rejected or no-image faxes, then
