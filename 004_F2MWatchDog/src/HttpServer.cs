@@ -88,7 +88,7 @@ namespace F2MWatchDog
             logger.Debug("Start to handle the run batch file ({0}) request.", fileName);
             RunBatch rb = new RunBatch(fileName);
             bool runned = rb.Run();
-            if (!runned) return GetError(HttpError.badRequest);
+            if (!runned) return GetError(HttpError._400);
             return GetOk();
         }
 
@@ -246,9 +246,9 @@ namespace F2MWatchDog
             printerName = System.Web.HttpUtility.UrlDecode(printerName);
             hash = System.Web.HttpUtility.UrlDecode(hash);
             Printers printer = Printers.Instance;
-            PrinterDetectedErrorState playablePrinterErrStat = PrinterDetectedErrorState.NoError;
+            PrinterDetectedErrorState playablePrinterErrStat = PrinterDetectedErrorState.No_Error;
             bool playable = false;
-            PrinterStatus stat = printer.GetStatus(printerName, hash, out playable, out playablePrinterErrStat);
+            PrinterStatus stat = printer.GetStatus(printerName, hash, ref playable, ref playablePrinterErrStat);
             string errStat = playable ? stat.ToString() : "";
             string playableStat = playable ? playablePrinterErrStat.ToString() : "";
             XDocument doc = new XDocument
@@ -331,6 +331,8 @@ namespace F2MWatchDog
                     }
                     catch (Exception ex)
                     {
+                        // A refused connection also completes the wait, so it is not valid.
+                        valid = false;
                         logger.Error("Failed to connect to SMTP by host = {0} and port = {1}. Error = {2}.", host, port, ex.Message);
                     }
                     finally

@@ -70,20 +70,20 @@ namespace F2MWatchDog
             try
             {
                 Configurations cfgApp = Configurations.Instance;
-                int timeout = cfgApp.GetInt(ConfigOptionalNames.F2E_SRV_CHECK_LOG_MINUTES);
+                int timeout = cfgApp.GetInt(ConfigOptionalNames.M2F_LOG_FILENAME_TIMEOUT_MINUTES);
                 // Zero falls back to 20 minutes, which also replaces the constructor's 10.
                 if (timeout == 0)
                     timeout = 20; // default is 20 minutes
 
                 _timeout_minutes = timeout;
 
-                string logfile = cfgApp.GetString(ConfigOptionalNames.F2E_LOG_PATH);
+                string logfile = cfgApp.GetString(ConfigOptionalNames.M2F_LOG_FILENAME);
                 if(String.IsNullOrEmpty(logfile))
                     logfile = @"C:\F2MAdmin\log\M2F\m2fhm.log";
 
                 _logfile = logfile;
 
-                string srvName = cfgApp.GetString(ConfigOptionalNames.F2E_SRV_NAME);
+                string srvName = cfgApp.GetString(ConfigOptionalNames.M2F_SERVICE_NAME);
                 if (String.IsNullOrEmpty(srvName))
                     srvName = "M2FHM";
     

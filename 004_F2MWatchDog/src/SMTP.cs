@@ -28,10 +28,10 @@ namespace F2MWatchDog
                 Configurations config = Configurations.Instance;
                 Host = config.GetString(ConfigRequiredNames.SMTP_SERVER);
                 Port = config.GetInt(ConfigRequiredNames.SMTP_SERVER_PORT);
-                SMTP_UN = config.GetString(ConfigOptionalNames.SMTP_USER_NAME);
-                SMTP_PASW = config.GetString(ConfigOptionalNames.SMTP_PASSWORD);
-                SMTP_ENABLE_SSL = config.GetInt(ConfigOptionalNames.SMTP_ENABLE_SSL) > 0;
-                SMTP_USE_DEFAULT_CREDENTIALS = config.GetInt(ConfigOptionalNames.SMTP_USE_DEFAULT_CREDENTIALS) > 0;
+                SMTP_UN = config.GetString(ConfigOptionalNames.SMTP_SERVER_UN);
+                SMTP_PASW = config.GetString(ConfigOptionalNames.SMTP_SERVER_PASSWORD);
+                SMTP_ENABLE_SSL = config.GetInt(ConfigOptionalNames.SMTP_SERVER_ENABLE_SSL) > 0;
+                SMTP_USE_DEFAULT_CREDENTIALS = config.GetInt(ConfigOptionalNames.SMTP_SERVER_USE_DEFAULT_CREDENTIAL) > 0;
             }
             catch (Exception ex)
             {

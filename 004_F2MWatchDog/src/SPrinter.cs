@@ -53,7 +53,7 @@ namespace F2MWatchDog
             base.Init();
             try
             {
-                int timeout = Configurations.Instance.GetInt(ConfigOptionalNames.PRINTER_WORK_LOOP);
+                int timeout = Configurations.Instance.GetInt(ConfigOptionalNames.CHECK_DEFAULT_PRINTER_TIMEOUT);
                 SetProperties(GetType().Name, timeout);
                 this._printers = Printers.Instance;
             }

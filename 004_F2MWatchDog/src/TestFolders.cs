@@ -129,7 +129,7 @@ namespace F2MWatchDog
             //if the cfg file doesn't give the IP use the configured one.
             if (string.IsNullOrEmpty(ip))
             {
-                ip = config.GetString(ConfigOptionalNames.HTTP_FAXIN_WEBSERVICE_IP);
+                ip = config.GetString(ConfigOptionalNames.TEST_FAXSENDER_DESTINATION_IP);
             }
             logger.Info("Test xml file LOCAL IP: '{0}' .", SocketData.Instance.LocalIP);
             //If still no IP use the local one.
@@ -138,7 +138,7 @@ namespace F2MWatchDog
             //if the cfg file doesn't give the port use the configured one.
             if (string.IsNullOrEmpty(port))
             {
-                port = config.GetString(ConfigOptionalNames.HTTP_FAXIN_WEBSERVICE_PORT);
+                port = config.GetString(ConfigOptionalNames.TEST_FAXSENDER_DESTINATION_PORT);
             }
             port = string.IsNullOrEmpty(port) ? "5060" : port;
 
