@@ -38,6 +38,8 @@ namespace IvrServiceInterface.Tests
             DbContext.Start();
             // Set last: starting the DB context reloads the configuration.
             AppConfig.Instance.SystemRestrictedConfig.listeningUrl = BaseUrl;
+            AppConfig.Instance.SystemRestrictedConfig.PromptsDirName = Path.Combine(dir, "Prompt");
+            AppConfig.Instance.SystemRestrictedConfig.MohsDirName = Path.Combine(dir, "Music");
             RestServices = new RestServices();
             RestServices.Start();
         }
@@ -65,6 +67,20 @@ namespace IvrServiceInterface.Tests
                 try { json = text.Length > 0 ? JToken.Parse(text) : null; } catch (Exception) { }
                 return ((int)response.StatusCode, json, text);
             }
+        }
+
+        /// <summary>A multipart/form-data body with the given fields and one file.</summary>
+        public static (byte[] Body, string ContentType) Multipart(string fileName, byte[] file, params (string Name, string Value)[] fields)
+        {
+            var boundary = "----ivr" + Guid.NewGuid().ToString("N");
+            var ms = new MemoryStream();
+            void Write(string text) { var b = Encoding.UTF8.GetBytes(text); ms.Write(b, 0, b.Length); }
+            foreach (var field in fields)
+                Write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field.Name + "\"\r\n\r\n" + field.Value + "\r\n");
+            Write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+            ms.Write(file, 0, file.Length);
+            Write("\r\n--" + boundary + "--\r\n");
+            return (ms.ToArray(), "multipart/form-data; boundary=" + boundary);
         }
 
         /// <summary>Call that must succeed (2xx); returns the parsed reply.</summary>
