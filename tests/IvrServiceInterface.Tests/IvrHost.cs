@@ -32,6 +32,13 @@ namespace IvrServiceInterface.Tests
             listener.Stop();
             BaseUrl = "http://127.0.0.1:" + port + "/";
 
+            // As 016's InitLanguageAndVoice: the installed language and voice become the defaults.
+            using (var synthesizer = new Microsoft.Speech.Synthesis.SpeechSynthesizer())
+            {
+                var voice = synthesizer.GetInstalledVoices()[0].VoiceInfo;
+                AppConfig.Instance.IvrGlobalConfig.SetDefaultLanguage(voice.Culture.Name);
+                AppConfig.Instance.IvrGlobalConfig.SetDefaultVoiceName(voice.Name);
+            }
             DbContext = new Context();
             backupHandler = new BackupHandler("IvrTests");
             backupHandler.Start();
