@@ -35,7 +35,6 @@ namespace F2MWatchDog
                 Status.Instance();
                 SPrinter.Instance.Start();
                 SolvoliaTimer.Instance.Start();
-                SolvoliaCheckFile.Instance.Start();
                 SolvoliaEmailTimer.Instance.Start();
                 M2FLogFileTimer.Instance.Start();
             }

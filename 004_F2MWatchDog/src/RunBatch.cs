@@ -6,7 +6,8 @@ namespace F2MWatchDog
 
     public class RunBatch : RunFile
     {
-        protected const string BATCH_FOLDER = "C:\\F2MAdmin\\run\\";
+        // The run folder comes from the run_folder setting, C:\F2MAdmin\run\ by default.
+        protected static readonly string BATCH_FOLDER = Utils.GetString(System.Configuration.ConfigurationManager.AppSettings["run_folder"], "C:\\F2MAdmin\\run\\");
         public RunBatch(string fileName)
             : base(BATCH_FOLDER, GetBatchFileName(fileName), string.Empty)
         {

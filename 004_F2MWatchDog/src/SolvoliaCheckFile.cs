@@ -26,6 +26,9 @@ namespace F2MWatchDog
         {
             base.Init();
             SetProperties(GetType().Name, Configurations.Instance.GetInt(ConfigRequiredNames.TEST_FAXSENDER_FOLDER_TIMEOUT));
+            // A stopped one-shot timer: SolvoliaEmailTimer starts it for each test call.
+            ThreadTimer = new System.Timers.Timer(GetInterval()) { AutoReset = false };
+            ThreadTimer.Elapsed += timerBase_Elapsed;
         }
 
         public WatchTestFaxError Result { get; protected set; }

@@ -53,6 +53,8 @@ namespace F2MWatchDog
         #endregion
 
         #region Singelton
+        // Declared before _instance: static fields start in this order, and Init logs.
+        protected static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         protected static readonly TestFolders _instance = new TestFolders();
         private TestFolders() { Init(); }
 
@@ -402,7 +404,6 @@ namespace F2MWatchDog
 
             Utils.Remove(Utils.GetFilesInfo(_testFolder));
         }
-        protected static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         #endregion
     }

@@ -83,9 +83,9 @@ namespace F2MHelper
       try
       {
         // Strings must be whole numbers: "42" gives 42, while "4.2" throws and returns
-        // defaultValue. Numbers are rounded half to even, so 2.5 gives 2 and 3.5 gives 4. null
-        // gives 0, not defaultValue.
-        return Convert.ToInt32(o);
+        // defaultValue. Numbers are rounded half to even, so 2.5 gives 2 and 3.5 gives 4. A
+        // missing value (null) gives defaultValue.
+        return o == null ? defaultValue : Convert.ToInt32(o);
       }
       catch
       {
@@ -138,9 +138,9 @@ namespace F2MHelper
     {
       try
       {
-        // Convert.ToString of null is an empty string, so defaultValue is used only when ToString
-        // itself throws.
-        return Convert.ToString(o).Trim();
+        // A missing or empty value gives defaultValue, so settings fall back to their defaults.
+        string value = Convert.ToString(o).Trim();
+        return value.Length == 0 ? defaultValue : value;
       }
       catch (Exception e)
       {
