@@ -617,8 +617,7 @@ namespace Ivr
         {
             AppHost appHost = sender as AppHost;
 
-            // This is a bit awkward, but it works
-            appHost.RegisterService(typeof(AgentsStatusService));
+            // Registers every status service of this assembly, AgentsStatusService included
             RestStatusApiHelper.RegisterAndVerify(appHost);
 
             log.Info("AppHostRegisterRoutes");

@@ -41,7 +41,7 @@ namespace Ivr.Platform.Sip
                 {
                     // An empty host name resolves the local machine. Its FQDN becomes the host
                     // part of the owner URI.
-                    fqdn = (await Dns.GetHostEntryAsync(String.Empty)).HostName;
+                    fqdn = (await Dns.GetHostEntryAsync(Dns.GetHostName())).HostName;
                 }
                 catch (Exception ex)
                 {

@@ -114,7 +114,7 @@ namespace Ivr.Platform.Sip
             string fqdn;
             try
             {
-                fqdn = Dns.GetHostEntry(String.Empty).HostName;
+                fqdn = Dns.GetHostEntry(Dns.GetHostName()).HostName;
             }
             catch (Exception ex)
             {
