@@ -12,7 +12,7 @@ namespace Ivr.ServiceInterface
     public class FilesHelper
     {
         static Logger log = LogManager.GetCurrentClassLogger();
-        public static string AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+        public static string AppPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
        
         /// <summary>
         /// This method replace the existing file, the method makes a copy of the existing file in case of downtime.

@@ -475,12 +475,12 @@ namespace Ivr.DbServices
                             }
                             DbDirAndFileName dirAndFile = GetDbDirAndFileName();
                             //same in for the temp db main dir
-                            dbTempMainDir = @".\" + dirAndFile.DbDirName + "TempIvrFolder";
+                            dbTempMainDir = Path.Combine(".", dirAndFile.DbDirName + "TempIvrFolder");
                             string dstDestinationDb = System.IO.Path.Combine(dbTempMainDir, dirAndFile.DbFileName);
 
                             foreach (string dirToBckup in this._dirsToBackup)
                             {
-                                hashOfDirToBackup.Add(@".\" + dirToBckup);
+                                hashOfDirToBackup.Add(Path.Combine(".", dirToBckup));
                             }
                             var fixedDateTime = new DateTime(2000, 1, 1);
                             //firstly copy the original db to a temp db(so while we zip it no one changes it).

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,9 +24,13 @@ namespace IvrServiceInterface.Tests
 
         public IvrHost()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "ivr-rest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            // 016 runs in its own folder (the prompts folder is taken beside the assemblies); the
+            // data of an earlier run is removed first.
+            var dir = Path.GetDirectoryName(new Uri(typeof(Context).Assembly.CodeBase).LocalPath);
             Environment.CurrentDirectory = dir;
+            foreach (var old in new[] { "Db", "Prompt", "Music", "IvrBackup", "History" }.Concat(Directory.GetDirectories(dir, "*.IvrRestore*")))
+                if (Directory.Exists(old))
+                    Directory.Delete(old, true);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -45,8 +50,6 @@ namespace IvrServiceInterface.Tests
             DbContext.Start();
             // Set last: starting the DB context reloads the configuration.
             AppConfig.Instance.SystemRestrictedConfig.listeningUrl = BaseUrl;
-            AppConfig.Instance.SystemRestrictedConfig.PromptsDirName = Path.Combine(dir, "Prompt");
-            AppConfig.Instance.SystemRestrictedConfig.MohsDirName = Path.Combine(dir, "Music");
             RestServices = new RestServices();
             RestServices.Start();
         }
