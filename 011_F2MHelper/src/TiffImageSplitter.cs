@@ -126,7 +126,8 @@ namespace F2MHelper
                 Guid objGuid = sourceImage.FrameDimensionsList[0];
                 FrameDimension objDimension = new FrameDimension(objGuid);
                 sourceImage.SelectActiveFrame(objDimension, pageNumber);
-                sourceImage.Save(storeMS, ImageFormat.Tiff);
+                // PNG keeps the one frame; Mono's libgdiplus can't read back a TIFF it wrote to a stream.
+                sourceImage.Save(storeMS, ImageFormat.Png);
                 // The stream is left open on purpose, because an image read with Image.FromStream
                 // needs its stream for its whole lifetime.
                 tmpImage = Image.FromStream(storeMS);

@@ -168,15 +168,40 @@ namespace Neevia
             return pages;
         }
 
+        /// <summary>
+        /// A multi-page black and white (CCITT G4) TIFF, the fax image form, written with
+        /// LibTiff.NET: Mono's GDI+ can't add frames to a TIFF.
+        /// </summary>
+        /// <summary>
+        /// One RGB page a directory, written with LibTiff (libgdiplus can't add TIFF frames).
+        /// </summary>
         static void WriteTiff(List<Bitmap> pages, string dest)
         {
-            var codec = ImageCodecInfo.GetImageEncoders().First(c => c.MimeType == "image/tiff");
-            var first = new EncoderParameters(1) { Param = { [0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame) } };
-            pages[0].Save(dest, codec, first);
-            var next = new EncoderParameters(1) { Param = { [0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage) } };
-            for (int i = 1; i < pages.Count; i++) pages[0].SaveAdd(pages[i], next);
-            var flush = new EncoderParameters(1) { Param = { [0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush) } };
-            pages[0].SaveAdd(flush);
+            using (var tif = Tiff.Open(dest, "w"))
+                for (int page = 0; page < pages.Count; page++)
+                {
+                    var bmp = pages[page];
+                    tif.SetField(TiffTag.IMAGEWIDTH, bmp.Width);
+                    tif.SetField(TiffTag.IMAGELENGTH, bmp.Height);
+                    tif.SetField(TiffTag.SAMPLESPERPIXEL, 3);
+                    tif.SetField(TiffTag.BITSPERSAMPLE, 8);
+                    tif.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
+                    tif.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                    tif.SetField(TiffTag.ROWSPERSTRIP, bmp.Height);
+                    tif.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
+                    tif.SetField(TiffTag.PAGENUMBER, page, pages.Count);
+                    var row = new byte[bmp.Width * 3];
+                    for (int y = 0; y < bmp.Height; y++)
+                    {
+                        for (int x = 0; x < bmp.Width; x++)
+                        {
+                            var c = bmp.GetPixel(x, y);
+                            row[x * 3] = c.R; row[x * 3 + 1] = c.G; row[x * 3 + 2] = c.B;
+                        }
+                        tif.WriteScanline(row, y);
+                    }
+                    tif.WriteDirectory();
+                }
         }
 
         static void WritePdf(List<Bitmap> pages, string dest)

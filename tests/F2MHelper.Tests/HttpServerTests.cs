@@ -1,0 +1,42 @@
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using Xunit;
+
+namespace F2MHelper.Tests
+{
+    public class HttpServerTests
+    {
+        class TestHttpServer : HttpServerBase
+        {
+            public TestHttpServer(int port) { Create("test", "127.0.0.1", port); }
+        }
+
+        [Fact]
+        public void AnswersLogLevelAndSystemInfoMethods()
+        {
+            // The rule of the log file target (log_file_target, "file" by default) holds the level.
+            var config = new LoggingConfiguration();
+            config.AddRule(LogLevel.Info, LogLevel.Fatal, new MemoryTarget { Name = "file" });
+            LogManager.Configuration = config;
+            int port = Loopback.FreePort();
+            var http = new TestHttpServer(port);
+            http.Start();
+            string url = "http://127.0.0.1:" + port + "/test/?method=";
+            try
+            {
+                Assert.Contains("<level>Info</level>", Loopback.Get(url + "getLogLevel"));
+                Assert.Contains("stat=\"ok\"", Loopback.Get(url + "setLogLevel&logLevel=Debug"));
+                Assert.Contains("<level>Debug</level>", Loopback.Get(url + "getLogLevel"));
+                Assert.Contains("code=\"400\"", Loopback.Get(url + "setLogLevel&logLevel=Loud"));
+                Assert.Contains("<machineName>", Loopback.Get(url + "getSystemInfo"));
+                Assert.Contains("code=\"405\"", Loopback.Get(url + "noSuchMethod"));
+            }
+            finally
+            {
+                http.Stop();
+                LogManager.Configuration = null;
+            }
+        }
+    }
+}
