@@ -59,6 +59,8 @@ namespace IvrServiceInterface.Tests
         {
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/'));
             request.Method = method;
+            if (body == null && method != "GET" && method != "DELETE")
+                request.ContentLength = 0;
             if (body != null)
             {
                 var bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body as string ?? JToken.FromObject(body).ToString());
