@@ -173,7 +173,8 @@ namespace Neevia
         /// LibTiff.NET: Mono's GDI+ can't add frames to a TIFF.
         /// </summary>
         /// <summary>
-        /// One RGB page a directory, written with LibTiff (libgdiplus can't add TIFF frames).
+        /// Fax pages: one 1-bit CCITT G4 directory a page, written with LibTiff (libgdiplus can't
+        /// add TIFF frames).
         /// </summary>
         static void WriteTiff(List<Bitmap> pages, string dest)
         {
@@ -183,21 +184,23 @@ namespace Neevia
                     var bmp = pages[page];
                     tif.SetField(TiffTag.IMAGEWIDTH, bmp.Width);
                     tif.SetField(TiffTag.IMAGELENGTH, bmp.Height);
-                    tif.SetField(TiffTag.SAMPLESPERPIXEL, 3);
-                    tif.SetField(TiffTag.BITSPERSAMPLE, 8);
-                    tif.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
-                    tif.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                    tif.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+                    tif.SetField(TiffTag.BITSPERSAMPLE, 1);
+                    tif.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
+                    tif.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
                     tif.SetField(TiffTag.ROWSPERSTRIP, bmp.Height);
+                    tif.SetField(TiffTag.XRESOLUTION, (double)bmp.HorizontalResolution);
+                    tif.SetField(TiffTag.YRESOLUTION, (double)bmp.VerticalResolution);
+                    tif.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
                     tif.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
                     tif.SetField(TiffTag.PAGENUMBER, page, pages.Count);
-                    var row = new byte[bmp.Width * 3];
+                    var row = new byte[(bmp.Width + 7) / 8];
                     for (int y = 0; y < bmp.Height; y++)
                     {
+                        Array.Clear(row, 0, row.Length);
                         for (int x = 0; x < bmp.Width; x++)
-                        {
-                            var c = bmp.GetPixel(x, y);
-                            row[x * 3] = c.R; row[x * 3 + 1] = c.G; row[x * 3 + 2] = c.B;
-                        }
+                            if (bmp.GetPixel(x, y).GetBrightness() < 0.5f)
+                                row[x / 8] |= (byte)(0x80 >> (x % 8));
                         tif.WriteScanline(row, y);
                     }
                     tif.WriteDirectory();
