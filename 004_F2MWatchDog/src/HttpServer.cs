@@ -133,6 +133,9 @@ namespace F2MWatchDog
 
         protected override string GetStatus(string serviceName)
         {
+            // Without a service name, getStatus answers the watchdog's own status, as the base does.
+            if (string.IsNullOrEmpty(serviceName))
+                return GetStatus();
             try
             {
                 logger.Trace("Start to handle the GetStatus method, with service name = {0}", serviceName);

@@ -10,7 +10,7 @@ namespace F2MWatchDog.Tests
         {
             using (var run = new WatchdogRun())
             {
-                Assert.Contains("status=\"ok\"", run.Get("getStatus"));
+                Assert.Contains("<state>", run.Get("getStatus"));
 
                 string listening = run.Get("isValidSmtp&host=127.0.0.1&port=" + run.Smtp.Port + "&timeout=5");
                 Assert.Contains("<result>200</result>", listening);
