@@ -260,7 +260,7 @@ namespace Microsoft.Rtc.Collaboration
 
         /// <summary>
         /// The endpoint a call to <paramref name="destinationUri"/> reaches: one owning that URI, else
-        /// the default routing endpoint of a platform on the URI's host.
+        /// the default routing endpoint of a platform on the URI's host (and port, when given).
         /// </summary>
         internal static LocalEndpoint Route(string destinationUri)
         {
@@ -272,9 +272,11 @@ namespace Microsoft.Rtc.Collaboration
                 var owner = endpoints.FirstOrDefault(ep =>
                     String.Equals(new SipUriParser(ep.OwnerUri).UserAtHost, destination.UserAtHost, StringComparison.OrdinalIgnoreCase));
                 if (owner != null) return owner;
-                return endpoints.FirstOrDefault(ep => ep.IsDefaultRoutingEndpoint &&
+                var routing = endpoints.Where(ep => ep.IsDefaultRoutingEndpoint &&
                     (String.Equals(ep.Platform.Localhost, destination.Host, StringComparison.OrdinalIgnoreCase)
-                     || String.Equals(ep.DefaultDomain, destination.Host, StringComparison.OrdinalIgnoreCase)));
+                     || String.Equals(ep.DefaultDomain, destination.Host, StringComparison.OrdinalIgnoreCase))).ToList();
+                return routing.FirstOrDefault(ep => destination.Port != 0 && ep.Platform.ActiveListeningIPEndpoint?.Port == destination.Port)
+                    ?? routing.FirstOrDefault();
             }
         }
     }

@@ -504,7 +504,8 @@ namespace Microsoft.Speech.Recognition
 
     /// <summary>
     /// Recognizes the tones given to it against the loaded grammars. A recognition ends at a
-    /// termination tone, when the tones can no longer become a match, when a complete match cannot
+    /// termination tone (given by the caller, or the one set, which may be None: then only an
+    /// emulated None ends it), when the tones can no longer become a match, when a complete match cannot
     /// grow, or after a timeout: initial silence before the first tone, inter-tone silence after it,
     /// EndSilenceTimeoutAmbiguous after a complete match that could still grow.
     /// </summary>
@@ -527,7 +528,7 @@ namespace Microsoft.Speech.Recognition
             lock (_sync)
             {
                 _terminationTones.Clear();
-                if (tone != DtmfTone.None) _terminationTones.Add(tone);
+                _terminationTones.Add(tone);
             }
         }
 
@@ -573,11 +574,11 @@ namespace Microsoft.Speech.Recognition
 
         public void AddTone(byte tone)
         {
-            if (tone >= s_words.Length) throw new ArgumentOutOfRangeException(nameof(tone), tone, "Not a DTMF key");
             bool terminate;
             lock (_sync)
             {
                 terminate = _terminationTones.Any(t => (byte)t == tone);
+                if (!terminate && tone >= s_words.Length) throw new ArgumentOutOfRangeException(nameof(tone), tone, "Not a DTMF key");
                 if (!terminate) _tones.Add(s_words[tone]);
                 if (!_recognizing) return;
             }
