@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using Ivr.Common.Config;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -7,7 +9,9 @@ namespace Ivr.Common.Logging
 {
     /// <summary>
     /// Adds and removes the UDP log targets that the log monitor registers: each target sends every
-    /// log line from the given level on to udp://host:port in the given layout.
+    /// log line from the given level on to udp://host:port in the given layout. A layout
+    /// "CopyFromTarget:name" takes the layout of the configured target of that name, or the
+    /// configured network layout when there is no such target.
     /// </summary>
     public static class NlogUtils
     {
@@ -25,6 +29,12 @@ namespace Ivr.Common.Logging
                 var config = LogManager.Configuration ?? new LoggingConfiguration();
                 var name = TargetName(host, port);
                 RemoveTarget(config, name);
+                const string copyFromTarget = "CopyFromTarget:";
+                if (layout.StartsWith(copyFromTarget, StringComparison.OrdinalIgnoreCase))
+                {
+                    var source = config.FindTargetByName<TargetWithLayout>(layout.Substring(copyFromTarget.Length));
+                    layout = source != null ? source.Layout.ToString() : AppConfig.Instance.SystemConfig.nlogNetworkLayout;
+                }
                 var target = new NetworkTarget(name) { Address = string.Format("udp://{0}:{1}", host, port), Layout = layout };
                 config.AddTarget(target);
                 config.LoggingRules.Add(new LoggingRule("*", logLevel, target));

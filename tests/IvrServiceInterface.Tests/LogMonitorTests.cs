@@ -18,7 +18,8 @@ namespace IvrServiceInterface.Tests
             {
                 var port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
                 udp.Client.ReceiveTimeout = 10000;
-                host.Ok("POST", "ivrs/addUdpLogTarget?format=json", "Port=" + port + "&Level=Debug", "application/x-www-form-urlencoded");
+                // The form 003_IvrLogMonitor posts.
+                host.Ok("POST", "ivrs/addUdpLogTarget/?format=json", "Port=" + port + "&Layout=CopyFromTarget:console&level=Debug", "application/x-www-form-urlencoded");
 
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 Assert.Contains(" Debug '", Encoding.UTF8.GetString(udp.Receive(ref from)));
