@@ -31,7 +31,7 @@ namespace F2MWatchDog
             {
                 string action = (string)item.Attribute(WatchFaxElements.action.ToString());
                 string dir = (string)item.Attribute(WatchFaxElements.dir.ToString());
-                var offset = new DeleteFoldersOffset(Utils.GetInt((string)item.Attribute(WatchFaxElements.days.ToString()), 30));
+                var offset = new DeleteFoldersOffset(Utils.GetInt((string)item.Attribute(WatchFaxElements.days.ToString()), ConfigAppSettings.Instance.delete_archive_after));
                 logger.Info("Delete info: action = {0}, dir = {1}, older than {2}.", action, dir, offset.DeleteAfter);
                 if (action == WatchFaxElements.deleteDir.ToString())
                     FoldersBase.DeleteDirsAfter(dir, offset);
