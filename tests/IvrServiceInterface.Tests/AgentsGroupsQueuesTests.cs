@@ -12,9 +12,11 @@ namespace IvrServiceInterface.Tests
         [Fact]
         public void AgentsGroupsAndQueuesAreLinkedWithPriorities()
         {
+            var changes = Ivr.DbServices.AppHost.ChangeDbCount;
             var agentIds = host.Ok("POST", "agents", new { Agents = new[] {
                 new { SipUri = "sip:alice@example.test", DisplayName = "Alice", AgentData = new { IgnorePresence = false } },
                 new { SipUri = "sip:bob@example.test", DisplayName = "Bob", AgentData = new { IgnorePresence = false } } } })["IdList"].Select(t => (long)t).ToList();
+            Assert.Equal(changes + 1, Ivr.DbServices.AppHost.ChangeDbCount);
             var groupId = (long)host.Ok("POST", "groups", new { Groups = new[] { new { Name = "support", AlertTime = 20, RoutingMethod = "serial", GroupData = new { } } } })["IdList"][0];
             var queueId = (long)host.Ok("POST", "queues", new { Queues = new[] { new { Name = "sales", QueueData = new { } } } })["IdList"][0];
 

@@ -43,8 +43,10 @@ namespace IvrServiceInterface.Tests
         [Fact]
         public void ABadRequestGetsTheValidatorMessageAndAnUnknownRouteA404()
         {
+            var changes = Ivr.DbServices.AppHost.ChangeDbCount;
             var bad = host.Call("POST", "agents", new { Agents = new[] { new { SipUri = "alice@example.test", AgentData = new { } } } });
             Assert.Equal(400, bad.Status);
+            Assert.Equal(changes, Ivr.DbServices.AppHost.ChangeDbCount);
             Assert.Equal("Sip Uri should start with 'sip:'", (string)bad.Body["ResponseStatus"]["Message"]);
 
             var missing = host.Call("GET", "nosuchroute");
