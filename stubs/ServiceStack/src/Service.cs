@@ -21,15 +21,11 @@ namespace ServiceStack.Common.Web
     /// <summary>An exception that becomes an HTTP reply with its status code.</summary>
     public class HttpError : Exception
     {
-        public HttpError(HttpStatusCode statusCode, string errorCode, string errorMessage)
-            : base(errorMessage ?? errorCode)
+        public HttpError(HttpStatusCode statusCode, string errorMessage) : base(errorMessage)
         {
             StatusCode = statusCode;
-            ErrorCode = errorCode;
+            ErrorCode = statusCode.ToString();
         }
-
-        public HttpError(HttpStatusCode statusCode, string errorMessage)
-            : this(statusCode, statusCode.ToString(), errorMessage) { }
 
         public HttpError(HttpStatusCode statusCode, Exception innerException)
             : this(innerException.Message, innerException)
@@ -189,11 +185,7 @@ namespace ServiceStack.ServiceInterface.Auth
         bool IsAuthenticated { get; set; }
     }
 
-    public interface IOAuthTokens
-    {
-        string Provider { get; set; }
-        string UserName { get; set; }
-    }
+    public interface IOAuthTokens { }
 
     public class AuthUserSession : IAuthSession
     {

@@ -29,14 +29,12 @@ namespace ServiceStack.ServiceHost
         string ResponseContentType { get; set; }
         NameValueCollection QueryString { get; }
         NameValueCollection FormData { get; }
-        NameValueCollection Headers { get; }
         IFile[] Files { get; }
         string GetRawBody();
     }
 
     public interface IHttpResponse
     {
-        object OriginalResponse { get; }
         int StatusCode { get; set; }
         string ContentType { get; set; }
         Stream OutputStream { get; }
@@ -51,8 +49,6 @@ namespace ServiceStack.ServiceHost
     {
         T Get<T>() where T : class;
         IFile[] Files { get; }
-        string AbsoluteUri { get; }
-        string ResponseContentType { get; }
     }
 
     public interface IServiceStackHttpHandler
@@ -75,13 +71,9 @@ namespace ServiceStack.ServiceHost
         {
             this.httpReq = httpReq;
             this.httpRes = httpRes;
-            Dto = requestDto;
         }
 
-        public object Dto { get; private set; }
         public IFile[] Files { get { return httpReq.Files; } }
-        public string AbsoluteUri { get { return httpReq.AbsoluteUri; } }
-        public string ResponseContentType { get { return httpReq.ResponseContentType; } }
 
         public T Get<T>() where T : class
         {
@@ -192,7 +184,6 @@ namespace ServiceStack.ServiceHost
         public string ResponseContentType { get; set; }
         public NameValueCollection QueryString { get; private set; }
         public NameValueCollection FormData { get; private set; }
-        public NameValueCollection Headers { get { return request.Headers; } }
         public IFile[] Files { get; private set; }
         public string GetRawBody() { return Encoding.UTF8.GetString(body); }
     }
@@ -207,7 +198,6 @@ namespace ServiceStack.ServiceHost
             response.StatusCode = 200;
         }
 
-        public object OriginalResponse { get { return response; } }
         public int StatusCode { get { return response.StatusCode; } set { response.StatusCode = value; } }
         public string ContentType { get { return response.ContentType; } set { response.ContentType = value; } }
         public Stream OutputStream { get { return response.OutputStream; } }
