@@ -5,7 +5,7 @@ using F2MHelper;
 namespace F2MWatchDog
 {
     /// <summary>
-    /// Clean-up timer: at its Hour it asks the web admin for the delete info (getDeleteInfo) and,
+    /// Clean-up timer: once a day, at its Hour, it asks the web admin for the delete info (getDeleteInfo) and,
     /// for each item, deletes the folders (deleteDir) or cleans the folders (cleanDir) of dir
     /// older than days, or runs a file (runFile).
     /// </summary>
@@ -20,10 +20,14 @@ namespace F2MWatchDog
             SetProperties(GetType().Name, 60);
         }
 
+        // The day of the last run: the clean-up runs once a day.
+        protected DateTime _lastRun;
+
         public override void TimerRaised()
         {
-            if (DateTime.Now.Hour != Hour)
+            if (DateTime.Now.Hour != Hour || _lastRun == DateTime.Today)
                 return;
+            _lastRun = DateTime.Today;
             XElement[] items = WebRequestManager.GetDeleteInfo(Configurations.Instance.WebAdminUriBuilder);
             if (items == null)
                 return;

@@ -5,7 +5,7 @@ namespace F2MWatchDog
 {
     /// <summary>
     /// The fax watchdog service. Its load steps start the HTTP control API, then the test fax,
-    /// printer and M2F log file timers.
+    /// printer, M2F log file and clean-up timers.
     /// </summary>
     public class F2MW : AServiceBase
     {
@@ -37,6 +37,7 @@ namespace F2MWatchDog
                 SolvoliaTimer.Instance.Start();
                 SolvoliaEmailTimer.Instance.Start();
                 M2FLogFileTimer.Instance.Start();
+                F2MTimer.Instance.Start();
             }
             catch (Exception e)
             {
