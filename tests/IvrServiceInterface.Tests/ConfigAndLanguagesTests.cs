@@ -49,6 +49,10 @@ namespace IvrServiceInterface.Tests
             Assert.Equal(changes, Ivr.DbServices.AppHost.ChangeDbCount);
             Assert.Equal("Sip Uri should start with 'sip:'", (string)bad.Body["ResponseStatus"]["Message"]);
 
+            var malformed = host.Call("POST", "agents", "{\"Agents\": [{");
+            Assert.Equal(400, malformed.Status);
+            Assert.NotNull(malformed.Body["ResponseStatus"]["Errors"][0]["Message"]);
+
             var missing = host.Call("GET", "nosuchroute");
             Assert.Equal(404, missing.Status);
             Assert.Contains("method not found", missing.Text);
