@@ -175,20 +175,12 @@ namespace M2FHM
         /// Brackets make SQLite read the name as an identifier even if it matches an SQL keyword.
         /// </summary>
         /// <summary>
-        /// The table's columns: id, time and the columns a FaxDbRow has a cell for. Columns also
-        /// names XML and CDR fields, which are not columns.
+        /// The table's columns: the columns a FaxDbRow has a cell for, and time.
         /// </summary>
         protected static List<F2MHelper.Columns> GetTableColumns()
         {
-            var row = new FaxDbRow();
-            var lst = new List<F2MHelper.Columns>();
-            foreach (var col in F2MHelper.DllEnums.GetValues<F2MHelper.Columns>())
-            {
-                if (col == F2MHelper.Columns.id || col == F2MHelper.Columns.time || row.GetProp(col) != null)
-                {
-                    lst.Add(col);
-                }
-            }
+            var lst = FaxDbRow.CellColumns;
+            lst.Add(F2MHelper.Columns.time);
             return lst;
         }
 

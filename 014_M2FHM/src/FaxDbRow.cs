@@ -105,7 +105,7 @@ namespace M2FHM
 		/// </summary>
 		public FaxDbRow(SQLiteDataReader rdr)
 		{
-			IEnumerable<Columns> columns = DllEnums.GetValues<Columns>();
+			IEnumerable<Columns> columns = CellColumns;
 			foreach (Columns column in columns)
 			{
 				SetPropValue(column, rdr[column.ToString()]);
@@ -118,7 +118,7 @@ namespace M2FHM
 		public FaxDbRow Clone()
 		{
 			FaxDbRow row = new FaxDbRow();
-			IEnumerable<Columns> columns = DllEnums.GetValues<Columns>();
+			IEnumerable<Columns> columns = CellColumns;
 			FaxDbCell cell;
 			foreach (Columns column in columns)
 			{
@@ -132,6 +132,19 @@ namespace M2FHM
 		#endregion
 
 		#region Column
+
+		/// <summary>
+		/// The columns a row has a cell for, in the Columns enum order. Columns also names XML and
+		/// CDR fields, which are no table columns.
+		/// </summary>
+		public static List<Columns> CellColumns
+		{
+			get
+			{
+				FaxDbRow row = new FaxDbRow();
+				return DllEnums.GetValues<Columns>().Where(c => row.GetProp(c) != null).ToList();
+			}
+		}
 
 		/// <summary>
 		/// "Id" (localid) and "ID" (id) are different columns. An unmapped column returns null.

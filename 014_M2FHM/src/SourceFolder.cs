@@ -362,7 +362,7 @@ namespace M2FHM
             {
                 // The pdf column is updated only when a PDF path came back. A failed conversion
                 // leaves the column as it was and does not stop archiving.
-                UpdateData.Instance.Update(id, number, Columns.pdf, pdf);
+                UpdateData.Instance.Update(id, number, Columns.path, pdf);
             }
 
             var dirFax = FoldersBase.GetPath(Instance.Folder, id, number);
@@ -381,7 +381,7 @@ namespace M2FHM
                     {
                         var number = GetNumberByDir(srcDir);
                         var bxml = new BaseXml(id, number);
-                        var intError = bxml.GetInt(Columns.failure);
+                        var intError = bxml.GetInt(Columns.FaxErrorNum);
                         var error = Errors.Instance.GetErrorItem(intError);
                         // A number folder that still has its image file is not reported. Only
                         // folders without one are returned with their stored failure.
@@ -799,7 +799,7 @@ namespace M2FHM
                 {
                     continue;
                 }
-                var intError = baseXml.GetInt(Columns.failure);
+                var intError = baseXml.GetInt(Columns.FaxErrorNum);
                 var error = Errors.Instance.GetErrorItem(intError);
                 if (error.IsError())
                 {

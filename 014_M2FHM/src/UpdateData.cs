@@ -100,7 +100,7 @@ namespace M2FHM
         {
             return Update(id, number, new Dictionary<Columns, object>()
             {
-                {Columns.message, value.Error }, 
+                {Columns.error, value.Error }, 
                 {Columns.note, value.Note }, 
             });
         }
@@ -169,7 +169,7 @@ namespace M2FHM
             Dictionary<string, object> dict = new Dictionary<string, object>()
                 {
                     {Columns.note.ToString(), value.Note }, 
-                    {Columns.message.ToString(), value.Error }, 
+                    {Columns.error.ToString(), value.Error }, 
                 };
             UpdateArchive(id, number, dict, bxml.FileName);
         }

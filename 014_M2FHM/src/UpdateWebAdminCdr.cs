@@ -138,10 +138,10 @@ namespace M2FHM
 		/// </summary>
 		public Dictionary<string, object> GetDictionary(long id, string number)
 		{
-			Dictionary<string, object> query_dict = new Dictionary<string, object> { { Columns.MessageID.ToString(), id }, { CdrDbSchema.jobid.ToString(), id } };
+			Dictionary<string, object> query_dict = new Dictionary<string, object> { { Columns.messageId.ToString(), id }, { CdrDbSchema.jobid.ToString(), id } };
 			if (!string.IsNullOrEmpty(number))
 			{
-				query_dict[Columns.Destination.ToString()] = number;
+				query_dict[Columns.callednum.ToString()] = number;
 				query_dict[CdrDbSchema.CallerID.ToString()] = number;
 			}
 			return query_dict;
@@ -189,7 +189,7 @@ namespace M2FHM
 			long id = bxml.ID;
 			long seconds_time = CreateTimeSeconds.Instance.GetOrAdd(id);
 			query_dict = AddOrUpdate(query_dict, CdrDbSchema.The_Time.ToString(), seconds_time);
-			query_dict = AddOrUpdate(query_dict, Columns.Date.ToString(), seconds_time);
+			query_dict = AddOrUpdate(query_dict, Columns.date.ToString(), seconds_time);
 			return Update(query_dict);
 		}
 
@@ -203,7 +203,7 @@ namespace M2FHM
 			long id = row.id.GetLong();
 			long seconds_time = CreateTimeSeconds.Instance.GetOrAdd(id);
 			query_dict = AddOrUpdate(query_dict, CdrDbSchema.The_Time.ToString(), seconds_time);
-			query_dict = AddOrUpdate(query_dict, Columns.Date.ToString(), seconds_time);
+			query_dict = AddOrUpdate(query_dict, Columns.date.ToString(), seconds_time);
 			return Update(query_dict);
 		}
 
@@ -238,10 +238,10 @@ namespace M2FHM
 			logger.Trace("Start to load details from XML file.");
 			Dictionary<string, object> query_dict = bxml.GetAll();
 			query_dict = AddOrUpdate(query_dict, CdrDbSchema.jobid.ToString(), bxml.ID);
-			if (query_dict.ContainsKey(Columns.Date.ToString()))
+			if (query_dict.ContainsKey(Columns.date.ToString()))
 			{
 				// A Date that reads as 0 falls back to the creation seconds for the job.
-				long long_value = Utils.GetLong(query_dict[Columns.Date.ToString()], 0);
+				long long_value = Utils.GetLong(query_dict[Columns.date.ToString()], 0);
 				if (long_value == 0)
 				{
 					long_value = CreateTimeSeconds.Instance.GetOrAdd(bxml.ID);
@@ -277,8 +277,8 @@ namespace M2FHM
 			RefreshID(ref query_dict);
 			query_dict = AddOrUpdate(query_dict, CdrDbSchema.TransmitStatusNumber.ToString(), item.Error);
 			query_dict = AddOrUpdate(query_dict, CdrDbSchema.TransmitStatusText.ToString(), item.Note);
-			query_dict = AddOrUpdate(query_dict, Columns.Error.ToString(), item.Error);
-			query_dict = AddOrUpdate(query_dict, Columns.Note.ToString(), item.Note);
+			query_dict = AddOrUpdate(query_dict, Columns.error.ToString(), item.Error);
+			query_dict = AddOrUpdate(query_dict, Columns.note.ToString(), item.Note);
 			return query_dict;
 
 		}
@@ -293,9 +293,9 @@ namespace M2FHM
 			{
 				return;
 			}
-			if (query_dict.ContainsKey(Columns.MessageID.ToString()) && Utils.GetLong(query_dict[Columns.MessageID.ToString()], 0) > 0)
+			if (query_dict.ContainsKey(Columns.messageId.ToString()) && Utils.GetLong(query_dict[Columns.messageId.ToString()], 0) > 0)
 			{
-				query_dict = AddOrUpdate(query_dict, CdrDbSchema.jobid.ToString(), query_dict[Columns.MessageID.ToString()]);
+				query_dict = AddOrUpdate(query_dict, CdrDbSchema.jobid.ToString(), query_dict[Columns.messageId.ToString()]);
 			}
 		}
 
@@ -350,6 +350,11 @@ namespace M2FHM
 					{
 						column = kvp.Key;
 						cdr_column = Columns2Cdr.GetCdrColumn(column);
+						// CDR names (jobid, CallerID, ...) already are what the web admin reads.
+						if (string.IsNullOrEmpty(cdr_column) && Enum.IsDefined(typeof(CdrDbSchema), column))
+						{
+							cdr_column = column;
+						}
 						if (string.IsNullOrEmpty(cdr_column))
 						{
 							continue;
@@ -377,7 +382,7 @@ namespace M2FHM
 
 		protected void SetFromRow(ref Dictionary<string, object> query_dict, FaxDbRow row)
 		{
-			IEnumerable<Columns> columns = DllEnums.GetValues<Columns>();
+			IEnumerable<Columns> columns = FaxDbRow.CellColumns;
 			FaxDbCell cell;
 			foreach (Columns column in columns)
 			{

@@ -46,7 +46,7 @@ namespace NeeviaHotFolders
         public HotFolders(string root)
         {
             Root = root;
-            converter.setParameter("DocumentOutputFormat", "TIFF");
+            converter.setParameter("DocumentOutputFormat", "TIF");
         }
 
         public string Root { get; private set; }
@@ -133,7 +133,7 @@ namespace NeeviaHotFolders
             }
             int result;
             try { result = converter.convertFile(source, outFolder, 60); }
-            catch (Exception) { result = 1; }
+            catch (Exception ex) { result = 1; Console.WriteLine("Failed: {0}: {1}", file, ex.Message); }
             if (source != file) File.Delete(source);
             if (result != 0)
             {
