@@ -50,15 +50,19 @@ namespace Ivr.Tests
             ivr.Ok("POST", "sipInterfaces", new { SipInterfaces = new[] {
                 new { Name = "trunk", IsEnabled = true, ListeningPort = 5070, MediaEncryption = "Supported", PrimaryProxyId = proxyId } } });
 
-            var sipIf = WaitFor(() => ivr.Ok("GET", "status/sipIf")["SipInterfaces"].FirstOrDefault());
-            Assert.Equal("trunk", (string)sipIf["SipInterfaceName"]);
+            var sipIf = WaitFor(() => Trunk());
             Assert.Contains("proxy-a.example.test", sipIf["TrustedDomains"].Values<string>());
             Assert.Equal(0, (int)ivr.Ok("GET", "status/sessionTotalCounters")["TotalCallSessionCounters"]["TotalInCallsReceived"]);
 
             ivr.Ok("PUT", "ProxySipTrunks", new { ProxySipTrunks = new[] {
                 new { Id = proxyId, Name = "proxy-a", ProxyAddress = "proxy-b.example.test", ProxyPort = 5060 } } });
-            WaitFor(() => ivr.Ok("GET", "status/sipIf")["SipInterfaces"][0]["TrustedDomains"].Values<string>().Contains("proxy-b.example.test") ? "" : null);
-            Assert.DoesNotContain("proxy-a.example.test", ivr.Ok("GET", "status/sipIf")["SipInterfaces"][0]["TrustedDomains"].Values<string>());
+            WaitFor(() => Trunk()["TrustedDomains"].Values<string>().Contains("proxy-b.example.test") ? "" : null);
+            Assert.DoesNotContain("proxy-a.example.test", Trunk()["TrustedDomains"].Values<string>());
+        }
+
+        JToken Trunk()
+        {
+            return ivr.Ok("GET", "status/sipIf")["SipInterfaces"].FirstOrDefault(i => (string)i["SipInterfaceName"] == "trunk");
         }
 
         static T WaitFor<T>(Func<T> probe) where T : class
