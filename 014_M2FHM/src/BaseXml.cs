@@ -347,7 +347,7 @@ namespace M2FHM
         /// </summary>
         public string Create2Faxsender()
         {
-            string _folder = "c:\\temp\\";
+            string _folder = Folders.Instance.TempFolder;
             FoldersBase.CreateDir(_folder);
             string file = FoldersBase.GetFilePath(_folder, FileName);
             try

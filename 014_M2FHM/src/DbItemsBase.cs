@@ -128,7 +128,7 @@ namespace M2FHM
                 {
                     cols.Append("INTEGER  NOT NULL PRIMARY KEY AUTOINCREMENT");
                 }
-                else if (col == F2MHelper.Columns.time)
+                else if (col == F2MHelper.Columns.time || col == F2MHelper.Columns.date)
                 {
                     cols.Append("DATETIME NULL");
                 }

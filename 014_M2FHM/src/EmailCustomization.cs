@@ -133,10 +133,10 @@ namespace M2FHM
 						TSID = number;
 					}
 					placeHolder = new Dictionary<PlaceHolders, string>();
-					placeHolder.Add(PlaceHolders.from, source.FromAddress);
-					placeHolder.Add(PlaceHolders.callednum, TSID);
+					placeHolder.Add(PlaceHolders.PH_from, source.FromAddress);
+					placeHolder.Add(PlaceHolders.PH_callednum, TSID);
 					placeHolder.Add(PlaceHolders.fromname, fromName);
-					placeHolder.Add(PlaceHolders.id, id.ToString());
+					placeHolder.Add(PlaceHolders.PH_id, id.ToString());
 					placeHolder.Add(PlaceHolders.sentfrom, source.Date.ToString());
 				}
 				catch (Exception ex)

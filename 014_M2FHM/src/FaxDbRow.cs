@@ -90,12 +90,15 @@ namespace M2FHM
 					continue;
 				}
 				row_cell = GetProp(kvp.Key);
-				if (row_cell == null)
+				// An empty node holds no value: the cell keeps its default.
+				if (row_cell == null || string.IsNullOrEmpty(Convert.ToString(kvp.Value)))
 				{
 					continue;
 				}
 				row_cell.CellValue = kvp.Value;
 			}
+			messageId.CellValue = bxml.ID;
+			number.CellValue = bxml.Number;
 			CreateTimeSeconds.Instance.GetOrAdd(bxml.ID);
 		}
 

@@ -132,10 +132,14 @@ namespace M2FHM
 
                 UpdateXml(id, number, dict);
 
-                //Update fax
+                //Update fax: only the table's columns, the others are XML and CDR fields
+                List<Columns> table_columns = FaxDbRow.CellColumns;
                 foreach (KeyValuePair<Columns, object> pair in dict)
                 {
-                    _FaxManager.Update(id, number, pair.Key, pair.Value);
+                    if (table_columns.Contains(pair.Key))
+                    {
+                        _FaxManager.Update(id, number, pair.Key, pair.Value);
+                    }
                 }
                 return adminUpdate;
             }
