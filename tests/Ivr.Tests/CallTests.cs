@@ -76,5 +76,87 @@ namespace Ivr.Tests
                 }
             }
         }
-    }
+
+        [Fact]
+        public void AMessageIsRecordedToAFileUntilTheTerminationKey()
+        {
+            var uri = ivr.CallsUri("record");
+            ivr.AddIvr("record", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("record") }),
+                Node("record", "Record", new { NextId = Str("wait"), TerminationTone = Str("#"), RecordMaxTime = Int(30) }),
+                Node("wait", "Menu", new { MainPrompt = List(":direct-text:Thank you"), NumberInputMinLength = Int(1), NumberInputMaxLength = Int(4), SilenceTimeOut = Int(30000), NextId = Str("bye") }),
+                Node("bye", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:carol@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("IvrStartNode", "NodeName=record");
+                var recordings = System.IO.Path.Combine(Environment.CurrentDirectory, "Recordings");
+                Caller.WaitFor(() => System.IO.Directory.Exists(recordings) && System.IO.Directory.GetFiles(recordings, "Record-*.wma").Length == 1, "recording file");
+                Caller.Press(call, "#");
+                caller.WaitForEvent("IvrStartNode", "NodeName=wait");
+                var file = System.IO.Directory.GetFiles(recordings, "Record-*.wma").Single();
+                Assert.True(new System.IO.FileInfo(file).Length > 0);
+                call.EndTerminate(call.BeginTerminate(null, null));
+                Caller.WaitFor(() => !System.IO.File.Exists(file), "recording deleted with the call");
+            }
+        }
+
+        [Fact]
+        public void HolidaysAndBusinessHoursChooseTheirBranchByDate()
+        {
+            var uri = ivr.CallsUri("calendar");
+            var holidayId = (long)ivr.Ok("POST", "holidays", new { Holidays = new[] { new { Name = "today", HolidaysData = new[] {
+                new { Name = "now", StartDate = DateTime.Now.AddDays(-1), EndDate = DateTime.Now.AddDays(1), IsActivated = true, IsRecurring = false } } } } })["IdList"][0];
+            var closedToday = new Dictionary<string, object> { [DateTime.Now.DayOfWeek.ToString()] = new { IsEnabled = false, intervals = new object[0] } };
+            var hoursId = (long)ivr.Ok("POST", "buisnessHours", new { BuisnessHours = new[] { new { Name = "closed", BuisnessHourData = new { Week = closedToday } } } })["IdList"][0];
+            ivr.AddIvr("calendar", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("config") }),
+                Node("config", "ChangeConfig", new { NextId = Str("hours"), SilenceTimeOut = Int(2000) }),
+                Node("hours", "CheckHolidayBH", new { NextId = Str("open"), BuisnessHoursDbId = new { ValueType = "LongVal", LongVal = hoursId },
+                    BuisnessHoursNextNode = Str("holiday-check"), HolidaysNextNode = Str("closed") }),
+                Node("holiday-check", "CheckHolidayBH", new { NextId = Str("open"), HolidaysDbId = new { ValueType = "LongVal", LongVal = holidayId },
+                    HolidaysNextNode = Str("closed"), BuisnessHoursNextNode = Str("closed") }),
+                Node("open", "Disconnect", new { }),
+                Node("closed", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:dave@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("OutsideBusinessHours", "BusinessHoursSet=closed");
+                caller.WaitForEvent("OnHoliday", "HolidaysSet=today");
+                caller.WaitForEvent("IvrStartNode", "NodeName=closed");
+                Assert.DoesNotContain(caller.Events, e => e.Contains("NodeName=open"));
+                Caller.WaitFor(() => call.State == CallState.Terminated, "hang-up");
+            }
+        }
+
+        [Fact]
+        public void TheStatusRoutesCountTheRunningCalls()
+        {
+            var uri = ivr.CallsUri("counted");
+            ivr.AddIvr("counted", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("wait") }),
+                Node("wait", "Menu", new { MainPrompt = List(":direct-text:Hold on"), NumberInputMinLength = Int(1), NumberInputMaxLength = Int(4), SilenceTimeOut = Int(30000), NextId = Str("bye") }),
+                Node("bye", "Disconnect", new { }),
+            }, uri);
+            using (var caller = new Caller("sip:erin@far.test"))
+            {
+                Func<string, int> counter = name => (int)ivr.Ok("GET", "status/sessionTotalCounters")["TotalCallSessionCounters"][name];
+                int received = counter("TotalInCallsReceived"), current = counter("AllInCallsEstablishedCurrent");
+                var call = caller.Call(uri);
+                caller.WaitForEvent("IvrStartNode", "NodeName=wait");
+                Assert.Equal(received + 1, counter("TotalInCallsReceived"));
+                Assert.Equal(current + 1, counter("AllInCallsEstablishedCurrent"));
+                Assert.Contains(ivr.Ok("GET", "status/history")["History"], h => (string)h["ActivityData"]?["NodeName"] == "wait");
+                call.EndTerminate(call.BeginTerminate(null, null));
+                Caller.WaitFor(() => counter("AllInCallsEstablishedCurrent") == current, "call gone from the counters");
+            }
+        }
+}
 }
