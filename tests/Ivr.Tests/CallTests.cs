@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Rtc.Collaboration;
+using Microsoft.Rtc.Collaboration.AudioVideo;
 using Xunit;
 
 namespace Ivr.Tests
@@ -156,6 +157,62 @@ namespace Ivr.Tests
                 Assert.Contains(ivr.Ok("GET", "status/history")["History"], h => (string)h["ActivityData"]?["NodeName"] == "wait");
                 call.EndTerminate(call.BeginTerminate(null, null));
                 Caller.WaitFor(() => counter("AllInCallsEstablishedCurrent") == current, "call gone from the counters");
+            }
+        }
+
+        /// <summary>An agent on the far side: answers each call and notes the keys it hears.</summary>
+        static Caller Agent(string uri, System.Collections.Concurrent.ConcurrentQueue<string> heard)
+        {
+            var agent = new Caller(uri);
+            agent.Endpoint.RegisterForIncomingCall<AudioVideoCall>((s, e) =>
+            {
+                heard.Enqueue("call from " + e.RequestData.FromHeader.Uri);
+                e.Call.StateChanged += (c, st) =>
+                {
+                    if (st.State != CallState.Established) return;
+                    var tones = new ToneController();
+                    tones.ToneReceived += (t, te) => heard.Enqueue("tone " + te.Tone);
+                    Caller.WaitFor(() => e.Call.Flow != null);
+                    tones.AttachFlow(e.Call.Flow);
+                };
+                e.Call.EndAccept(e.Call.BeginAccept(null, null));
+            });
+            return agent;
+        }
+
+        [Fact]
+        public void ACallIsTransferredBlindOrCalledOutSentKeysAndConnected()
+        {
+            var blindUri = ivr.CallsUri("blind");
+            ivr.AddIvr("blind", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("transfer") }),
+                Node("transfer", "Transfer", new { TransferUri = Str("sip:bob@agents.test"), TransferBlind = new { ValueType = "BoolVal", BoolVal = true } }),
+            }, blindUri);
+            var outUri = ivr.CallsUri("callout");
+            ivr.AddIvr("callout", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("callout") }),
+                Node("callout", "CallOut", new { CallOutDestination = Str("sip:bob@agents.test"), NextId = Str("keys") }),
+                Node("keys", "SendDtmf", new { DtmfTones = Str("4,2"), RunOnOutCall = new { ValueType = "BoolVal", BoolVal = true }, NextId = Str("connect") }),
+                Node("connect", "Connect", new { }),
+            }, outUri);
+
+            var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var agent = Agent("sip:bob@agents.test", heard))
+            using (var caller = new Caller("sip:frank@far.test"))
+            {
+                var call = caller.Call(blindUri);
+                caller.WaitForEvent("TransferSuccess");
+                Caller.WaitFor(() => heard.Contains("call from sip:frank@far.test"), "transferred call at the agent");
+                Caller.WaitFor(() => call.State == CallState.Terminated, "IVR leg ended");
+
+                while (heard.TryDequeue(out _)) { }
+                var second = caller.Call(outUri);
+                caller.WaitForEvent("ConnectSuccess");
+                Assert.Equal(new[] { "call from sip:frank@far.test", "tone 4", "tone 2" }, heard.ToArray());
+                Caller.Press(second, "9");
+                Caller.WaitFor(() => heard.Contains("tone 9"), "caller connected to the agent");
             }
         }
 }
