@@ -101,9 +101,10 @@ namespace Microsoft.Rtc.Collaboration
             lock (s_calls) return s_calls.Where(c => c.Conversation.Endpoint == endpoint).ToArray();
         }
 
-        internal static Call FindByCallId(string callId)
+        /// <summary>The call of the dialog <paramref name="callId"/> at <paramref name="endpoint"/>.</summary>
+        internal static Call FindByCallId(string callId, LocalEndpoint endpoint)
         {
-            lock (s_calls) return s_calls.FirstOrDefault(c => c.CallId == callId);
+            lock (s_calls) return s_calls.FirstOrDefault(c => c.CallId == callId && c.Conversation.Endpoint == endpoint);
         }
     }
 
@@ -352,7 +353,7 @@ namespace Microsoft.Rtc.Collaboration
                 ?? SipUriParser.HeaderOf(destinationUri, "Replaces");
             if (replaces != null)
             {
-                callToBeReplaced = Conversation.FindByCallId(Uri.UnescapeDataString(replaces.Value).Split(';')[0]);
+                callToBeReplaced = Conversation.FindByCallId(Uri.UnescapeDataString(replaces.Value).Split(';')[0], target);
             }
 
             Call incoming = CreateIncomingPeer(new Conversation(target));

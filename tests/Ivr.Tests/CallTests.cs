@@ -215,5 +215,40 @@ namespace Ivr.Tests
                 Caller.WaitFor(() => heard.Contains("tone 9"), "caller connected to the agent");
             }
         }
+
+        [Fact]
+        public void AQueuedCallIsOfferedToAFreeAgent()
+        {
+            var uri = ivr.CallsUri("acd");
+            var agentId = (long)ivr.Ok("POST", "agents", new { Agents = new[] {
+                new { SipUri = "sip:gina@agents.test", DisplayName = "Gina", AgentData = new { IgnorePresence = true } } } })["IdList"][0];
+            var groupId = (long)ivr.Ok("POST", "groups", new { Groups = new[] { new { Name = "helpdesk", AlertTime = 10, RoutingMethod = "serial", GroupData = new { } } } })["IdList"][0];
+            var queueId = (long)ivr.Ok("POST", "queues", new { Queues = new[] { new { Name = "support", QueueData = new { } } } })["IdList"][0];
+            ivr.Ok("POST", "group2agents/" + groupId, new { AgentsIdsAndPriorities = new[] { new { AgentId = agentId, Priority = 1 } } });
+            ivr.Ok("POST", "queue2groups/" + queueId, new { GroupsIdsAndPriorities = new[] { new { GroupId = groupId, Priority = 1 } } });
+            ivr.Ok("POST", "workflows", new { WorkFlows = new[] { new { Name = "support-wf", WorkFlowData = new {
+                QueueId = queueId, Language = "en-US",
+                WelcomePrompt = new { IsEnabled = false }, HolidaysPrompt = new { IsEnabled = false }, BuisnessHoursPrompt = new { IsEnabled = false } } } } });
+            ivr.AddIvr("acd", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("queue") }),
+                Node("queue", "Rgs", new { RgsWorkflowDbName = Str("support-wf") }),
+            }, uri);
+
+            var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var agent = Agent("sip:gina@agents.test", heard))
+            using (var caller = new Caller("sip:hank@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("AcdAddToQueue", "QueueName=support");
+                caller.WaitForEvent("AcdAgentCallStart", "AcdAgent=sip:gina@agents.test");
+                Caller.WaitFor(() => heard.Contains("call from sip:hank@far.test"), "queued call at the agent");
+                Caller.WaitFor(() => caller.Current != call && caller.Current.State == CallState.Established, "caller bridged to the agent");
+                Caller.Press(caller.Current, "5");
+                Caller.WaitFor(() => heard.Contains("tone 5"), "caller connected to the agent");
+                caller.Current.EndTerminate(caller.Current.BeginTerminate(null, null));
+                caller.WaitForEvent("AcdAgentCallEnd", "AcdAgent=sip:gina@agents.test");
+            }
+        }
 }
 }
