@@ -216,25 +216,31 @@ namespace Ivr.Tests
             }
         }
 
+        /// <summary>An IVR that queues its calls in <paramref name="queue"/>, served by one agent.</summary>
+        string QueueIvr(string queue, string agentUri)
+        {
+            var uri = ivr.CallsUri(queue);
+            var agentId = (long)ivr.Ok("POST", "agents", new { Agents = new[] {
+                new { SipUri = agentUri, DisplayName = queue + " agent", AgentData = new { IgnorePresence = true } } } })["IdList"][0];
+            var groupId = (long)ivr.Ok("POST", "groups", new { Groups = new[] { new { Name = queue + "-group", AlertTime = 10, RoutingMethod = "serial", GroupData = new { } } } })["IdList"][0];
+            var queueId = (long)ivr.Ok("POST", "queues", new { Queues = new[] { new { Name = queue, QueueData = new { } } } })["IdList"][0];
+            ivr.Ok("POST", "group2agents/" + groupId, new { AgentsIdsAndPriorities = new[] { new { AgentId = agentId, Priority = 1 } } });
+            ivr.Ok("POST", "queue2groups/" + queueId, new { GroupsIdsAndPriorities = new[] { new { GroupId = groupId, Priority = 1 } } });
+            ivr.Ok("POST", "workflows", new { WorkFlows = new[] { new { Name = queue + "-wf", WorkFlowData = new {
+                QueueId = queueId, Language = "en-US",
+                WelcomePrompt = new { IsEnabled = false }, HolidaysPrompt = new { IsEnabled = false }, BuisnessHoursPrompt = new { IsEnabled = false } } } } });
+            ivr.AddIvr(queue, new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("queue") }),
+                Node("queue", "Rgs", new { RgsWorkflowDbName = Str(queue + "-wf") }),
+            }, uri);
+            return uri;
+        }
+
         [Fact]
         public void AQueuedCallIsOfferedToAFreeAgent()
         {
-            var uri = ivr.CallsUri("acd");
-            var agentId = (long)ivr.Ok("POST", "agents", new { Agents = new[] {
-                new { SipUri = "sip:gina@agents.test", DisplayName = "Gina", AgentData = new { IgnorePresence = true } } } })["IdList"][0];
-            var groupId = (long)ivr.Ok("POST", "groups", new { Groups = new[] { new { Name = "helpdesk", AlertTime = 10, RoutingMethod = "serial", GroupData = new { } } } })["IdList"][0];
-            var queueId = (long)ivr.Ok("POST", "queues", new { Queues = new[] { new { Name = "support", QueueData = new { } } } })["IdList"][0];
-            ivr.Ok("POST", "group2agents/" + groupId, new { AgentsIdsAndPriorities = new[] { new { AgentId = agentId, Priority = 1 } } });
-            ivr.Ok("POST", "queue2groups/" + queueId, new { GroupsIdsAndPriorities = new[] { new { GroupId = groupId, Priority = 1 } } });
-            ivr.Ok("POST", "workflows", new { WorkFlows = new[] { new { Name = "support-wf", WorkFlowData = new {
-                QueueId = queueId, Language = "en-US",
-                WelcomePrompt = new { IsEnabled = false }, HolidaysPrompt = new { IsEnabled = false }, BuisnessHoursPrompt = new { IsEnabled = false } } } } });
-            ivr.AddIvr("acd", new[]
-            {
-                Node("answer", "Accept", new { NextId = Str("queue") }),
-                Node("queue", "Rgs", new { RgsWorkflowDbName = Str("support-wf") }),
-            }, uri);
-
+            var uri = QueueIvr("support", "sip:gina@agents.test");
             var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
             using (var agent = Agent("sip:gina@agents.test", heard))
             using (var caller = new Caller("sip:hank@far.test"))
@@ -249,6 +255,34 @@ namespace Ivr.Tests
                 caller.Current.EndTerminate(caller.Current.BeginTerminate(null, null));
                 caller.WaitForEvent("AcdAgentCallEnd", "AcdAgent=sip:gina@agents.test");
             }
+        }
+
+        [Fact]
+        public void TheCdrOfAQueuedCallIsWrittenToMongo()
+        {
+            var uri = QueueIvr("billing", "sip:ivan@agents.test");
+            var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var agent = Agent("sip:ivan@agents.test", heard))
+            using (var caller = new Caller("sip:judy@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("AcdAgentCallStart", "AcdAgent=sip:ivan@agents.test");
+                Caller.WaitFor(() => caller.Current != call && caller.Current.State == CallState.Established, "caller bridged to the agent");
+                caller.Current.EndTerminate(caller.Current.BeginTerminate(null, null));
+                caller.WaitForEvent("Terminated");
+            }
+            var cdrs = new List<Ivr.ServiceModel.Types.CallDetailedRecord>();
+            Caller.WaitFor(() =>
+            {
+                cdrs.Clear();
+                ivr.App.MongoDb.ProcessAcdReportRange(DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1), (state, cdr) => { cdrs.Add(cdr); return true; }, null).Wait();
+                return cdrs.Any(c => c.QueueName == "billing");
+            }, "CDR in Mongo");
+            var record = cdrs.Single(c => c.QueueName == "billing");
+            Assert.Equal("sip:judy@far.test", record.CallerUri);
+            Assert.Equal("sip:ivan@agents.test", record.AcdAgent);
+            Assert.True(record.IsQueue);
+            Assert.True(record.CallEndTime >= record.AgentAnswerTime && record.AgentAnswerTime >= record.Add2QueueTime);
         }
 }
 }
