@@ -284,5 +284,39 @@ namespace Ivr.Tests
             Assert.True(record.IsQueue);
             Assert.True(record.CallEndTime >= record.AgentAnswerTime && record.AgentAnswerTime >= record.Add2QueueTime);
         }
+
+        [Fact]
+        public void AScriptRunsWithItsHostObjectsAndModulesAndItsErrorsAreListed()
+        {
+            var scripts = System.IO.Path.Combine(Environment.CurrentDirectory, "Scripts");
+            System.IO.Directory.CreateDirectory(scripts);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(scripts, "greeting.js"), "function greeting(name) { return 'hello ' + name; }");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(scripts, "main.js"),
+                "ivr.SetScriptAsync();\n" +
+                "moduleLoader({ load: 'greeting.js', complete: function () {\n" +
+                "  ivr.SetSessionVar('Greeting', greeting(ivr.GetSessionVar('CallerUri')));\n" +
+                "  ivr.SetScriptSuccess();\n" +
+                "} });");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(scripts, "broken.js"), "undefinedFunction();");
+            var uri = ivr.CallsUri("script");
+            ivr.AddIvr("script", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("main") }),
+                Node("main", "Script", new { ScriptFile = Str("main.js"), NextId = Str("say") }),
+                Node("say", "PlayPrompt", new { MainPrompt = List(":direct-text:{Greeting}"), NextId = Str("broken") }),
+                Node("broken", "Script", new { ScriptFile = Str("broken.js"), NextId = Str("bye"), ErrorNextId = Str("bye") }),
+                Node("bye", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:kate@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("IvrStartNode", "NodeName=say");
+                caller.WaitForEvent("IvrStartNode", "NodeName=bye");
+            }
+            var errors = ivr.Ok("GET", "status/scriptErr").ToString();
+            Assert.Contains("undefinedFunction", errors);
+            Assert.Contains("broken", errors);
+        }
 }
 }
