@@ -26,10 +26,10 @@ namespace Ivr.Tests
             {
                 ivr.Ok("GET", route);
             }
-            // The Lync location profile rules need the Lync application endpoint, which cannot start here.
+            // The location profile of the Lync application endpoint holds no rules here.
             var rules = ivr.Call("GET", "normalizationRules");
             Assert.Equal(400, rules.Status);
-            Assert.Contains("application endpoint is unreachable", rules.Text);
+            Assert.Contains("NormalizationRules is null or empty", rules.Text);
         }
 
         [Fact]

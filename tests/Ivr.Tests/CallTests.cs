@@ -139,25 +139,51 @@ namespace Ivr.Tests
         [Fact]
         public void TheStatusRoutesCountTheRunningCalls()
         {
-            var uri = ivr.CallsUri("counted");
-            ivr.AddIvr("counted", new[]
+            ivr.AddLyncIvr("counted", new[]
             {
                 Node("answer", "Accept", new { NextId = Str("wait") }),
                 Node("wait", "Menu", new { MainPrompt = List(":direct-text:Hold on"), NumberInputMinLength = Int(1), NumberInputMaxLength = Int(4), SilenceTimeOut = Int(30000), NextId = Str("bye") }),
                 Node("bye", "Disconnect", new { }),
-            }, uri);
+            }, "sip:counted@lync.test");
             using (var caller = new Caller("sip:erin@far.test"))
             {
                 Func<string, int> counter = name => (int)ivr.Ok("GET", "status/sessionTotalCounters")["TotalCallSessionCounters"][name];
                 int received = counter("TotalInCallsReceived"), current = counter("AllInCallsEstablishedCurrent");
-                var call = caller.Call(uri);
+                var call = caller.Call("sip:counted@lync.test");
                 caller.WaitForEvent("IvrStartNode", "NodeName=wait");
                 Assert.Equal(received + 1, counter("TotalInCallsReceived"));
                 Assert.Equal(current + 1, counter("AllInCallsEstablishedCurrent"));
+                Assert.Contains("sip:erin@far.test", ivr.Ok("GET", "status/calls")["CallSessionStatus"].ToString());
                 Assert.Contains(ivr.Ok("GET", "status/history")["History"], h => (string)h["ActivityData"]?["NodeName"] == "wait");
                 call.EndTerminate(call.BeginTerminate(null, null));
                 Caller.WaitFor(() => counter("AllInCallsEstablishedCurrent") == current, "call gone from the counters");
+                Assert.DoesNotContain("sip:erin@far.test", ivr.Ok("GET", "status/calls")["CallSessionStatus"].ToString());
             }
+        }
+
+        [Fact]
+        public void ATestCallCallsTheIvrSendsItsKeysAndShowsTheResult()
+        {
+            var choices = new Dictionary<string, object> { ["3"] = new Dictionary<string, object> { ["NextId"] = Str("three") } };
+            ivr.AddLyncIvr("tested", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("menu") }),
+                Node("menu", "Menu", new Dictionary<string, object>
+                {
+                    ["MainPrompt"] = List(":direct-text:Press three"),
+                    ["MenuChoiceDtmf"] = new { ValueType = "StringDictDict", StringDictDict = choices },
+                }),
+                Node("three", "PlayPrompt", new { MainPrompt = List(":direct-text:Three"), NextId = Str("bye") }),
+                Node("bye", "Disconnect", new { }),
+            }, "sip:tested@lync.test");
+
+            var sessionId = (string)ivr.Ok("POST", "testCall/establish", new { IvrSipUri = "sip:tested@lync.test", DtmfString = "3" })["SessionId"];
+            Assert.False(string.IsNullOrEmpty(sessionId));
+            Newtonsoft.Json.Linq.JToken result = null;
+            Caller.WaitFor(() => (bool)(result = ivr.Ok("GET", "testCall/" + sessionId)["Result"])["IsFinal"], "final test call result");
+            var events = result["Data"].ToString();
+            Assert.Contains("\"3\"", events);
+            Assert.Contains("three", events);
         }
 
         /// <summary>An agent on the far side: answers each call and notes the keys it hears.</summary>
