@@ -291,11 +291,13 @@ namespace Ivr.Tests
             using (var agent = Agent("sip:ivan@agents.test", heard))
             using (var caller = new Caller("sip:judy@far.test"))
             {
+                Publish(agent, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Online);
                 var call = caller.Call(uri);
                 caller.WaitForEvent("AcdAgentCallStart", "AcdAgent=sip:ivan@agents.test");
                 Caller.WaitFor(() => caller.Current != call && caller.Current.State == CallState.Established, "caller bridged to the agent");
                 caller.Current.EndTerminate(caller.Current.BeginTerminate(null, null));
                 caller.WaitForEvent("Terminated");
+                Publish(agent, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Away);
             }
             var cdrs = new List<Ivr.ServiceModel.Types.CallDetailedRecord>();
             Caller.WaitFor(() =>
@@ -305,6 +307,14 @@ namespace Ivr.Tests
                 return cdrs.Any(c => c.QueueName == "billing");
             }, "CDR in Mongo");
             var record = cdrs.Single(c => c.QueueName == "billing");
+            var presence = new List<Ivr.ServiceModel.Types.AgentPresenceRecord>();
+            Caller.WaitFor(() =>
+            {
+                presence.Clear();
+                ivr.App.MongoDb.ProcessAgentsPresenceReportRange(DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1), (state, p) => { presence.Add(p); return true; }, null).Wait();
+                return presence.Any(p => p.AgentUri == "sip:ivan@agents.test");
+            }, "agent presence record in Mongo");
+            Assert.Contains(presence, p => p.AgentUri == "sip:ivan@agents.test" && p.NewState == Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Online && p.TimeInState >= 0);
             Assert.Equal("sip:judy@far.test", record.CallerUri);
             Assert.Equal("sip:ivan@agents.test", record.AcdAgent);
             Assert.True(record.IsQueue);
@@ -343,6 +353,70 @@ namespace Ivr.Tests
             var errors = ivr.Ok("GET", "status/scriptErr").ToString();
             Assert.Contains("undefinedFunction", errors);
             Assert.Contains("broken", errors);
+        }
+
+        static void Publish(Caller agent, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability availability)
+        {
+            var presence = agent.Endpoint.LocalOwnerPresence;
+            presence.EndPublishPresence(presence.BeginPublishPresence(new Microsoft.Rtc.Collaboration.Presence.PresenceCategory[] {
+                new Microsoft.Rtc.Collaboration.Presence.PresenceState(availability) }, null, null));
+        }
+
+        [Fact]
+        public void AQueueOffersItsCallsToAgentsByPresenceInParallelAndOverflowsToAnotherQueue()
+        {
+            var uri = ivr.CallsUri("sales");
+            long AgentId(string sip) => (long)ivr.Ok("POST", "agents", new { Agents = new[] {
+                new { SipUri = sip, DisplayName = sip, AgentData = new { IgnorePresence = false } } } })["IdList"][0];
+            long Group(string name, string routing, params long[] agents)
+            {
+                var id = (long)ivr.Ok("POST", "groups", new { Groups = new[] { new { Name = name, AlertTime = 10, RoutingMethod = routing, GroupData = new { } } } })["IdList"][0];
+                ivr.Ok("POST", "group2agents/" + id, new { AgentsIdsAndPriorities = agents.Select((a, i) => new { AgentId = a, Priority = i + 1 }).ToArray() });
+                return id;
+            }
+            long Queue(string name, long group, object data)
+            {
+                var id = (long)ivr.Ok("POST", "queues", new { Queues = new[] { new { Name = name, QueueData = data } } })["IdList"][0];
+                ivr.Ok("POST", "queue2groups/" + id, new { GroupsIdsAndPriorities = new[] { new { GroupId = group, Priority = 1 } } });
+                return id;
+            }
+            var backupQueue = Queue("sales-backup", Group("backup-team", "serial", AgentId("sip:nora@agents.test")), new { });
+            var salesQueue = Queue("sales", Group("sales-team", "parallel", AgentId("sip:lena@agents.test"), AgentId("sip:mike@agents.test")),
+                new { IsEnabledTimeOutPeriod = true, TimeOutPeriod = 10, TimeOutPeriodAction = "OtherQueue", TimeOutQueueId = backupQueue });
+            ivr.Ok("POST", "workflows", new { WorkFlows = new[] { new { Name = "sales-wf", WorkFlowData = new {
+                QueueId = salesQueue, Language = "en-US",
+                WelcomePrompt = new { IsEnabled = false }, HolidaysPrompt = new { IsEnabled = false }, BuisnessHoursPrompt = new { IsEnabled = false } } } } });
+            ivr.AddIvr("sales", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("queue") }),
+                Node("queue", "Rgs", new { RgsWorkflowDbName = Str("sales-wf") }),
+            }, uri);
+
+            var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var nora = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var lena = Agent("sip:lena@agents.test", heard))
+            using (var mike = Agent("sip:mike@agents.test", heard))
+            using (var backup = Agent("sip:nora@agents.test", nora))
+            using (var caller = new Caller("sip:olga@far.test"))
+            {
+                Publish(lena, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Online);
+                Publish(mike, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Online);
+                Publish(backup, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Online);
+                var call = caller.Call(uri);
+                caller.WaitForEvent("AcdTryCallAgents", "sip:lena@agents.test", "sip:mike@agents.test");
+                caller.WaitForEvent("AcdAgentCallStart");
+                Caller.WaitFor(() => caller.Current != call && caller.Current.State == CallState.Established, "caller bridged to an agent");
+                caller.Current.EndTerminate(caller.Current.BeginTerminate(null, null));
+                caller.WaitForEvent("AcdAgentCallEnd");
+
+                // Nobody of the sales team is available: after the queue time the call goes to the other queue.
+                Publish(lena, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Away);
+                Publish(mike, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability.Busy);
+                while (caller.Events.TryDequeue(out _)) { }
+                call = caller.Call(uri);
+                caller.WaitForEvent("AcdAddToQueue", "QueueName=sales-backup");
+                Caller.WaitFor(() => nora.Contains("call from sip:olga@far.test"), "overflow call at the other queue's agent");
+            }
         }
 }
 }

@@ -4,13 +4,15 @@ using System.Linq;
 using Ivr.ProgressEvent;
 using Ivr.ServiceModel.Types;
 using Microsoft.Rtc.Collaboration;
+using Microsoft.Rtc.Collaboration.Presence;
 using NLog;
 
 namespace Ivr.Platform
 {
     /// <summary>
     /// Builds a call detail record for each IVR session from its progress events and writes it to
-    /// the Mongo CDR store when the session ends.
+    /// the Mongo CDR store when the session ends. Agent presence records are written the same way:
+    /// when an agent's availability changes, the state it leaves is written with the time spent in it.
     /// </summary>
     class CdrHandler
     {
@@ -18,6 +20,7 @@ namespace Ivr.Platform
         private readonly Application _app;
         private readonly object _syncRoot = new object();
         private readonly Dictionary<string, CallDetailedRecord> _openRecords = new Dictionary<string, CallDetailedRecord>();
+        private readonly Dictionary<string, AgentPresenceRecord> _agentStates = new Dictionary<string, AgentPresenceRecord>(StringComparer.OrdinalIgnoreCase);
 
         public CdrHandler(Application app)
         {
@@ -27,11 +30,47 @@ namespace Ivr.Platform
         public void Start()
         {
             AvCallReceiveSession.Changed += SessionChangedHandler;
+            _app.AcdAgentPool.PresenceManager.PresenceNotificationReceived += AgentPresenceNotificationReceived;
         }
 
         public void Stop()
         {
             AvCallReceiveSession.Changed -= SessionChangedHandler;
+            _app.AcdAgentPool.PresenceManager.PresenceNotificationReceived -= AgentPresenceNotificationReceived;
+        }
+
+        private void AgentPresenceNotificationReceived(object sender, RemotePresentitiesNotificationEventArgs e)
+        {
+            foreach (var notification in e.Notifications.Where(n => n.AggregatedPresenceState != null))
+            {
+                AgentPresenceRecord left = null;
+                var now = DateTime.Now;
+                lock (_syncRoot)
+                {
+                    AgentPresenceRecord current;
+                    if (_agentStates.TryGetValue(notification.PresentityUri, out current))
+                    {
+                        if (current.NewState == notification.AggregatedPresenceState.Availability)
+                        {
+                            continue;
+                        }
+                        current.TimeInState = (now - current.ChangedStateTime).TotalSeconds;
+                        left = current;
+                    }
+                    _agentStates[notification.PresentityUri] = new AgentPresenceRecord
+                    {
+                        AgentUri = notification.PresentityUri,
+                        ChangedStateTime = now,
+                        NewState = notification.AggregatedPresenceState.Availability
+                    };
+                }
+
+                var mongoDb = _app.MongoDb;
+                if (left != null && (mongoDb == null || !mongoDb.AddAgentPresence(left)))
+                {
+                    log.Warn("Presence record of agent '{0}' was not written", left.AgentUri);
+                }
+            }
         }
 
         private void SessionChangedHandler(object sender, IvrSessionProgressEventArgs e)
