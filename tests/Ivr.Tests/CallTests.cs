@@ -28,6 +28,14 @@ namespace Ivr.Tests
         public void AMenuFollowsTheKeyPressedAnInvalidKeyAndATimeout()
         {
             var uri = ivr.CallsUri("menu");
+            // A WAV prompt file: 16 kHz, 16-bit mono PCM, 0.1 s of silence.
+            var wav = System.IO.Path.Combine(Environment.CurrentDirectory, "welcome.wav");
+            using (var w = new System.IO.BinaryWriter(System.IO.File.Create(wav)))
+            {
+                w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + 3200); w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
+                w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(3200); w.Write(new byte[3200]);
+            }
             var choices = new Dictionary<string, object>
             {
                 ["1"] = new Dictionary<string, object> { ["NextId"] = Str("one") },
@@ -38,7 +46,7 @@ namespace Ivr.Tests
                 Node("answer", "Accept", new { NextId = Str("menu") }),
                 Node("menu", "Menu", new Dictionary<string, object>
                 {
-                    ["MainPrompt"] = List(":direct-text:Press one or two"),
+                    ["MainPrompt"] = List(":direct-file:" + wav, ":direct-text:Press one or two"),
                     ["MenuChoiceDtmf"] = new { ValueType = "StringDictDict", StringDictDict = choices },
                     ["MaximumSilence"] = Int(1),
                     ["MaximumNoRecognition"] = Int(1),
