@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using F2MHelper.Tests;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace M2FHM.Tests
+{
+    /// <summary>
+    /// Runs the mail-to-fax service as a user does: the web admin and the converter stand-ins and
+    /// `mono M2FHM.exe -c` as child processes on free loopback ports, the folders and the mail store
+    /// under a temp root; the SMTP server and the fax sender's HTTP are the test's own.
+    /// </summary>
+    sealed class M2FRun : IDisposable
+    {
+        static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        readonly List<Process> processes = new List<Process>();
+        readonly HttpListener faxSender = new HttpListener();
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "m2f-" + Guid.NewGuid().ToString("N"));
+        public readonly SmtpSink Smtp = new SmtpSink();
+        public readonly List<string> FaxSenderRequests = new List<string>();
+        public readonly int WebAdminPort = FreePort(), HttpPort = FreePort(), FaxSenderPort = FreePort();
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <param name="sendFaxes">The fax sender answers a kick by "sending" the waiting faxes: their XML goes to its success folder.</param>
+        public M2FRun(bool sendFaxes)
+        {
+            Directory.CreateDirectory(WebAdminData);
+            var config = XDocument.Load(Path.Combine(Repo, "stubs/WebAdmin/data/getHMailServerConfig.xml"));
+            foreach (var element in config.Root.Elements())
+                if (element.Value.StartsWith("/tmp/F2MAdmin")) element.Value = Root + element.Value.Substring("/tmp/F2MAdmin".Length);
+            config.Root.SetElementValue("HTTP_LISTENER_PORT", HttpPort);
+            config.Root.SetElementValue("SMTP_SERVER_PORT", Smtp.Port);
+            config.Root.SetElementValue("FAX_RECEIVER_HTTP_PORT", FaxSenderPort);
+            config.Save(Path.Combine(WebAdminData, "getHMailServerConfig.xml"));
+            File.Copy(Path.Combine(Repo, "stubs/WebAdmin/data/faxUsers.xml"), Path.Combine(WebAdminData, "faxUsers.xml"));
+
+            string bin = Path.Combine(Root, "bin");
+            CopyFolder(Path.Combine(Repo, "014_M2FHM/bin/Debug"), bin);
+            string exeConfig = Path.Combine(bin, "M2FHM.exe.config");
+            var app = XDocument.Load(exeConfig);
+            foreach (var add in app.Descendants("add"))
+            {
+                string key = (string)add.Attribute("key");
+                if (key == "web_admin_api_port") add.SetAttributeValue("value", WebAdminPort);
+                if (key == "hMailServer.DataDirectory") add.SetAttributeValue("value", Path.Combine(Root, "MailStore"));
+                if (key == "alarm_file_name") add.SetAttributeValue("value", Path.Combine(Root, "starting.txt"));
+            }
+            app.Save(exeConfig);
+            Directory.CreateDirectory(Inbox);
+
+            StartFaxSender(sendFaxes);
+            Start(Path.Combine(Repo, "stubs/WebAdmin/bin/Debug/WebAdmin.exe"), "--port " + WebAdminPort + " --data " + WebAdminData);
+            Start(Path.Combine(Repo, "stubs/NeeviaHotFolders/bin/Debug/NeeviaHotFolders.exe"), "--root " + Path.Combine(Root, "Neevia"));
+            WaitFor(() => File.Exists(Path.Combine(Root, "Neevia/configs/2.cfg")), 30);
+            Start(Path.Combine(bin, "M2FHM.exe"), "-c");
+            WaitFor(() => { try { return Get("getStatus").Contains("<STATE>"); } catch (WebException) { return false; } }, 90);
+        }
+
+        public string WebAdminData { get { return Path.Combine(Root, "webadmin"); } }
+        public string Inbox { get { return Path.Combine(Root, "MailStore/fax.local/fax"); } }
+        public string FaxSenderFolder { get { return Path.Combine(Root, "faxsender/send"); } }
+
+        /// <summary>The web admin's M2F call records, one request a line.</summary>
+        public string Cdr
+        {
+            get
+            {
+                string file = Path.Combine(WebAdminData, "m2fcdr.txt");
+                return File.Exists(file) ? File.ReadAllText(file) : "";
+            }
+        }
+
+        /// <summary>Puts an e-mail into the fax account, as the mail server does on delivery.</summary>
+        public void Deliver(string from, string to, string subject, string body, params string[] attachments)
+        {
+            var text = new StringBuilder();
+            text.Append("From: " + from + "\r\nTo: " + to + "\r\nSubject: " + subject + "\r\nMIME-Version: 1.0\r\n");
+            text.Append("Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain\r\n\r\n" + body + "\r\n");
+            foreach (var file in attachments)
+            {
+                text.Append("--b1\r\nContent-Type: application/octet-stream\r\nContent-Transfer-Encoding: base64\r\n");
+                text.Append("Content-Disposition: attachment; filename=\"" + Path.GetFileName(file) + "\"\r\n\r\n");
+                text.Append(Convert.ToBase64String(File.ReadAllBytes(file), Base64FormattingOptions.InsertLineBreaks) + "\r\n");
+            }
+            text.Append("--b1--\r\n");
+            string temp = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            File.WriteAllText(temp, text.ToString());
+            File.Move(temp, Path.Combine(Inbox, Guid.NewGuid().ToString("N") + ".eml"));
+        }
+
+        /// <summary>A small attachment file of the given name: text, or a PNG image for .png.</summary>
+        public string Attachment(string name)
+        {
+            string path = Path.Combine(Root, name);
+            if (name.EndsWith(".png"))
+                using (var bmp = new System.Drawing.Bitmap(120, 60))
+                {
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.Black);
+                    bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                }
+            else File.WriteAllText(path, "Order 4711\nItem A x 2\n");
+            return path;
+        }
+
+        void StartFaxSender(bool sendFaxes)
+        {
+            faxSender.Prefixes.Add("http://127.0.0.1:" + FaxSenderPort + "/");
+            faxSender.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = faxSender.GetContext();
+                        lock (FaxSenderRequests) FaxSenderRequests.Add(context.Request.Url.Query);
+                        if (sendFaxes)
+                        {
+                            string success = Path.Combine(Root, "faxsender/success");
+                            foreach (var xml in Directory.GetFiles(FaxSenderFolder, "*.xml"))
+                            {
+                                File.Delete(Path.ChangeExtension(xml, "tif"));
+                                File.Move(xml, Path.Combine(success, Path.GetFileName(xml)));
+                            }
+                        }
+                        byte[] body = Encoding.UTF8.GetBytes("<rsp stat=\"ok\"/>");
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (HttpListenerException) { }
+                catch (ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        void Start(string exe, string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            {
+                WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false,
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var process = Process.Start(info);
+            process.OutputDataReceived += (o, e) => { };
+            process.ErrorDataReceived += (o, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            processes.Add(process);
+        }
+
+        public string Get(string method)
+        {
+            using (var client = new WebClient()) return client.DownloadString("http://127.0.0.1:" + HttpPort + "/m2f/?method=" + method);
+        }
+
+        /// <summary>The e-mail the SMTP server received for the address, or null.</summary>
+        public string MailTo(string address)
+        {
+            lock (Smtp.Messages) return Smtp.Messages.FirstOrDefault(m => m.Contains("To: ") && m.Contains("<" + address + ">"));
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "timed out");
+                Thread.Sleep(250);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in processes)
+            {
+                try { process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
+            }
+            faxSender.Close();
+            Smtp.Dispose();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
