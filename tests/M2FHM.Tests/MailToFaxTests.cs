@@ -78,6 +78,7 @@ namespace M2FHM.Tests
                 string result = run.MailTo("alice@example.com");
                 Assert.Contains("successfully", result);
                 Assert.Contains("alice@example.com_035550001_1.tiff", result);
+                Assert.Contains("035550001</td><td>Sent</td>", result);
                 Assert.Contains("att_callednumber=035550001", run.Cdr);
                 M2FRun.WaitFor(() => Directory.GetFiles(run.Inbox).Length == 0, 60);
             }
