@@ -21,8 +21,8 @@ namespace M2FHM
         protected abstract void Init();
 
         /// <summary>
-        /// Reads the template; a missing file leaves it empty. The last value is kept for the
-        /// template's own use and fills no token.
+        /// Reads the template; a missing file leaves it empty. The company name, link and service
+        /// name fill their tokens; the last value (support mail or image path) has no token.
         /// </summary>
         protected void Load(string templatePath, string companyName, string companyHref, string serviceName, string extra)
         {
