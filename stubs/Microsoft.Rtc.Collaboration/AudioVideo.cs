@@ -417,8 +417,12 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
                 call1.StateChanged += LegStateChanged;
                 call2.StateChanged += LegStateChanged;
                 await call2.EstablishOutgoing(_outgoing.DestinationUri, _outgoing.CallEstablishOptions?.Headers).ConfigureAwait(false);
+                if (call1.State != CallState.Incoming && call1.State != CallState.Established)
+                    throw new OperationFailureException("Incoming leg is not established");
+                // Established once the outgoing leg answers: the incoming leg's answer (and what its
+                // far end does on it) then meets an established back-to-back call.
+                SetState(BackToBackCallState.Established);
                 if (call1.State == CallState.Incoming) call1.AcceptIncoming();
-                if (call1.State != CallState.Established) throw new OperationFailureException("Incoming leg is not established");
             }
             catch
             {
@@ -427,7 +431,6 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
                 SetState(BackToBackCallState.Terminated);
                 throw;
             }
-            SetState(BackToBackCallState.Established);
             return true;
         }
 

@@ -391,9 +391,11 @@ namespace Microsoft.Rtc.Collaboration
         {
             Call caller = Peer;
             if (State != CallState.Incoming || caller == null) throw new InvalidOperationException("Call cannot be accepted in state " + State);
-            SetState(CallState.Established, CallStateTransitionReason.ConnectedLocally);
+            // The caller is connected first: what the callee does on its Established event (a
+            // transfer, a hang-up) then meets an established call.
             caller.SetState(CallState.Established, CallStateTransitionReason.ConnectedRemotely);
             caller._answer?.TrySetResult(true);
+            SetState(CallState.Established, CallStateTransitionReason.ConnectedLocally);
             return new CallMessageData(new SipMessageData());
         }
 

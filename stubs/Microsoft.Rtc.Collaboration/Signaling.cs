@@ -189,8 +189,8 @@ namespace Microsoft.Rtc.Signaling
     }
 
     /// <summary>
-    /// The real-time endpoint under a local endpoint. A message sent to an address answers 200
-    /// when an endpoint of this process owns it or its host is the sender's connection target.
+    /// The real-time endpoint under a local endpoint. No SIP is sent: a message (e.g. an OPTIONS
+    /// keep-alive to a proxy) to a valid address is answered 200.
     /// </summary>
     public class RealTimeEndpoint
     {

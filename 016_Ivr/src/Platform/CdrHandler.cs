@@ -11,7 +11,7 @@ namespace Ivr.Platform
 {
     /// <summary>
     /// Builds a call detail record for each IVR session from its progress events and writes it to
-    /// the Mongo CDR store when the session ends. Agent presence records are written the same way:
+    /// the Mongo CDR store when a session that went through an ACD queue ends. Agent presence records are written the same way:
     /// when an agent's availability changes, the state it leaves is written with the time spent in it.
     /// </summary>
     class CdrHandler
@@ -99,6 +99,11 @@ namespace Ivr.Platform
                 }
 
                 cdr.CallEndTime = DateTime.Now;
+                // The CDR store keeps the calls of the ACD queues only.
+                if (!cdr.IsQueue)
+                {
+                    return;
+                }
                 var mongoDb = _app.MongoDb;
                 if (mongoDb == null || !mongoDb.AddCdr(cdr))
                 {
