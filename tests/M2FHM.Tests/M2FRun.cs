@@ -42,6 +42,12 @@ namespace M2FHM.Tests
         /// <param name="sendFaxes">The fax sender answers a kick by "sending" the waiting faxes: their XML goes to its success folder.</param>
         public M2FRun(bool sendFaxes)
         {
+            try { Run(sendFaxes); }
+            catch { Dispose(); throw; }
+        }
+
+        void Run(bool sendFaxes)
+        {
             Directory.CreateDirectory(WebAdminData);
             var config = XDocument.Load(Path.Combine(Repo, "stubs/WebAdmin/data/getHMailServerConfig.xml"));
             foreach (var element in config.Root.Elements())

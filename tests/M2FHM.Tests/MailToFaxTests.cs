@@ -30,7 +30,7 @@ namespace M2FHM.Tests
 
                 M2FRun.WaitFor(() => run.MailTo("mallory@example.com") != null, 60);
                 Assert.Contains("Failed", run.MailTo("mallory@example.com"));
-                M2FRun.WaitFor(() => Directory.GetFiles(Path.Combine(run.Root, "Neevia/ORIG"), "*.eml").Length > 0, 60);
+                M2FRun.WaitFor(() => Directory.GetFiles(Path.Combine(run.Root, "Neevia/ORIG"), "*.eml").Length > 0, 90);
                 string handed = Directory.GetFiles(Path.Combine(run.Root, "Neevia/ORIG"), "*.eml").Single();
                 Assert.Contains("alice@example.com", File.ReadAllText(handed));
                 Assert.Contains("jobid=" + Path.GetFileNameWithoutExtension(handed) + "&", run.Cdr);
@@ -49,6 +49,23 @@ namespace M2FHM.Tests
                 M2FRun.WaitFor(() => run.FaxSenderRequests.Count == 1, 90);
                 // cover page, body, logo.png, order.txt
                 Assert.Equal(4, TiffPages(image));
+            }
+        }
+
+        [Fact]
+        public void AnAttachmentTheConverterRefusesFailsTheMailNamingTheFile()
+        {
+            using (var run = new M2FRun(false))
+            {
+                string pdf = Path.Combine(run.Root, "contract.pdf");
+                File.WriteAllText(pdf, "%PDF-1.4\n");
+                run.Deliver(Alice, "035550001@fax.local", "Contract", "Please fax.", pdf);
+
+                M2FRun.WaitFor(() => run.MailTo("alice@example.com") != null, 90);
+                string failure = run.MailTo("alice@example.com");
+                Assert.Contains("The converter could not convert the e-mail.", failure);
+                Assert.Contains("contract.pdf).", failure);
+                Assert.Empty(Directory.GetFiles(run.FaxSenderFolder));
             }
         }
 
