@@ -25,9 +25,13 @@ namespace Ivr.Tests
             using (var process = Process.Start(info))
             {
                 var stderr = process.StandardError.ReadToEndAsync();
-                var stdout = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000), "Ivr.exe " + args + " did not stop");
-                return (process.ExitCode, stdout + stderr.Result);
+                var stdout = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                    Assert.True(false, "Ivr.exe " + args + " did not stop");
+                }
+                return (process.ExitCode, stdout.Result + stderr.Result);
             }
         }
 
