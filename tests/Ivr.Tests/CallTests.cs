@@ -11,10 +11,6 @@ namespace Ivr.Tests
     [Collection("ivr")]
     public class CallTests
     {
-        // These calls race in the UCMA stand-in now and then (about one suite run in five fails one of them);
-        // they stay skipped until the races are found (issue 13).
-        const string Unstable = "races in the UCMA stand-in: issue 13";
-
         readonly IvrApp ivr;
 
         public CallTests(IvrApp ivr)
@@ -28,7 +24,7 @@ namespace Ivr.Tests
 
         static object Node(string id, string action, object config) => new { Id = id, Name = id, Action = action, Config = config };
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void AMenuFollowsTheKeyPressedAnInvalidKeyAndATimeout()
         {
             var uri = ivr.CallsUri("menu");
@@ -90,7 +86,7 @@ namespace Ivr.Tests
             }
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void AMessageIsRecordedToAFileUntilTheTerminationKey()
         {
             var uri = ivr.CallsUri("record");
@@ -117,7 +113,7 @@ namespace Ivr.Tests
             }
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void HolidaysAndBusinessHoursChooseTheirBranchByDate()
         {
             var uri = ivr.CallsUri("calendar");
@@ -148,7 +144,7 @@ namespace Ivr.Tests
             }
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void TheStatusRoutesCountTheRunningCalls()
         {
             ivr.AddLyncIvr("counted", new[]
@@ -173,7 +169,7 @@ namespace Ivr.Tests
             }
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void ATestCallCallsTheIvrSendsItsKeysAndShowsTheResult()
         {
             var choices = new Dictionary<string, object> { ["3"] = new Dictionary<string, object> { ["NextId"] = Str("three") } };
@@ -191,8 +187,13 @@ namespace Ivr.Tests
 
             var sessionId = (string)ivr.Ok("POST", "testCall/establish", new { IvrSipUri = "sip:tested@lync.test", DtmfString = "3" })["SessionId"];
             Assert.False(string.IsNullOrEmpty(sessionId));
+            // The result is read while the call still adds to it: a read that meets it changing fails and is repeated.
             Newtonsoft.Json.Linq.JToken result = null;
-            Caller.WaitFor(() => (bool)(result = ivr.Ok("GET", "testCall/" + sessionId)["Result"])["IsFinal"], "final test call result");
+            Caller.WaitFor(() =>
+            {
+                var reply = ivr.Call("GET", "testCall/" + sessionId);
+                return reply.Status == 200 && (bool)(result = reply.Body["Result"])["IsFinal"];
+            }, "final test call result");
             var events = result["Data"].ToString();
             Assert.Contains("\"3\"", events);
             Assert.Contains("three", events);
@@ -218,7 +219,7 @@ namespace Ivr.Tests
             return agent;
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void ACallIsTransferredBlindOrCalledOutSentKeysAndConnected()
         {
             var blindUri = ivr.CallsUri("blind");
@@ -275,7 +276,7 @@ namespace Ivr.Tests
             return uri;
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void AQueuedCallIsOfferedToAFreeAgent()
         {
             var uri = QueueIvr("support", "sip:gina@agents.test");
@@ -295,7 +296,7 @@ namespace Ivr.Tests
             }
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void TheCdrOfAQueuedCallIsWrittenToMongo()
         {
             var uri = QueueIvr("billing", "sip:ivan@agents.test");
@@ -330,10 +331,18 @@ namespace Ivr.Tests
             Assert.Equal("sip:judy@far.test", record.CallerUri);
             Assert.Equal("sip:ivan@agents.test", record.AcdAgent);
             Assert.True(record.IsQueue);
-            Assert.True(record.CallEndTime >= record.AgentAnswerTime && record.AgentAnswerTime >= record.Add2QueueTime);
+            Assert.True(record.CallEndTime >= record.AgentAnswerTime && record.AgentAnswerTime >= record.Add2QueueTime,
+                record.Add2QueueTime.ToString("o") + " " + record.AgentAnswerTime.ToString("o") + " " + record.CallEndTime.ToString("o"));
+
+            // 012's reports service reads the same store.
+            using (var reports = new IvrReportsService.Tests.ReportsService("00:05", ivr.Mongo))
+            {
+                var reported = Newtonsoft.Json.Linq.JArray.Parse(reports.PostRange("api/reports/cdr", DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1)));
+                Assert.Contains(reported, c => (string)c["QueueName"] == "billing" && (string)c["AcdAgent"] == "sip:ivan@agents.test");
+            }
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void AScriptRunsWithItsHostObjectsAndModulesAndItsErrorsAreListed()
         {
             var scripts = System.IO.Path.Combine(Environment.CurrentDirectory, "Scripts");
@@ -374,7 +383,7 @@ namespace Ivr.Tests
                 new Microsoft.Rtc.Collaboration.Presence.PresenceState(availability) }, null, null));
         }
 
-        [Fact(Skip = Unstable)]
+        [Fact]
         public void AQueueOffersItsCallsToAgentsByPresenceInParallelAndOverflowsToAnotherQueue()
         {
             var uri = ivr.CallsUri("sales");

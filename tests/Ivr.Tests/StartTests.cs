@@ -10,7 +10,11 @@ namespace Ivr.Tests
     /// <summary>The program's switches, run as a user runs them: mono Ivr.exe ...</summary>
     public class ProgramTests
     {
-        static (int ExitCode, string Output) Run(string args)
+        /// <summary>
+        /// Mono's Environment.Exit now and then deadlocks with its timer thread (about one run in a hundred
+        /// under load, the thread dump shows the main thread in Exit): a run that hangs is tried once more.
+        /// </summary>
+        static (int ExitCode, string Output) Run(string args, bool retryIfHung = true)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ivr.exe");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
@@ -29,7 +33,8 @@ namespace Ivr.Tests
                 if (!process.WaitForExit(60000))
                 {
                     process.Kill();
-                    Assert.True(false, "Ivr.exe " + args + " did not stop");
+                    Assert.True(retryIfHung, "Ivr.exe " + args + " did not stop");
+                    return Run(args, false);
                 }
                 return (process.ExitCode, stdout.Result + stderr.Result);
             }

@@ -19,7 +19,8 @@ namespace IvrReportsService.Tests
     /// </summary>
     public sealed class ReportsService : IDisposable
     {
-        private readonly MongoWireServer _mongo = new MongoWireServer();
+        private readonly MongoWireServer _mongo;
+        private readonly bool _ownsMongo;
         private readonly Process _process;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "IvrReports" + Guid.NewGuid().ToString("N"));
         public readonly HttpClient Http = new HttpClient();
@@ -29,9 +30,15 @@ namespace IvrReportsService.Tests
         {
         }
 
-        internal ReportsService(string scheduleTaskTime)
+        /// <param name="mongo">A running Mongo replacement that other programs write to; one of its own by default.</param>
+        internal ReportsService(string scheduleTaskTime, MongoWireServer mongo = null)
         {
-            _mongo.Start();
+            _ownsMongo = mongo == null;
+            _mongo = mongo ?? new MongoWireServer();
+            if (_ownsMongo)
+            {
+                _mongo.Start();
+            }
             var mongoConfig = new MongoDBConfig { connectionString = "mongodb://127.0.0.1:" + _mongo.Port, databaseName = "ivr" };
             Db = new MongoDbService(mongoConfig);
             Db.Start();
@@ -116,7 +123,10 @@ namespace IvrReportsService.Tests
             }
             _process.WaitForExit();
             Db.Stop();
-            _mongo.Stop();
+            if (_ownsMongo)
+            {
+                _mongo.Stop();
+            }
             Http.Dispose();
             Directory.Delete(Folder, true);
         }

@@ -132,10 +132,16 @@ namespace Ivr.Platform
                         cdr.TerminationReason = (CallStateTransitionReason)value;
                     break;
                 case ProgressEventType.AcdAddToQueue:
+                case ProgressEventType.AcdRemoveFromQueue:
                     cdr.IsQueue = true;
-                    cdr.Add2QueueTime = DateTime.Now;
-                    if (data.TryGetValue(ProgressDataType.QueueName, out value))
-                        cdr.QueueName = value as string;
+                    data.TryGetValue(ProgressDataType.QueueName, out value);
+                    // A free agent can take the call before its AcdAddToQueue is raised: the removal's
+                    // QueueTime then tells when it was queued.
+                    if (args.EventType == ProgressEventType.AcdRemoveFromQueue && data.TryGetValue(ProgressDataType.QueueTime, out object queueTime) && queueTime is TimeSpan)
+                        cdr.Add2QueueTime = DateTime.Now - (TimeSpan)queueTime;
+                    else if (args.EventType == ProgressEventType.AcdAddToQueue && (cdr.QueueName != value as string || cdr.Add2QueueTime == default(DateTime)))
+                        cdr.Add2QueueTime = DateTime.Now;
+                    cdr.QueueName = value as string;
                     break;
                 case ProgressEventType.AcdTryCallAgents:
                     if (cdr.AgentRingTime == default(DateTime))
