@@ -93,7 +93,7 @@ namespace M2FHM.Tests
 
                 M2FRun.WaitFor(() => run.MailTo("alice@example.com") != null, 120);
                 string result = run.MailTo("alice@example.com");
-                Assert.Contains("successfully", result);
+                Assert.True(result.Contains("successfully"), result);
                 Assert.Contains("alice@example.com_035550001_1.tiff", result);
                 Assert.Contains("035550001</td><td>Sent</td>", result);
                 Assert.Contains("att_callednumber=035550001", run.Cdr);
