@@ -1,6 +1,6 @@
 // Part of the UCMA stand-in (Microsoft.Rtc.Collaboration.AudioVideo): audio/video calls, their media flow
-// and back-to-back calls. A flow becomes active when its call is established and ends with it; tones sent
-// on a flow arrive at the connected call's flow (through a back-to-back call as well).
+// and back-to-back calls. A flow becomes active once both ends of its call are established and ends with it;
+// tones sent on a flow arrive at the connected call's flow (through a back-to-back call as well).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -167,12 +167,18 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
                 var flow = new AudioVideoFlow(this);
                 Flow = flow;
                 AudioVideoFlowConfigurationRequested?.Invoke(this, new AudioVideoFlowConfigurationRequestedEventArgs(flow));
-                Task.Run(() => flow.SetState(MediaFlowState.Active));
             }
             else if (state == CallState.Terminated)
             {
                 Flow?.SetState(MediaFlowState.Terminated);
             }
+        }
+
+        /// <summary>The flow becomes active once both ends have one: a tone sent then reaches the far end's flow.</summary>
+        internal override void OnConnected()
+        {
+            AudioVideoFlow flow = Flow;
+            if (flow != null) Task.Run(() => flow.SetState(MediaFlowState.Active));
         }
 
         internal override Call CreateIncomingPeer(Conversation conversation)

@@ -396,8 +396,13 @@ namespace Microsoft.Rtc.Collaboration
             caller.SetState(CallState.Established, CallStateTransitionReason.ConnectedRemotely);
             caller._answer?.TrySetResult(true);
             SetState(CallState.Established, CallStateTransitionReason.ConnectedLocally);
+            caller.OnConnected();
+            OnConnected();
             return new CallMessageData(new SipMessageData());
         }
+
+        /// <summary>Both ends are established: media may start.</summary>
+        internal virtual void OnConnected() { }
 
         public void Decline()
         {
