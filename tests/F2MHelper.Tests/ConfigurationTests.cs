@@ -33,7 +33,7 @@ namespace F2MHelper.Tests
         [Fact]
         public void SettingsComeFromWebAdminThenAppSettingsThenDefaults()
         {
-            int port = Loopback.FreePort();
+            int port = ProgramRun.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/webadmin/");
             listener.Start();

@@ -28,7 +28,7 @@ namespace F2MHelper.Tests
             var folders = new FoldersBase();
             folders.Init(root, Path.Combine(root, "logs"));
             FoldersBase.Global = folders;
-            int port = Loopback.FreePort();
+            int port = ProgramRun.FreePort();
             SMTPBase.Global = new TestSmtp(port);
             string attachment = Path.Combine(root, "fax42.pdf");
             File.WriteAllText(attachment, "%PDF-1.4 fax");

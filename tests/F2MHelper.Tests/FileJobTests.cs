@@ -58,7 +58,7 @@ namespace F2MHelper.Tests
             alarm.WriteAlarm();
             Assert.False(File.Exists(file));
 
-            string url = "http://127.0.0.1:" + Loopback.FreePort() + "/api/alarms/";
+            string url = "http://127.0.0.1:" + ProgramRun.FreePort() + "/api/alarms/";
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();

@@ -19,7 +19,7 @@ namespace F2MHelper.Tests
             var config = new LoggingConfiguration();
             config.AddRule(LogLevel.Info, LogLevel.Fatal, new MemoryTarget { Name = "file" });
             LogManager.Configuration = config;
-            int port = Loopback.FreePort();
+            int port = ProgramRun.FreePort();
             var http = new TestHttpServer(port);
             http.Start();
             string url = "http://127.0.0.1:" + port + "/test/?method=";

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -11,18 +10,9 @@ using Xunit;
 
 namespace F2MHelper.Tests
 {
-    /// <summary>Free loopback ports and a minimal SMTP receiver for the tests.</summary>
+    /// <summary>Temp folders and HTTP reads for the tests.</summary>
     static class Loopback
     {
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "f2mtest-" + Guid.NewGuid().ToString("N"));

@@ -40,7 +40,7 @@ namespace F2MHelper.Tests
         [Fact]
         public void StartRunsTheStepsInOrderAndStartsTheHttpServer()
         {
-            int port = Loopback.FreePort();
+            int port = ProgramRun.FreePort();
             var http = new TestHttpServer(port);
             var service = new ChainService(http);
             try

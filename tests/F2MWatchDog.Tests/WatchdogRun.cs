@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using F2MHelper.Tests;
 using Xunit;
@@ -20,27 +17,14 @@ namespace F2MWatchDog.Tests
     /// child processes on free loopback ports, with the folders under a temp root, and an SMTP
     /// receiver in the test.
     /// </summary>
-    sealed class WatchdogRun : IDisposable
+    sealed class WatchdogRun : ProgramRun
     {
-        static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        readonly List<Process> processes = new List<Process>();
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "f2mw-" + Guid.NewGuid().ToString("N"));
-        public readonly SmtpSink Smtp = new SmtpSink();
         public readonly int WebAdminPort = FreePort(), HttpPort = FreePort();
         public string Api { get { return "http://127.0.0.1:" + HttpPort + "/watchdog/?method="; } }
         public string WebAdminData { get { return Path.Combine(Root, "webadmin"); } }
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>The shipped settings with this run's ports and folders, plus overrides.</summary>
-        public WatchdogRun(IDictionary<string, string> settings = null)
+        public WatchdogRun(IDictionary<string, string> settings = null) : base("f2mw-")
         {
             Directory.CreateDirectory(WebAdminData);
             var config = XDocument.Load(Path.Combine(Repo, "stubs/WebAdmin/data/getWatchServiceConfig.xml"));
@@ -79,45 +63,9 @@ namespace F2MWatchDog.Tests
         public int FaxReceiverPort { get; }
         public string RunFolder { get { return Path.Combine(Root, "run"); } }
 
-        void Start(string exe, string args)
-        {
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
-            {
-                WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false,
-                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var process = Process.Start(info);
-            process.OutputDataReceived += (o, e) => { };
-            process.ErrorDataReceived += (o, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            processes.Add(process);
-        }
-
         public string Get(string method)
         {
             using (var client = new WebClient()) return client.DownloadString(Api + method);
-        }
-
-        public static void WaitFor(Func<bool> condition, int seconds)
-        {
-            var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.Now < until, "timed out");
-                Thread.Sleep(250);
-            }
-        }
-
-        public void Dispose()
-        {
-            foreach (var process in processes)
-            {
-                try { process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
-            }
-            Smtp.Dispose();
-            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -20,27 +18,14 @@ namespace M2FHM.Tests
     /// `mono M2FHM.exe -c` as child processes on free loopback ports, the folders and the mail store
     /// under a temp root; the SMTP server and the fax sender's HTTP are the test's own.
     /// </summary>
-    sealed class M2FRun : IDisposable
+    sealed class M2FRun : ProgramRun
     {
-        static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        readonly List<Process> processes = new List<Process>();
         readonly HttpListener faxSender = new HttpListener();
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "m2f-" + Guid.NewGuid().ToString("N"));
-        public readonly SmtpSink Smtp = new SmtpSink();
         public readonly List<string> FaxSenderRequests = new List<string>();
         public readonly int WebAdminPort = FreePort(), HttpPort = FreePort(), FaxSenderPort = FreePort();
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <param name="sendFaxes">The fax sender answers a kick by "sending" the waiting faxes: their XML goes to its success folder.</param>
-        public M2FRun(bool sendFaxes)
+        public M2FRun(bool sendFaxes) : base("m2f-")
         {
             try { Run(sendFaxes); }
             catch { Dispose(); throw; }
@@ -164,22 +149,6 @@ namespace M2FHM.Tests
             foreach (var dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
-        void Start(string exe, string args)
-        {
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
-            {
-                WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false,
-                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var process = Process.Start(info);
-            process.OutputDataReceived += (o, e) => { };
-            process.ErrorDataReceived += (o, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            processes.Add(process);
-        }
-
         public string Get(string method)
         {
             using (var client = new WebClient()) return client.DownloadString("http://127.0.0.1:" + HttpPort + "/m2f/?method=" + method);
@@ -191,25 +160,10 @@ namespace M2FHM.Tests
             lock (Smtp.Messages) return Smtp.Messages.FirstOrDefault(m => m.Contains("To: ") && m.Contains("<" + address + ">"));
         }
 
-        public static void WaitFor(Func<bool> condition, int seconds)
+        public override void Dispose()
         {
-            var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.Now < until, "timed out");
-                Thread.Sleep(250);
-            }
-        }
-
-        public void Dispose()
-        {
-            foreach (var process in processes)
-            {
-                try { process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
-            }
+            base.Dispose();
             faxSender.Close();
-            Smtp.Dispose();
-            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 }
