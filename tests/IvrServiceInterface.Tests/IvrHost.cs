@@ -15,9 +15,8 @@ namespace IvrServiceInterface.Tests
     /// Starts the DB context, the backup handler and the REST host with the calls and in the order
     /// 016's Application.Start uses, in a fresh working folder, on a free loopback port.
     /// </summary>
-    public class IvrHost : IDisposable
+    public class IvrHost : RestClient, IDisposable
     {
-        public readonly string BaseUrl;
         public readonly Context DbContext;
         public readonly RestServices RestServices;
         readonly BackupHandler backupHandler;
@@ -54,33 +53,6 @@ namespace IvrServiceInterface.Tests
             RestServices.Start();
         }
 
-        /// <summary>Sends one request (JSON body when given) and returns the status and the parsed reply.</summary>
-        public (int Status, JToken Body, string Text) Call(string method, string path, object body = null, string contentType = "application/json")
-        {
-            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/'));
-            request.Method = method;
-            if (body == null && method != "GET" && method != "DELETE")
-                request.ContentLength = 0;
-            if (body != null)
-            {
-                var bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body as string ?? JToken.FromObject(body).ToString());
-                request.ContentType = contentType;
-                using (var stream = request.GetRequestStream())
-                    stream.Write(bytes, 0, bytes.Length);
-            }
-            HttpWebResponse response;
-            try { response = (HttpWebResponse)request.GetResponse(); }
-            catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                var text = reader.ReadToEnd();
-                JToken json = null;
-                try { json = text.Length > 0 ? JToken.Parse(text) : null; } catch (Exception) { }
-                return ((int)response.StatusCode, json, text);
-            }
-        }
-
         /// <summary>A multipart/form-data body with the given fields and one file.</summary>
         public static (byte[] Body, string ContentType) Multipart(string fileName, byte[] file, params (string Name, string Value)[] fields)
         {
@@ -93,14 +65,6 @@ namespace IvrServiceInterface.Tests
             ms.Write(file, 0, file.Length);
             Write("\r\n--" + boundary + "--\r\n");
             return (ms.ToArray(), "multipart/form-data; boundary=" + boundary);
-        }
-
-        /// <summary>Call that must succeed (2xx); returns the parsed reply.</summary>
-        public JToken Ok(string method, string path, object body = null, string contentType = "application/json")
-        {
-            var reply = Call(method, path, body, contentType);
-            Assert.True(reply.Status >= 200 && reply.Status < 300, method + " " + path + ": " + reply.Status + " " + reply.Text);
-            return reply.Body;
         }
 
         public void Dispose()
