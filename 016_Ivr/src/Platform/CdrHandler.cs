@@ -132,16 +132,20 @@ namespace Ivr.Platform
                         cdr.TerminationReason = (CallStateTransitionReason)value;
                     break;
                 case ProgressEventType.AcdAddToQueue:
+                    cdr.IsQueue = true;
+                    data.TryGetValue(ProgressDataType.QueueName, out value);
+                    // A free agent can take the call before its AcdAddToQueue is raised: the removal
+                    // then came first and set the time.
+                    if (cdr.QueueName != value as string || cdr.Add2QueueTime == default(DateTime))
+                        cdr.Add2QueueTime = DateTime.Now;
+                    cdr.QueueName = value as string;
+                    break;
                 case ProgressEventType.AcdRemoveFromQueue:
                     cdr.IsQueue = true;
                     data.TryGetValue(ProgressDataType.QueueName, out value);
-                    // A free agent can take the call before its AcdAddToQueue is raised: the removal's
-                    // QueueTime then tells when it was queued.
-                    if (args.EventType == ProgressEventType.AcdRemoveFromQueue && data.TryGetValue(ProgressDataType.QueueTime, out object queueTime) && queueTime is TimeSpan)
-                        cdr.Add2QueueTime = DateTime.Now - (TimeSpan)queueTime;
-                    else if (args.EventType == ProgressEventType.AcdAddToQueue && (cdr.QueueName != value as string || cdr.Add2QueueTime == default(DateTime)))
-                        cdr.Add2QueueTime = DateTime.Now;
                     cdr.QueueName = value as string;
+                    if (data.TryGetValue(ProgressDataType.QueueTime, out value) && value is TimeSpan)
+                        cdr.Add2QueueTime = DateTime.Now - (TimeSpan)value;
                     break;
                 case ProgressEventType.AcdTryCallAgents:
                     if (cdr.AgentRingTime == default(DateTime))
