@@ -4,6 +4,7 @@
 //  1. IN: an e-mail (.eml) becomes the folder OUT_TEMP\NAME.files holding body.txt and its attachments;
 //     another document (the cover page) becomes OUT_TEMP\NAME.tif.
 //  2. IN_TEMP: each file of a folder becomes a TIFF in OUT\FOLDER, a single file a TIFF in OUT.
+// Each result is written in a work folder and moved out whole, so no half-written file is seen.
 // Pages are made by the docConverter stand-in (images, plain text); HTML is converted as its text.
 // A document it can't convert goes to ERROR (inside a folder named as its source folder).
 using System;
@@ -121,9 +122,10 @@ namespace NeeviaHotFolders
             Directory.Move(work, Path.Combine(OutTemp, name));
         }
 
-        /// <summary>Converts one document into the folder as NAME.tif, or moves it to the error folder.</summary>
+        /// <summary>Converts one document in the work folder and moves the finished NAME.tif into the folder, or moves it to the error folder.</summary>
         void ConvertOne(string file, string outFolder, string errorFolder)
         {
+            string tif = Path.GetFileNameWithoutExtension(file) + ".tif";
             string source = file;
             string ext = Path.GetExtension(file).ToLowerInvariant();
             if (ext == ".htm" || ext == ".html")
@@ -132,9 +134,14 @@ namespace NeeviaHotFolders
                 File.WriteAllText(source, HtmlText(File.ReadAllText(file)));
             }
             int result;
-            try { result = converter.convertFile(source, outFolder, 60); }
+            try { result = converter.convertFile(source, Work, 60); }
             catch (Exception ex) { result = 1; Console.WriteLine("Failed: {0}: {1}", file, ex.Message); }
             if (source != file) File.Delete(source);
+            if (result == 0)
+            {
+                File.Delete(Path.Combine(outFolder, tif));
+                File.Move(Path.Combine(Work, tif), Path.Combine(outFolder, tif));
+            }
             if (result != 0)
             {
                 Directory.CreateDirectory(errorFolder);
