@@ -404,7 +404,7 @@ namespace IvrReportsService.ServerLogic
                 // the disconnect and transfer ratios below.
                 if ((abandonedNum++ % debugRequest.AbandonedCallRatio) != 0)
                 {
-                    cdr.AcdAgent = $"{debugRequest.AgentName}{rand.Next(1, debugRequest.NumOfAgents)}";
+                    cdr.AcdAgent = $"{debugRequest.AgentName}{rand.Next(1, debugRequest.NumOfAgents + 1)}";
                     cdr.AgentRingTime = cdr.Add2QueueTime.AddSeconds(rand.Next(0, debugRequest.MaxQueueWaitTime));
                     if ((disconnectNum++ % debugRequest.DisconnectDuringRingRatio) != 0)
                     {
@@ -424,7 +424,7 @@ namespace IvrReportsService.ServerLogic
                     cdr.CallEndTime = cdr.Add2QueueTime.AddSeconds(rand.Next(0, debugRequest.MaxAbandonedTime));
                     cdr.TerminationReason = CallStateTransitionReason.CalleeDisconnected;
                 }
-                cdr.QueueName = $"{debugRequest.QueueName}{rand.Next(1, debugRequest.NumOfQueues)}";
+                cdr.QueueName = $"{debugRequest.QueueName}{rand.Next(1, debugRequest.NumOfQueues + 1)}";
                 long caller = rand.Next(0, 1000000);
                 int area = rand.Next(1, 10);
                 // The area is 1 to 9, followed by the caller number zero-padded to six digits. For
