@@ -81,6 +81,9 @@ namespace IvrLogMonitor.Tests
             config.AddRule(LogLevel.Trace, LogLevel.Fatal, memory);
             LogManager.Configuration = config;
 
+            // A line in the console layout that 016 ships, which 003 asks for ("CopyFromTarget:console").
+            var ivrLayout = new XmlLoggingConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ivr.NLog.config")).FindTargetByName<ConsoleTarget>("console").Layout;
+            string ivrLine = ivrLayout.Render(LogEventInfo.Create(LogLevel.Info, "Ivr.CdrHandler", "cdr written"));
             int udpPort = FreeUdpPort();
             // No log server listens here: registration fails and is only logged.
             var logger = new Logger("http://127.0.0.1:" + FreeTcpPort() + "/", udpPort);
@@ -92,20 +95,21 @@ namespace IvrLogMonitor.Tests
                     Thread.Sleep(50);
                 using (var sender = new UdpClient())
                 {
-                    foreach (var line in new[] { "0012 Warn disk low", "0013 Error link down", "no level here" })
+                    foreach (var line in new[] { "0012 Warn disk low", "0013 Error link down", "no level here", ivrLine })
                     {
                         byte[] bytes = Encoding.ASCII.GetBytes(line);
                         sender.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, udpPort));
                     }
                 }
                 var deadline = DateTime.UtcNow.AddSeconds(10);
-                while (memory.Logs.Count(l => l.Contains("disk low") || l.Contains("link down") || l.Contains("no level here")) < 3
+                while (memory.Logs.Count(l => l.Contains("disk low") || l.Contains("link down") || l.Contains("no level here") || l.Contains("cdr written")) < 4
                        && DateTime.UtcNow < deadline)
                     Thread.Sleep(50);
 
                 Assert.Contains("Warn|0012 Warn disk low", memory.Logs);
                 Assert.Contains("Error|0013 Error link down", memory.Logs);
                 Assert.Contains("Error|Unknown level no level here", memory.Logs);
+                Assert.Contains("Info|" + ivrLine, memory.Logs);
             }
             finally
             {
