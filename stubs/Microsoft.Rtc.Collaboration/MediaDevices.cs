@@ -238,6 +238,7 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
 
         internal override void Open()
         {
+            if (_stream != null) return;
             _stream = new FileStream(FileName, FileMode.Create, FileAccess.Write, FileShare.Read);
             _stream.Write(s_asfHeader, 0, s_asfHeader.Length);
             _stream.Flush();
@@ -299,6 +300,7 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
         private void FlowStateChanged(object sender, MediaFlowStateChangedEventArgs e)
         {
             if (e.State == MediaFlowState.Terminated) Stop();
+            else if (e.State == MediaFlowState.Active) Record();
         }
 
         public void SetSink(MediaSink sink)
@@ -312,12 +314,18 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
             _sink = null;
         }
 
+        /// <summary>Starts at once; the sink is written from when the attached flow is active.</summary>
         public void Start()
         {
             if (_sink == null) throw new InvalidOperationException("No sink set");
-            if (AudioVideoFlow == null || AudioVideoFlow.State != MediaFlowState.Active) throw new InvalidOperationException("No active flow attached");
-            _sink.Open();
+            if (State == RecorderState.Started) throw new InvalidOperationException("Recorder is already started");
             SetState(RecorderState.Started);
+            Record();
+        }
+
+        private void Record()
+        {
+            lock (_sync) if (_state == RecorderState.Started && AudioVideoFlow?.State == MediaFlowState.Active) _sink?.Open();
         }
 
         public void Stop()

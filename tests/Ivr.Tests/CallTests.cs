@@ -197,6 +197,9 @@ namespace Ivr.Tests
             var events = result["Data"].ToString();
             Assert.Contains("\"3\"", events);
             Assert.Contains("three", events);
+            // The call is recorded to a file under the recordings folder.
+            var recordings = System.IO.Directory.GetFiles(System.IO.Path.Combine(Environment.CurrentDirectory, "TestCallRecordings"), "*.wma", System.IO.SearchOption.AllDirectories);
+            Assert.Contains((string)Assert.Single(result["RecordedAudioFiles"]), recordings);
         }
 
         /// <summary>An agent on the far side: answers each call and notes the keys it hears.</summary>

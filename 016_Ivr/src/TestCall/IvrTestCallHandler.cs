@@ -418,7 +418,7 @@ namespace Ivr.TestCall
             try
             {
                 string safeFileName = _sessionId.Replace(':', '.');
-                string dirPath = RecordingRootDir + "\\" + safeFileName;
+                string dirPath = Path.Combine(RecordingRootDir, safeFileName);
                 if (!Directory.Exists(dirPath))
                 {
                     Directory.CreateDirectory(dirPath);
@@ -426,7 +426,7 @@ namespace Ivr.TestCall
                 string fileName = null;
                 lock (_syncRoot)
                 {
-                    fileName = dirPath + "\\" + _fileNameIndex + ".wma";
+                    fileName = Path.Combine(dirPath, _fileNameIndex + ".wma");
                     _fileNameIndex++;
                 }
 
