@@ -74,7 +74,7 @@ namespace Ivr.Tests
             var (exitCode, output) = Run("-c");
             Assert.NotEqual(0, exitCode);
             Assert.Contains("No licence key found", output);
-            Assert.Contains("FATAL Application License error", output);
+            Assert.Contains("Fatal Application License error", output);
             Assert.DoesNotContain("Started REST Services", output);
         }
     }
