@@ -617,7 +617,8 @@ namespace Ivr
         {
             AppHost appHost = sender as AppHost;
 
-            // Registers every status service of this assembly, AgentsStatusService included
+            // This is a bit awkward, but it works
+            appHost.RegisterService(typeof(AgentsStatusService));
             RestStatusApiHelper.RegisterAndVerify(appHost);
 
             log.Info("AppHostRegisterRoutes");

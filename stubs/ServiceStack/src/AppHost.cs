@@ -176,13 +176,16 @@ namespace ServiceStack.WebHost.Endpoints.Support
             Container.Register(instance);
         }
 
-        /// <summary>Adds the routes of every request DTO that the service's methods take.</summary>
+        /// <summary>Adds the routes of every request DTO that the service's methods take, once per service.</summary>
         public void RegisterService(Type serviceType, params string[] atRestPaths)
         {
             var requestTypes = serviceType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .Where(m => m.DeclaringType != typeof(Service) && m.GetParameters().Length == 1)
                 .Select(m => m.GetParameters()[0].ParameterType).Distinct();
             lock (routes)
+            {
+                if (routes.Any(r => r.ServiceType == serviceType))
+                    return;
                 foreach (var requestType in requestTypes)
                     foreach (RouteAttribute route in requestType.GetCustomAttributes(typeof(RouteAttribute), true))
                         routes.Add(new RestRoute
@@ -192,6 +195,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
                             RequestType = requestType,
                             ServiceType = serviceType,
                         });
+            }
         }
 
         public void Init()
