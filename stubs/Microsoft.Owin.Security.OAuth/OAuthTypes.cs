@@ -69,8 +69,6 @@ namespace Microsoft.Owin.Security.Infrastructure
         public AuthenticationTicket Ticket { get; }
         public string Token { get; private set; }
 
-        public string SerializeTicket() => TicketStore.Protect(Ticket);
-
         public void SetToken(string tokenValue) => Token = tokenValue;
     }
 
@@ -85,8 +83,6 @@ namespace Microsoft.Owin.Security.Infrastructure
         public IOwinContext OwinContext { get; }
         public string Token { get; }
         public AuthenticationTicket Ticket { get; private set; }
-
-        public void DeserializeTicket(string protectedData) => Ticket = TicketStore.Unprotect(protectedData);
 
         public void SetTicket(AuthenticationTicket ticket) => Ticket = ticket;
     }

@@ -18,14 +18,6 @@ namespace Microsoft.Owin
 
         public bool HasValue => !string.IsNullOrEmpty(Value);
 
-        public bool StartsWithSegments(PathString other)
-        {
-            string value = Value ?? "";
-            string start = other.Value ?? "";
-            return value.StartsWith(start, StringComparison.OrdinalIgnoreCase)
-                && (value.Length == start.Length || value[start.Length] == '/');
-        }
-
         public bool Equals(PathString other) => string.Equals(Value ?? "", other.Value ?? "", StringComparison.OrdinalIgnoreCase);
 
         public override bool Equals(object obj) => obj is PathString other && Equals(other);

@@ -209,7 +209,6 @@ namespace Microsoft.Rtc.Collaboration
         public SipMessageData RequestData { get; }
         public ConversationParticipant RemoteParticipant { get; }
         public Call CallToBeReplaced { get; }
-        public bool IsNewConversation => true;
         public bool RingBackDisabled { get; set; }
     }
 

@@ -46,9 +46,6 @@ namespace Microsoft.Rtc.Collaboration.Presence
         public PresenceAvailability Availability { get; }
 
         public static PresenceState EndpointOnline => new PresenceState(PresenceAvailability.Online);
-        public static PresenceState UserAvailable => new PresenceState(PresenceAvailability.Online);
-        public static PresenceState UserBusy => new PresenceState(PresenceAvailability.Busy);
-        public static PresenceState UserAway => new PresenceState(PresenceAvailability.Away);
     }
 
     public class ContactCard : PresenceCategory

@@ -66,8 +66,6 @@ namespace Microsoft.Rtc.Signaling
         public ICollection<SignalingHeader> SignalingHeaders { get; }
         public string UserAgent => SignalingHeaders.FirstOrDefault(h => h.Name.Equals("User-Agent", StringComparison.OrdinalIgnoreCase))?.Value;
         public ContentType ContentType { get; set; }
-        public byte[] GetMessageBody() => new byte[0];
-        public string GetMessageBodyString() => string.Empty;
     }
 
     public class SipResponseData : SipMessageData
@@ -196,8 +194,6 @@ namespace Microsoft.Rtc.Signaling
     {
         public event EventHandler<MessageReceivedEventArgs> MessageReceived;
 
-        internal void RaiseMessageReceived(MessageReceivedEventArgs e) => MessageReceived?.Invoke(this, e);
-
         public IAsyncResult BeginSendMessage(MessageType messageType, RealTimeAddress target, SendMessageOptions options, AsyncCallback userCallback, object state)
         {
             return AsyncOperation.Begin(() => Send(target), userCallback, state);
@@ -239,8 +235,6 @@ namespace Microsoft.Rtc.Signaling
         public int ServerPort { get; }
 
         public event EventHandler<RegistrationStateChangedEventArgs> RegistrationStateChanged;
-
-        internal void RaiseRegistrationStateChanged(RegistrationStateChangedEventArgs e) => RegistrationStateChanged?.Invoke(this, e);
     }
 
     public enum RegistrationState

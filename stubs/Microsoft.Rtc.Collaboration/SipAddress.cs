@@ -234,7 +234,6 @@ namespace Microsoft.Rtc.Signaling
         public string Host { get; }
         public int Port { get; }
         public SipTransportType Transport { get; set; }
-        public string AddressFamilyPreference { get; set; }
     }
 
     public enum SipTransportType

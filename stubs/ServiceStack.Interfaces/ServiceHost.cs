@@ -20,7 +20,6 @@ namespace ServiceStack.ServiceHost
         public string Path { get; set; }
         public string Verbs { get; set; }
         public string Summary { get; set; }
-        public string Notes { get; set; }
     }
 
     public interface IReturn { }

@@ -294,7 +294,6 @@ namespace Microsoft.Speech.Recognition
 
     public class SpeechDetectedEventArgs : EventArgs
     {
-        public TimeSpan AudioPosition { get; internal set; }
     }
 
     public enum RecognizeMode
@@ -398,11 +397,6 @@ namespace Microsoft.Speech.Recognition
             Input = audioSource;
         }
 
-        public void SetInputToNull()
-        {
-            Input = null;
-        }
-
         /// <summary>No speech is heard here: the recognition ends at the initial silence timeout.</summary>
         public void RecognizeAsync()
         {
@@ -425,11 +419,6 @@ namespace Microsoft.Speech.Recognition
             CancellationTokenSource cts;
             lock (_sync) cts = _recognition;
             cts?.Cancel();
-        }
-
-        public void RecognizeAsyncStop()
-        {
-            RecognizeAsyncCancel();
         }
 
         private void Complete(CancellationTokenSource cts, RecognizeCompletedEventArgs args)

@@ -119,11 +119,6 @@ namespace Microsoft.Speech.Synthesis
         {
             Parts.Clear();
         }
-
-        public string ToXml()
-        {
-            return String.Concat(Parts.OfType<TextPart>().Select(p => p.Text));
-        }
     }
 
     public class Prompt
@@ -193,7 +188,6 @@ namespace Microsoft.Speech.Synthesis
 
         public VoiceInfo Voice { get; private set; } = s_voices[0];
         public int Rate { get; set; }
-        public int Volume { get; set; } = 100;
 
         public event EventHandler<SpeakStartedEventArgs> SpeakStarted;
         public event EventHandler<SpeakCompletedEventArgs> SpeakCompleted;
@@ -218,17 +212,6 @@ namespace Microsoft.Speech.Synthesis
         {
             _output = audioDestination;
             _format = formatInfo;
-        }
-
-        public void SetOutputToWaveFile(string path, SpeechAudioFormatInfo formatInfo)
-        {
-            _output = new WaveFileWriter(File.Create(path), formatInfo);
-            _format = formatInfo;
-        }
-
-        public void SetOutputToNull()
-        {
-            _output = null;
         }
 
         public void Speak(PromptBuilder promptBuilder)
@@ -336,7 +319,6 @@ namespace Microsoft.Speech.Synthesis
                 }
             }
             _output?.Flush();
-            if (_output is WaveFileWriter writer) writer.Complete();
             return true;
         }
 
@@ -357,7 +339,6 @@ namespace Microsoft.Speech.Synthesis
         public void Dispose()
         {
             SpeakAsyncCancelAll();
-            if (_output is WaveFileWriter writer) writer.Dispose();
             _output = null;
         }
     }
@@ -388,73 +369,6 @@ namespace Microsoft.Speech.Synthesis
                 pos += 8 + size + (size & 1);
             }
             throw new FormatException("Invalid WAVE file, no format or data chunk: " + path);
-        }
-    }
-
-    /// <summary>A stream that writes a RIFF/WAVE file: header first, sizes filled in when complete.</summary>
-    internal class WaveFileWriter : Stream
-    {
-        private readonly Stream _file;
-        private readonly SpeechAudioFormatInfo _format;
-        private long _dataLength;
-
-        public WaveFileWriter(Stream file, SpeechAudioFormatInfo format)
-        {
-            _file = file;
-            _format = format;
-            WriteHeader();
-        }
-
-        private void WriteHeader()
-        {
-            _file.Position = 0;
-            var w = new BinaryWriter(_file, Encoding.ASCII, true);
-            w.Write(Encoding.ASCII.GetBytes("RIFF"));
-            w.Write((int)(36 + _dataLength));
-            w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            w.Write(16);
-            w.Write((short)_format.EncodingFormat);
-            w.Write((short)_format.ChannelCount);
-            w.Write(_format.SamplesPerSecond);
-            w.Write(_format.AverageBytesPerSecond);
-            w.Write((short)_format.BlockAlign);
-            w.Write((short)_format.BitsPerSample);
-            w.Write(Encoding.ASCII.GetBytes("data"));
-            w.Write((int)_dataLength);
-            w.Flush();
-            _file.Position = _file.Length;
-        }
-
-        public void Complete()
-        {
-            WriteHeader();
-            _file.Flush();
-        }
-
-        public override bool CanRead => false;
-        public override bool CanSeek => false;
-        public override bool CanWrite => true;
-        public override long Length => _dataLength;
-        public override long Position { get => _dataLength; set => throw new NotSupportedException(); }
-        public override void Flush() => _file.Flush();
-        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            _file.Write(buffer, offset, count);
-            _dataLength += count;
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                Complete();
-                _file.Dispose();
-            }
-            base.Dispose(disposing);
         }
     }
 }
