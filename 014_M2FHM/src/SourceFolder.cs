@@ -360,7 +360,7 @@ namespace M2FHM
             var pdf = PdfConverter.Instance.Convert(faxImage, dirInfo, true);
             if (!string.IsNullOrEmpty(pdf))
             {
-                // The pdf column is updated only when a PDF path came back. A failed conversion
+                // The path column is updated only when a PDF path came back. A failed conversion
                 // leaves the column as it was and does not stop archiving.
                 UpdateData.Instance.Update(id, number, Columns.path, pdf);
             }

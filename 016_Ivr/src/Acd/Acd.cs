@@ -369,8 +369,8 @@ namespace Ivr.Acd
           if (!isReturnToQueue && currentQueuedCalls >= _effectiveMaxCalls) {
             log.Warn("Queue '{0}' maximum calls {1} exceeded", _name, _effectiveMaxCalls);
             HandleQueueOverflow(acdQueueEntry);
-            // Datefrom picks the new call as the overflow victim, so it is not enqueued. With
-            // Hangup the oldest call was removed instead, and the new one still goes in.
+            // NewCall picks the new call as the overflow victim, so it is not enqueued. With
+            // OldCall the oldest call was removed instead, and the new one still goes in.
             if (_dbQueueData.QueueData.ForwardCall == Ivr.ServiceModel.Types.ForwardType.NewCall)
               return;
           }
@@ -411,7 +411,7 @@ namespace Ivr.Acd
       switch (_dbQueueData.QueueData.ForwardCall) {
         case Ivr.ServiceModel.Types.ForwardType.OldCall:
           log.Debug("Overflow call is oldest call");
-          // Hangup picks the oldest queued call as the one to act on. Datefrom picks the call
+          // OldCall picks the oldest queued call as the one to act on. NewCall picks the call
           // being added.
           AcdQueueEntry entry = _callQueue.DequeueZeroWait();
           if (entry == null)

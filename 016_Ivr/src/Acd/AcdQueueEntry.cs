@@ -316,7 +316,7 @@ namespace Ivr.Acd
                         // TimeOutDest is the transfer target; reason holds it for both the
                         // transfer and the error text.
                         reason = dbQueue.QueueData.TimeOutDest;
-                        // Only QueueFaultNoAnswer asks for voicemail; QueueFault and Forward
+                        // Only VoiceMail asks for voicemail; TelNumber and SipAddress
                         // transfer without it.
                         bool goToVoiceMail = (dbQueue.QueueData.TimeOutPeriodAction == EAction.VoiceMail);
 
