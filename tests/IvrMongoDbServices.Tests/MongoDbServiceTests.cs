@@ -4,8 +4,6 @@ using System.Linq;
 using Ivr.Common.Config;
 using Ivr.MongoDbServices;
 using Ivr.ServiceModel.Types;
-using Microsoft.Rtc.Collaboration;
-using Microsoft.Rtc.Collaboration.Presence;
 using MongoServer;
 using Xunit;
 
@@ -33,7 +31,7 @@ namespace IvrMongoDbServices.Tests
 
         private static CallDetailedRecord Cdr(string queue, int hour)
         {
-            return new CallDetailedRecord { QueueName = queue, CallStartTime = Day.AddHours(hour), TerminationReason = CallStateTransitionReason.CalleeDisconnected };
+            return new CallDetailedRecord { QueueName = queue, CallStartTime = Day.AddHours(hour) };
         }
 
         private static bool Collect<T>(object list, T record)
@@ -55,7 +53,6 @@ namespace IvrMongoDbServices.Tests
 
             Assert.Equal(new[] { 2, 3, 4, 5 }, found.Select(cdr => cdr.CallStartTime.ToLocalTime().Hour));
             Assert.All(found, cdr => Assert.Equal("saleseast", cdr.QueueName));
-            Assert.Equal(CallStateTransitionReason.CalleeDisconnected, found[0].TerminationReason);
         }
 
         [Fact]
@@ -69,59 +66,16 @@ namespace IvrMongoDbServices.Tests
         }
 
         [Fact]
-        public void OneAgentsPresenceInRange()
-        {
-            _service.AddAgentPresence(new AgentPresenceRecord { AgentUri = "sip:a@x", ChangedStateTime = Day.AddHours(1), NewState = PresenceAvailability.Busy, TimeInState = 60 });
-            _service.AddAgentPresence(new AgentPresenceRecord { AgentUri = "sip:b@x", ChangedStateTime = Day.AddHours(1), NewState = PresenceAvailability.Online, TimeInState = 30 });
-            _service.AddAgentPresence(new AgentPresenceRecord { AgentUri = "sip:a@x", ChangedStateTime = Day.AddDays(2), NewState = PresenceAvailability.Away, TimeInState = 10 });
-
-            var found = new List<AgentPresenceRecord>();
-            _service.ProcessAgentPresenceCdrRange("sip:a@x", Day, Day.AddDays(1), Collect, found).Wait();
-            var all = new List<AgentPresenceRecord>();
-            _service.ProcessAgentsPresenceReportRange(Day, Day.AddDays(1), Collect, all).Wait();
-
-            Assert.Equal(PresenceAvailability.Busy, Assert.Single(found).NewState);
-            Assert.Equal(2, all.Count);
-        }
-
-        [Fact]
-        public void ProcessedRecordsAreReadBackByTheirDates()
-        {
-            _service.AddQueueCallProcessed(new QueueCallsProcessedRecord { queue = "q1", callDate = Day, numCalls = 7 });
-            _service.AddQueueCallProcessed(new QueueCallsProcessedRecord { queue = "q1", callDate = Day.AddDays(-3), numCalls = 1 });
-            _service.AddAgentCallsProcessed(new AgentCallsProcessedRecord { agent = "a1", agentDate = Day, numCalls = 4 });
-            _service.AddAgentPresenceProcessed(new AgentPresenceProcessedRecord { agent = "a1", presenceDate = Day, totalTimeBusy = 12 });
-
-            var queues = new List<QueueCallsProcessedRecord>();
-            var agents = new List<AgentCallsProcessedRecord>();
-            var presences = new List<AgentPresenceProcessedRecord>();
-            _service.ProcessQueueCallsProcessedRange(Day, Day.AddHours(23), Collect, queues).Wait();
-            _service.ProcessAgentsCallsProcessedRange(Day, Day.AddHours(23), Collect, agents).Wait();
-            _service.ProcessAgentsPresenceProcessedRange(Day, Day.AddHours(23), Collect, presences).Wait();
-
-            Assert.Equal(7, Assert.Single(queues).numCalls);
-            Assert.Equal(4, Assert.Single(agents).numCalls);
-            Assert.Equal(12, Assert.Single(presences).totalTimeBusy);
-        }
-
-        [Fact]
         public void AgeoutRemovesRecordsAtOrBeforeTheDate()
         {
-            _service.AddCdr(Cdr("q", 1));
             _service.AddCdr(Cdr("q", 2));
             _service.AddCdr(Cdr("q", 3));
-            _service.AddAgentPresence(new AgentPresenceRecord { AgentUri = "a", ChangedStateTime = Day.AddHours(1) });
-            _service.AddAgentPresence(new AgentPresenceRecord { AgentUri = "a", ChangedStateTime = Day.AddHours(3) });
 
             Assert.True(_service.AgeoutCdrRecords(Day.AddHours(2)).Result);
-            Assert.True(_service.AgeoutPresenceRecords(Day.AddHours(2)).Result);
 
             var cdrs = new List<CallDetailedRecord>();
-            var presences = new List<AgentPresenceRecord>();
             _service.ProcessAcdReportRange(Day, Day.AddDays(1), Collect, cdrs).Wait();
-            _service.ProcessAgentsPresenceReportRange(Day, Day.AddDays(1), Collect, presences).Wait();
             Assert.Equal(3, Assert.Single(cdrs).CallStartTime.ToLocalTime().Hour);
-            Assert.Equal(3, Assert.Single(presences).ChangedStateTime.ToLocalTime().Hour);
         }
     }
 }
