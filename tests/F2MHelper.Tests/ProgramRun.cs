@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -19,6 +20,8 @@ namespace F2MHelper.Tests
         readonly List<Process> processes = new List<Process>();
         public readonly string Root;
         public readonly SmtpSink Smtp = new SmtpSink();
+        readonly HttpListener faxSender = new HttpListener();
+        public readonly List<string> FaxSenderRequests = new List<string>();
 
         protected ProgramRun(string rootPrefix)
         {
@@ -50,6 +53,32 @@ namespace F2MHelper.Tests
             processes.Add(process);
         }
 
+        /// <summary>
+        /// The fax sender's HTTP (another product) on the port: each request's query is kept and
+        /// send runs ("sends" the waiting faxes, as the fax sender does); it answers ok when send is true.
+        /// </summary>
+        public void StartFaxSender(int port, Func<bool> send)
+        {
+            faxSender.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            faxSender.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = faxSender.GetContext();
+                        lock (FaxSenderRequests) FaxSenderRequests.Add(context.Request.Url.Query);
+                        byte[] body = Encoding.UTF8.GetBytes("<rsp stat=\"" + (send() ? "ok" : "fail") + "\"/>");
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (HttpListenerException) { }
+                catch (ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds)
         {
             var until = DateTime.Now.AddSeconds(seconds);
@@ -67,6 +96,7 @@ namespace F2MHelper.Tests
                 try { process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
             }
             Smtp.Dispose();
+            faxSender.Close();
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }

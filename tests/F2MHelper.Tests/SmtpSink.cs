@@ -8,8 +8,8 @@ using System.Threading;
 
 namespace F2MHelper.Tests
 {
-    /// <summary>Accepts SMTP sessions on 127.0.0.1 and keeps each message's DATA.</summary>
-    sealed class SmtpSink : IDisposable
+    /// <summary>Accepts SMTP sessions on 127.0.0.1 and keeps each message: an X-Rcpt line a recipient, then its DATA.</summary>
+    public sealed class SmtpSink : IDisposable
     {
         readonly TcpListener listener;
         public readonly List<string> Messages = new List<string>();
@@ -48,15 +48,17 @@ namespace F2MHelper.Tests
                     var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
                     writer.WriteLine("220 localhost");
                     string line;
+                    var data = new StringBuilder();
                     while ((line = reader.ReadLine()) != null)
                     {
                         string cmd = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line;
+                        if (cmd == "RCPT") data.AppendLine("X-Rcpt: " + line.Substring(8));
                         if (cmd == "DATA")
                         {
                             writer.WriteLine("354 go");
-                            var data = new StringBuilder();
                             while ((line = reader.ReadLine()) != null && line != ".") data.AppendLine(line);
                             lock (Messages) Messages.Add(data.ToString());
+                            data.Clear();
                             writer.WriteLine("250 ok");
                         }
                         else if (cmd == "QUIT") { writer.WriteLine("221 bye"); return; }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using F2MHelper.Tests;
 using Xunit;
 
 namespace FaxToEmail.Tests
@@ -56,12 +57,12 @@ namespace FaxToEmail.Tests
         public void MailWaitsInTheQueueWhileSmtpIsDownAndIsSentWhenItIsBack()
         {
             int port = _service.Smtp.Port;
-            _service.Smtp.Stop();
+            _service.Smtp.Dispose();
             _service.DropFax("3201", "100", false);
 
             string queued = Path.Combine(_service.EmailQueue, "3201", "3201.txt");
             ServiceFixture.WaitFor(() => File.Exists(queued));
-            _service.Smtp.Start(port);
+            _service.Smtp = new SmtpSink(port);
 
             string mail = _service.WaitForMail("Fax ID</td><td>3201");
             Assert.Contains("X-Rcpt: <alice@localhost>", mail);

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using BitMiracle.LibTiff.Classic;
+using F2MHelper.Tests;
 
 namespace FaxToEmail.Tests
 {
@@ -19,7 +20,7 @@ namespace FaxToEmail.Tests
     {
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "f2m-tests-" + Guid.NewGuid().ToString("N"));
         public string WebAdminData { get; }
-        public SmtpSink Smtp { get; } = new SmtpSink();
+        public SmtpSink Smtp { get; set; } = new SmtpSink();
         private readonly Process _webAdmin;
         private readonly Process _service;
 
@@ -158,7 +159,7 @@ namespace FaxToEmail.Tests
             foreach (Process process in new[] { _service, _webAdmin })
                 if (process != null && !process.HasExited)
                     process.Kill();
-            Smtp.Stop();
+            Smtp.Dispose();
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }

@@ -20,8 +20,6 @@ namespace M2FHM.Tests
     /// </summary>
     sealed class M2FRun : ProgramRun
     {
-        readonly HttpListener faxSender = new HttpListener();
-        public readonly List<string> FaxSenderRequests = new List<string>();
         public readonly int WebAdminPort = FreePort(), HttpPort = FreePort(), FaxSenderPort = FreePort();
 
         /// <param name="sendFaxes">The fax sender answers a kick by "sending" the waiting faxes: their XML goes to its success folder.</param>
@@ -57,7 +55,16 @@ namespace M2FHM.Tests
             app.Save(exeConfig);
             Directory.CreateDirectory(Inbox);
 
-            StartFaxSender(sendFaxes);
+            StartFaxSender(FaxSenderPort, () =>
+            {
+                if (sendFaxes)
+                    foreach (var xml in Directory.GetFiles(FaxSenderFolder, "*.xml"))
+                    {
+                        File.Delete(Path.ChangeExtension(xml, "tif"));
+                        File.Move(xml, Path.Combine(Root, "faxsender/success", Path.GetFileName(xml)));
+                    }
+                return true;
+            });
             Start(Path.Combine(Repo, "stubs/WebAdmin/bin/Debug/WebAdmin.exe"), "--port " + WebAdminPort + " --data " + WebAdminData);
             Start(Path.Combine(Repo, "stubs/NeeviaHotFolders/bin/Debug/NeeviaHotFolders.exe"), "--root " + Path.Combine(Root, "Neevia"));
             WaitFor(() => File.Exists(Path.Combine(Root, "Neevia/configs/2.cfg")), 30);
@@ -111,37 +118,6 @@ namespace M2FHM.Tests
             return path;
         }
 
-        void StartFaxSender(bool sendFaxes)
-        {
-            faxSender.Prefixes.Add("http://127.0.0.1:" + FaxSenderPort + "/");
-            faxSender.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        var context = faxSender.GetContext();
-                        lock (FaxSenderRequests) FaxSenderRequests.Add(context.Request.Url.Query);
-                        if (sendFaxes)
-                        {
-                            string success = Path.Combine(Root, "faxsender/success");
-                            foreach (var xml in Directory.GetFiles(FaxSenderFolder, "*.xml"))
-                            {
-                                File.Delete(Path.ChangeExtension(xml, "tif"));
-                                File.Move(xml, Path.Combine(success, Path.GetFileName(xml)));
-                            }
-                        }
-                        byte[] body = Encoding.UTF8.GetBytes("<rsp stat=\"ok\"/>");
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                }
-                catch (HttpListenerException) { }
-                catch (ObjectDisposedException) { }
-            }) { IsBackground = true }.Start();
-        }
-
         static void CopyFolder(string from, string to)
         {
             Directory.CreateDirectory(to);
@@ -158,12 +134,6 @@ namespace M2FHM.Tests
         public string MailTo(string address)
         {
             lock (Smtp.Messages) return Smtp.Messages.FirstOrDefault(m => m.Contains("To: ") && m.Contains("<" + address + ">"));
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            faxSender.Close();
         }
     }
 }
