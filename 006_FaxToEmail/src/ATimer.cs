@@ -70,6 +70,8 @@ namespace Fax_To_Email
                     else
                     {
                         logger.Warn("SMTP IS DOWN. Start SMTP recovery process from folder: '{0}', by timer: '{1}'.", folder, Name);
+                        // Set at once, so that no new files are handled until recovery finds SMTP up.
+                        SmtpRecovery.Instance.Error = Error;
                         SmtpRecovery.Instance.Start();
                     }
                 }

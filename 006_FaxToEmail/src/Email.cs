@@ -186,8 +186,8 @@ namespace Fax_To_Email
         }
 
         /// <summary>
-        /// SUCCESS only when the email folder reports EMAIL_IN_NEW. Any other state returns
-        /// EMAIL_IN_SEND.
+        /// SUCCESS only when the email folder reports OK (sent now). Any other state returns
+        /// EMAIL_IN_SEND: the mail waits in the email queue.
         /// </summary>
         public ConfigOptionalNames TrySend(string attachFileUrl, bool sendEvent)
         {
@@ -195,7 +195,7 @@ namespace Fax_To_Email
             // Only sends with sendEvent set ask for the status record to be updated.
             emailData.JsonEmail.UpdateCDR = (sendEvent ? 1 : 0);
             EmailEventState emailEventState = EmailFolder.Instance.Send(emailData);
-            if (emailEventState != EmailEventState.EMAIL_IN_NEW)
+            if (emailEventState != EmailEventState.OK)
             {
                 return ConfigOptionalNames.EMAIL_IN_SEND;
             }
@@ -214,7 +214,7 @@ namespace Fax_To_Email
             emailData.JsonEmail.ErrorCode = Errors.Instance.GetErrorItem(error).Error;
             emailData.JsonEmail.SendTo = Send2.Admin.ToString();
             EmailEventState emailEventState = EmailFolder.Instance.Send(emailData);
-            if (emailEventState != EmailEventState.EMAIL_IN_NEW)
+            if (emailEventState != EmailEventState.OK)
             {
                 return ConfigOptionalNames.EMAIL_IN_SEND;
             }

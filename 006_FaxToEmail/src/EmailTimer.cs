@@ -49,11 +49,15 @@ namespace Fax_To_Email
         #region Public Method
 
         /// <summary>
-        /// Each tick processes the email queue without checking SMTP recovery state.
+        /// Like ATimer, each tick processes the email queue only while SMTP recovery reports no
+        /// error, so queued mails keep their attempts until SMTP answers again.
         /// </summary>
         public override void TimerRaised()
         {
-            EmailFolder.Instance.Handle();
+            if (SmtpRecovery.Instance.Error == ConfigOptionalNames.UNKNOWN)
+            {
+                EmailFolder.Instance.Handle();
+            }
         }
 
         public override void CreateHandler()

@@ -15,7 +15,8 @@ namespace Fax_To_Email {
         /// <summary>
         /// Each subfolder of the ready folder holds one fax, and the subfolder is removed only
         /// after its email is sent. A folder still present, or one whose files are locked, is
-        /// picked up again on a later pass. The result is always UNKNOWN, no error.
+        /// picked up again on a later pass. The result is UNKNOWN (no error), or EMAIL_IN_SEND when a
+        /// mail could not be sent now: the pass ends there and ATimer starts SMTP recovery.
         /// </summary>
         public override ConfigOptionalNames HandleFiles() {            
             DirectoryInfo[] dirInfos = F2MHelper.Utils.GetDirectoriesInfo(this.Folder, null);
@@ -35,8 +36,11 @@ namespace Fax_To_Email {
                             email = Fax_To_Email.F2MCustomize.Instance.GetEmail(faxXml, false);
                             // If Send throws, the catch ends the whole pass and the remaining
                             // folders wait for the next call.
-                            email.Send();
+                            ConfigOptionalNames sent = email.Send();
                             F2MHelper.Utils.RemoveDirectory(dirInfo.FullName);
+                            if (sent == ConfigOptionalNames.EMAIL_IN_SEND) {
+                                return sent;
+                            }
                         }
                         else {
                             logger.Warn("Imposible to send the fax: '{0}'. One of the files is locked. Try again in next timer elapsed evavnt.", faxXml.FileUrl);

@@ -59,12 +59,21 @@ namespace FaxToEmail.Tests
             _service.Smtp.Stop();
             _service.DropFax("3201", "100", false);
 
+            // SMTP recovery starts and polls the server (once a second here) for longer than the
+            // queue's 2 attempts would last: the queued mail is kept and a new fax is not handled.
+            string polled = "Loop recovery state";
+            ServiceFixture.WaitFor(() => _service.OutputCount(polled) > 0);
+            _service.DropFax("3202", "100", false);
+            int polls = _service.OutputCount(polled);
+            ServiceFixture.WaitFor(() => _service.OutputCount(polled) >= polls + 4);
             string queued = Path.Combine(_service.EmailQueue, "3201", "3201.txt");
-            ServiceFixture.WaitFor(() => File.Exists(queued));
+            Assert.True(File.Exists(queued));
+            Assert.True(File.Exists(Path.Combine(_service.Solvolia, "3202.XML")));
             _service.Smtp.Start(port);
 
             string mail = _service.WaitForMail("Fax ID</td><td>3201");
             Assert.Contains("X-Rcpt: <alice@localhost>", mail);
+            _service.WaitForMail("Fax ID</td><td>3202");
             ServiceFixture.WaitFor(() => !Directory.Exists(Path.GetDirectoryName(queued)));
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -20,6 +21,7 @@ namespace FaxToEmail.Tests
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "f2m-tests-" + Guid.NewGuid().ToString("N"));
         public string WebAdminData { get; }
         public SmtpSink Smtp { get; } = new SmtpSink();
+        private readonly List<string> _output = new List<string>();
         private readonly Process _webAdmin;
         private readonly Process _service;
 
@@ -36,7 +38,8 @@ namespace FaxToEmail.Tests
             config.Root.SetElementValue("HTTP_LISTENER_PORT", FreePort());
             config.Root.SetElementValue("TIMER_TIMEOUT", 1);
             config.Root.SetElementValue("EMAIL_QUEUE_ATIMER", 1);
-            config.Root.SetElementValue("EMAIL_QUEUE_ATTEMPTS", 1000);
+            config.Root.SetElementValue("EMAIL_QUEUE_ATTEMPTS", 2);
+            config.Root.SetElementValue("SMTP_RECOVERY_TIMER_TIMEOUT", 1);
             config.Save(Path.Combine(WebAdminData, "faxServiceGetConfig.xml"));
 
             int port = FreePort();
@@ -54,7 +57,7 @@ namespace FaxToEmail.Tests
             WaitFor(() => { try { return new WebClient().DownloadString(status).Contains("stat=\"ok\""); } catch (WebException) { return false; } });
         }
 
-        private static Process Start(string folder, string exe, string args)
+        private Process Start(string folder, string exe, string args)
         {
             bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             ProcessStartInfo start = new ProcessStartInfo(windows ? Path.Combine(folder, exe) : "mono", windows ? args : exe + " " + args)
@@ -65,6 +68,7 @@ namespace FaxToEmail.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             Process process = Process.Start(start);
+            process.OutputDataReceived += (o, e) => { lock (_output) _output.Add(e.Data); };
             process.BeginOutputReadLine();
             return process;
         }
@@ -77,6 +81,12 @@ namespace FaxToEmail.Tests
         public string Archive { get { return Path.Combine(Root, "ARCHIVE", "F2M"); } }
 
         public string Solvolia { get { return Path.Combine(Service, "solvolia"); } }
+
+        /// <summary>How many lines the programs have printed that hold the text.</summary>
+        public int OutputCount(string text)
+        {
+            lock (_output) return _output.Count(line => line != null && line.Contains(text));
+        }
 
         /// <summary>Writes the fax image, then its XML, as the fax receiver does.</summary>
         public void DropFax(string id, string calledNumber, bool brokenImage, string error = "")
