@@ -172,7 +172,7 @@ namespace Fax_To_Email
                 // text when the node is empty.
                 text = (string.IsNullOrEmpty(text) ? this.no_archive : FoldersBase.GetDirectory(text) + "\\");
                 dict.Add(PlaceHolders.FROM_ARCHIVE, text);
-                text = fax.GetNodeValue(FaxElements.MESSAGE);
+                text = fax.GetNodeValue(FaxElements.Result);
                 if (string.IsNullOrEmpty(text))
                 {
                     // Falls back to the result name with underscores turned into spaces, e.g.

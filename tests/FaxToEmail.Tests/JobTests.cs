@@ -29,6 +29,7 @@ namespace FaxToEmail.Tests
             _service.WaitForMail("Fax ID</td><td>3001");
 
             Assert.Contains("X-Rcpt: <fax.admin@localhost>", corrupt);
+            Assert.Contains("could not be delivered: 128.", corrupt);
             Assert.Contains("X-Rcpt: <fax.admin@localhost>", unknown);
             Assert.True(File.Exists(Path.Combine(_service.Failed, "3002", "3002.XML")));
             Assert.True(File.Exists(Path.Combine(_service.Unknown, "3003", "3003.XML")));
