@@ -23,7 +23,7 @@ namespace Fax_To_Email
         {
             base.Init();
             SERVICE_NAME = ServiceName;
-            DllHelper.Init(GetType().Namespace, SERVICE_NAME, ConfigAppSettings.Instance, AlarmBase.Global);
+            DllHelper.Init(GetType().Namespace, SERVICE_NAME, ConfigAppSettings.Instance, AlarmF2M.Instance());
             logger.Info("Finished to Init service data.");
         }
 

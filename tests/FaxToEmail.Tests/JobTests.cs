@@ -70,6 +70,7 @@ namespace FaxToEmail.Tests
             string queued = Path.Combine(_service.EmailQueue, "3201", "3201.txt");
             Assert.True(File.Exists(queued));
             Assert.True(File.Exists(Path.Combine(_service.Solvolia, "3202.XML")));
+            Assert.Contains("is not valid", File.ReadAllText(_service.AlarmFile));
             _service.Smtp.Start(port);
 
             string mail = _service.WaitForMail("Fax ID</td><td>3201");

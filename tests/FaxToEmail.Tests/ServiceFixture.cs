@@ -51,7 +51,7 @@ namespace FaxToEmail.Tests
             foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(new[] { "FaxToEmail.exe", "NLog.config", "templates/email.htm", "templates/email2admin.htm" }.Select(f => Path.Combine(bin, f))))
                 File.Copy(file, Path.Combine(app, file.Substring(bin.Length).TrimStart('/', '\\')));
             File.WriteAllText(Path.Combine(app, "FaxToEmail.exe.config"),
-                File.ReadAllText(Path.Combine(bin, "FaxToEmail.exe.config")).Replace("\"web_admin_api_port\" value=\"9435\"", "\"web_admin_api_port\" value=\"" + port + "\""));
+                File.ReadAllText(Path.Combine(bin, "FaxToEmail.exe.config")).Replace("\"web_admin_api_port\" value=\"9435\"", "\"web_admin_api_port\" value=\"" + port + "\"").Replace("/tmp/F2MAdmin", Root));
             _service = Start(app, "FaxToEmail.exe", "-c");
             string status = string.Format("http://127.0.0.1:{0}/f2m/?method=getStatus", config.Root.Element("HTTP_LISTENER_PORT").Value);
             WaitFor(() => { try { return new WebClient().DownloadString(status).Contains("stat=\"ok\""); } catch (WebException) { return false; } });
@@ -81,6 +81,7 @@ namespace FaxToEmail.Tests
         public string Archive { get { return Path.Combine(Root, "ARCHIVE", "F2M"); } }
 
         public string Solvolia { get { return Path.Combine(Service, "solvolia"); } }
+        public string AlarmFile { get { return Path.Combine(Root, "f2m_starting.txt"); } }
 
         /// <summary>How many lines the programs have printed that hold the text.</summary>
         public int OutputCount(string text)
