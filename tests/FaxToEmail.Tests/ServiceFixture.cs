@@ -48,7 +48,7 @@ namespace FaxToEmail.Tests
 
             string app = Path.Combine(Root, "app");
             Directory.CreateDirectory(Path.Combine(app, "templates"));
-            foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(new[] { "FaxToEmail.exe", "NLog.config", "templates/email.htm", "templates/email2admin.htm" }.Select(f => Path.Combine(bin, f))))
+            foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(new[] { "FaxToEmail.exe", "NLog.config", "appSettings.config", "templates/email.htm", "templates/email2admin.htm" }.Select(f => Path.Combine(bin, f))))
                 File.Copy(file, Path.Combine(app, file.Substring(bin.Length).TrimStart('/', '\\')));
             File.WriteAllText(Path.Combine(app, "FaxToEmail.exe.config"),
                 File.ReadAllText(Path.Combine(bin, "FaxToEmail.exe.config")).Replace("\"web_admin_api_port\" value=\"9435\"", "\"web_admin_api_port\" value=\"" + port + "\"").Replace("/tmp/F2MAdmin", Root));
