@@ -70,13 +70,31 @@ namespace Fax_To_Email
             }
         }
         /// <summary>
-        /// The loop ends here. A new timer starts only while the last check found an error (UNKNOWN is no error).
+        /// The timer thread starts only once, so a later recovery starts the timer again.
+        /// </summary>
+        public override bool Start()
+        {
+            if (ThreadTimer == null)
+            {
+                return base.Start();
+            }
+            LoopFlag = true;
+            base.StartNewTimer();
+            return true;
+        }
+        /// <summary>
+        /// The loop ends here. A new timer starts only while the last check found an error (UNKNOWN
+        /// is no error); otherwise LoopFlag is cleared, so that the next SMTP failure starts recovery.
         /// </summary>
         public override void StartNewTimer()
         {
             if (base.Error != ConfigOptionalNames.UNKNOWN)
             {
                 base.StartNewTimer();
+            }
+            else
+            {
+                LoopFlag = false;
             }
         }
         public override void CreateHandler()

@@ -77,6 +77,14 @@ namespace FaxToEmail.Tests
             Assert.Contains("X-Rcpt: <alice@localhost>", mail);
             _service.WaitForMail("Fax ID</td><td>3202");
             ServiceFixture.WaitFor(() => !Directory.Exists(Path.GetDirectoryName(queued)));
+
+            // SMTP fails again: recovery starts again.
+            int starts = _service.OutputCount("SMTP IS DOWN");
+            _service.Smtp.Stop();
+            _service.DropFax("3203", "100", false);
+            ServiceFixture.WaitFor(() => _service.OutputCount("SMTP IS DOWN") > starts);
+            _service.Smtp.Start(port);
+            _service.WaitForMail("Fax ID</td><td>3203");
         }
     }
 }
