@@ -30,6 +30,7 @@ namespace FaxToEmail.Tests
             _service.WaitForMail("Fax ID</td><td>3001");
 
             Assert.Contains("X-Rcpt: <fax.admin@localhost>", corrupt);
+            Assert.Contains("could not be delivered: 128.", corrupt);
             Assert.Contains("X-Rcpt: <fax.admin@localhost>", unknown);
             Assert.True(File.Exists(Path.Combine(_service.Failed, "3002", "3002.XML")));
             Assert.True(File.Exists(Path.Combine(_service.Unknown, "3003", "3003.XML")));
@@ -60,13 +61,31 @@ namespace FaxToEmail.Tests
             _service.Smtp.Dispose();
             _service.DropFax("3201", "100", false);
 
+            // SMTP recovery starts and polls the server (once a second here) for longer than the
+            // queue's 2 attempts would last: the queued mail is kept and a new fax is not handled.
+            string polled = "Loop recovery state";
+            ServiceFixture.WaitFor(() => _service.OutputCount(polled) > 0);
+            _service.DropFax("3202", "100", false);
+            int polls = _service.OutputCount(polled);
+            ServiceFixture.WaitFor(() => _service.OutputCount(polled) >= polls + 4);
             string queued = Path.Combine(_service.EmailQueue, "3201", "3201.txt");
-            ServiceFixture.WaitFor(() => File.Exists(queued));
+            Assert.True(File.Exists(queued));
+            Assert.True(File.Exists(Path.Combine(_service.Solvolia, "3202.XML")));
+            Assert.Contains("is not valid", File.ReadAllText(_service.AlarmFile));
             _service.Smtp = new SmtpSink(port);
 
             string mail = _service.WaitForMail("Fax ID</td><td>3201");
             Assert.Contains("X-Rcpt: <alice@localhost>", mail);
+            _service.WaitForMail("Fax ID</td><td>3202");
             ServiceFixture.WaitFor(() => !Directory.Exists(Path.GetDirectoryName(queued)));
+
+            // SMTP fails again: recovery starts again.
+            int starts = _service.OutputCount("SMTP IS DOWN");
+            _service.Smtp.Dispose();
+            _service.DropFax("3203", "100", false);
+            ServiceFixture.WaitFor(() => _service.OutputCount("SMTP IS DOWN") > starts);
+            _service.Smtp = new SmtpSink(port);
+            _service.WaitForMail("Fax ID</td><td>3203");
         }
     }
 }

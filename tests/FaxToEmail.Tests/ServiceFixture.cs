@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,7 @@ namespace FaxToEmail.Tests
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "f2m-tests-" + Guid.NewGuid().ToString("N"));
         public string WebAdminData { get; }
         public SmtpSink Smtp { get; set; } = new SmtpSink();
+        private readonly List<string> _output = new List<string>();
         private readonly Process _webAdmin;
         private readonly Process _service;
 
@@ -37,7 +39,8 @@ namespace FaxToEmail.Tests
             config.Root.SetElementValue("HTTP_LISTENER_PORT", FreePort());
             config.Root.SetElementValue("TIMER_TIMEOUT", 1);
             config.Root.SetElementValue("EMAIL_QUEUE_ATIMER", 1);
-            config.Root.SetElementValue("EMAIL_QUEUE_ATTEMPTS", 1000);
+            config.Root.SetElementValue("EMAIL_QUEUE_ATTEMPTS", 2);
+            config.Root.SetElementValue("SMTP_RECOVERY_TIMER_TIMEOUT", 1);
             config.Save(Path.Combine(WebAdminData, "faxServiceGetConfig.xml"));
 
             int port = FreePort();
@@ -46,16 +49,16 @@ namespace FaxToEmail.Tests
 
             string app = Path.Combine(Root, "app");
             Directory.CreateDirectory(Path.Combine(app, "templates"));
-            foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(new[] { "FaxToEmail.exe", "NLog.config", "templates/email.htm", "templates/email2admin.htm" }.Select(f => Path.Combine(bin, f))))
+            foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(new[] { "FaxToEmail.exe", "NLog.config", "appSettings.config", "templates/email.htm", "templates/email2admin.htm" }.Select(f => Path.Combine(bin, f))))
                 File.Copy(file, Path.Combine(app, file.Substring(bin.Length).TrimStart('/', '\\')));
             File.WriteAllText(Path.Combine(app, "FaxToEmail.exe.config"),
-                File.ReadAllText(Path.Combine(bin, "FaxToEmail.exe.config")).Replace("\"web_admin_api_port\" value=\"9435\"", "\"web_admin_api_port\" value=\"" + port + "\""));
+                File.ReadAllText(Path.Combine(bin, "FaxToEmail.exe.config")).Replace("\"web_admin_api_port\" value=\"9435\"", "\"web_admin_api_port\" value=\"" + port + "\"").Replace("/tmp/F2MAdmin", Root));
             _service = Start(app, "FaxToEmail.exe", "-c");
             string status = string.Format("http://127.0.0.1:{0}/f2m/?method=getStatus", config.Root.Element("HTTP_LISTENER_PORT").Value);
             WaitFor(() => { try { return new WebClient().DownloadString(status).Contains("stat=\"ok\""); } catch (WebException) { return false; } });
         }
 
-        private static Process Start(string folder, string exe, string args)
+        private Process Start(string folder, string exe, string args)
         {
             bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             ProcessStartInfo start = new ProcessStartInfo(windows ? Path.Combine(folder, exe) : "mono", windows ? args : exe + " " + args)
@@ -66,6 +69,7 @@ namespace FaxToEmail.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             Process process = Process.Start(start);
+            process.OutputDataReceived += (o, e) => { lock (_output) _output.Add(e.Data); };
             process.BeginOutputReadLine();
             return process;
         }
@@ -78,6 +82,13 @@ namespace FaxToEmail.Tests
         public string Archive { get { return Path.Combine(Root, "ARCHIVE", "F2M"); } }
 
         public string Solvolia { get { return Path.Combine(Service, "solvolia"); } }
+        public string AlarmFile { get { return Path.Combine(Root, "f2m_starting.txt"); } }
+
+        /// <summary>How many lines the programs have printed that hold the text.</summary>
+        public int OutputCount(string text)
+        {
+            lock (_output) return _output.Count(line => line != null && line.Contains(text));
+        }
 
         /// <summary>Writes the fax image, then its XML, as the fax receiver does.</summary>
         public void DropFax(string id, string calledNumber, bool brokenImage, string error = "")
