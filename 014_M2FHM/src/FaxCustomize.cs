@@ -74,8 +74,8 @@ namespace M2FHM
             int count = SourceFolder.Instance.GetParentImageCountPages(id);
             string subject = HMailServer.Instance.GetSubject(msg);
             string result = GetBaseBody(_cpcust, id, subject, count,
-                bxml.GetString(Columns.NUMBER),
-                bxml.GetString(Columns.SENDER),
+                bxml.GetString(Columns.callednum),
+                bxml.GetString(Columns.senderName),
                 bxml.GetString(Columns.JOBREFERENCE),
                 "",
                 bxml.GetString(Columns.CSID));

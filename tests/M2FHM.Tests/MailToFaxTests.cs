@@ -49,6 +49,11 @@ namespace M2FHM.Tests
                 M2FRun.WaitFor(() => run.FaxSenderRequests.Count == 1, 90);
                 // cover page, body, logo.png, order.txt
                 Assert.Equal(4, TiffPages(image));
+                string orig = Path.Combine(run.Root, "Neevia/ORIG");
+                M2FRun.WaitFor(() => Directory.GetFiles(orig, "*_coverpage.htm").Length == 1, 30);
+                string cover = File.ReadAllText(Directory.GetFiles(orig, "*_coverpage.htm").Single());
+                Assert.Contains("<td>To:</td><td>035550001</td>", cover);
+                Assert.Contains("<td>From:</td><td>Alice Example</td>", cover);
             }
         }
 
