@@ -16,6 +16,7 @@ namespace M2FHM
                 { Columns.senderName.ToString(), CdrDbSchema.att_callingpartyname.ToString() },
                 { Columns.senderMail.ToString(), CdrDbSchema.att_callingpartyalias.ToString() },
                 { Columns.FaxErrorNum.ToString(), CdrDbSchema.att_faxresult.ToString() },
+                { Columns.error.ToString(), CdrDbSchema.att_faxresult.ToString() },
                 { Columns.faxErrorText.ToString(), CdrDbSchema.att_faxerror.ToString() },
                 { Columns.dial.ToString(), CdrDbSchema.att_callingnumber.ToString() },
                 { Columns.callednum.ToString(), CdrDbSchema.att_callednumber.ToString() },

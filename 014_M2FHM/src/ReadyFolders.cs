@@ -310,11 +310,11 @@ namespace M2FHM
 			
 			logger.Info("Got remote Id = {0}, from fax receiver of id = {1} and number = {2}", remote_id, id, num);
 			
-			// responsecode always gets the OK code; error and response carry the actual outcome.
+			// responsecode always gets the OK code; error and faxErrorText carry the actual outcome.
 			UpdateData.Instance.Update(id, num, new Dictionary<Columns, object>()
 			                           {
 			                           	{Columns.error, o_error.Error},
-			                           	{Columns.response, o_error.Note},
+			                           	{Columns.faxErrorText, o_error.Note},
 			                           	{Columns.remoteid, remote_id},
 			                           	{Columns.responsecode, ok_error.Error}
 			                           });

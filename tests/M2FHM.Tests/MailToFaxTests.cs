@@ -102,6 +102,8 @@ namespace M2FHM.Tests
                 Assert.Contains("alice@example.com_035550001_1.tiff", result);
                 Assert.Contains("035550001</td><td>Sent</td>", result);
                 Assert.Contains("att_callednumber=035550001", run.Cdr);
+                // the fax's final result
+                Assert.Contains("att_faxresult=200&att_faxerror=Sent", run.Cdr);
                 M2FRun.WaitFor(() => Directory.GetFiles(run.Inbox).Length == 0, 60);
             }
         }
