@@ -120,7 +120,7 @@ namespace M2FHM
 
 		private AlarmM2FHM () 
 		{
-			this.Init ();
+			this.Init (ALARM_M2FHM);
 		}
 
 		public static AlarmM2FHM Instance 
