@@ -592,7 +592,7 @@ namespace F2MHelper
          SUPPORT_MAIL,
          [System.ComponentModel.Description(@"30")]
          RESOURCE_CYCLE,
-         [System.ComponentModel.Description(@"24")]
+         [System.ComponentModel.Description(@"")]
          DELETE_MESSAGES_OLDER_AFTER,
          [System.ComponentModel.Description(@"Fax to %NUMBER% sent successfully")]
          NO_TIFF_SUBJECT,

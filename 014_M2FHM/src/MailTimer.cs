@@ -71,7 +71,7 @@ namespace M2FHM
 
 			deleteOldAfter = config.GetInt(ConfigOptionalNames.DELETE_MESSAGES_OLDER_AFTER);
 			
-			if (deleteOldAfter > 0)
+			if (deleteOldAfter == 0)
 				deleteOldAfter = DateTimeConstants.MinutesInDay;
 			
             is_send_info_email = config.GetBool(ConfigOptionalNames.SEND_EMAIL_INFO);
