@@ -1,6 +1,7 @@
 // Stands in for the hMailServer COM API (Messages, Message, Attachments, Attachment): an account's
 // messages are the .eml files in its folder, read and written with MimeKit. A file dropped in with a
-// name that is not a number is delivered: it is renamed to the next free id.
+// name that is not a number is delivered: it is renamed to the next id, one above the highest id ever
+// given (kept in the store's lastid file, as the server's database keeps it), so an id never comes back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,9 +24,11 @@ namespace hMailServer
             _items = new List<Message>();
             if (!Directory.Exists(folder)) { return; }
             var files = Directory.GetFiles(folder, "*.eml");
-            long next = files.Select(f => Id(f)).DefaultIfEmpty(0).Max() + 1;
+            string last = Path.Combine(Application.DataDirectory, "lastid");
+            long next = Math.Max(files.Select(f => Id(f)).DefaultIfEmpty(0).Max(), File.Exists(last) ? long.Parse(File.ReadAllText(last)) : 0) + 1;
             foreach (var file in files.Where(f => Id(f) == 0).OrderBy(f => File.GetLastWriteTimeUtc(f)))
             {
+                File.WriteAllText(last, next.ToString());
                 File.Move(file, Path.Combine(folder, (next++) + ".eml"));
             }
             _items = Directory.GetFiles(folder, "*.eml").Select(f => new Message(f, Id(f))).Where(m => m.ID > 0).OrderBy(m => m.ID).ToList();
