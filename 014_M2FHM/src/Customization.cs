@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using F2MHelper;
 using NLog;
 
@@ -16,7 +17,9 @@ namespace M2FHM
         protected string _template = "";
         protected string _attachment_name = "";
         protected Dictionary<PlaceHolders, string> _holders = new Dictionary<PlaceHolders, string>();
-        protected Dictionary<PlaceHolders, string> _appended = new Dictionary<PlaceHolders, string>();
+        // Each thread appends and renders its own page: the instances are shared by the timers.
+        protected ThreadLocal<Dictionary<PlaceHolders, string>> _appended =
+            new ThreadLocal<Dictionary<PlaceHolders, string>>(() => new Dictionary<PlaceHolders, string>());
 
         protected abstract void Init();
 
@@ -38,7 +41,7 @@ namespace M2FHM
 
         public void Append(PlaceHolders holder, string value)
         {
-            _appended[holder] = value;
+            _appended.Value[holder] = value;
         }
 
         public void Append(Dictionary<PlaceHolders, string> values)
@@ -53,8 +56,8 @@ namespace M2FHM
         public string GetBody()
         {
             string body = GetBody(_template, _holders);
-            body = GetBody(body, _appended);
-            _appended = new Dictionary<PlaceHolders, string>();
+            body = GetBody(body, _appended.Value);
+            _appended.Value = new Dictionary<PlaceHolders, string>();
             return body;
         }
 

@@ -91,7 +91,9 @@ namespace NeeviaHotFolders
             }
             foreach (var dir in Directory.GetDirectories(InTemp))
             {
-                if (Directory.GetFiles(dir).Any(f => !IsReady(f))) continue;
+                // A folder is copied in file by file, and copied files keep their old times: it waits
+                // until nothing was added to it for a second.
+                if ((DateTime.Now - Directory.GetLastWriteTime(dir)).TotalSeconds < 1 || Directory.GetFiles(dir).Any(f => !IsReady(f))) continue;
                 string name = Path.GetFileName(dir);
                 string work = Path.Combine(Work, name);
                 Directory.CreateDirectory(work);
