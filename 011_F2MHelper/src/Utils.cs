@@ -518,7 +518,7 @@ namespace F2MHelper
 
         if (changed)
         {
-          return WrietXDocument(xml, xmlFileUrl);
+          return HandleXDocument.Instance.Write(xml, xmlFileUrl);
         }
       }
       catch (Exception e)
