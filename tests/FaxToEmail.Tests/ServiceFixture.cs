@@ -36,14 +36,14 @@ namespace FaxToEmail.Tests
             foreach (XElement setting in config.Root.Elements().Where(e => e.Value.StartsWith("/tmp/F2MAdmin")))
                 setting.Value = Root + setting.Value.Substring("/tmp/F2MAdmin".Length);
             config.Root.SetElementValue("SMTP_SERVER_PORT", Smtp.Port);
-            config.Root.SetElementValue("HTTP_LISTENER_PORT", FreePort());
+            config.Root.SetElementValue("HTTP_LISTENER_PORT", ProgramRun.FreePort());
             config.Root.SetElementValue("TIMER_TIMEOUT", 1);
             config.Root.SetElementValue("EMAIL_QUEUE_ATIMER", 1);
             config.Root.SetElementValue("EMAIL_QUEUE_ATTEMPTS", 2);
             config.Root.SetElementValue("SMTP_RECOVERY_TIMER_TIMEOUT", 1);
             config.Save(Path.Combine(WebAdminData, "faxServiceGetConfig.xml"));
 
-            int port = FreePort();
+            int port = ProgramRun.FreePort();
             _webAdmin = Start(bin, "WebAdmin.exe", string.Format("--port {0} --data \"{1}\"", port, WebAdminData));
             WaitFor(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } });
 
@@ -154,15 +154,6 @@ namespace FaxToEmail.Tests
                     tiff.WriteScanline(row, y);
                 }
             }
-        }
-
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()
