@@ -163,7 +163,7 @@ namespace F2MHelper
 
         /// <summary>
         /// Makes sure the rule can carry the new level, then enables that level and every higher
-        /// one and disables the lower ones. It then reloads and saves the level to
+        /// one and disables the lower ones. It then applies the rule to the existing loggers and saves the level to
         /// appSettings.config. Runs under a lock on this instance.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -188,7 +188,7 @@ namespace F2MHelper
                         }
                     }
 
-                    GetConfig().Reload();
+                    LogManager.ReconfigExistingLoggers();
                     logger.Info("Setted new logger level: '{0}'.", logLevel.ToString());
                     SetAppSettingsLevelValue(logLevel);
                 }

@@ -17,8 +17,10 @@ namespace F2MHelper.Tests
         {
             // The rule of the log file target (log_file_target, "file" by default) holds the level.
             var config = new LoggingConfiguration();
-            config.AddRule(LogLevel.Info, LogLevel.Fatal, new MemoryTarget { Name = "file" });
+            var target = new MemoryTarget { Name = "file", Layout = "${level}|${message}" };
+            config.AddRule(LogLevel.Info, LogLevel.Fatal, target);
             LogManager.Configuration = config;
+            var existing = LogManager.GetLogger("HttpServerTests.Existing");
             int port = ProgramRun.FreePort();
             var http = new TestHttpServer(port);
             http.Start();
@@ -28,6 +30,10 @@ namespace F2MHelper.Tests
                 Assert.Contains("<level>Info</level>", Loopback.Get(url + "getLogLevel"));
                 Assert.Contains("stat=\"ok\"", Loopback.Get(url + "setLogLevel&logLevel=Debug"));
                 Assert.Contains("<level>Debug</level>", Loopback.Get(url + "getLogLevel"));
+                existing.Debug("at the new level");
+                existing.Trace("below the new level");
+                Assert.Contains("Debug|at the new level", target.Logs);
+                Assert.DoesNotContain("Trace|below the new level", target.Logs);
                 Assert.Contains("code=\"400\"", Loopback.Get(url + "setLogLevel&logLevel=Loud"));
                 Assert.Contains("<machineName>", Loopback.Get(url + "getSystemInfo"));
                 Assert.Contains("code=\"405\"", Loopback.Get(url + "noSuchMethod"));

@@ -93,7 +93,9 @@ namespace Ivr.Tests
             ivr.AddIvr("record", new[]
             {
                 Node("answer", "Accept", new { NextId = Str("record") }),
-                Node("record", "Record", new { NextId = Str("wait"), TerminationTone = Str("#"), RecordMaxTime = Int(30) }),
+                Node("record", "Record", new { NextId = Str("play"), TerminationTone = Str("#"), RecordMaxTime = Int(30) }),
+                // The recording (WMA) cannot be played by the synthesizer, so its alternate text is spoken and the call goes on.
+                Node("play", "PlayPrompt", new { MainPrompt = List("${RecordFileName}"), NextId = Str("wait") }),
                 Node("wait", "Menu", new { MainPrompt = List(":direct-text:Thank you"), NumberInputMinLength = Int(1), NumberInputMaxLength = Int(4), SilenceTimeOut = Int(30000), NextId = Str("bye") }),
                 Node("bye", "Disconnect", new { }),
             }, uri);

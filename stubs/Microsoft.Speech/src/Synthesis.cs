@@ -313,7 +313,17 @@ namespace Microsoft.Speech.Synthesis
                         BookmarkReached?.Invoke(this, new BookmarkReachedEventArgs(prompt, bookmark.Name));
                         break;
                     case PromptBuilder.AudioPart audio:
-                        byte[] samples = WaveFile.ReadSamples(audio.Path);
+                        byte[] samples;
+                        try
+                        {
+                            samples = WaveFile.ReadSamples(audio.Path);
+                        }
+                        catch (Exception) when (audio.AlternateText != null)
+                        {
+                            // Audio that cannot be read is replaced by its alternate text, spoken as a text part.
+                            WriteSilence(TimeSpan.FromMilliseconds(80 * audio.AlternateText.Length));
+                            break;
+                        }
                         _output?.Write(samples, 0, samples.Length);
                         break;
                 }
