@@ -22,7 +22,8 @@ namespace M2FHM.Tests
     {
         public readonly int WebAdminPort = FreePort(), HttpPort = FreePort(), FaxSenderPort = FreePort();
 
-        /// <param name="sendFaxes">The fax sender answers a kick by "sending" the waiting faxes: their XML goes to its success folder.</param>
+        /// <param name="sendFaxes">The fax sender answers a kick by "sending" the waiting faxes: their XML goes to its success folder,
+        /// or, for a number ending in 9, to its failed folder with the sender's failure code 5 in requestState.</param>
         public M2FRun(bool sendFaxes) : base("m2f-")
         {
             try { Run(sendFaxes); }
@@ -61,7 +62,14 @@ namespace M2FHM.Tests
                     foreach (var xml in Directory.GetFiles(FaxSenderFolder, "*.xml"))
                     {
                         File.Delete(Path.ChangeExtension(xml, "tif"));
-                        File.Move(xml, Path.Combine(Root, "faxsender/success", Path.GetFileName(xml)));
+                        bool fails = Path.GetFileNameWithoutExtension(xml).EndsWith("9");
+                        if (fails)
+                        {
+                            var doc = XDocument.Load(xml);
+                            doc.Root.SetElementValue("requestState", 5);
+                            doc.Save(xml);
+                        }
+                        File.Move(xml, Path.Combine(Root, fails ? "faxsender/failed" : "faxsender/success", Path.GetFileName(xml)));
                     }
                 return true;
             });

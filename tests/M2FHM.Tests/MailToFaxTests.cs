@@ -90,20 +90,22 @@ namespace M2FHM.Tests
         }
 
         [Fact]
-        public void SentFaxIsReportedToTheSenderAndRecordedThenTheMailIsDeleted()
+        public void SentAndFailedFaxesAreReportedToTheSenderAndRecordedThenTheMailIsDeleted()
         {
             using (var run = new M2FRun(true))
             {
-                run.Deliver(Alice, "035550001@fax.local", "Order 4711", "Please fax.", run.Attachment("order.txt"));
+                run.Deliver(Alice, "035550001@fax.local, 035550009@fax.local", "Order 4711", "Please fax.", run.Attachment("order.txt"));
 
                 M2FRun.WaitFor(() => run.MailTo("alice@example.com") != null, 120);
-                string result = run.MailTo("alice@example.com");
-                Assert.True(result.Contains("successfully"), result);
+                // quoted-printable soft line breaks removed
+                string result = run.MailTo("alice@example.com").Replace("=\r\n", "");
                 Assert.Contains("alice@example.com_035550001_1.tiff", result);
                 Assert.Contains("035550001</td><td>Sent</td>", result);
-                Assert.Contains("att_callednumber=035550001", run.Cdr);
-                // the fax's final result
-                Assert.Contains("att_faxresult=200&att_faxerror=Sent", run.Cdr);
+                // the fax sender's failure code, from requestState
+                Assert.Contains("035550009</td><td>5</td>", result);
+                // each fax's final result
+                Assert.Contains("att_callednumber=035550001&CallerID=035550001&att_faxresult=200&att_faxerror=Sent", run.Cdr);
+                Assert.Contains("att_callednumber=035550009&CallerID=035550009&att_faxresult=5&", run.Cdr);
                 M2FRun.WaitFor(() => Directory.GetFiles(run.Inbox).Length == 0, 60);
             }
         }
