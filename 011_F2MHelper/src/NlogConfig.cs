@@ -163,8 +163,8 @@ namespace F2MHelper
 
         /// <summary>
         /// Makes sure the rule can carry the new level, then enables that level and every higher
-        /// one and disables the lower ones. It then applies the rule to the existing loggers and saves the level to
-        /// appSettings.config. Runs under a lock on this instance.
+        /// one and disables the lower ones. It then applies the rule to the existing loggers and
+        /// saves the level to appSettings.config. Runs under a lock on this instance.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetLogLevel(LogLevel logLevel, string regex)

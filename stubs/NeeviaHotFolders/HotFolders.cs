@@ -144,7 +144,7 @@ namespace NeeviaHotFolders
                 File.Delete(Path.Combine(outFolder, tif));
                 File.Move(Path.Combine(Work, tif), Path.Combine(outFolder, tif));
             }
-            if (result != 0)
+            else
             {
                 Directory.CreateDirectory(errorFolder);
                 File.Copy(file, Path.Combine(errorFolder, Path.GetFileName(file)), true);

@@ -304,7 +304,7 @@ namespace Microsoft.Speech.Synthesis
                 switch (part)
                 {
                     case PromptBuilder.TextPart text:
-                        WriteSilence(TimeSpan.FromMilliseconds(80 * text.Text.Length));
+                        SpeakText(text.Text);
                         break;
                     case PromptBuilder.BreakPart pause:
                         WriteSilence(pause.Duration);
@@ -321,7 +321,7 @@ namespace Microsoft.Speech.Synthesis
                         catch (Exception) when (audio.AlternateText != null)
                         {
                             // Audio that cannot be read is replaced by its alternate text, spoken as a text part.
-                            WriteSilence(TimeSpan.FromMilliseconds(80 * audio.AlternateText.Length));
+                            SpeakText(audio.AlternateText);
                             break;
                         }
                         _output?.Write(samples, 0, samples.Length);
@@ -330,6 +330,12 @@ namespace Microsoft.Speech.Synthesis
             }
             _output?.Flush();
             return true;
+        }
+
+        /// <summary>Text is spoken as silence, 80 ms a character.</summary>
+        private void SpeakText(string text)
+        {
+            WriteSilence(TimeSpan.FromMilliseconds(80 * text.Length));
         }
 
         private void WriteSilence(TimeSpan duration)
