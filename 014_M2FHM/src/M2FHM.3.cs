@@ -331,7 +331,6 @@ namespace M2FHM
         ConverterOut,
         ConverterErr,
         ConvertTimer,
-        CoverPageTimer,
         SourceTimer,
         SentTimer,
         ResourcesTimer,
