@@ -22,7 +22,7 @@ namespace FaxAlarmsManager.Model.Validators
                 return false;
             }
             Uri urlRef;
-            bool urlValid = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out urlRef);
+            bool urlValid = Uri.TryCreate(url, UriKind.Absolute, out urlRef);
 
             if (!urlValid)
                 return urlValid;
