@@ -39,6 +39,11 @@ namespace FaxAlarmsManager.RestApiClient
                 if (cred != null)
                     request.Headers.Add(HttpRequestHeader.Authorization, cred);
 
+                // Accept certificates whose only problem is the host name, as we are only working with IP addresses.
+                var httpRequest = request as HttpWebRequest;
+                if (httpRequest != null)
+                    httpRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+
                 log.Info("RestClient: Sending HTTP {0} Request: {1}", method, url);
 
                 if (body != null)
@@ -54,9 +59,6 @@ namespace FaxAlarmsManager.RestApiClient
 
                     log.Debug("RestClient: The content of the request: {0}", body);
                 }
-
-                // Accept certificates whose only problem is the host name, as we are only working with IP addresses.
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
 
                 var response = request.GetResponse();
 
