@@ -683,6 +683,11 @@ namespace FaxAlarmsManager.ServerLogic
             {
                 WebRequest request = WebRequest.Create(url);
 
+                // Accept certificates whose only problem is the host name, as we are only working with IP addresses.
+                HttpWebRequest httpRequest = request as HttpWebRequest;
+                if (httpRequest != null)
+                    httpRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+
                 request.Method = method;
                 if (cred != null)
                     request.Headers.Add(HttpRequestHeader.Authorization, cred);
@@ -706,9 +711,6 @@ namespace FaxAlarmsManager.ServerLogic
                 {
                     request.ContentLength = 0;
                 }
-
-                // Accept certificates whose only problem is the host name, as we are only working with IP addresses.
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
 
                 var response = request.GetResponse();
 
