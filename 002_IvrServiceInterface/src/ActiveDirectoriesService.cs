@@ -96,7 +96,7 @@ namespace Ivr.ServiceInterface
 
                      // Check if the URI is an App Endpoint
 
-                     string result = ivrDids.FirstOrDefault(s => s.IndexOf(aed.SipUri, StringComparison.OrdinalIgnoreCase) >= 0);
+                     string result = aed.SipUri == null ? null : ivrDids.FirstOrDefault(s => s.IndexOf(aed.SipUri, StringComparison.OrdinalIgnoreCase) >= 0);
                      if (string.IsNullOrEmpty(result))
                      {
                          aedl.Add(aed);
