@@ -23,7 +23,8 @@ namespace Ivr.ServiceInterface
         private static Logger log = LogManager.GetCurrentClassLogger();
         /// <summary>
         /// This service's own restore guard, separate from RestoreRunningCallback. It is reset only
-        /// on the two restart-failure paths. Otherwise it stays set until the process restarts and
+        /// on the two restart-failure paths and when the restore or service-name callback throws.
+        /// Otherwise it stays set until the process restarts and
         /// the static is initialised again.
         /// </summary>
         private static bool RestoreRunning = false;
@@ -287,9 +288,19 @@ namespace Ivr.ServiceInterface
                                     RestoreRunning = true;
                                     // The restore runs synchronously while the lock is held. The
                                     // restart is only scheduled after it returns.
-                                    PerformRestoreCallback(request.FileToRestore);
+                                    string serviceName;
+                                    try
+                                    {
+                                        PerformRestoreCallback(request.FileToRestore);
 
-                                    var serviceName = GetServiceNameCallback();
+                                        serviceName = GetServiceNameCallback();
+                                    }
+                                    catch
+                                    {
+                                        // let you retry....
+                                        RestoreRunning = false;
+                                        throw;
+                                    }
 
                                     // The name goes inside a cmd /c command line, so it must be
                                     // non-empty and contain none of these characters. If it fails
