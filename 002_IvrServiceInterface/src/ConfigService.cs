@@ -63,6 +63,10 @@ namespace Ivr.ServiceInterface
                 }
                 response.BuisnessHour = data;
             }
+            catch (HttpError)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 log.WarnException("error in GetBuisnessHourById", ex);
@@ -85,6 +89,10 @@ namespace Ivr.ServiceInterface
                     throw new HttpError(HttpStatusCode.NotFound, new ArgumentException("BuisnessHour does not exist"));
                 }
                 response.BuisnessHour = data;
+            }
+            catch (HttpError)
+            {
+                throw;
             }
             catch (Exception ex)
             {
