@@ -25,14 +25,28 @@ namespace Ivr.ServiceInterface
                 // The temp name is the file path with "temp" appended, for example "a.wav" becomes
                 // "a.wavtemp".
                 var tempPath = path+"temp";
+                if (File.Exists(tempPath))
+                {
+                    File.Delete(tempPath);
+                }
                 //create a temp file in case the replace fails so the user wont lose his existing file
                 File.Move(path, tempPath);
 
-                using (FileStream fileStream = File.Create(path))
+                try
                 {
-                    // The copy starts at the current stream position, so the caller must rewind
-                    // the stream first.
-                    uploadedFile.InputStream.CopyTo(fileStream);
+                    using (FileStream fileStream = File.Create(path))
+                    {
+                        // The copy starts at the current stream position, so the caller must rewind
+                        // the stream first.
+                        uploadedFile.InputStream.CopyTo(fileStream);
+                    }
+                }
+                catch
+                {
+                    //restore the existing file when the replace fails
+                    File.Delete(path);
+                    File.Move(tempPath, path);
+                    throw;
                 }
                 //clean temp file if everything was successful
                 File.Delete(tempPath);
