@@ -66,6 +66,10 @@ namespace Ivr.ServiceInterface
 
                 response.Holiday = holiday;
             }
+            catch (HttpError)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 log.WarnException("error in GetHolidayById", ex);
@@ -89,6 +93,10 @@ namespace Ivr.ServiceInterface
                 }
 
                 response.Holiday = holiday;
+            }
+            catch (HttpError)
+            {
+                throw;
             }
             catch (Exception ex)
             {
