@@ -78,6 +78,10 @@ namespace Ivr.ServiceInterface
                 response.InboundSipTrunk2Ivr = inboundSipTrunk2Ivr;
 
             }
+            catch (HttpError)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 string errMsg = "error in GetInboundSipTrunk2IvrById";
