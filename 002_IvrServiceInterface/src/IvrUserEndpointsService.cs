@@ -363,10 +363,8 @@ namespace Ivr.ServiceInterface
                         // First try to remove link to deleted records
                         foreach (long IvrUserEndpointId in IdList)
                         {
-                            // Only the first TableIvr row pointing at each endpoint is cleared;
-                            // any further rows keep the reference.
-                            TableIvr ivr = Db.SelectParam<TableIvr>(q => q.IvrUserEndpointId == IvrUserEndpointId).FirstOrDefault();
-                            if (ivr != null)
+                            // Every TableIvr row pointing at each endpoint is cleared.
+                            foreach (TableIvr ivr in Db.SelectParam<TableIvr>(q => q.IvrUserEndpointId == IvrUserEndpointId))
                             {
                                 ivr.IvrUserEndpointId = null;
                                 // This is done before DeleteByIds so the TableIvr row is not left
