@@ -104,9 +104,9 @@ namespace Ivr.ServiceInterface
                 }
                 if (info.Culture != null && info.Culture.IetfLanguageTag != null && info.Culture.IetfLanguageTag.Length > 4)
                 {
-                    // Add throws on a duplicate tag, so two recognizers with the same culture make
-                    // the caller's request fail.
-                    speechRecognitionLanguages.Add(info.Culture.IetfLanguageTag, null);
+                    // A duplicate tag overwrites the earlier entry, so two recognizers with the
+                    // same culture count once.
+                    speechRecognitionLanguages[info.Culture.IetfLanguageTag] = null;
                 }
             }
             return speechRecognitionLanguages;
