@@ -368,6 +368,7 @@ namespace Ivr.ServiceInterface
 
                 //Save uploaded file to destination dir
                 string filePath;
+                byte[] originalBytes = null;
                 try
                 {
                     //Check file size
@@ -383,6 +384,9 @@ namespace Ivr.ServiceInterface
 
                     //Create file path
                     filePath = mohHelper.CreateMohFilePath(request.Name);
+
+                    if (File.Exists(filePath))
+                        originalBytes = File.ReadAllBytes(filePath);
 
                     //Replace file
                     mohHelper.ReplaceFile(filePath, mohUploadedFile);
@@ -406,8 +410,8 @@ namespace Ivr.ServiceInterface
                         var moh = Db.SelectParam<TableMoh>(q => q.Name.ToLower() == request.Name.ToLower()).SingleOrDefault();
                         // The name is matched case-insensitively by lowering both sides.
                         // SingleOrDefault throws if more than one row matches, and no match
-                        // reaches the throw below, so the catch removes the file that was just
-                        // written.
+                        // reaches the throw below, so the catch restores the file that was just
+                        // replaced.
                         if (moh != null)
                         {
                             moh.Description = request.Description;
@@ -422,9 +426,10 @@ namespace Ivr.ServiceInterface
                     {
                         try
                         {
-                            // The file written at filePath is deleted before the transaction is
-                            // rolled back. If the deletion throws, the rollback is not attempted.
-                            mohHelper.DeleteFile(filePath);
+                            // The file at filePath is restored to its previous content before the
+                            // transaction is rolled back. If this throws, the rollback is not
+                            // attempted.
+                            File.WriteAllBytes(filePath, originalBytes);
                             tran.Rollback();
                         }
                         catch (Exception ex2)
