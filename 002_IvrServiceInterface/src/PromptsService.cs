@@ -188,6 +188,7 @@ namespace Ivr.ServiceInterface
         private void DoDelete(List<long> IdList)
         {
             PromptHelper promptHelper = new PromptHelper();
+            List<string> filesToDelete = new List<string>();
             // A null or empty id list is rejected before any transaction is opened.
             if (IdList != null && IdList.Count > 0)
             {
@@ -216,14 +217,18 @@ namespace Ivr.ServiceInterface
                             //Delete based on the prompt type.
                             Db.DeleteById<TablePrompt>(Id);
                             
-                            // The row is deleted before the file, so a failed file delete still
-                            // reaches the rollback and the row comes back. Text prompts have no
-                            // file to remove.
+                            // Files are removed only after every row of the batch is deleted, so a
+                            // failed file delete still reaches the rollback and the rows come back.
+                            // Text prompts have no file to remove.
                             if (promptById.Type == PType.File)
                             {
                                 string filePath = promptHelper.CreateFilePath(promptById.Name, promptById.Language);
-                                promptHelper.DeleteFile(filePath);
+                                filesToDelete.Add(filePath);
                             }
+                        }
+                        foreach (string filePath in filesToDelete)
+                        {
+                            promptHelper.DeleteFile(filePath);
                         }
                         transaction.Commit();
                     }
@@ -457,6 +462,7 @@ namespace Ivr.ServiceInterface
         {
             PromptHelper promptHelper = new PromptHelper();          
             string fileToReplacePath = null;
+            byte[] originalBytes = null;
             
             // The same single non-empty file rule applies as for POST.
             if (RequestContext.Files.Count() == 1 && RequestContext.Files[0].ContentLength > 0)
@@ -478,6 +484,8 @@ namespace Ivr.ServiceInterface
                         throw new ArgumentException("Prompt path is outside the prompt directory");
                     }
                     //replace the file
+                    if (File.Exists(fileToReplacePath))
+                        originalBytes = File.ReadAllBytes(fileToReplacePath);
                     uploadedFile.InputStream.Position = 0;
                     promptHelper.ReplaceFile(fileToReplacePath, uploadedFile);                    
                 }
@@ -509,7 +517,7 @@ namespace Ivr.ServiceInterface
                     {
                         try
                         {
-                            promptHelper.DeleteFile(fileToReplacePath);
+                            File.WriteAllBytes(fileToReplacePath, originalBytes);
                             transaction.Rollback();                            
                         }
                         catch (Exception ex2)
