@@ -84,7 +84,19 @@ namespace IvrLogMonitor
             catch (Exception ex)
             {
                 log.ErrorException("Error receive UDP message", ex);
-                throw;
+
+                // Keep listening after a failed datagram
+                try
+                {
+                    _udpClient.BeginReceive(ReceiveCallback, _udpState);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+                catch (Exception restartEx)
+                {
+                    log.ErrorException("Error restart receive UDP message", restartEx);
+                }
             }
         }
 
