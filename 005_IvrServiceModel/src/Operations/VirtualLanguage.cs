@@ -42,7 +42,7 @@ namespace Ivr.ServiceModel.Operations
     
     [Route("/virtualLanguages/id/{Id}", "GET", Summary = "Get a virtualLanguage by ID")]
     //GetVirtualLanguageById
-    public class GetVirtualLanguageById : IReturn<GetAgentResponse>
+    public class GetVirtualLanguageById : IReturn<GetVirtualLanguageResponse>
     {
         public long Id { get; set; }
     }
