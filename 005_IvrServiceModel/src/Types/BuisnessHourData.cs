@@ -118,7 +118,7 @@ namespace Ivr.ServiceModel.Types
 
             // Intervals are compared by position, so the same intervals in another order are
             // unequal: [9:00-12:00, 13:00-17:00] differs from [13:00-17:00, 9:00-12:00].
-            if (intervals.Count != other.intervals.Count)
+            if (IsEnabled != other.IsEnabled || intervals.Count != other.intervals.Count)
             {
                 return false;
             }
