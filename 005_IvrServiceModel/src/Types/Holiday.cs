@@ -135,7 +135,10 @@ namespace Ivr.ServiceModel.Types
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                return (Id.GetHashCode() * 397) ^ (Name != null ? Name.GetHashCode() : 0);
+            }
         }
     }
 
@@ -213,7 +216,15 @@ namespace Ivr.ServiceModel.Types
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = Description != null ? Description.GetHashCode() : 0;
+                hash = (hash * 397) ^ StartDate.GetHashCode();
+                hash = (hash * 397) ^ EndDate.GetHashCode();
+                hash = (hash * 397) ^ IsRecurring.GetHashCode();
+                hash = (hash * 397) ^ IsActivated.GetHashCode();
+                return hash;
+            }
         }
     }
 
