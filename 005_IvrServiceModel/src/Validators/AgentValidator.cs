@@ -17,7 +17,7 @@ namespace Ivr.ServiceModel.Validators
             // agent with neither fails both.
             When(agent => agent.SipUri == null || agent.SipUri == "", ()=>RuleFor(agent => agent.TelUri).NotNull().WithMessage("When SipUri is null or empty, TelUri can't be null").NotEmpty().WithMessage("When SipUri is null or empty, TelUri can't be empty"));
             When(agent => agent.TelUri == null || agent.TelUri == "", () => RuleFor(agent => agent.SipUri).NotNull().WithMessage("When TelUri is null or empty, SipUri can't be null").NotEmpty().WithMessage("When TelUri is null or empty, SipUri can't be empty"));
-            When(agent => (agent.TelUri != null || agent.TelUri != "")&&(agent.SipUri == null || agent.SipUri == ""), () => RuleFor(agent => agent.AgentData.IgnorePresence).Equal(true).WithMessage("When SipUri is null or empty, IgnorePresence must be true"));
+            When(agent => agent.AgentData != null && (agent.TelUri != null || agent.TelUri != "")&&(agent.SipUri == null || agent.SipUri == ""), () => RuleFor(agent => agent.AgentData.IgnorePresence).Equal(true).WithMessage("When SipUri is null or empty, IgnorePresence must be true"));
             RuleFor(agent => agent.SipUri).Must(ValidateSipUri).WithMessage("Sip Uri should start with 'sip:'");
             RuleFor(agent => agent.TelUri).Must(ValidateTeluri).WithMessage("Tel Uri should start with 'tel:'");
         }
