@@ -15,7 +15,7 @@ namespace Ivr.ServiceModel.Validators
             RuleFor(r => r.Ivr).NotNull().NotEmpty().SetValidator(new IvrValidator());
             // A modify must also carry the draft tree. CreateIvrValidator has no such rule, so a
             // create may omit it.
-            RuleFor(r => r.Ivr.IvrTreeTemp).NotNull().WithMessage("On modify 'IvrTreeTemp' can't be null").NotEmpty().WithMessage("On modify 'IvrTreeTemp' can't be empty");
+            When(r => r.Ivr != null, () => RuleFor(r => r.Ivr.IvrTreeTemp).NotNull().WithMessage("On modify 'IvrTreeTemp' can't be null").NotEmpty().WithMessage("On modify 'IvrTreeTemp' can't be empty"));
         }
     }
     
