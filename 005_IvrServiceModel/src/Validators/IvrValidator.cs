@@ -35,10 +35,13 @@ namespace Ivr.ServiceModel.Validators
         {
             RuleFor(r => r.Ivr).NotNull().NotEmpty().SetValidator(new IvrValidator());
             
-            // These two rules run on every ModifyIvr: the committed tree must be set and the
+            // These two rules run on every ModifyIvr that carries an Ivr: the committed tree must be set and the
             // temporary tree cleared.
-            RuleFor(r => r.Ivr.IvrTreeTemp).Must(q => q == null).WithMessage("On commit set temp tree to null");
-            RuleFor(r => r.Ivr.IvrTree).NotNull().NotEmpty();
+            When(r => r.Ivr != null, () =>
+            {
+                RuleFor(r => r.Ivr.IvrTreeTemp).Must(q => q == null).WithMessage("On commit set temp tree to null");
+                RuleFor(r => r.Ivr.IvrTree).NotNull().NotEmpty();
+            });
 
             
         }
