@@ -59,6 +59,8 @@ namespace Ivr.ServiceModel.Validators
         /// </summary>
         private bool ValidateCert(string certThumbPrint)
         {
+            if (certThumbPrint == null)
+                return false;
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
 
