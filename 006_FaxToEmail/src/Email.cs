@@ -101,9 +101,12 @@ namespace Fax_To_Email
                 value2 = this.GetPrintResultBody(value2, printer_name, text, text2);
                 string value3 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY_ADMIN);
                 value3 = this.GetPrintResultBody(value3, printer_name, text, text2);
-                // The admin notice goes first. Both sends use the same Mail object, and
-                // SetMailMessage adds a body only once.
+                // The admin notice goes first. Both sends use the same Mail object, which already
+                // holds the fax body, and SetMailMessage adds a body only while none is set, so it
+                // is cleared before each notice.
+                this.Mail.AlternateViews.Clear();
                 this.TrySend2Admin(attacment, string2, value3, ConfigOptionalNames.PRINTER_FAILED);
+                this.Mail.AlternateViews.Clear();
                 this.TrySend(attacment, true, string2, value2);
             }
             return result;
