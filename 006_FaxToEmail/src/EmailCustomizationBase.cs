@@ -52,7 +52,7 @@ namespace Fax_To_Email
             Dictionary<PlaceHolders, string> userHolders = this.GetUserHolders(fax);
             userHolders = this.GetAdminHolders(fax, userHolders);
             base.Append(userHolders);
-            base.Append(PlaceHolders.ATTACHMENT, this.GetSubject(fax));
+            base.Append(PlaceHolders.ATTACHMENT, this.GetAttacmentName(fax));
             return base.GetBody();
         }
 
