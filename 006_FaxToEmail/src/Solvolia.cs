@@ -214,6 +214,7 @@ namespace Fax_To_Email {
             }
             catch (Exception e) {
                 logger.Error("Failed to move fax files {0} to ready folder. Error: {1}", _FaxXml.FileUrl, e.Message);
+                CheckMaxRetryReached(_FaxXml.FileUrl, FaxElements.RetryHandle);
             }
         }
         /// <summary>
