@@ -424,9 +424,10 @@ namespace Ivr.MongoDbServices
             }
             catch (Exception ex)
             {
-                // An error here is only logged. The method still returns true, so a caller cannot
-                // tell a stream cut short by a failure from a complete one.
+                // An error here is logged and false is returned, so a caller can tell a stream
+                // cut short by a failure from a complete one.
                 log.FatalException("MongoDbService ProcessAgentPresenceCdrRange error get data", ex);
+                return false;
             }
 
             log.Info("MongoDbService ProcessAgentPresenceCdrRange get data for {0} ends", processReportFunc.ToString());            
@@ -479,9 +480,10 @@ namespace Ivr.MongoDbServices
             }
             catch (Exception ex)
             {
-                // As in ProcessAgentPresenceCdrRange, an error is logged and the method still
-                // returns true.
+                // As in ProcessAgentPresenceCdrRange, an error is logged and the method returns
+                // false.
                 log.FatalException("MongoDbService ProcessQueueCallsProcessedRange error get data", ex);
+                return false;
             }
 
             log.Info("MongoDbService ProcessQueueCallsProcessedRange get data for {0} ends", processReportFunc.ToString());
@@ -531,9 +533,10 @@ namespace Ivr.MongoDbServices
             }
             catch (Exception ex)
             {
-                // As in ProcessAgentPresenceCdrRange, an error is logged and the method still
-                // returns true.
+                // As in ProcessAgentPresenceCdrRange, an error is logged and the method returns
+                // false.
                 log.FatalException("MongoDbService ProcessAgentsCallsProcessedRange error get data", ex);
+                return false;
             }
 
             log.Info("MongoDbService ProcessAgentsCallsProcessedRange get data for {0} ends", processReportFunc.ToString());
@@ -583,9 +586,10 @@ namespace Ivr.MongoDbServices
             }
             catch (Exception ex)
             {
-                // As in ProcessAgentPresenceCdrRange, an error is logged and the method still
-                // returns true.
+                // As in ProcessAgentPresenceCdrRange, an error is logged and the method returns
+                // false.
                 log.FatalException("MongoDbService ProcessAgentsPresenceProcessedRange error get data", ex);
+                return false;
             }
 
             log.Info("MongoDbService ProcessAgentsPresenceProcessedRange get data for {0} ends", processReportFunc.ToString());
