@@ -26,7 +26,7 @@ namespace AlarmsAgent.Core.RestServer
             try
             {
                 var _startup = new Startup(_manager);
-                if (AppConfig.Instance.SystemConfig.ManagerRestBaseUrl.StartsWith("http:"))
+                if (AppConfig.Instance.SystemConfig.ManagerRestBaseUrl.StartsWith("http:") && ListeningUrl.StartsWith("https:"))
                 {
                     ListeningUrl = ListeningUrl.Remove(4, 1);
                 }
