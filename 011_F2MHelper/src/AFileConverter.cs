@@ -264,7 +264,7 @@ namespace F2MHelper
 
             if (countFiles == 1)
             {
-                Utils.MoveTo(_firstFile, mergedFile);
+                result = Utils.MoveTo(_firstFile, mergedFile);
             }
                 //multiple pages
             else
@@ -484,7 +484,7 @@ namespace F2MHelper
 
                     if (!merge_result)
                     {
-                        string[] files = new string[2] { first_file, second_file };
+                        string[] files = new string[2] { cpFile, bodyFile };
                         merge_result = TiffImageSplitter.MergeTiffPages(files, dest_file);
 
                     }
