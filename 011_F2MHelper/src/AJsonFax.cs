@@ -81,8 +81,8 @@ namespace F2MHelper
             }
             try
             {
-                // Set before loading. RefreshProperties then replaces it with the path recorded in
-                // the file.
+                // Set before loading, and set again after loading so the path recorded in the
+                // file does not replace it.
                 FilePath = filepath;
                 System.IO.FileInfo fileinfo = Utils.GetFileInfo(filepath);
                 if (null == fileinfo)
@@ -93,6 +93,7 @@ namespace F2MHelper
                 {
                     var data = GetJsonData(filepath);
                     RefreshProperties(data);
+                    FilePath = filepath;
                 }
                 // Enable listener
                 JsonChangedListener handler = new JsonChangedListener();
