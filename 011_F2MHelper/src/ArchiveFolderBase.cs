@@ -210,6 +210,7 @@ namespace F2MHelper
                 }
 
                 Utils.SetNodeElementValues(archivePath, nodeRoot, dict);
+                return true;
             }
             catch (System.Exception ex)
             {
