@@ -483,7 +483,7 @@ namespace F2MHelper
          CLEAN_UP_PAGE_OFFSET,
          [System.ComponentModel.Description(@"1")]
          ROTATE_PAGE,
-         [System.ComponentModel.Description(@"jpg,jpeg,pdf,tif,tiff,png.doc,docx,txt")]
+         [System.ComponentModel.Description(@"jpg,jpeg,pdf,tif,tiff,png,doc,docx,txt")]
          ROTATE_PAGE_IMAGES,
          [System.ComponentModel.Description(@"1")]
          DELETE_FOLDERS_WAKEUP_HOUR,
