@@ -210,6 +210,10 @@ namespace F2MHelper
                 else
                 {
                     logger.Warn("Failed to write response. Empty response string of the request URL: {0}", url);
+                    response = context.Response;
+                    response.StatusCode = (int)HttpStatusCode.InternalServerError;      // 500
+                    response.ContentLength64 = 0;
+                    output = response.OutputStream;
                 }
             }
             catch (Exception e)
