@@ -55,7 +55,7 @@ namespace F2MHelper
 
         protected override object ReadData(string content)
         {
-            JsonFaxOut data = new JavaScriptSerializer().Deserialize<JsonFaxOut>(content);
+            JsonFaxOut data = (JsonFaxOut)new JavaScriptSerializer().Deserialize(content, GetType());
             return data;
         }
 
