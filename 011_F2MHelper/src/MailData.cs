@@ -107,7 +107,7 @@ namespace F2MHelper
                         {
                             try
                             {
-                                if (null != attacment)
+                                if (null != attacment && !attachments.Contains(attacment))
                                     attacment.Dispose();
                             }
                             catch (Exception e)
