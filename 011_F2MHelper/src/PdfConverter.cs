@@ -157,7 +157,7 @@ namespace F2MHelper
             }
             else
             {
-                Utils.RemoveDirectory(from);
+                Utils.RemoveDirectory(to);
             }
             return isCopied;
         }
@@ -208,6 +208,7 @@ namespace F2MHelper
             catch (Exception ex)
             {
                 logger.Error("Failed to move directory: {0} to new destination: {1}. error : {2}.", from.FullName, newDestFull, ex.Message);
+                return false;
             }
             // Reports only that the destination folder exists, not which path was taken or whether
             // every file arrived.
