@@ -49,7 +49,7 @@ namespace F2MHelper
                     }
                     if (path.EndsWith(@""""))
                     {
-                        path = path.Substring(path.Length - 2);
+                        path = path.Substring(0, path.Length - 1);
                     }
                     var tmp = path.ToLower();
                     var index = tmp.IndexOf(".exe");
@@ -87,7 +87,17 @@ namespace F2MHelper
                             ManagementObjectSearcher wmiSearcher = new ManagementObjectSearcher("SELECT PathName FROM Win32_Service WHERE Name = '" + safeName + "'");
                             foreach (ManagementObject svc in wmiSearcher.Get())
                             {
-                                result = Path.GetDirectoryName(svc["PathName"].ToString());
+                                string pathName = svc["PathName"].ToString().Trim();
+                                if (pathName.StartsWith("\""))
+                                {
+                                    int end = pathName.IndexOf('"', 1);
+                                    pathName = pathName.Substring(1, end > 0 ? end - 1 : pathName.Length - 1);
+                                }
+                                else if (pathName.ToLower().IndexOf(".exe") > 0)
+                                {
+                                    pathName = pathName.Substring(0, pathName.ToLower().IndexOf(".exe") + 4);
+                                }
+                                result = Path.GetDirectoryName(pathName);
                                 svc.Dispose();
                                 logger.Info("Find the executable path: '{0}' of the service: '{1}'.", result, name);
                                 break;
