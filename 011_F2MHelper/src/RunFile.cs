@@ -124,6 +124,10 @@ namespace F2MHelper {
 
                     process.Start();
 
+                    // Both pipes are drained while the child runs so it never blocks on a full buffer.
+                    var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                    var sterrTask = process.StandardError.ReadToEndAsync();
+
                     logger.Info("Process STARTED. Sleep 1 second.");
                     try {
                         System.Threading.Thread.Sleep(1000);
@@ -155,13 +159,13 @@ namespace F2MHelper {
                     // Each stream is read separately, so a failure on stdout still lets stderr be
                     // read.
                     try {
-                        stdout = process.StandardOutput.ReadToEnd();
+                        stdout = stdoutTask.Result;
                     } catch (Exception ex) {
                         logger.Error("Failed to read standard output fo a file: {0}. Error: '{1}'.", FileName, ex.Message);
                     }
 
                     try {
-                        sterr = process.StandardError.ReadToEnd();
+                        sterr = sterrTask.Result;
                     } catch (Exception ex) {
                         logger.Error("Failed to read standard error fo a file: {0}. Error: '{1}'.", FileName, ex.Message);
                     }
