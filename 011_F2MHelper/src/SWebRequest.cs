@@ -125,6 +125,7 @@ namespace F2MHelper
             // elements behind.
             this.Elements = null;
             this.Document = null;
+            this.Items = null;
 
             string url = this.UriRequest.ToString();
 
@@ -142,6 +143,7 @@ namespace F2MHelper
 
 
                 System.IO.StreamReader responseReader = null;
+                this.ResponseFromServer = null;
                 try
                 {
                     logger.Trace("Start to load response from base class.");
