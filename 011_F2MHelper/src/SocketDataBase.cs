@@ -26,8 +26,8 @@ namespace F2MHelper
 
         /// <summary>
         /// The default is created lazily under a lock on the type. Setting null makes the next get
-        /// build a new one. That instance never runs Init, so BufferSize stays 0 and LocalIP stays
-        /// null.
+        /// build a new one. That instance runs Init, so it has the default BufferSize and the
+        /// local IP.
         /// </summary>
         public static SocketDataBase Global
         {
@@ -38,6 +38,7 @@ namespace F2MHelper
                     if (global == null)
                     {
                         global = new SocketDataBase();
+                        global.Init();
                     }
                 }
                 return global;
