@@ -154,8 +154,8 @@ namespace F2MHelper
                 {
                     // Milliseconds since system start. e.g. 5,400,000 ms / 1000 / 60 = 90 minutes,
                     // and integer division drops the leftover seconds.
-                    int ms = System.Environment.TickCount;
-                    int minutes = ms / 1000 / 60;
+                    uint ms = unchecked((uint)System.Environment.TickCount);
+                    int minutes = (int)(ms / 1000 / 60);
                     return minutes;
                 }catch(Exception ex) { logger.Error("Failed to get uptime. Error: '{0}'.", ex.Message); }
                 return 0;
