@@ -197,6 +197,8 @@ namespace F2MHelper
                         // added.
                         XGraphics graph = XGraphics.FromPdfPage(pdf.Pages[page]);
                         graph.DrawImage(ximg, 0, 0);
+                        ximg.Dispose();
+                        gdiImage.Dispose();
                     }
                 }
 
@@ -300,6 +302,7 @@ namespace F2MHelper
                         Image img = spliter.getTiffImage(source, i);
 
                         DestinationImage.SaveAdd(img, encoderParams);
+                        img.Dispose();
                         logger.Info("ADDED {0} page to FIRST INNER merging file: {1}", i + 1, filename);
                     }
                     logger.Info("Saved FIRST INNER  merging file: {0}", filename);
@@ -320,9 +323,10 @@ namespace F2MHelper
         /// </summary>
         protected static bool MergeToOwn(ref Image own, ref EncoderParameters imagePararms, string filename)
         {
+            Bitmap mergefile = null;
             try
             {
-                Bitmap mergefile = new Bitmap(filename);
+                mergefile = new Bitmap(filename);
                 int frameCount = mergefile.GetFrameCount(FrameDimension.Page);
                 if (frameCount > 0)
                 {
@@ -333,6 +337,7 @@ namespace F2MHelper
                         Image img = spliter.getTiffImage(mergefile, i);
 
                         own.SaveAdd(img, imagePararms);
+                        img.Dispose();
                         logger.Info("ADDED {0} page to NEXT INNER merging file: {1}", i + 1, filename);
                     }
                     logger.Info("Saved NEXT INNER merging file: {0}, with {1} pages.", filename, frameCount);
@@ -343,6 +348,13 @@ namespace F2MHelper
             {
                 logger.Error("Failed to NEXT INNER save image: {0} - multipages for merging. Error: {1}",
                     filename, ex.Message);
+            }
+            finally
+            {
+                if (mergefile != null)
+                {
+                    mergefile.Dispose();
+                }
             }
             return false;
         }
@@ -438,6 +450,10 @@ namespace F2MHelper
                     // one page, it also releases that source, because mergedImage is then the same
                     // object.
                     mergedImage.Dispose();
+                    if (eachCount > 1)
+                    {
+                        eachImage.Dispose();
+                    }
 
                 }
             }
