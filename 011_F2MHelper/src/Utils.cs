@@ -438,7 +438,7 @@ namespace F2MHelper
       }
 
       Dictionary<string, object> dict = ConvertDictionaryKeyEnaumToKeyString(value);
-      return SetNodeElementValues(xmlFileUrl, FaxElements.faxinfo, dict);
+      return SetNodeElementValues(xmlFileUrl, root, dict);
     }
 
     public static bool SetNodeElementValues(string xmlFileUrl, Enum root, Dictionary<string, object> value)
@@ -625,9 +625,10 @@ namespace F2MHelper
         }
 
         FoldersBase.CreateDir(destFolder);
+        res = true;
         foreach (string filepath in files)
         {
-           res = MoveTo(filepath, destFolder);
+           res &= MoveTo(filepath, destFolder);
         }
       }
       catch (Exception exception)
@@ -738,7 +739,7 @@ namespace F2MHelper
       {
         logger.Warn("Failed to move file: '{0}', from folder: '{1}', to new folder: '{2}'.", fileName, sourceFolder, destFolder);
       }
-      return true;
+      return res;
     }
 
     [MethodImplAttribute(MethodImplOptions.Synchronized)]
@@ -1254,7 +1255,7 @@ namespace F2MHelper
 
       try
       {
-        ctl = new ServiceController(serviceName);
+        ctl = new ServiceController(GetDecoded(serviceName));
         
         int tickStart = Environment.TickCount;
         TimeSpan serviceTimeOut = TimeSpan.FromSeconds(serviceWaitTimeout);
@@ -2592,6 +2593,7 @@ namespace F2MHelper
         if(string.IsNullOrEmpty(fromFolder) || string.IsNullOrEmpty(toFolder) || IsNullOrEmpty(id))
         {
           logger.Warn("Try to copy from folder: {0} and id: {1} to folder {2} failed. Invalid argument.", GetString(fromFolder,""), GetString(id, ""), GetString(toFolder,""));
+          return false;
         }
 
         string fromDir = FoldersBase.GetPath(fromFolder, id);
