@@ -738,9 +738,20 @@ namespace IvrReportsService.ServerLogic
         private bool ParseAgentPresenceProcessed(object report, AgentPresenceProcessedRecord presenceProcessedCdr)
         {
             Dictionary<string, AgentPresenceProcessedRecord> presenceDataMap = (Dictionary<string, AgentPresenceProcessedRecord>)report;
-            // Dictionary.Add throws on a duplicate key. Two stored records for the same agent, for
-            // example from a range of more than one day, throw here. GetAgentsPresenceReportFile
-            // then catches the exception and returns null.
+            // Stored records for the same agent, for example from a range of more than one day,
+            // are summed into the first entry for that agent.
+            if (presenceDataMap.TryGetValue(presenceProcessedCdr.agent, out AgentPresenceProcessedRecord agentData))
+            {
+                agentData.totalTimeAway += presenceProcessedCdr.totalTimeAway;
+                agentData.totalTimeBeRightBack += presenceProcessedCdr.totalTimeBeRightBack;
+                agentData.totalTimeBusy += presenceProcessedCdr.totalTimeBusy;
+                agentData.totalTimeDnd += presenceProcessedCdr.totalTimeDnd;
+                agentData.totalTimeIdleBusy += presenceProcessedCdr.totalTimeIdleBusy;
+                agentData.totalTimeIdleOnline += presenceProcessedCdr.totalTimeIdleOnline;
+                agentData.totalTimeOffline += presenceProcessedCdr.totalTimeOffline;
+                agentData.totalTimeOnline += presenceProcessedCdr.totalTimeOnline;
+                return true;
+            }
             presenceDataMap.Add(presenceProcessedCdr.agent, presenceProcessedCdr);
             return true;
 
@@ -824,7 +835,7 @@ namespace IvrReportsService.ServerLogic
                 hourlyCall.avgWaitTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalWaitTime / hourlyData.TotalAnsweredNum : 0;
                 hourlyCall.avgAnswerTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalAnswerTime / hourlyData.TotalAnsweredNum : 0;
                 hourlyCall.avgTalkTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalTalkTime / hourlyData.TotalAnsweredNum : 0;
-                hourlyCall.avgAbandonedTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalAbendonedTime / hourlyData.TotalAnsweredNum : 0;
+                hourlyCall.avgAbandonedTime = hourlyData.TotalAbandonedNum != 0 ? hourlyData.TotalAbendonedTime / hourlyData.TotalAbandonedNum : 0;
                 hourlyCall.maxAnswerTime = hourlyData.MaxAnswerTime;
             }
             report.queueHourlyCalls.Add(hourlyCall);
@@ -850,7 +861,7 @@ namespace IvrReportsService.ServerLogic
             dailyCall.avgWaitTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalWaitTime / hourlyData.TotalAnsweredNum : 0;
             dailyCall.avgAnswerTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalAnswerTime / hourlyData.TotalAnsweredNum : 0;
             dailyCall.avgTalkTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalTalkTime / hourlyData.TotalAnsweredNum : 0;
-            dailyCall.avgAbandonedTime = hourlyData.TotalAnsweredNum != 0 ? hourlyData.TotalAbendonedTime / hourlyData.TotalAnsweredNum : 0;
+            dailyCall.avgAbandonedTime = hourlyData.TotalAbandonedNum != 0 ? hourlyData.TotalAbendonedTime / hourlyData.TotalAbandonedNum : 0;
             dailyCall.maxAnswerTime = hourlyData.MaxAnswerTime;
             report.queueDailyCalls.Add(dailyCall);
             return true;
