@@ -22,7 +22,7 @@ namespace Ivr.Common.IvrConfig
             {typeof (bool), ConfigValueTypes.BoolVal},
             {typeof (List<String>), ConfigValueTypes.StringList},
             {typeof (Dictionary<String, String>), ConfigValueTypes.StringDict},
-            {typeof (Dictionary<String, Dictionary<String, String>>), ConfigValueTypes.StringDictDict},
+            {typeof (Dictionary<String, Dictionary<String, ConfigValueObject>>), ConfigValueTypes.StringDictDict},
         };
         
         /// <summary>
