@@ -118,8 +118,8 @@ namespace M2FHM
 
         /// <summary>
         /// Only the last path segment of the attachment name is kept, and "." or ".." are refused,
-        /// so the result has no directory part of its own. Spaces become underscores, so "scan
-        /// 1.png" gives "scan_1.png".
+        /// so the result has no directory part of its own. Spaces become underscores and a unique
+        /// prefix is added, so "scan 1.png" gives "{guid}_scan_1.png".
         /// </summary>
         protected string GetFileIn(string fname)
         {
@@ -133,7 +133,7 @@ namespace M2FHM
             {
                 return null;
             }
-            string file_no_spaces = name.Replace(" ", "_");
+            string file_no_spaces = Guid.NewGuid().ToString("N") + "_" + name.Replace(" ", "_");
             string temp = Folders.Instance.TempFolder;
             return FoldersBase.GetFilePath(temp, file_no_spaces);
         }
