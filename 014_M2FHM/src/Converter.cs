@@ -162,7 +162,7 @@ namespace M2FHM
             NeeviaRegFolder = SearchNeevia();
             Configurations conf = Configurations.Instance;
             upgrade_file = conf.GetString(ConfigOptionalNames.CONVERTER_UPGRADE_FILE);
-            Utils.GetRealServiceName("dcstart");
+            ServiceName = Utils.GetRealServiceName("dcstart");
             exe_dir = FoldersBase.GetExecutablePath();
             install_bat = FoldersBase.GetPath(exe_dir, "installConverter.bat");
             uninstall_bat = FoldersBase.GetPath(exe_dir, "uninstallConverter.bat");
