@@ -287,10 +287,10 @@ namespace M2FHM
 
                 foreach (FileInfo info in failed_files)
                 {
-                    if (!FoldersManager.Instance.IsValidFile(info) && !IsHiddenNoTiffFile(info))
+                    if (FoldersManager.Instance.IsValidFile(info) && !IsHiddenNoTiffFile(info))
                     {
                         name = info.Name;
-                        if (Utils.IsFileLocked(name)) continue;
+                        if (Utils.IsFileLocked(info.FullName)) continue;
 
                         if (CoverPage.IsCoverPageFile(name))
                         {
