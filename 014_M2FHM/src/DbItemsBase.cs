@@ -249,10 +249,11 @@ namespace M2FHM
                 {
                     var cell = new FaxDbRow().GetProp(col);
                     var sb = new StringBuilder();
-                    // The type is written as the CellType enum name, e.g. Int32. Columns added
-                    // here are therefore declared differently from those made by
-                    // GetCreateTableText, and DEFAULT is always appended, even for time.
-                    sb.Append(F2MHelper.Utils.FormatString("ALTER TABLE [{0}] ADD COLUMN [{1}] {2}", Table.ToString(), col.ToString(), cell.CellType));
+                    // Text columns are declared VARCHAR(56) as in GetCreateTableText; the others
+                    // use the CellType enum name, e.g. Int32. DEFAULT is always appended, even
+                    // for time.
+                    var colType = cell.CellType == DbType.String ? "VARCHAR(56)" : cell.CellType.ToString();
+                    sb.Append(F2MHelper.Utils.FormatString("ALTER TABLE [{0}] ADD COLUMN [{1}] {2}", Table.ToString(), col.ToString(), colType));
                     sb.Append(" DEFAULT ");
                     sb.Append(cell.CellDefaultyValue);
                     cmd.CommandText = sb.ToString();
