@@ -437,6 +437,7 @@ namespace M2FHM
         public bool DeleteMessage(long id)
         {
             hMailServer.Message msg = null;
+            bool failed = true;
             DeletedMessageIds.Instance.Add(id);
             lock (_lockObject)
             {
@@ -445,15 +446,24 @@ namespace M2FHM
                     hMailServer.Account account = Connect();
                     if (null != account)
                     {
+                        failed = false;
                         msg = account.Messages.get_ItemByDBID(id);
                         if (null != msg)
                         {
+                            failed = true;
                             account.Messages.DeleteByDBID(id);
+                            failed = false;
                             msg = account.Messages.get_ItemByDBID(id);
                         }
                     }
                 }
-                catch { msg = null; }
+                catch { if (!failed) { msg = null; } }
+            }
+
+            if (failed && null == msg)
+            {
+                logger.Warn("Failed to connect to remove the mail message ({0}) from inbox folder.", id);
+                return false;
             }
 
             if (null != msg)
