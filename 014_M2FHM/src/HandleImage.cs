@@ -159,9 +159,11 @@ namespace M2FHM
 							{
 								to_tempinfo = Utils.GetFileInfo(tmp_filein_temp_out);
 								// Rotate runs with _rename false, and continue skips the fallback
-								// rename below. If rotate produces nothing, no final file is
-								// created here.
+								// rename below. If rotate produces nothing, the cleaned file is
+								// moved to the final name here.
 								RunRotate(to_tempinfo, to_cinfo, false);
+								if (!File.Exists(tmp_filein) && File.Exists(tmp_filein_temp_out))
+									Utils.MoveTo(to_tempinfo, tmp_filein);
 								continue;
 							}
 							RunRotate(renamed_info, to_cinfo, true);
@@ -454,8 +456,8 @@ protected void KillImageMagick()
             {
                 System.Diagnostics.Process processCommand = new System.Diagnostics.Process();
                 System.Diagnostics.ProcessStartInfo infoCommand = new System.Diagnostics.ProcessStartInfo();
-                infoCommand.FileName = "convert.exe"; 
-                infoCommand.Arguments = "/C taskkill /im svchost.exe /f"; 
+                infoCommand.FileName = "cmd.exe"; 
+                infoCommand.Arguments = "/C taskkill /im convert.exe /f"; 
                 infoCommand.CreateNoWindow = true; 
                 infoCommand.UseShellExecute = true; 
                 infoCommand.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden; 
