@@ -39,12 +39,14 @@ namespace M2FHM
                 return false;
 
             long id = _msg.ID;
-            if (IsValid(_msg))
+            if (string.IsNullOrEmpty(_msg.Filename) || !File.Exists(_msg.Filename))
             {
                 logger.Warn("Mail message ID = {0} email file NOT FOUND. Delete message.", id);
                 Email.Instance.SendEmailFailed(_msg, F2MHelper.Errors.Instance.GetErrorItem(ConfigOptionalNames.MASTER_ERROR_FAILED_TO_FIND_EMAIL_MESSAGE), null);
                 return false;
             }
+            if (IsValid(_msg))
+                return false;
             
             // An empty list of valid numbers sends the failure mail and returns. No row is
             // inserted and no file is copied.
