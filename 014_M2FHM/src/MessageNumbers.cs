@@ -173,8 +173,8 @@ namespace M2FHM
             catch (Exception ee)
             {
                 logger.Error("Failed to get list of valid numbers by ID = {0}. Error: {1}", id, ee.Message);
+                throw;
             }
-            return new List<string>();
         }
     }
 
