@@ -75,7 +75,7 @@ namespace M2FHM
             else
             {
                 FaxDbRow orig = fx.Clone();
-                orig.SetError(item);
+                fx.SetError(item);
                 ret = Update(fx);
                 if (ret)
                 {
