@@ -68,6 +68,7 @@ namespace M2FHM
                 if (msg == null)
                 {
                     Email.Instance.CleanResources(id);
+                    return;
                 }
 
                 // IsAllFailed returns -1 when there are no numbers to compare against, 1 when
