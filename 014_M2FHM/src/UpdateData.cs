@@ -155,7 +155,10 @@ namespace M2FHM
             if (!bxml.FileExist) return;
 
             bxml.Update(dict);
-            UpdateArchive(id, number, Columns.note, dict, bxml.FileName);
+            Dictionary<string, object> archiveDict = new Dictionary<string, object>();
+            foreach (KeyValuePair<Columns, object> pair in dict)
+                archiveDict[pair.Key.ToString()] = pair.Value;
+            UpdateArchive(id, number, archiveDict, bxml.FileName);
         }
 
         /// <summary>
