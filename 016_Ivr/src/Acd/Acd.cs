@@ -408,6 +408,7 @@ namespace Ivr.Acd
     void HandleQueueOverflow(AcdQueueEntry qEntry)
     {
       AvCallReceiveSession callToForward = qEntry.CallSession;
+      AcdQueueEntry entryToForward = qEntry;
       switch (_dbQueueData.QueueData.ForwardCall) {
         case Ivr.ServiceModel.Types.ForwardType.OldCall:
           log.Debug("Overflow call is oldest call");
@@ -416,8 +417,10 @@ namespace Ivr.Acd
           AcdQueueEntry entry = _callQueue.DequeueZeroWait();
           if (entry == null)
             log.Error("Failed to get oldest call for overflow. Ignoring");
-          else
+          else {
             callToForward = entry.CallSession;
+            entryToForward = entry;
+          }
           break;
         case Ivr.ServiceModel.Types.ForwardType.NewCall:
           log.Debug("Overflow call is newest call");
@@ -460,7 +463,7 @@ namespace Ivr.Acd
 
         case EAction.OtherQueue:
           try {
-            RunQueueFaultAddOtherQueueAsync(qEntry, _dbQueueData.QueueData.OverflowQueueId)
+            Task.Run(() => RunQueueFaultAddOtherQueueAsync(entryToForward, _dbQueueData.QueueData.OverflowQueueId))
             .ContinueWith(t => {
               if (t.Exception != null) {
                 string r = "Failed to forward call to other queue";
