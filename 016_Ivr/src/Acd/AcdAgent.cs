@@ -700,10 +700,11 @@ namespace Ivr.Acd
             TaskCompletionSource<AcdAgent> tcs = new TaskCompletionSource<AcdAgent>();
 
             AcdAgent winner = null;
-            int successCnt = 0;
             int failCnt = 0;
             // This must be defined  since Agents object count may be lazily enumerated and not defined
-            int allocateTries = 0;
+            // It starts at 1 for the loop itself, so no outcome is decided before every allocation has started
+            int allocateTries = 1;
+            Task lastFailed = null;
 
             // Enumeration stops once a winner is recorded, so agents after it may never be tried.
             foreach (AcdAgent agent in agents)
@@ -722,6 +723,7 @@ namespace Ivr.Acd
                 {
                     if (t.Exception != null)
                     {
+                        lastFailed = t;
                         // Last failed allocation? Or aggregate exception of N agents
                         if (Interlocked.Increment(ref failCnt) == allocateTries)
                         {
@@ -731,6 +733,7 @@ namespace Ivr.Acd
                     }
                     else if (t.IsCanceled)
                     {
+                        lastFailed = t;
                         if (Interlocked.Increment(ref failCnt) == allocateTries)
                         {
                             log.Warn("All {0} agent allocations canceled (??)", agents.Count());
@@ -741,7 +744,7 @@ namespace Ivr.Acd
                     {
                         // Interlocked keeps the winner to one even when completions race on
                         // different threads.
-                        if (Interlocked.Increment(ref successCnt) == 1)
+                        if (Interlocked.CompareExchange(ref winner, tmpAgent, null) == null)
                         {
                             winner = tmpAgent;
                             tcs.TrySetResult(winner);
@@ -756,6 +759,23 @@ namespace Ivr.Acd
                         }
                     }
                 });
+            }
+
+            // The loop end counts as the final try, so the outcome is decided only after every start
+            if (Interlocked.Increment(ref failCnt) == allocateTries)
+            {
+                if (lastFailed == null)
+                {
+                    tcs.TrySetException(new InvalidOperationException("AcdAgent.AllocateAnyAsync has no agents"));
+                }
+                else if (lastFailed.Exception != null)
+                {
+                    tcs.TrySetException(lastFailed.Exception);
+                }
+                else
+                {
+                    tcs.TrySetCanceled();
+                }
             }
 
             return tcs.Task;
