@@ -240,6 +240,12 @@ namespace Ivr.Acd
             // is enumerated.
             int totalCount = agentsAlloc.Count();
 
+            if (totalCount == 0)
+            {
+                tcs.TrySetException(s_timeoutException);
+                return tcs.Task;
+            }
+
             AcdAgentAlloc winner = null;
             foreach (AcdAgentAlloc agent in agentsAlloc)
             {
