@@ -98,13 +98,17 @@ namespace Ivr.Acd
         /// </summary>
         public async Task TerminateCallAndFreeAgentAsync(IvrReasons ivrReasonCode, string reason, string description)
         {
-            if (_callToEstablish != null)
+            try
             {
-                await _callToEstablish.TerminateAsync(ivrReasonCode, reason, description);
+                if (_callToEstablish != null)
+                {
+                    await _callToEstablish.TerminateAsync(ivrReasonCode, reason, description);
+                }
             }
-
-
-            InterlockedFreeAgent();
+            finally
+            {
+                InterlockedFreeAgent();
+            }
         }
 
         /// <summary>
@@ -128,7 +132,7 @@ namespace Ivr.Acd
 
                 establishTask.ContinueWith(t =>
                 {
-                    if (t.Exception != null)
+                    if (t.Exception != null || t.IsCanceled)
                     {
                         // Detached first, so a session that ends later does not terminate this
                         // attempt a second time.
@@ -136,7 +140,7 @@ namespace Ivr.Acd
                         string reason = $"Error calling agent '{_agentToCall.Uri}'";
                         TerminateCallAndFreeAgentAsync(IvrReasons.IvrAcdCallFail, reason, null).ContinueWith(_ =>
                         {
-                            tcs.TrySetException(t.Exception);
+                            tcs.TrySetException((Exception)t.Exception ?? new TaskCanceledException(t));
                         });
                     }
                     else
