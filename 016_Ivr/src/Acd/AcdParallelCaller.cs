@@ -141,9 +141,9 @@ namespace Ivr.Acd
                     {
                         if (t.Exception == null)
                         {
-                            // Increment returns 1 for exactly one successful attempt, and that
-                            // attempt becomes the winner.
-                            if (Interlocked.Increment(ref completedCnt) == 1)
+                            // CompareExchange lets exactly one successful attempt become the
+                            // winner.
+                            if (Interlocked.CompareExchange(ref winner, acdCaller, null) == null)
                             {
                                 winner = acdCaller;
                                 winner.TransferCallToAgentAsync()
@@ -187,7 +187,10 @@ namespace Ivr.Acd
                             // again. Any other error puts the agent on the no-retry list.
                             if (!(t.Exception.Flatten().InnerException is EstablishTimeoutException))
                             {
-                                noRetryAgents.Add(acdCaller.AgentToCall);
+                                lock (noRetryAgents)
+                                {
+                                    noRetryAgents.Add(acdCaller.AgentToCall);
+                                }
                             }
 
                             // Successes are not counted here, so the task fails only when every
