@@ -213,9 +213,8 @@ namespace Ivr.Acd
             int anomalyDetection = 0;
 
             // Each round walks the groups in priority order. If nobody can be taken and some
-            // agents were left out of this pass, they are restored and the walk repeats. The count
-            // check below treats equal counts as "everyone was already considered". That holds
-            // while the remaining keys are a subset of the full set's keys.
+            // agents were left out of this pass, they are restored and the walk repeats. Once every
+            // agent of the full set is in the remaining map, everyone was already considered.
             while (true)
             {
                 if (++anomalyDetection == 1000)
@@ -286,13 +285,15 @@ namespace Ivr.Acd
                     // groups are not tried. Its AlertTime is used as is, so 20 gives 20 seconds.
                     if (res.Count > 0)
                     {
-                        var alertTimeoutFromQueue = TimeSpan.FromSeconds(group.GroupPriority.AlertTime);
+                        var alertTimeoutFromQueue = group.GroupPriority.AlertTime > 0
+                            ? TimeSpan.FromSeconds(group.GroupPriority.AlertTime)
+                            : TimeSpan.FromSeconds(30);
                         AgentsAndMaxCallTime tryAgentsResult = new AgentsAndMaxCallTime(res, alertTimeoutFromQueue);
 
                         return tryAgentsResult;
                     }
                 }
-                if (_remainingAgentsDict.Count == _origAgentsDict.Count)
+                if (_origAgentsDict.Keys.All(k => _remainingAgentsDict.ContainsKey(k)))
                 {
                     return null;
                 }
