@@ -275,8 +275,6 @@ namespace Ivr.Acd
                 }
             }
 
-            var helper = new PresenceSubscribeHelper(destinations, rpv, _timerDuration, _timerWheel);
-
             // With nothing subscribed, no event could ever complete the helper, and it would end
             // only by timeout, so the error entries are returned at once.
             if (destinations.Count == 0)
@@ -289,6 +287,8 @@ namespace Ivr.Acd
                 }
                 return illegalResults;
             }
+
+            var helper = new PresenceSubscribeHelper(destinations, rpv, _timerDuration, _timerWheel);
 
             var results = await helper.RunAsync();
 
@@ -367,7 +367,17 @@ namespace Ivr.Acd
         /// </summary>
         private int _countFinished;
 
+        private readonly HashSet<string> _counted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
+
+        private bool MarkCounted(string uri)
+        {
+            lock (_counted)
+            {
+                return _counted.Add(uri);
+            }
+        }
 
         public PresenceSubscribeHelper(
             IEnumerable<RemotePresentitySubscriptionTarget> destinations, RemotePresenceView rpv, TimeSpan timerDuration, TimerWheel timerWheel)
@@ -392,6 +402,7 @@ namespace Ivr.Acd
             // Whichever of timeout and completion comes first wins; the later TrySet call has no
             // effect.
             CleanTimer();
+            UnHookEvents();
             //the timer expired, fail the request
             _tcs.TrySetException(new TimeoutException("Timer expired"));
         }
@@ -425,7 +436,7 @@ namespace Ivr.Acd
                         {
                             // First counted report for this URI; later reports only overwrite the
                             // stored state.
-                            if (psp.SubscriptionState == null)
+                            if (MarkCounted(pair.Key.Uri))
                             {
                                 if (Interlocked.Increment(ref _countFinished) == _destinations.Count())
                                 {
@@ -464,7 +475,7 @@ namespace Ivr.Acd
                 PresenceSubscribePair psp;
                 if (_answerPairs.TryGetValue(item.PresentityUri, out psp))
                 {
-                    if (psp.PresenceState == null)
+                    if (MarkCounted(item.PresentityUri))
                     {
                         // Interlocked gives each concurrent callback a distinct count, so exactly
                         // one of them sees the final value.
