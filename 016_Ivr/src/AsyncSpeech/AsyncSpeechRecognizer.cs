@@ -239,9 +239,9 @@ namespace Ivr.AsyncSpeech
             _speechRecognizer.RecognizeCompleted += recognizeCompletedHandler;
             try
             {
-                _speechRecognizer.RecognizeAsync();
-                // The flag is set only after the start call returned without throwing.
+                // The flag is set before the start call, so a completion raised during it clears it.
                 _isRecognizing = 1;
+                _speechRecognizer.RecognizeAsync();
                 OnRecognizerProgress(new ProgressEvent.ProgressEventArgs(ProgressEvent.ProgressEventType.SpeechStartRecognize));
             }
             catch (Exception ex)
@@ -323,31 +323,44 @@ namespace Ivr.AsyncSpeech
             var tcs = new TaskCompletionSource<bool>();
             EventHandler<RecognizeCompletedEventArgs> recognizeCompletedHandler = null;
 
+            EventHandler<EmulateRecognizeCompletedEventArgs> emulateCompletedHandler = null;
+
             recognizeCompletedHandler = (sender, e) =>
             {
                 _speechRecognizer.RecognizeCompleted -= recognizeCompletedHandler;
+                _speechRecognizer.EmulateRecognizeCompleted -= emulateCompletedHandler;
                 tcs.TrySetResult(true);
             };
 
-            // The handler is attached before the flag check, so a completion that arrives right
+            emulateCompletedHandler = (sender, e) =>
+            {
+                _speechRecognizer.RecognizeCompleted -= recognizeCompletedHandler;
+                _speechRecognizer.EmulateRecognizeCompleted -= emulateCompletedHandler;
+                tcs.TrySetResult(true);
+            };
+
+            // The handlers are attached before the flag check, so a completion that arrives right
             // after the check still completes this task.
             _speechRecognizer.RecognizeCompleted += recognizeCompletedHandler;
+            _speechRecognizer.EmulateRecognizeCompleted += emulateCompletedHandler;
             if (Interlocked.CompareExchange(ref _isRecognizing, 0, 1) == 0)
             {
                 _speechRecognizer.RecognizeCompleted -= recognizeCompletedHandler;
+                _speechRecognizer.EmulateRecognizeCompleted -= emulateCompletedHandler;
                 tcs.TrySetResult(true);
             }
             else
             {
                 try
                 {
-                    // This task completes from the RecognizeCompleted handler, not from this call
+                    // This task completes from the completed handlers, not from this call
                     // returning.
                     _speechRecognizer.RecognizeAsyncCancel();
                 }
                 catch (Exception ex)
                 {
                     _speechRecognizer.RecognizeCompleted -= recognizeCompletedHandler;
+                    _speechRecognizer.EmulateRecognizeCompleted -= emulateCompletedHandler;
                     tcs.TrySetException(ex);
                 }
             }
