@@ -86,6 +86,12 @@ namespace Ivr.AsyncSpeech
                     }
                 };
 
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    tcs.TrySetCanceled();
+                    return tcs.Task;
+                }
+
                 var ctr = new CancellationTokenRegistration();
                 if (cancellationToken.CanBeCanceled)
                 {
