@@ -137,7 +137,7 @@ namespace Ivr.Helpers
             // Unlike the other helpers this is synchronous. It declines the call at once with the
             // given SIP response code and returns nothing to await.
             var declineOptions = new CallDeclineOptions(responseCode);
-            declineOptions.DiagnosticsInformation = new DiagnosticsInformation(62015, reason, description);
+            declineOptions.DiagnosticsInformation = new DiagnosticsInformation((int)ivrReasonCode, reason, description);
 
             incomingCall.Decline(declineOptions);
         }
