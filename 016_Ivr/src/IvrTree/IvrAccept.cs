@@ -114,8 +114,8 @@ namespace Ivr.IvrTree
                 }
                 else if (e.State == CallState.Terminated)
                 {
-                    // On termination these handlers leave the task unset; only the AcceptAsync
-                    // continuation can complete it then.
+                    // On termination this handler leaves the task unset; the AcceptAsync
+                    // continuation or the flow handler can complete it then.
                     inCall.StateChanged -= StateChangedHandler;
                     inCall.AudioVideoFlowConfigurationRequested -= AudioVideoFlowConfigurationRequestedHandler;
                 }
@@ -143,6 +143,7 @@ namespace Ivr.IvrTree
                     else if (flowState.State == MediaFlowState.Terminated)
                     {
                         e.Flow.StateChanged -= FlowStateChangedHandler;
+                        tcs.TrySetCanceled();
                     }
                 };
 
