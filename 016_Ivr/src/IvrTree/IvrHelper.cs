@@ -247,7 +247,8 @@ namespace Ivr.IvrTree
                     string promptText = userPrompt.PathOrText;
                     if (VarExpander.ShouldTryExpand(promptText))
                     {
-                        promptText = VarExpander.Expand(promptText, sessionVars);
+                        promptText = VarExpander.Expand(promptText, sessionVars == null ? null :
+                            sessionVars.ToDictionary(kv => kv.Key, kv => System.Security.SecurityElement.Escape(kv.Value), sessionVars.Comparer));
                     }
 
                     // The text is appended as SSML markup, so it must be a well-formed fragment;
