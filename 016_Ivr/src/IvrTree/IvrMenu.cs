@@ -823,11 +823,18 @@ namespace Ivr.IvrTree
 
         /// <summary>
         /// pb is cleared before refilling, so repeated retries don't pile up prompts. The result
-        /// takes prompt1's Id, and a break separates the two parts.
+        /// takes prompt1's Id, and a break separates the two parts. Without prompt1 it is prompt2 alone.
         /// </summary>
         private PromptBuilder ConactenatePrompts(PromptBuilder pb, PromptBuilder prompt1, PromptBuilder prompt2)
         {
             pb.ClearContent();
+            if (prompt1 == null)
+            {
+                pb.AppendPromptBuilder(prompt2);
+                pb.Id = prompt2.Id;
+                return pb;
+            }
+
             pb.AppendPromptBuilder(prompt1);
             pb.Id = prompt1.Id;
             // Pause between main prompt and help/retry prompt
@@ -959,8 +966,11 @@ namespace Ivr.IvrTree
                             throw new InvalidOperationException("Cannot be here");
                         }
 
-                        CallSession.OnChanged(new ProgressEventArgs(ProgressEventType.MenuPlayFinalErrorPromptStart,
-                            ProgressDataType.PromptName, errorPrompt.Id));
+                        if (errorPrompt != null)
+                        {
+                            CallSession.OnChanged(new ProgressEventArgs(ProgressEventType.MenuPlayFinalErrorPromptStart,
+                                ProgressDataType.PromptName, errorPrompt.Id));
+                        }
 
                         try
                         {
@@ -974,16 +984,19 @@ namespace Ivr.IvrTree
 
                         // The escalated prompt is awaited before the node ends. A playback fault
                         // is ignored so the configured error route still applies.
-                        yield return _asyncSpeechSynthsizer.SpeakAsync(errorPrompt, CancellationToken.None).ContinueWith(
-                            t =>
-                            {
-                                CallSession.OnChanged(new ProgressEventArgs(ProgressEventType.MenuPlayFinalErrorPromptEnd,
-                                    ProgressDataType.PromptName, errorPrompt.Id));
-                                if (t.Exception != null)
+                        if (errorPrompt != null)
+                        {
+                            yield return _asyncSpeechSynthsizer.SpeakAsync(errorPrompt, CancellationToken.None).ContinueWith(
+                                t =>
                                 {
-                                    // Don't care
-                                }
-                            });
+                                    CallSession.OnChanged(new ProgressEventArgs(ProgressEventType.MenuPlayFinalErrorPromptEnd,
+                                        ProgressDataType.PromptName, errorPrompt.Id));
+                                    if (t.Exception != null)
+                                    {
+                                        // Don't care
+                                    }
+                                });
+                        }
 
                         if (recognitionException == null)
                         {
@@ -1738,6 +1751,31 @@ namespace Ivr.IvrTree
         /// </summary>
         private void ChangeIvrTreeSettings(Dictionary<string, ConfigValueObject> newIvrTreeConfig)
         {
+            // Look for any combined prompt objects e.g. "MainPrompt|value" - extract "value" separated by the first pipe
+            // and delete the whole "MainPrompt|value" object
+            foreach (KeyValuePair<string, ConfigValueObject> extraPromptConfig in IvrHelper.GetAndRemovePrompts(newIvrTreeConfig).ToList())
+            {
+                if (_ivrStateMachineConfiguration.IvrTreePrompts.ContainsKey(extraPromptConfig.Key))
+                {
+                    if (ConfigValueObjectHelper.DataEqual(extraPromptConfig.Value, _ivrStateMachineConfiguration.IvrTreePrompts[extraPromptConfig.Key]))
+                    {
+                        log.Debug("Menu change setting: Prompt '{0}' is equal to IVR tree value. Ignoring", extraPromptConfig.Key);
+                        continue;
+                    }
+                    else
+                    {
+                        log.Info("Menu change setting: Changing prompt '{0}'", extraPromptConfig.Key);
+                        _ivrStateMachineConfiguration.IvrTreePrompts[extraPromptConfig.Key] = extraPromptConfig.Value;
+                    }
+                }
+                else
+                {
+                    // Just add the prompt even though it did not exist to begin with
+                    log.Info("Menu change setting: Prompt '{0}' does not exist in default IVR values. Adding it", extraPromptConfig.Key);
+                    _ivrStateMachineConfiguration.IvrTreePrompts[extraPromptConfig.Key] = extraPromptConfig.Value;
+                }
+            }
+
             // Set new config
             //
             foreach (KeyValuePair<string, ConfigValueObject> newTreeConfig in newIvrTreeConfig)
@@ -1753,31 +1791,6 @@ namespace Ivr.IvrTree
                 {
                     log.Warn("Menu change setting: Changing '{0}' to dynamic value is not supported. Ignoring", newTreeConfig.Key);
                     continue;
-                }
-
-                // Look for any combined prompt objects e.g. "MainPrompt|value" - extract "value" separated by the first pipe
-                // and delete the whole "MainPrompt|value" object
-                foreach (KeyValuePair<string, ConfigValueObject> extraPromptConfig in IvrHelper.GetAndRemovePrompts(newIvrTreeConfig))
-                {
-                    if (_ivrStateMachineConfiguration.IvrTreePrompts.ContainsKey(newTreeConfig.Key))
-                    {
-                        if (ConfigValueObjectHelper.DataEqual(newTreeConfig.Value, _ivrStateMachineConfiguration.IvrTreePrompts[newTreeConfig.Key]))
-                        {
-                            log.Debug("Menu change setting: Prompt '{0}' is equal to IVR tree value. Ignoring", newTreeConfig.Key);
-                            continue;
-                        }
-                        else
-                        {
-                            log.Info("Menu change setting: Changing prompt '{0}'", newTreeConfig.Key);
-                            _ivrStateMachineConfiguration.IvrTreePrompts[newTreeConfig.Key] = newTreeConfig.Value;
-                        }
-                    }
-                    else
-                    {
-                        // Just add the prompt even though it did not exist to begin with
-                        log.Info("Menu change setting: Prompt '{0}' does not exist in default IVR values. Adding it", newTreeConfig.Key);
-                        _ivrStateMachineConfiguration.IvrTreePrompts[newTreeConfig.Key] = newTreeConfig.Value;
-                    }
                 }
 
                 ConfigValueObject currentConfig;
