@@ -110,11 +110,18 @@ namespace Ivr.IvrTree
                         }
                         else
                         {
-                            CallSession.OnChanged(new ProgressEventArgs(ProgressEventType.PlayMainPromptEnd, ProgressDataType.PromptName, mainPrompt.Id));
-                            // Read at completion. When the node has no NextId, the result carries
-                            // a null next id.
-                            string nextId = GetDefaultNextId();
-                            tcs.TrySetResult(new IvrNodeResult(SessionVars, nextId));
+                            try
+                            {
+                                CallSession.OnChanged(new ProgressEventArgs(ProgressEventType.PlayMainPromptEnd, ProgressDataType.PromptName, mainPrompt.Id));
+                                // Read at completion. When the node has no NextId, the result carries
+                                // a null next id.
+                                string nextId = GetDefaultNextId();
+                                tcs.TrySetResult(new IvrNodeResult(SessionVars, nextId));
+                            }
+                            catch (Exception ex)
+                            {
+                                tcs.TrySetException(ex);
+                            }
                         }
                     });
             }
