@@ -85,7 +85,7 @@ namespace Ivr.IvrTree
 
             string fullScriptPath = Path.GetFullPath(Path.Combine("Scripts", confScriptName));
             string allowedParentFolder = Path.GetFullPath("Scripts");
-            if (!fullScriptPath.StartsWith(allowedParentFolder))
+            if (!fullScriptPath.StartsWith(allowedParentFolder + Path.DirectorySeparatorChar))
             {
                 throw new ArgumentException(string.Format("Invalid script path '{0}'", confScriptName));
             }
