@@ -729,6 +729,10 @@ namespace Ivr.Platform
                             {
                                 tcs.TrySetException(t.Exception);
                             }
+                            else if (t.IsCanceled)
+                            {
+                                tcs.TrySetCanceled();
+                            }
                             else
                             {
                                 tcs.TrySetResult(true);
