@@ -227,7 +227,7 @@ namespace Ivr.Platform
         {
             lock (_syncRoot)
             {
-                return _callsDict.Keys;
+                return _callsDict.Keys.ToList();
             }
         }
 
