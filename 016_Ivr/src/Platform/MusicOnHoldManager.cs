@@ -73,10 +73,10 @@ namespace Ivr.Platform
                         MusicOnHoldPlayer lastPlayer = null;
                         // Picks the idle player (no active flows) with the earliest
                         // LastStartPlayTime. Ties keep the first one enumerated. Players with
-                        // active flows are never evicted.
+                        // active flows, or that have not started playing yet, are never evicted.
                         foreach (KeyValuePair<string, MusicOnHoldPlayer> kvp in _mohDict)
                         {
-                            if (kvp.Value.NumActiveFlows == 0 && kvp.Value.LastStartPlayTime < lastAccess)
+                            if (kvp.Value.NumActiveFlows == 0 && kvp.Value.LastStartPlayTime != DateTime.MinValue && kvp.Value.LastStartPlayTime < lastAccess)
                             {
                                 lastKey = kvp.Key;
                                 lastPlayer = kvp.Value;
