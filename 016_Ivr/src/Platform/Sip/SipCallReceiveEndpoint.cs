@@ -65,6 +65,7 @@ namespace Ivr.Platform.Sip
             if (uri.StartsWith("tel:", StringComparison.OrdinalIgnoreCase))
             {
                 yield return uri;
+                yield break;
             }
 
             var parser = new SipUriParser(uri);
