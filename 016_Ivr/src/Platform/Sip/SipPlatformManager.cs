@@ -244,7 +244,7 @@ namespace Ivr.Platform.Sip
             {
                 // Update SIP interface related proxy settings
                 //
-                foreach (SipPlatform sipPlatform in _sipPlatforms.Values)
+                foreach (SipPlatform sipPlatform in GetSipPlatforms())
                 {
                     SipInterface platformSettings = sipPlatform.SipInterfaceSettingAndCert.SipInterface;
 
@@ -320,23 +320,31 @@ namespace Ivr.Platform.Sip
 
             foreach (SipInterfaceAndCert sipSettings in sipInterfacesToAdd)
             {
+                SipPlatform sipPlatform = null;
+                bool registered = false;
                 try
                 {
                     ProxySipTrunk primaryProxy = GetPrimaryProxySettings(sipSettings.SipInterface, allProxies);
                     ProxySipTrunk backupProxy = GetBackupProxySettings(sipSettings.SipInterface, allProxies);
 
-                    SipPlatform sipPlatform = new SipPlatform(this, sipSettings, primaryProxy, backupProxy);
+                    sipPlatform = new SipPlatform(this, sipSettings, primaryProxy, backupProxy);
                     await sipPlatform.StartAsync();
 
                     lock (_syncRoot)
                     {
                         _sipPlatforms.Add(sipSettings.SipInterface.Id, sipPlatform);
+                        registered = true;
                     }
 
                     log.Info("Successfully initialized SIP platform ID {0}, '{1}'", sipSettings.SipInterface.Id, sipSettings.SipInterface.Name);
                 }
                 catch (Exception ex)
                 {
+                    if (sipPlatform != null && !registered)
+                    {
+                        sipPlatform.Stop();
+                    }
+
                     log.WarnException(ex, "Error starting SIP platform ID {0}", sipSettings.SipInterface.Id);
                     throw;
                 }
