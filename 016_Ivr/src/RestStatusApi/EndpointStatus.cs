@@ -60,7 +60,8 @@ namespace Ivr.RestStatusApi
             var app = TryResolve<Application>();
             // An endpoint missing at either level gives a success response with null
             // ApplicationEndpointDetails.
-            var ivrAppEndpoint = app.LyncPlatform.IvrEndpointMgr.GetSystemAppEndpoint();
+            var endpointMgr = app.LyncPlatform.IvrEndpointMgr;
+            var ivrAppEndpoint = endpointMgr == null ? null : endpointMgr.GetSystemAppEndpoint();
             if (ivrAppEndpoint != null)
             {
                 var appEndpoint = ivrAppEndpoint.GetApplicationEndpoint();
