@@ -42,8 +42,7 @@ namespace Ivr.Scripting
         }
 
         /// <summary>
-        /// If the callback throws, the error is logged and rethrown, so the catch in Get, Send or
-        /// PostJson handles it again.
+        /// If the callback throws, the error is logged and reported as a script error.
         /// </summary>
         void InvokeScriptCallback(dynamic callback, string errorStr, string responseStr)
         {
@@ -54,7 +53,7 @@ namespace Ivr.Scripting
             catch (Exception excp)
             {
                 _ivr.CallSession.IvrEndpoint.IvrApplication.ScriptErrorLogger.AddError(excp, _ivr.Name, _ivr.Id, _ivr.CallSession.Id);
-                throw;
+                _ivr.SetScriptError(excp);
             }
         }
 
