@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Ivr.Scripting;
 
@@ -18,6 +19,7 @@ namespace Ivr.Scripting
     {
         V8ScriptEngine _engine = null;
         List<string> _loadedModules = null;
+        readonly SemaphoreSlim _loadLock = new SemaphoreSlim(1, 1);
         Ivr.IvrTree.IvrScript _ivrScript = null;
 
         public ModuleLoader(Ivr.IvrTree.IvrScript ivrScript, V8ScriptEngine engine)
@@ -45,20 +47,28 @@ function moduleLoader(obj)
             // stops the load with nothing executed.
             dynamic callback = GetCallback(loadInfo);
 
-            foreach (string module in moduleNames)
+            await _loadLock.WaitAsync();
+            try
             {
-                // A module name is recorded only after its source has executed. A file that fails
-                // to open or run is tried again on the next request.
-                if (!_loadedModules.Contains(module))
+                foreach (string module in moduleNames)
                 {
-                    string modulePath = (Path.IsPathRooted(module)) ? module : Path.Combine("Scripts", module);
-                    using (StreamReader moduleFile = File.OpenText(modulePath))
+                    // A module name is recorded only after its source has executed. A file that fails
+                    // to open or run is tried again on the next request.
+                    if (!_loadedModules.Contains(module))
                     {
-                        string moduleSrc = await moduleFile.ReadToEndAsync();
-                        _engine.Execute(moduleSrc);
+                        string modulePath = (Path.IsPathRooted(module)) ? module : Path.Combine("Scripts", module);
+                        using (StreamReader moduleFile = File.OpenText(modulePath))
+                        {
+                            string moduleSrc = await moduleFile.ReadToEndAsync();
+                            _engine.Execute(moduleSrc);
+                        }
+                        _loadedModules.Add(module);
                     }
-                    _loadedModules.Add(module);
                 }
+            }
+            finally
+            {
+                _loadLock.Release();
             }
 
             // This runs only after every listed module has executed. If any load throws, the
