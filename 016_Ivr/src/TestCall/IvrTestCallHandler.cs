@@ -475,7 +475,7 @@ namespace Ivr.TestCall
                             DisconnectCalls();
                         }
                     }
-                    else
+                    else if (string.IsNullOrEmpty(callIdString))
                     {
                         string errMsg = string.Format("call id is null or empty");
                         log.Warn(errMsg);
