@@ -17,7 +17,8 @@ namespace Ivr.Util
             timer = new Timer(state => {
                 timer.Dispose();
                 tcs.TrySetResult(true);
-            }, null, duration, TimeSpan.FromMilliseconds(-1));
+            }, null, Timeout.InfiniteTimeSpan, TimeSpan.FromMilliseconds(-1));
+            timer.Change(duration, TimeSpan.FromMilliseconds(-1));
             return tcs.Task;
         }
     }
