@@ -75,21 +75,27 @@ namespace Ivr.Util
 
                 if (!cancelToken.IsCancellationRequested)
                 {
-                    // Waiters share the current source; the local copy is the one whose task is
-                    // returned.
+                    // Waiters share the current source; the local copy is the one whose completion
+                    // releases this waiter.
                     var tcs = _tcs;
 
                     // In case the cancelToken is signaled, set the task to complete but with exception
                     // This is supposed to bother only the timed-out completion sources
-                    // However, if an non-signaled completion source gets cancelled due to timeout and tries to re-try wait - this will fail to notify 
+                    // Each cancelable waiter gets its own source, so the shared one is left untouched
                     if (cancelToken.CanBeCanceled)
                     {
-                        cancelToken.Register(() =>
+                        var waiterTcs = new TaskCompletionSource<bool>();
+                        var registration = cancelToken.Register(() =>
                         {
-                            tcs.TrySetException(s_cancelledException);
-                                _tcs = new TaskCompletionSource<bool>();
+                            waiterTcs.TrySetException(s_cancelledException);
                         }
                         );
+                        tcs.Task.ContinueWith(t =>
+                        {
+                            registration.Dispose();
+                            waiterTcs.TrySetResult(true);
+                        });
+                        return waiterTcs.Task;
                     }
 
                     return tcs.Task;
