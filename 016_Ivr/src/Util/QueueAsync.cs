@@ -111,11 +111,17 @@ namespace Ivr.Util
 
                   lock (_syncRoot)
                   {
-                      // Guards against the list having been emptied after the event released this
-                      // waiter.
+                      // The list may have been emptied after the event released this waiter; wait
+                      // for the next turn in that case.
                       if (_queueInternal.Count == 0)
                       {
-                          tcs.TrySetException(new InvalidOperationException("Unexpected empty queue"));
+                          DequeueOrPeek(remove, cancelToken).ContinueWith(r =>
+                          {
+                              if (r.Exception != null)
+                                  tcs.TrySetException(r.Exception.InnerExceptions);
+                              else
+                                  tcs.TrySetResult(r.Result);
+                          });
                           return;
                       }
 
@@ -148,9 +154,9 @@ namespace Ivr.Util
                     return false;
 
                 // Removing the last item must also consume the latched signal, so a later dequeue
-                // does not wake to an empty list.
-                if (_queueInternal.Count == 0 && !_areAsync.TryZeroWait())
-                    throw new InvalidOperationException("Removed last item from QueueAsync but _areAsync was not signaled");
+                // does not wake to an empty list. A waiter may already hold the signal.
+                if (_queueInternal.Count == 0)
+                    _areAsync.TryZeroWait();
 
                 if (EntryRemoved != null)
                     EntryRemoved(this, new QueueAsyncEntryRemovedEventArgs<T>(item));
