@@ -302,11 +302,12 @@ namespace Ivr.AsyncSpeech
             _speechRecognizer.EmulateRecognizeCompleted += emulateRecognizeCompletedHandler;
             try
             {
-                _speechRecognizer.EmulateRecognizeAsync(text);
                 _isRecognizing = 1;
+                _speechRecognizer.EmulateRecognizeAsync(text);
             }
             catch (Exception ex)
             {
+                _isRecognizing = 0;
                 _speechRecognizer.EmulateRecognizeCompleted -= emulateRecognizeCompletedHandler;
                 tcs.TrySetException(ex);
             }
