@@ -181,12 +181,13 @@ namespace Ivr.AsyncSpeech {
       _dtmfRecognizer.RecognizeCompleted += recognizeCompletedhandler;
       _dtmfLength = 0;
       try {
-        _dtmfRecognizer.RecognizeAsync(_preFlushDtmf);
-        // Set only after the engine accepted the start, so RecognizeAsyncCancel treats a failed
-        // start as nothing to cancel.
+        // Set before the start call, so a completion raised during it clears it. A failed start
+        // clears it again, so RecognizeAsyncCancel treats it as nothing to cancel.
         _isRecognizing = 1;
+        _dtmfRecognizer.RecognizeAsync(_preFlushDtmf);
         OnRecognizerProgress(new ProgressEvent.ProgressEventArgs(ProgressEvent.ProgressEventType.DtmfStartRecognize));
       } catch (Exception exception) {
+        _isRecognizing = 0;
         tcs.TrySetException(exception);
       }
       return tcs.Task;
