@@ -9,7 +9,7 @@ namespace Ivr.Tests
 {
     /// <summary>Calls offered through the UCMA stand-in run through the IVR tree.</summary>
     [Collection("ivr")]
-    public class CallTests
+    public partial class CallTests
     {
         readonly IvrApp ivr;
 
