@@ -107,6 +107,10 @@ namespace M2FHM.Tests
                 Assert.Contains("att_callednumber=035550001&CallerID=035550001&att_faxresult=200&att_faxerror=Sent", run.Cdr);
                 Assert.Contains("att_callednumber=035550009&CallerID=035550009&att_faxresult=5&", run.Cdr);
                 M2FRun.WaitFor(() => Directory.GetFiles(run.Inbox).Length == 0, 60);
+                // the archived XML of the failed fax keeps its result
+                string archive = Path.Combine(run.Root, "ARCHIVE/M2F");
+                M2FRun.WaitFor(() => Directory.GetFiles(archive, "1_035550009.xml", SearchOption.AllDirectories)
+                    .Any(f => File.ReadAllText(f).Contains("<error>5</error>")), 30);
             }
         }
     }
