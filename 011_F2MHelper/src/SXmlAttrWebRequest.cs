@@ -20,6 +20,7 @@ namespace F2MHelper
 
         public override bool IsValid()
         {
+            this.Items = null;
             this.LoadResponse();
             return this.Items != null;
         }
