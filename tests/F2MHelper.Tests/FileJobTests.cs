@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using BitMiracle.LibTiff.Classic;
 using System.IO;
 using System.Linq;
@@ -41,6 +42,51 @@ namespace F2MHelper.Tests
             Assert.True(TiffImageSplitter.Tiff2PDF(tif, pdf));
             using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
                 Assert.Equal(3, doc.PageCount);
+        }
+
+        class TestFaxOut : JsonFaxOut
+        {
+            public TestFaxOut(string root, long id, string number) : base(root, id, number) { }
+            public TestFaxOut(string filepath) : base(filepath) { }
+            public TestFaxOut() { }
+            public override void ChangeCdr(JsonChangedEventArgs e) { }
+        }
+
+        [Fact]
+        public void OutgoingFaxRecordIsReadBackAndSavedWhereItWasRead()
+        {
+            string dir = Loopback.TempDir();
+            var fax = new TestFaxOut(dir, 12, "5551234");
+            string copy = Path.Combine(dir, "archive", "12.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(fax.FilePath, copy);
+
+            var read = new TestFaxOut(copy);
+            Assert.Equal("5551234", read.number);
+            Assert.Equal(12, read.messageId);
+            read.UpdatePropValue(JsonElements.error, 138);
+            Assert.Contains("\"error\":138", File.ReadAllText(copy));
+            Assert.Contains("\"error\":0", File.ReadAllText(fax.FilePath));
+        }
+
+        [Fact]
+        public void MovingFilesFailsWhenAnEarlierFileIsMissing()
+        {
+            string dir = Loopback.TempDir();
+            string tif = Path.Combine(dir, "7.tif");
+            File.WriteAllText(tif, "image");
+
+            Assert.False(Utils.MoveFiles(new[] { Path.Combine(dir, "7.XML"), tif }, Path.Combine(dir, "ready")));
+        }
+
+        [Fact]
+        public void ProgramWritingMoreThanThePipeHoldsFinishes()
+        {
+            string script = Path.Combine(Loopback.TempDir(), "big.sh");
+            File.WriteAllText(script, "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' x\nhead -c 300000 /dev/zero | tr '\\0' y >&2\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+
+            Assert.True(new RunFile(script, "", 120).Run());
         }
 
         class TestAlarm : AlarmBase

@@ -12,6 +12,29 @@ namespace F2MHelper.Tests
             public TestHttpServer(int port) { Create("test", "127.0.0.1", port); }
         }
 
+        class SilentHttpServer : HttpServerBase
+        {
+            public SilentHttpServer(int port) { Create("test", "127.0.0.1", port); }
+            protected override string GetResponse(System.Net.HttpListenerRequest request) { return string.Empty; }
+        }
+
+        [Fact]
+        public void AnswersServerErrorWhenAHandlerGivesNoResponse()
+        {
+            int port = ProgramRun.FreePort();
+            var http = new SilentHttpServer(port);
+            http.Start();
+            try
+            {
+                var ex = Assert.Throws<System.Net.WebException>(() => Loopback.Get("http://127.0.0.1:" + port + "/test/?method=getStatus"));
+                Assert.Equal(System.Net.HttpStatusCode.InternalServerError, Assert.IsType<System.Net.HttpWebResponse>(ex.Response).StatusCode);
+            }
+            finally
+            {
+                http.Stop();
+            }
+        }
+
         [Fact]
         public void AnswersLogLevelAndSystemInfoMethods()
         {
