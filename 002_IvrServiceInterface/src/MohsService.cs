@@ -155,6 +155,7 @@ namespace Ivr.ServiceInterface
         private void DoDelete(List<long> IdList)
         {
             var mohHelper = new MohHelper();
+            var filesToDelete = new List<string>();
 
             //Delete
             if (IdList != null && IdList.Count > 0)
@@ -163,10 +164,10 @@ namespace Ivr.ServiceInterface
                 {
                     try
                     {
-                        // For each id the row is read, its row is deleted and then its file is
-                        // removed. Files are removed as the loop runs, so a later rollback
-                        // restores rows but not files already deleted. An id with no row leaves
-                        // moh null, so reading its Name throws and the whole batch is rolled back.
+                        // For each id the row is read and deleted. Files are removed only after
+                        // every row of the batch is deleted, so a rollback finds them in place. An
+                        // id with no row leaves moh null, so reading its Name throws and the whole
+                        // batch is rolled back.
                         foreach (var id in IdList)
                         {
                             //MOH
@@ -174,7 +175,10 @@ namespace Ivr.ServiceInterface
                             
                             //MOH File
                             Db.DeleteById<TableMoh>(id);
-                            var filePath = mohHelper.CreateMohFilePath(moh.Name);
+                            filesToDelete.Add(mohHelper.CreateMohFilePath(moh.Name));
+                        }
+                        foreach (var filePath in filesToDelete)
+                        {
                             mohHelper.DeleteFile(filePath);
                         }
 
