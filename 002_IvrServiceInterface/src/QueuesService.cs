@@ -64,14 +64,16 @@ namespace Ivr.ServiceInterface
             try
             {
                 Queue queue = Db.IdOrDefault<Queue>(request.Id);
-                // The NotFound error thrown here is caught by the catch below and rethrown as
-                // BadRequest, so callers get 400 with it as the inner exception.
                 if (queue == null)
                 {
                     log.Error("Queue does not exist");
                     throw new HttpError(HttpStatusCode.NotFound, new ArgumentException("Queue does not exist"));
                 }
                 response.Queue = queue;
+            }
+            catch (HttpError)
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -87,13 +89,16 @@ namespace Ivr.ServiceInterface
             try
             {
                 Queue queue = Db.FirstOrDefault<Queue>(g => g.Name == request.Name);
-                // As above, the NotFound error is rewrapped as BadRequest by the catch.
                 if (queue == null)
                 {
                     log.Error("Queue does not exist");
                     throw new HttpError(HttpStatusCode.NotFound, new ArgumentException("Queue does not exist"));
                 }
                 response.Queue = queue;
+            }
+            catch (HttpError)
+            {
+                throw;
             }
             catch (Exception ex)
             {
