@@ -368,6 +368,10 @@ namespace Ivr.ServiceInterface
                 response.AgentsWithPriorities = agents;
 
             }
+            catch (HttpError)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 log.WarnException("error in GetAgentsOfGroup", ex);
@@ -406,6 +410,10 @@ namespace Ivr.ServiceInterface
                 response.agent = agent;
                 response.groups = groups;
 
+            }
+            catch (HttpError)
+            {
+                throw;
             }
             catch (Exception ex)
             {
