@@ -57,5 +57,13 @@ namespace IvrServiceInterface.Tests
             Assert.Equal(404, missing.Status);
             Assert.Contains("method not found", missing.Text);
         }
+
+        [Fact]
+        public void AnUnknownIdOrNameIsA404()
+        {
+            foreach (var path in new[] { "holidays/id/999999", "holidays/name/nosuch", "buisnessHours/id/999999", "buisnessHours/name/nosuch",
+                                         "inboundSipTrunks2Ivrs/999999", "queues/id/999999", "queues/name/nosuch", "agentsOfGroup/999999", "groupsOfAgent/999999" })
+                Assert.True(404 == host.Call("GET", path).Status, path);
+        }
     }
 }
