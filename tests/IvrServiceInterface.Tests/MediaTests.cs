@@ -51,5 +51,22 @@ namespace IvrServiceInterface.Tests
             Assert.Contains("tune", host.Ok("GET", "mohs").SelectTokens("$..Name").Select(t => (string)t));
             Assert.Equal(200, host.Call("GET", "mohs/downloadFile/tune").Status);
         }
+
+        [Fact]
+        public void ABatchDeleteThatFailsKeepsThePromptAndMusicFiles()
+        {
+            var prompt = IvrHost.Multipart("kept.wav", Wave(800), ("Name", "kept"), ("Language", "en-US"));
+            var promptId = (long)host.Ok("POST", "prompts/uploadFile", prompt.Body, prompt.ContentType)["Id"];
+            var asf = new Guid("75B22630-668E-11CF-A6D9-00AA0062CE6C").ToByteArray().Concat(new byte[64]).ToArray();
+            var moh = IvrHost.Multipart("keptTune.wma", asf, ("Name", "keptTune"));
+            var mohId = (long)host.Ok("POST", "mohs/uploadFile", moh.Body, moh.ContentType)["Id"];
+
+            // The second id does not exist, so each batch is rolled back.
+            Assert.Equal(400, host.Call("DELETE", "prompts/" + promptId + ",999999").Status);
+            Assert.Equal(400, host.Call("DELETE", "mohs/" + mohId + ",999999").Status);
+
+            Assert.Equal(200, host.Call("GET", "prompts/downloadFile/kept/en-US").Status);
+            Assert.Equal(200, host.Call("GET", "mohs/downloadFile/keptTune").Status);
+        }
     }
 }
