@@ -136,6 +136,20 @@ namespace Ivr.IvrTree
             return s_directFilePromptPrefix + fullPath;
         }
 
+        /// <summary>
+        /// Expands a config value like ConfigValueHelper.Expand, but leaves the direct text entries
+        /// of a list as they are: BuildPrompt expands them with escaped values.
+        /// </summary>
+        public static ConfigValueObject ExpandKeepingDirectText(ConfigValueObject config, Dictionary<string, string> sessionVars)
+        {
+            if (config.ValueType != ConfigValueTypes.StringList)
+            {
+                return ConfigValueHelper.Expand(config, sessionVars);
+            }
+
+            return ConfigValueObjectHelper.Create(config.StringList.Select(s => GetDirectTextPrompt(s) != null ? s : VarExpander.Expand(s, sessionVars)).ToList());
+        }
+
         public static string GetDirectTextPrompt(string text)
         {
             if (text == null || !text.StartsWith(s_directTextPromptPrefix))

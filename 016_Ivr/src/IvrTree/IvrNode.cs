@@ -349,7 +349,7 @@ namespace Ivr.IvrTree
             {
                 if (ConfigValueHelper.ShouldTryExpand(kvp.Value))
                 {
-                    _runtimeConfig.Add(kvp.Key, ConfigValueHelper.Expand(kvp.Value, sessionVars));
+                    _runtimeConfig.Add(kvp.Key, IvrHelper.ExpandKeepingDirectText(kvp.Value, sessionVars));
                 }
                 else
                 {
