@@ -392,7 +392,7 @@ namespace Ivr.Platform.Sip
 
         public void Stop()
         {
-            foreach (SipPlatform platform in _sipPlatforms.Values)
+            foreach (SipPlatform platform in GetSipPlatforms())
             {
                 platform.Stop();
             }
