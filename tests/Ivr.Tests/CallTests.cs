@@ -87,6 +87,54 @@ namespace Ivr.Tests
         }
 
         [Fact]
+        public void TextPromptsSpeakSessionValuesHoldingMarkupCharacters()
+        {
+            var uri = ivr.CallsUri("amp");
+            ivr.Ok("POST", "prompts/text/single", new { Name = "amp-bye", Language = Ivr.Common.Config.AppConfig.Instance.IvrGlobalConfig.Language, Text = "Bye ${CallerUser}" });
+            ivr.AddIvr("amp", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("say") }),
+                Node("say", "PlayPrompt", new { MainPrompt = List(":direct-text:Hello ${CallerUser}", "amp-bye"), NextId = Str("bye") }),
+                Node("bye", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:tom&jerry@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("PlayMainPromptEnd");
+                caller.WaitForEvent("IvrStartNode", "NodeName=bye");
+            }
+        }
+
+        [Fact]
+        public void AMenuChoiceCarryingAPromptGoesOnToItsNode()
+        {
+            var uri = ivr.CallsUri("choice");
+            var choices = new Dictionary<string, object>
+            {
+                ["1"] = new Dictionary<string, object> { ["NextId"] = Str("next"), ["SilencePrompt"] = List(":direct-text:Still there?") },
+            };
+            ivr.AddIvr("choice", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("menu") }),
+                Node("menu", "Menu", new Dictionary<string, object>
+                {
+                    ["MainPrompt"] = List(":direct-text:Press one"),
+                    ["MenuChoiceDtmf"] = new { ValueType = "StringDictDict", StringDictDict = choices },
+                }),
+                Node("next", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:ursula@far.test"))
+            {
+                var call = caller.Call(uri);
+                caller.WaitForEvent("DtmfStartRecognize");
+                Caller.Press(call, "1");
+                caller.WaitForEvent("IvrStartNode", "NodeName=next");
+            }
+        }
+
+        [Fact]
         public void AMessageIsRecordedToAFileUntilTheTerminationKey()
         {
             var uri = ivr.CallsUri("record");
@@ -379,6 +427,34 @@ namespace Ivr.Tests
             var errors = ivr.Ok("GET", "status/scriptErr").ToString();
             Assert.Contains("undefinedFunction", errors);
             Assert.Contains("broken", errors);
+        }
+
+        [Fact]
+        public void AScriptWhoseWebRequestCallbackFailsTakesItsErrorRoute()
+        {
+            var scripts = System.IO.Path.Combine(Environment.CurrentDirectory, "Scripts");
+            System.IO.Directory.CreateDirectory(scripts);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(scripts, "web.js"),
+                "ivr.SetScriptAsync();\n" +
+                "ivr.CreateWebRequest('" + ivr.BaseUrl + "status/scriptErr', 1000, 3000, true).Get(function (err, resp) {\n" +
+                "  if (!err) webCallbackFails();\n" +
+                "  ivr.SetScriptSuccess();\n" +
+                "});");
+            var uri = ivr.CallsUri("web");
+            ivr.AddIvr("web", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("web") }),
+                Node("web", "Script", new { ScriptFile = Str("web.js"), NextId = Str("ok"), ErrorNextId = Str("failed") }),
+                Node("ok", "Disconnect", new { }),
+                Node("failed", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:vera@far.test"))
+            {
+                caller.Call(uri);
+                caller.WaitForEvent("IvrStartNode", "NodeName=failed");
+            }
+            Assert.Contains("webCallbackFails", ivr.Ok("GET", "status/scriptErr").ToString());
         }
 
         static void Publish(Caller agent, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability availability)
