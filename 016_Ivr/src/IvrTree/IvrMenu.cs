@@ -661,7 +661,8 @@ namespace Ivr.IvrTree
                             {
                                 recognizer.RecognizeAsyncCancel();
                             }
-                        }, null, _silenceTimeoutMs, Timeout.Infinite);
+                        }, null, Timeout.Infinite, Timeout.Infinite);
+                        timer.Change(_silenceTimeoutMs, Timeout.Infinite);
                     }
                     else if (t.IsCanceled)
                     {
