@@ -158,7 +158,8 @@ namespace Ivr.IvrTree
                 // after start.
                 var recordMaxTime = TimeSpan.FromSeconds(recordMaxTimeSecs ?? 60);
                 // A period of -1 ms turns off repeating, so TimerExpired runs at most once.
-                _timer = new Timer(TimerExpired, null, recordMaxTime, TimeSpan.FromMilliseconds(-1));
+                _timer = new Timer(TimerExpired, null, Timeout.InfiniteTimeSpan, TimeSpan.FromMilliseconds(-1));
+                _timer.Change(recordMaxTime, TimeSpan.FromMilliseconds(-1));
 
                 _toneController.ToneReceived += toneController_ToneReceived;
 
