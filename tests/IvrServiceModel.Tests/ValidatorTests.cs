@@ -51,6 +51,17 @@ namespace IvrServiceModel.Tests
         }
 
         [Fact]
+        public void MissingPartsAreReportedNotThrown()
+        {
+            Assert.Equal(new[] { "Ivr: 'Ivr' must not be empty.", "Ivr: 'Ivr' should not be empty." }, Errors(new ModifyIvrValidator(), new ModifyIvr(), "PUT"));
+            Assert.Equal(new[] { "Ivr: 'Ivr' must not be empty.", "Ivr: 'Ivr' should not be empty." }, Errors(new ModifyIvrTempValidator(), new ModifyIvrTemp(), "PUT"));
+            Assert.Equal(new[] { "Agents[0].AgentData: 'Agent Data' must not be empty." },
+                Errors(new CreateAgentsValidator(), new CreateAgents { Agents = new List<Agent> { new Agent { TelUri = "tel:+15550100" } } }, "POST"));
+            Assert.Equal(new[] { "SipInterfaces[0].CertThunbPrint: certificate doesn't exist" },
+                Errors(new CreateSipInterfacesValidator(), new CreateSipInterfaces { SipInterfaces = new List<SipInterface> { new SipInterface { Name = "tls", PrimaryProxyId = 1, IsSecure = true } } }, "POST"));
+        }
+
+        [Fact]
         public void QueuesCheckTimeoutOnlyWhenEnabled()
         {
             var queue = new Queue { Name = "support", QueueData = new QueueData { TimeOutPeriod = 9 } };
