@@ -141,5 +141,29 @@ namespace AlarmsAgentCore.Tests
                 }
             }
         }
+
+        [Fact]
+        public async Task WebService_StartsOnAnHttpUrl()
+        {
+            AppConfig.Instance.SystemConfig.ManagerRestBaseUrl = "http://127.0.0.1:1/";
+            using (var controller = new Controller())
+            {
+                string url = FreeUrl("http");
+                var starter = new WebServiceStarter(controller) { ListeningUrl = url };
+                starter.Start();
+                try
+                {
+                    Assert.Equal(url, starter.ListeningUrl);
+                    using (var client = new HttpClient { BaseAddress = new Uri(url) })
+                    {
+                        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("api/probe?api_key=YOUR_API_KEY")).StatusCode);
+                    }
+                }
+                finally
+                {
+                    starter.Stop();
+                }
+            }
+        }
     }
 }
