@@ -93,6 +93,35 @@ namespace IvrReportsService.Tests
         }
 
         [Fact]
+        public void AbandonedTimeIsAveragedOverTheAbandonedCalls()
+        {
+            var day = new DateTime(2024, 1, 20);
+            _service.Db.AddCdr(AnsweredCall("sales", "sip:ann@x", day.AddHours(9)));
+            _service.Db.AddCdr(AnsweredCall("sales", "sip:ann@x", day.AddHours(9).AddMinutes(5)));
+            var abandoned = AnsweredCall("sales", "sip:bob@x", day.AddHours(9).AddMinutes(10));
+            abandoned.AgentAnswerTime = default(DateTime);
+            abandoned.TerminationReason = CallStateTransitionReason.CalleeDisconnected;
+            _service.Db.AddCdr(abandoned);
+
+            var queues = JObject.Parse(_service.ReadFile(_service.PostRange("api/reports/queuesReportFile", day, day.AddHours(23))));
+
+            Assert.Equal(74, (double)Assert.Single(queues["queueDailyCalls"])["avgAbandonedTime"]);
+            Assert.Equal(74, (double)Assert.Single(queues["queueHourlyCalls"])["avgAbandonedTime"]);
+        }
+
+        [Fact]
+        public void PresenceReportOverSeveralDaysSumsTheProcessedRecords()
+        {
+            var day = new DateTime(2024, 1, 21);
+            _service.Db.AddAgentPresenceProcessed(new AgentPresenceProcessedRecord { agent = "sip:ann@x", presenceDate = day, totalTimeOnline = 3600 });
+            _service.Db.AddAgentPresenceProcessed(new AgentPresenceProcessedRecord { agent = "sip:ann@x", presenceDate = day.AddDays(1), totalTimeOnline = 1800 });
+
+            var presences = JObject.Parse(_service.ReadFile(_service.PostRange("api/reports/agentsPresenceFile", day, day.AddDays(1).AddHours(23))));
+
+            Assert.Equal(5400, (double)Assert.Single(presences["agentPresences"])["totalTimeOnline"]);
+        }
+
+        [Fact]
         public void OneAgentsPresenceIsWrittenAsCsv()
         {
             var day = new DateTime(2024, 1, 13);
