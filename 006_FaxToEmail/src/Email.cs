@@ -35,26 +35,26 @@ namespace Fax_To_Email
             {
                 return this.TrySend(attacment, true);
             }
-            Printers instance = Printers.Instance;
+            Printers printers = Printers.Instance;
             PrinterDetectedErrorState printerDetectedErrorState = PrinterDetectedErrorState.No_Error;
-            bool flag = false;
+            bool printerExists = false;
             PrinterStatus printerStatus = PrinterStatus.Unknown;
-            string text = printerStatus.ToString();
+            string printerStatusText = printerStatus.ToString();
             // Starts as BUSY, so a failed status query or an exception is treated as busy.
             PrintResultCode printResultCode = PrintResultCode.BUSY;
-            Configurations instance2 = Configurations.Instance;
-            string text2 = printerDetectedErrorState.ToString().Replace("_", " ");
+            Configurations configurations = Configurations.Instance;
+            string errorStateText = printerDetectedErrorState.ToString().Replace("_", " ");
             try
             {
-                printerStatus = instance.GetStatus(printer_name, null, ref flag, ref printerDetectedErrorState);
+                printerStatus = printers.GetStatus(printer_name, null, ref printerExists, ref printerDetectedErrorState);
                 // Printing is attempted only when the status query reports success through the
-                // flag.
-                if (flag)
+                // printerExists flag.
+                if (printerExists)
                 {
-                    text = printerStatus.ToString();
-                    text2 = printerDetectedErrorState.ToString().Replace("_", " ");
-                    Email.logger.Info("Printer status: {0}. Detected Error State: {1}.", text, text2);
-                    printResultCode = instance.Send2Printer(printer_name, attacment);
+                    printerStatusText = printerStatus.ToString();
+                    errorStateText = printerDetectedErrorState.ToString().Replace("_", " ");
+                    Email.logger.Info("Printer status: {0}. Detected Error State: {1}.", printerStatusText, errorStateText);
+                    printResultCode = printers.Send2Printer(printer_name, attacment);
                 }
             }
             catch (System.Exception exception)
@@ -70,12 +70,12 @@ namespace Fax_To_Email
                 // notice does not update the status record.
                 if (printerStatus == PrinterStatus.Deleting || printerDetectedErrorState == PrinterDetectedErrorState.NotAvailable || (int)printerDetectedErrorState > 2)
                 {
-                    string @string = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_SUBJECT);
-                    @string = @string.Replace("%PRINTERNAME%", printer_name);
-                    @string = F2MCustomize.Instance.symbol_ok + @string;
-                    string value = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_BODY);
-                    value = this.GetPrintResultBody(value, printer_name, text, text2);
-                    this.TrySend(attacment, false, @string, value);
+                    string problemSubject = configurations.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_SUBJECT);
+                    problemSubject = problemSubject.Replace("%PRINTERNAME%", printer_name);
+                    problemSubject = F2MCustomize.Instance.symbol_ok + problemSubject;
+                    string problemBody = configurations.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_BODY);
+                    problemBody = this.GetPrintResultBody(problemBody, printer_name, printerStatusText, errorStateText);
+                    this.TrySend(attacment, false, problemSubject, problemBody);
                 }
             }
             else
@@ -94,20 +94,20 @@ namespace Fax_To_Email
                 }
                 // The result is stored on the fax before the notices are built.
                 this.Fax.ValidResult = result;
-                string string2 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_SUBJECT);
-                string2 = string2.Replace("%PRINTERNAME%", printer_name);
-                string2 = F2MCustomize.Instance.symbol_failed + string2;
-                string value2 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY);
-                value2 = this.GetPrintResultBody(value2, printer_name, text, text2);
-                string value3 = instance2.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY_ADMIN);
-                value3 = this.GetPrintResultBody(value3, printer_name, text, text2);
+                string failedSubject = configurations.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_SUBJECT);
+                failedSubject = failedSubject.Replace("%PRINTERNAME%", printer_name);
+                failedSubject = F2MCustomize.Instance.symbol_failed + failedSubject;
+                string failedBody = configurations.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY);
+                failedBody = this.GetPrintResultBody(failedBody, printer_name, printerStatusText, errorStateText);
+                string failedAdminBody = configurations.GetString(ConfigOptionalNames.EMAIL_PRINT_FAILED_BODY_ADMIN);
+                failedAdminBody = this.GetPrintResultBody(failedAdminBody, printer_name, printerStatusText, errorStateText);
                 // The admin notice goes first. Both sends use the same Mail object, which already
                 // holds the fax body, and SetMailMessage adds a body only while none is set, so it
                 // is cleared before each notice.
                 this.Mail.AlternateViews.Clear();
-                this.TrySend2Admin(attacment, string2, value3, ConfigOptionalNames.PRINTER_FAILED);
+                this.TrySend2Admin(attacment, failedSubject, failedAdminBody, ConfigOptionalNames.PRINTER_FAILED);
                 this.Mail.AlternateViews.Clear();
-                this.TrySend(attacment, true, string2, value2);
+                this.TrySend(attacment, true, failedSubject, failedBody);
             }
             return result;
         }
@@ -231,12 +231,12 @@ namespace Fax_To_Email
         public void Send2Admin(string xmlFileUrl, ConfigOptionalNames error)
         {
             ErrorItem errorItem = Errors.Instance.GetErrorItem(error);
-            Configurations instance = Configurations.Instance;
-            string @string = instance.GetString(ConfigOptionalNames.EMAIL_ADMIN_SUBJECT);
-            string string2 = instance.GetString(ConfigOptionalNames.EMAIL_ADMIN_BODY);
-            this.SetMailMessage(@string, string2);
+            Configurations configurations = Configurations.Instance;
+            string subject = configurations.GetString(ConfigOptionalNames.EMAIL_ADMIN_SUBJECT);
+            string body = configurations.GetString(ConfigOptionalNames.EMAIL_ADMIN_BODY);
+            this.SetMailMessage(subject, body);
             FaxXml faxXml = new FaxXml(xmlFileUrl);
-            EmailData emailData = new EmailData(faxXml.ID, this.Mail, xmlFileUrl, @string, Folders.Instance.EmailFolder, ServiceNames.Regular, SendLevel.Cdr);
+            EmailData emailData = new EmailData(faxXml.ID, this.Mail, xmlFileUrl, subject, Folders.Instance.EmailFolder, ServiceNames.Regular, SendLevel.Cdr);
             emailData.JsonEmail.ErrorCode = errorItem.Error;
             emailData.JsonEmail.SendTo = Send2.Admin.ToString();
             EmailFolder.Instance.Send(emailData);
