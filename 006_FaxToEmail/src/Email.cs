@@ -68,7 +68,7 @@ namespace Fax_To_Email
                 this.HandlePrinted();
                 // A successful print still sends a notice when the printer looks troubled. That
                 // notice does not update the status record.
-                if (printerStatus == PrinterStatus.Deleting || printerDetectedErrorState == PrinterDetectedErrorState.NotAvailable || (int)printerDetectedErrorState > 2)
+                if (printerStatus == PrinterStatus.Deleting || printerDetectedErrorState == PrinterDetectedErrorState.NotAvailable || printerDetectedErrorState > PrinterDetectedErrorState.No_Error)
                 {
                     string problemSubject = configurations.GetString(ConfigOptionalNames.EMAIL_PRINT_PROBLEM_SUBJECT);
                     problemSubject = problemSubject.Replace("%PRINTERNAME%", printer_name);
