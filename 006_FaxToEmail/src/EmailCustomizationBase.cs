@@ -31,15 +31,15 @@ namespace Fax_To_Email
 
         protected override void Init()
         {
-            Configurations instance = Configurations.Instance;
-            string @string = instance.GetString(this.IsAdmin ? ConfigRequiredNames.EMAIL_2_ADMIN_HTML : ConfigRequiredNames.EMAIL_HTML);
-            string path = FoldersBase.GetPath(instance.GetString(ConfigRequiredNames.TEMPLATES_PATH), @string);
-            base.Load(path, instance.GetString(ConfigOptionalNames.COMPANY_LOGO_URL), instance.GetString(ConfigRequiredNames.COMPANY_HREF), instance.GetString(ConfigRequiredNames.SERVICE_NAME), instance.GetString(ConfigOptionalNames.ATTACHMENT_EXTENSION));
-            this.Subject = instance.GetString(this.IsAdmin ? ConfigOptionalNames.EMAIL_ADMIN_SUBJECT : ConfigOptionalNames.SUBJECT);
-            this._attachment_name = instance.GetString(ConfigOptionalNames.ATTACHMENT_NAME);
+            Configurations configurations = Configurations.Instance;
+            string templateFile = configurations.GetString(this.IsAdmin ? ConfigRequiredNames.EMAIL_2_ADMIN_HTML : ConfigRequiredNames.EMAIL_HTML);
+            string path = FoldersBase.GetPath(configurations.GetString(ConfigRequiredNames.TEMPLATES_PATH), templateFile);
+            base.Load(path, configurations.GetString(ConfigOptionalNames.COMPANY_LOGO_URL), configurations.GetString(ConfigRequiredNames.COMPANY_HREF), configurations.GetString(ConfigRequiredNames.SERVICE_NAME), configurations.GetString(ConfigOptionalNames.ATTACHMENT_EXTENSION));
+            this.Subject = configurations.GetString(this.IsAdmin ? ConfigOptionalNames.EMAIL_ADMIN_SUBJECT : ConfigOptionalNames.SUBJECT);
+            this._attachment_name = configurations.GetString(ConfigOptionalNames.ATTACHMENT_NAME);
             // With no ATTACHMENT_NAME, the format string is used as it is. Otherwise the fax
             // extension is added, e.g. "fax" with "pdf" gives "fax.pdf".
-            this._attachment_name = (string.IsNullOrEmpty(this._attachment_name) ? instance.GetString(ConfigOptionalNames.ATTACHMENT_NAME_FORMAT) : F2MHelper.Utils.FormatString("{0}.{1}", this._attachment_name, Folders.Instance.FaxConfigExtension));
+            this._attachment_name = (string.IsNullOrEmpty(this._attachment_name) ? configurations.GetString(ConfigOptionalNames.ATTACHMENT_NAME_FORMAT) : F2MHelper.Utils.FormatString("{0}.{1}", this._attachment_name, Folders.Instance.FaxConfigExtension));
             // Invalid path characters are removed, and the from/to/id placeholder pattern is
             // passed as the default.
             this._attachment_name = F2MHelper.Utils.GetNoInvalidPathCharsFileName(this._attachment_name, "%PH_from%_%PH_to%_%PH_id%");
@@ -71,11 +71,11 @@ namespace Fax_To_Email
             {
                 // GetNodeValue prefers the fax property and reads the XML node only when the
                 // property is empty.
-                string nodeValue = this.GetNodeValue(fax, FaxElements.ORIGINATING_NAME, fax.DisplayName);
-                dictionary.Add(PlaceHolders.FROM_NAME, nodeValue);
+                string fromName = this.GetNodeValue(fax, FaxElements.ORIGINATING_NAME, fax.DisplayName);
+                dictionary.Add(PlaceHolders.FROM_NAME, fromName);
                 string text = this.GetNodeValue(fax, FaxElements.ORIGINATING_ADDRESS, fax.FromD);
                 // Sender falls back from address to name to the configured unknown text.
-                text = (string.IsNullOrEmpty(text) ? (string.IsNullOrEmpty(nodeValue) ? this.unknown : nodeValue) : text);
+                text = (string.IsNullOrEmpty(text) ? (string.IsNullOrEmpty(fromName) ? this.unknown : fromName) : text);
                 dictionary.Add(PlaceHolders.FROM, text);
                 text = this.GetNodeValue(fax, FaxElements.RECEIVER, fax.ToD);
                 text = (string.IsNullOrEmpty(text) ? this.unknown : text);
@@ -87,13 +87,13 @@ namespace Fax_To_Email
                 dictionary.Add(PlaceHolders.FAX_ID, fax.ID.ToString());
                 text = "";
                 string remoteIDD = fax.RemoteIDD;
-                string nodeValue2 = this.GetNodeValue(fax, FaxElements.ERROR_ID, fax.FaxError);
-                if (!string.IsNullOrEmpty(nodeValue2))
+                string errorId = this.GetNodeValue(fax, FaxElements.ERROR_ID, fax.FaxError);
+                if (!string.IsNullOrEmpty(errorId))
                 {
                     ErrorItem errorItem = Errors.Instance.GetErrorItem(ConfigOptionalNames.FAIL);
                     // The failure note is added only when the error id equals the FAIL code. For
                     // example, remote id "12345" with note "x" gives "12345 (x)".
-                    text = (nodeValue2.Equals(errorItem.Error.ToString()) ? F2MHelper.Utils.FormatString(" ({0})", errorItem.Note) : "");
+                    text = (errorId.Equals(errorItem.Error.ToString()) ? F2MHelper.Utils.FormatString(" ({0})", errorItem.Note) : "");
                     text = remoteIDD + text;
                 }
                 // With no error id, the printed number is just the remote id.
@@ -185,25 +185,25 @@ namespace Fax_To_Email
                 text = (string.IsNullOrEmpty(text) ? this.unknown : text);
                 dict.Add(PlaceHolders.TO_TARGET, text);
                 string path = FoldersBase.GetPath(Folders.Instance.Failed, fax.ID);
-                bool flag = F2MHelper.Utils.DirectoryExist(path);
+                bool failedFolderExists = F2MHelper.Utils.DirectoryExist(path);
                 path = FoldersBase.GetPath(Folders.Instance.Unknown, fax.ID);
-                bool flag2 = F2MHelper.Utils.DirectoryExist(path);
-                string text2 = "";
+                bool unknownFolderExists = F2MHelper.Utils.DirectoryExist(path);
+                string targetFolders = "";
                 // If both folders exist, the text is "Failed\id\ or Unknown\id\". If neither
                 // exists, it is empty.
-                if (flag)
+                if (failedFolderExists)
                 {
-                    text2 = F2MHelper.Utils.FormatString("{0}\\{1}\\", Folders.Instance.Failed, fax.ID);
-                    if (flag2)
+                    targetFolders = F2MHelper.Utils.FormatString("{0}\\{1}\\", Folders.Instance.Failed, fax.ID);
+                    if (unknownFolderExists)
                     {
-                        text2 += " or ";
+                        targetFolders += " or ";
                     }
                 }
-                if (flag2)
+                if (unknownFolderExists)
                 {
-                    text2 += F2MHelper.Utils.FormatString("{0}\\{1}\\", Folders.Instance.Unknown, fax.ID);
+                    targetFolders += F2MHelper.Utils.FormatString("{0}\\{1}\\", Folders.Instance.Unknown, fax.ID);
                 }
-                dict.Add(PlaceHolders.FROM_TARGET, text2);
+                dict.Add(PlaceHolders.FROM_TARGET, targetFolders);
                 dict.Add(PlaceHolders.SERVICE_INPUT, Folders.Instance.Solvolia);
                 dict.Add(PlaceHolders.SAVED_FILES, Configurations.Instance.GetBool(ConfigRequiredNames.FAX_SAVE_ARCHIVE).ToString());
             }
