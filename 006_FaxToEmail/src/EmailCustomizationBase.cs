@@ -119,20 +119,18 @@ namespace Fax_To_Email
             {
                 return 0;
             }
-            int result;
             try
             {
                 // Every ".txt" in the path becomes ".tif", e.g. "in\7.txt" becomes "in\7.tif". A
                 // ".txt" in a folder name is replaced too.
-                string arg = fax.FileUrl.Replace(F2MHelper.Utils.FormatString(".{0}", new object[]
+                string imagePath = fax.FileUrl.Replace(F2MHelper.Utils.FormatString(".{0}", new object[]
                 {
                     FaxExtensions.txt
                 }), F2MHelper.Utils.FormatString(".{0}", new object[]
                 {
                     FaxExtensions.tif
                 }));
-                result = PdfConverter.Instance.CountPages(arg);
-                return result;
+                return PdfConverter.Instance.CountPages(imagePath);
             }
             catch (System.Exception exception)
             {
