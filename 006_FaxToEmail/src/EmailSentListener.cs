@@ -51,8 +51,8 @@ namespace Fax_To_Email
             // Empty when no XML exists, which skips the status update below.
             string xmlFileUrl = xmlFile != null ? (xmlFile.Exists ? xmlFile.FullName : "") : "";
                                    
-            ErrorItem errorMissedRecipients = Errors.Instance.ErrorOk;
-            ErrorItem errorSuccessItem = Errors.Instance.ErrorFailed;
+            ErrorItem errorOk = Errors.Instance.ErrorOk;
+            ErrorItem errorFailed = Errors.Instance.ErrorFailed;
 
             int errorCode = dataEmail.ErrorCode;
             ErrorItem errorSource = Errors.Instance.GetErrorItem(errorCode);
@@ -76,11 +76,11 @@ namespace Fax_To_Email
                 {                    
                     if (e.Result == EmailEventState.OK)
                     {
-                        cleanMissedFolders = errorCode == errorMissedRecipients.Error;
+                        cleanMissedFolders = errorCode == errorOk.Error;
                     }
                     else
                     {
-                        errorName = errorSuccessItem.Name;
+                        errorName = errorFailed.Name;
                     }
                 }
             }
