@@ -349,14 +349,14 @@ namespace Fax_To_Email {
         /// </summary>
         protected void AppendServiceNodes(string xmlFileUrl) {
             try {
-                string email = FoldersBase.GetFileNameNoExtension(xmlFileUrl);
-                if (FaxInXmlReadyArray.Instance.HasId(email)) {
+                string faxId = FoldersBase.GetFileNameNoExtension(xmlFileUrl);
+                if (FaxInXmlReadyArray.Instance.HasId(faxId)) {
                     logger.Info("Xml had been loaded once : {0}.", xmlFileUrl);
                     return;
                 }
                 Dictionary<string, object> nodes = new Dictionary<string, object>();
-                IEnumerable<FaxElements> yes = DllEnums.GetValues<FaxElements>();
-                foreach (FaxElements node in yes) {
+                IEnumerable<FaxElements> faxElements = DllEnums.GetValues<FaxElements>();
+                foreach (FaxElements node in faxElements) {
                     switch (node) {
                         case FaxElements.ServiceNodes:
                             break;
@@ -377,7 +377,7 @@ namespace Fax_To_Email {
 
                 // Recorded only after the append and the status change succeed, so a failed append
                 // is tried again on the next pass.
-                FaxInXmlReadyArray.Instance.Add(email);
+                FaxInXmlReadyArray.Instance.Add(faxId);
             }
             catch (Exception e) {
                 logger.Error("Failed to append inner used XML nodes. Error: '{0}'.", e.Message);
