@@ -92,9 +92,6 @@ namespace Fax_To_Email
 
             try
             {
-                StringBuilder sb = new StringBuilder();
-                string url = xml.ID;
-
                 FaxElements fax_element;
                 foreach (KeyValuePair<CdrDbSchema, object> pair in param)
                 {
@@ -120,9 +117,6 @@ namespace Fax_To_Email
 
             try
             {
-                StringBuilder sb = new StringBuilder();
-                string url = xml.ID;
-
                 FaxElements fax_element = Cdr2XmlNode.GetCdrColumn(param);
                 if (fax_element != FaxElements.NONE)
                 {
@@ -152,8 +146,6 @@ namespace Fax_To_Email
             {
                 return ID;
             }
-
-            StringBuilder sb = new StringBuilder();           
 
             try
             {
