@@ -27,8 +27,7 @@ namespace Fax_To_Email {
                 Type instanceType = Type.GetType(assemblyQualifiedName, false);
                 System.Reflection.PropertyInfo info = instanceType.GetProperty("Instance");
                 if (null != info) {
-                    SSimpleTimer instance = (SSimpleTimer) info.GetValue(null, null);
-                    return instance;
+                    return (SSimpleTimer) info.GetValue(null, null);
                 }
             }
             catch (Exception e) {

@@ -96,8 +96,7 @@ namespace Fax_To_Email
                 try
                 {
                     DirectoryInfo dir = new DirectoryInfo(FoldersBase.Global.Retry);
-                    int length = dir.GetFiles(F2MHelper.Utils.FormatString("*.{0}", FaxExtensions.XML.ToString()), SearchOption.TopDirectoryOnly).Length;
-                    return length;
+                    return dir.GetFiles(F2MHelper.Utils.FormatString("*.{0}", FaxExtensions.XML.ToString()), SearchOption.TopDirectoryOnly).Length;
                 }
                 catch (Exception e)
                 {
