@@ -252,8 +252,8 @@ namespace F2MWatchDog
             PrinterDetectedErrorState playablePrinterErrStat = PrinterDetectedErrorState.No_Error;
             bool playable = false;
             PrinterStatus stat = printer.GetStatus(printerName, hash, ref playable, ref playablePrinterErrStat);
-            string errStat = playable ? stat.ToString() : "";
-            string playableStat = playable ? playablePrinterErrStat.ToString() : "";
+            string statusText = playable ? stat.ToString() : "";
+            string errorStateText = playable ? playablePrinterErrStat.ToString() : "";
             XDocument doc = new XDocument
             (
                 new XElement
@@ -262,8 +262,8 @@ namespace F2MWatchDog
                             new XAttribute(XmlElements.status.ToString(), XmlStatus.ok.ToString()),
                                 GetStandartItem(XmlElements.printerName.ToString(), printerName),
                                 GetStandartItem(XmlElements.playable.ToString(), playable ? 1 : 0),
-                                GetStandartItem(XmlElements.statusByName.ToString(), errStat),
-                                GetStandartItem(XmlElements.playableStatus.ToString(), playableStat)                              
+                                GetStandartItem(XmlElements.statusByName.ToString(), statusText),
+                                GetStandartItem(XmlElements.playableStatus.ToString(), errorStateText)                              
                     )
                 )
             );
