@@ -220,13 +220,13 @@ namespace F2MWatchDog
             //1.Start to Read lines.
             string solvolia_search_key_ip = "SIP_OTF_SIPAddress";
             string solvolia_search_key_port = "SIP_OTF_SIPPort";
-            string solvolia_file_content = Solvolia_test_call_sip_rsm_profile_cti2_file_cfg;
+            string solvolia_cfg_file = Solvolia_test_call_sip_rsm_profile_cti2_file_cfg;
 
-            if (File.Exists(solvolia_file_content))
+            if (File.Exists(solvolia_cfg_file))
             {
                 try
                 {
-                    string[] solvolia_config_lines = File.ReadAllLines(solvolia_file_content);
+                    string[] solvolia_config_lines = File.ReadAllLines(solvolia_cfg_file);
                     string tmpIP = "";
                     string tmpPORT = "";
                     //Get one by one
@@ -255,7 +255,7 @@ namespace F2MWatchDog
                 }
                 catch (Exception ex)
                 {
-                    logger.Error("FindSolvoliaFile_IP_PORT method failed. Read all lines from file: '{0}'. Error: '{1}'.", solvolia_file_content, ex.Message);
+                    logger.Error("FindSolvoliaFile_IP_PORT method failed. Read all lines from file: '{0}'. Error: '{1}'.", solvolia_cfg_file, ex.Message);
 
                 }
 
@@ -263,7 +263,7 @@ namespace F2MWatchDog
             }
             else
             {
-                logger.Warn("GetSolvoliaFileIP, file NOT EXISTS '{0}' .", solvolia_file_content);
+                logger.Warn("GetSolvoliaFileIP, file NOT EXISTS '{0}' .", solvolia_cfg_file);
             }
 
         }
@@ -280,14 +280,14 @@ namespace F2MWatchDog
                     string[] tmpIPPORT = _line.Split('='); //192.168.8.2;
                     if (tmpIPPORT != null && tmpIPPORT.Length == 2)
                     {
-                        string tml = tmpIPPORT[1];
-                        if (!String.IsNullOrEmpty(tml))
+                        string keyValue = tmpIPPORT[1];
+                        if (!String.IsNullOrEmpty(keyValue))
                         {
                             //Remove quotes, ';' and spaces
-                            tml = tml.Replace("\"", "").Replace(";", "").Replace(" ","").Trim();
+                            keyValue = keyValue.Replace("\"", "").Replace(";", "").Replace(" ","").Trim();
                         }
                         //192.168.8.2 or 5060
-                        return tml;
+                        return keyValue;
                     }
 
                 }
@@ -323,7 +323,7 @@ namespace F2MWatchDog
         /// <returns></returns>
         public WatchTestFaxError Check()
         {
-            WatchTestFaxError str = WatchTestFaxError.FAX_TEST_FAILED;
+            WatchTestFaxError result = WatchTestFaxError.FAX_TEST_FAILED;
 
             if (File.Exists(xmlOkFilePath))
             {
@@ -334,7 +334,7 @@ namespace F2MWatchDog
                     //if pair xml & tif in the test folder
                     if (fsi.Length == 2)
                     {
-                        str = WatchTestFaxError.OK;
+                        result = WatchTestFaxError.OK;
 
                     }
                     else
@@ -364,7 +364,7 @@ namespace F2MWatchDog
 
             Clean();
 
-            bool isSucceed = (str == WatchTestFaxError.OK);
+            bool isSucceed = (result == WatchTestFaxError.OK);
             if (isSucceed)
             {
                 logger.Info("TEST CALL OK +++++++++++++++ TEST CALL OK  +++++++++++++++ TEST CALL OK  +++++++++++++++");
@@ -372,12 +372,12 @@ namespace F2MWatchDog
             else
             {
                 logger.Warn("TEST CALL FAILED ================= TEST CALL FAILED  ================= TEST CALL FAILED  =================");
-                logger.Warn("TEST CALL FAILED RESULT: {0}.", str.ToString());
+                logger.Warn("TEST CALL FAILED RESULT: {0}.", result.ToString());
                 InitEnd();
             }
             Email.Instance.Send(isSucceed);
 
-            return str;
+            return result;
         }
 
         #endregion
