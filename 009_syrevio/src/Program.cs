@@ -15,7 +15,7 @@ namespace syrevio
     class Program
     {
 
-        static StreamWriter file2;
+        static StreamWriter logFile;
        
         private static void myProcess_OutputDataReceived(object sender, DataReceivedEventArgs outLine)
         {
@@ -163,16 +163,15 @@ namespace syrevio
         private static void display(string format, params object[] list)
         {
             
-            string line1 = "";
-            line1 = String.Format(format, list);
+            string line = String.Format(format, list);
 
-            Console.WriteLine(line1);
+            Console.WriteLine(line);
             // Messages written before the log file opens appear on the console only.
-            if (file2 != null)
+            if (logFile != null)
             {
-                file2.WriteLine("{0}  {1}",DateTime.Now.ToString("hh:mm:ss dd/MM/yy"), line1);
+                logFile.WriteLine("{0}  {1}",DateTime.Now.ToString("hh:mm:ss dd/MM/yy"), line);
                 // Flushing each line keeps the log complete if the process ends abruptly.
-                file2.Flush();
+                logFile.Flush();
             }
         }
 
@@ -201,7 +200,7 @@ namespace syrevio
                 }
                 
                  // Overwrites any log from an earlier run.
-                 file2 = new StreamWriter("syrevio_log.txt");
+                 logFile = new StreamWriter("syrevio_log.txt");
 
                 string host = Dns.GetHostName();
                 display("Host Name = {0} \n", host);
@@ -235,8 +234,8 @@ namespace syrevio
                 // Add profile
                 string file_data = File.ReadAllText("sip_rsm_profile.txt ");
                 // Every "$IP" in the template is replaced; matching is case-sensitive.
-                string file_data1 = file_data.Replace("$IP", IP);
-                File.WriteAllText("sip_rsm_profile_cti2.cfg", file_data1);
+                string profile_data = file_data.Replace("$IP", IP);
+                File.WriteAllText("sip_rsm_profile_cti2.cfg", profile_data);
                 run_process(@"AddProfile -f  sip_rsm_profile_cti2.cfg sip_profile config");
                 
                 //restart services
@@ -258,9 +257,9 @@ namespace syrevio
             display("\nFinish ....");
             // Keeps the console open for 15 seconds so the output can be read.
             Thread.Sleep(15000);
-            if (file2 != null)
+            if (logFile != null)
             {
-                file2.Close();
+                logFile.Close();
             }
 
         }
