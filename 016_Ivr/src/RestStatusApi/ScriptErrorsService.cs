@@ -99,7 +99,7 @@ namespace Ivr.RestStatusApi
         /// </summary>
         public GetScriptErrorsResponse Get(GetScriptErrorsRequest request)
         {
-            Application app = (Application)this.TryResolve<Application>();
+            Application app = this.TryResolve<Application>();
             ScriptErrorLogEntry[] allEntries = app.ScriptErrorLogger.GetAllEntries();
             return PrepareResponse(allEntries);
         }

@@ -81,7 +81,7 @@ namespace Ivr.RestStatusApi
     {
         public GetSipInterfaceStatusResponse Get(GetSipInterfacesStatusRequest request)
         {
-            Application app = (Application)this.TryResolve<Application>();
+            Application app = this.TryResolve<Application>();
             var response = new GetSipInterfaceStatusResponse();
             response.Metadata = SipInterfaceStatusDto.Metadata;
             // With no manager or no platforms, the response still carries metadata and an empty

@@ -79,7 +79,7 @@ namespace Ivr.RestStatusApi
     {
         public GetProxyStatusResponse Get(GetProxyStatusRequest request)
         {
-            Application app = (Application)this.TryResolve<Application>();
+            Application app = this.TryResolve<Application>();
             var response = new GetProxyStatusResponse();
             response.Metadata = SipProxyStatusDto.Metadata;
             if (app.SipPlatformManager != null && app.SipPlatformManager.SipPlatformsCount > 0)
