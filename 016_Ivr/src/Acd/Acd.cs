@@ -400,7 +400,7 @@ namespace Ivr.Acd
       catch (Exception e) {
         string reason = string.Format("Error adding/returning call to queue '{0}'. Terminating", _name);
         log.WarnException(e, reason);
-        ((Call)acdQueueEntry.CallSession.InCall).TerminateAsync(IvrReasons.IvrAcdQueueAddFail, reason);
+        acdQueueEntry.CallSession.InCall.TerminateAsync(IvrReasons.IvrAcdQueueAddFail, reason);
       }
 
     }

@@ -452,7 +452,7 @@ namespace Ivr.IvrTree
             {
                 log.Debug("RGS '{0}' scheduling disconnect for execution because no destination was configured for closed hours", rgsName);
                 // With no forward destination, the incoming call is ended with IvrAcdOfficeClosed.
-                await ((Call)CallSession.InCall).TerminateAsync(IvrReasons.IvrAcdOfficeClosed, "Office is closed and no forward destination defined");
+                await CallSession.InCall.TerminateAsync(IvrReasons.IvrAcdOfficeClosed, "Office is closed and no forward destination defined");
             }
             else
             {
