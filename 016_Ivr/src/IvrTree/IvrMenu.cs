@@ -1250,32 +1250,32 @@ namespace Ivr.IvrTree
 
         private Grammar BuildNumberInputGrammar(GrammarDto grammarDto, string terminationTone)
         {
-            IEnumerable<string> allDtmfMinusTermAndChoices = null;
+            IEnumerable<string> allDtmfMinusTerm = null;
             if (!string.IsNullOrEmpty(terminationTone))
             {
-                allDtmfMinusTermAndChoices = DtmfKeysArray.Where(x => x != terminationTone);
+                allDtmfMinusTerm = DtmfKeysArray.Where(x => x != terminationTone);
             }
             else
             {
-                allDtmfMinusTermAndChoices = DtmfKeysArray;
+                allDtmfMinusTerm = DtmfKeysArray;
             }
 
             // Unless EnableMenuAmbiguity is set, keys used as menu choices cannot start a number.
             // A press of a choice key then matches only the menu grammar.
             var source = _menuChoiceDtmf;
-            IEnumerable<string> tmppppp = null;
+            IEnumerable<string> firstKeyDtmf = null;
             if (source != null && !grammarDto.EnableMenuAmbiguity)
             {
-                tmppppp = allDtmfMinusTermAndChoices.Except(source.Keys);
+                firstKeyDtmf = allDtmfMinusTerm.Except(source.Keys);
             }
             else
             {
-                tmppppp = allDtmfMinusTermAndChoices;
+                firstKeyDtmf = allDtmfMinusTerm;
             }
 
             // Worked case: TerminationTone "#" and menu choices "1" and "2". The first key may be
             // any of 9 keys and each later key any of 11.
-            GrammarBuilder firstKeyBuilder = new GrammarBuilder(new Choices(tmppppp.ToArray()));
+            GrammarBuilder firstKeyBuilder = new GrammarBuilder(new Choices(firstKeyDtmf.ToArray()));
 
             // Set culture (does not support en-GB)
             if (_cultureInfo != null)
@@ -1288,7 +1288,7 @@ namespace Ivr.IvrTree
             // 1, only the first key is used.
             if (grammarDto.MinLength > 1 || grammarDto.MaxLength > 1)
             {
-                GrammarBuilder remaningKeys = new GrammarBuilder(new Choices(allDtmfMinusTermAndChoices.ToArray()),
+                GrammarBuilder remaningKeys = new GrammarBuilder(new Choices(allDtmfMinusTerm.ToArray()),
                     grammarDto.MinLength - 1, grammarDto.MaxLength - 1);
                 if (_cultureInfo != null)
                 {
