@@ -1198,11 +1198,11 @@ namespace Ivr.IvrTree
             Grammar grammar = new Grammar(builder);
             GrammarDto dto = new GrammarDto()
             {
-                Name = "MenuChoiceGrammarName",
+                Name = AsyncRecognizerBase.MenuChoiceGrammarName,
                 EnableMenuAmbiguity = enableMenuAmbiguity
             };
             grammar.Name = dto.ToJsv();
-            grammar.Priority = 20;
+            grammar.Priority = AsyncRecognizerBase.MenuChoiceGrammarPriority;
             return grammar;
         }
 
@@ -1244,7 +1244,7 @@ namespace Ivr.IvrTree
             };
 
             grammar.Name = dto.ToJsv();
-            grammar.Priority = 20;
+            grammar.Priority = AsyncRecognizerBase.MenuChoiceGrammarPriority;
             return grammar;
         }
 
@@ -1304,7 +1304,7 @@ namespace Ivr.IvrTree
             tempGrammar.Name = grammarDto.ToJsv();
             // Menu choice grammars use priority 20, so they take precedence over number input
             // where both could match.
-            tempGrammar.Priority = 10;
+            tempGrammar.Priority = AsyncRecognizerBase.NumberInputGrammarPriority;
 
             return tempGrammar;
         }
@@ -1376,7 +1376,7 @@ namespace Ivr.IvrTree
                 // that combination.
                 GrammarDto grammarDto = new GrammarDto()
                 {
-                    Name = "NumberInputGrammarName",
+                    Name = AsyncRecognizerBase.NumberInputGrammarName,
                     MinLength = numberInputMinLength,
                     MaxLength = numberInputMaxLength,
                     EnableMenuAmbiguity = enableMenuAmbiguity
@@ -1397,7 +1397,7 @@ namespace Ivr.IvrTree
                 GrammarDto grammarDto =
                     new GrammarDto()
                     {
-                        Name = "NumberInputGrammarName",
+                        Name = AsyncRecognizerBase.NumberInputGrammarName,
                         MinLength = 1,
                         MaxLength = 30,
                         Regex = numberInputRegcommand,
