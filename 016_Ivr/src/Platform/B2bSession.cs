@@ -382,7 +382,7 @@ namespace Ivr.Platform
                     outgoingSettings.CallEstablishOptions = new CallEstablishOptions();
                 }
 
-                outgoingSettings.CallEstablishOptions.Headers.Add(new SignalingHeader("X-SPS-IVR-CALLER-UA", callerUserAgentHeaderValue)); 
+                outgoingSettings.CallEstablishOptions.Headers.Add(new SignalingHeader(PlatformBase.CustomCallerUserAgentHeader, callerUserAgentHeaderValue)); 
             }
         }
 
