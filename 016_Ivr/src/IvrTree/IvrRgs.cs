@@ -538,8 +538,7 @@ namespace Ivr.IvrTree
             {
                 await RunRgsTaskAsync();
                 var nextId = GetNextId();
-                var ivrNodeResult = new IvrNodeResult(SessionVars, nextId);
-                return ivrNodeResult;
+                return new IvrNodeResult(SessionVars, nextId);
             }
             catch (Exception ex)
             {

@@ -130,8 +130,7 @@ namespace Ivr.RestStatusApi
             {
                 throw new ArgumentNullException("ivrAppEndpoint");
             }
-            TerminateApplicationEndpointResponse response = new TerminateApplicationEndpointResponse();
-            return response;
+            return new TerminateApplicationEndpointResponse();
         }
     }
 }

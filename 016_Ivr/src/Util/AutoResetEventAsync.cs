@@ -267,8 +267,7 @@ namespace Ivr.Util
 
         public static Task<AutoResetEventAsync> WaitOneAsync(IEnumerable<AutoResetEventAsync> areas)
         {
-            var token = CancellationToken.None;
-            return WaitOneAsync(areas, token);
+            return WaitOneAsync(areas, CancellationToken.None);
         }
     }
 }

@@ -462,8 +462,7 @@ namespace Ivr.Platform.Lync
         public static ManualSettingsDto ReadSetting()
         {
             var fileContent = File.ReadAllText(SettingsFilename);
-            var settings = fileContent.FromJson<ManualSettingsDto>();
-            return settings;
+            return fileContent.FromJson<ManualSettingsDto>();
         }
     }
 }

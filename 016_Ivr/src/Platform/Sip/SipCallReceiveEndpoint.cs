@@ -176,8 +176,7 @@ namespace Ivr.Platform.Sip
             }
 
             // For example, "tel:1234" with proxy h and port 5060 gives "sip:1234@h:5060".
-            var u = new SipUriParser("sip", phoneNumber, connCtx.Host, connCtx.Port);
-            return u.ToString();
+            return new SipUriParser("sip", phoneNumber, connCtx.Host, connCtx.Port).ToString();
         }
 
         public override string NormalizeDestination(string destination)
