@@ -60,7 +60,7 @@ namespace Ivr.TestCall
                         var test = t as TestCallResult;
                         if (t != null)
                         {
-                            var temp = new TestCallLimitedData()
+                            var limitedData = new TestCallLimitedData()
                             {
                                 FinishTime = test.FinishTime,
                                 IsFinished = test.IsFinal,
@@ -69,7 +69,7 @@ namespace Ivr.TestCall
                                 CallerSipUri = test.CallerSipUri,
                                 CallerTelUri = test.CallerTelUri
                             };
-                            answer.Result.Add(temp);
+                            answer.Result.Add(limitedData);
                         }
                     }
                 }
