@@ -172,11 +172,11 @@ namespace Ivr.Acd
                             // Runs for every successful attempt, so an attempt that established
                             // after the winner terminates itself here. AcdCaller prevents the
                             // agent from being freed twice.
-                            foreach (var acdCaller2 in acdCallerList)
+                            foreach (var otherCaller in acdCallerList)
                             {
-                                if (acdCaller2 != winner)
+                                if (otherCaller != winner)
                                 {
-                                    acdCaller2.TerminateCallAndFreeAgentAsync(IvrReasons.IvrAgentLoser,
+                                    otherCaller.TerminateCallAndFreeAgentAsync(IvrReasons.IvrAgentLoser,
                                         $"Agent lost to '{winner.AgentToCall.Uri}'", null);
                                 }
                             }
