@@ -36,13 +36,13 @@ namespace Ivr.Util
             s_completedTask = tcs.Task;
 
             s_timeoutException = new TimeoutException("AutoResetEventAsync timeout");
-            var tcs2 = new TaskCompletionSource<bool>();
-            tcs2.SetException(s_timeoutException);
-            s_timeoutTask = tcs2.Task;
+            var timeoutTcs = new TaskCompletionSource<bool>();
+            timeoutTcs.SetException(s_timeoutException);
+            s_timeoutTask = timeoutTcs.Task;
 
-            var tcs3 = new TaskCompletionSource<bool>();
-            tcs3.SetCanceled();
-            s_canceledTask = tcs3.Task;
+            var canceledTcs = new TaskCompletionSource<bool>();
+            canceledTcs.SetCanceled();
+            s_canceledTask = canceledTcs.Task;
 
             s_cancelledException = new OperationCanceledException("AutoResetEventAsync was canceled");
         }
