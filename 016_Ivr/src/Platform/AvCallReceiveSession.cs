@@ -388,13 +388,13 @@ namespace Ivr.Platform
                 ceo.ConnectionContext = connContext;
             }
 
-            var ais = new AudioVideoCall(out_conv);
+            var outCall = new AudioVideoCall(out_conv);
 
-            _platform.EnforceMediaEncryptionPolicy(ais);
+            _platform.EnforceMediaEncryptionPolicy(outCall);
 
             // Links the new call to this session until it terminates.
-            SaveSession(ais);
-            return ais;
+            SaveSession(outCall);
+            return outCall;
         }
 
         /// <summary>
