@@ -204,18 +204,18 @@ namespace Ivr.ServiceInterface
                     try
                     {
                         //check if we can delete from table work flow
-                        bool flag = false;
+                        bool usedByWorkflow = false;
                         foreach (var item in IdList)
                         {
                             foreach (var workflow in Db.Select<WorkFlow>())
                             {
                                 if (workflow.WorkFlowData.HolidayId == item)
                                 {
-                                    flag = true;
+                                    usedByWorkflow = true;
                                     break;
                                 }
                             }
-                            if (flag)
+                            if (usedByWorkflow)
                             {
                                 // throw exception
                                 log.Error("Cant delete Holidays cause it used by one or more workflows, delete from workflow first");
