@@ -22,7 +22,7 @@ namespace Ivr.ServiceInterface
 
                 int port = 8017;
                 if (request.Port > 0)
-                    port = (int)request.Port;
+                    port = request.Port;
 
                 string level = "info";
                 if (!String.IsNullOrEmpty(request.Level))
