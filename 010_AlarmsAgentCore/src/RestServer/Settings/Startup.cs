@@ -34,7 +34,7 @@ namespace AlarmsAgent.Core.RestServer.Settings
             config.MapHttpAttributeRoutes();
 
             config.Filters.Add(new ValidateModelStateAttribute());
-            ((JsonMediaTypeFormatter)config.Formatters.JsonFormatter).SerializerSettings.Converters.Add(new StringEnumConverter());
+            config.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new StringEnumConverter());
 
             config.EnableSwagger(c =>
             {                
@@ -61,7 +61,7 @@ namespace AlarmsAgent.Core.RestServer.Settings
             appBuilder.Use(typeof(LoggingMiddleware));
             appBuilder.UseWebApi(config);
 
-            ((JsonMediaTypeFormatter)config.Formatters.JsonFormatter).SerializerSettings.TypeNameHandling = TypeNameHandling.None;
+            config.Formatters.JsonFormatter.SerializerSettings.TypeNameHandling = TypeNameHandling.None;
         }
 
         private static IKernel CreateKernel()
