@@ -205,9 +205,9 @@ namespace Ivr.ServiceInterface
                             TablePrompt promptById = Db.GetByIdOrDefault<TablePrompt>(Id);
                             if (promptById == null)
                             {
-                                string ex = String.Format("Prompt with Id '{0}' doesn't exist", Id);
-                                log.Error(ex);
-                                throw new Exception(ex);
+                                string err = String.Format("Prompt with Id '{0}' doesn't exist", Id);
+                                log.Error(err);
+                                throw new Exception(err);
                             }
 
                             // This check runs before anything is removed, so a refused prompt
@@ -254,8 +254,8 @@ namespace Ivr.ServiceInterface
             }
             else
             {
-                string ex = String.Format("Can't delete prompt/s cause no id had passed");
-                log.Error(ex);
+                string err = String.Format("Can't delete prompt/s cause no id had passed");
+                log.Error(err);
                 throw new HttpError(HttpStatusCode.BadRequest, new ArgumentException("Can't delete prompt/s cause no id had passed"));
             }
         }
