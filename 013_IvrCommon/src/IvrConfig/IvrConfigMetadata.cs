@@ -456,20 +456,20 @@ Note: - Most ACD parameters (queue, group, etc.) are set by custom GUI and API",
             PropertyInfo[] allProperties = typeof(IvrGlobalConfig).GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
             // The capacity is only a size hint. The list can end up shorter once obsolete
             // properties are skipped.
-            List<string> l = new List<string>(allProperties.Count());
+            List<string> configKeys = new List<string>(allProperties.Count());
             foreach (PropertyInfo property in allProperties)
             {
                 // An obsolete property is left off ChangeConfig's optional list. That also exempts
                 // it from Verify's requirement to have a ConfigValueMetadata entry.
                 if (Attribute.GetCustomAttribute(property, typeof(ObsoleteAttribute)) == null)
                 {
-                    l.Add(property.Name);
+                    configKeys.Add(property.Name);
                 }
             }
 
             // Returns a new array, possibly empty if no qualifying property exists. An empty
             // result leaves ChangeConfig with no optional keys, and Verify accepts that.
-            return l.ToArray();
+            return configKeys.ToArray();
         }
 
         #endregion Methods
