@@ -106,8 +106,7 @@ namespace Ivr.DbServices
                         SipInterfaceAndCert sipInterfaceAndCert = new SipInterfaceAndCert();
                         if (!string.IsNullOrEmpty(sipInterface.CertThunbPrint))
                         {
-                            X509Certificate2 certificate = SipTrunkCertificatesService.GetCertByThambprint(sipInterface.CertThunbPrint);
-                            sipInterfaceAndCert.Certificate = certificate;
+                            sipInterfaceAndCert.Certificate = SipTrunkCertificatesService.GetCertByThambprint(sipInterface.CertThunbPrint);
                         }
                         sipInterfaceAndCert.SipInterface = sipInterface;
                         sipTrunkDbChangeEventArgs.SipInterfaces.DataObjects.Add(sipInterfaceAndCert);
@@ -834,8 +833,7 @@ namespace Ivr.DbServices
                 {
                    using (IDbConnection db = _connection.OpenDbConnection())
                     {
-                        Holiday holiday = db.GetByIdOrDefault<Holiday>(Id);
-                        return holiday;
+                        return db.GetByIdOrDefault<Holiday>(Id);
                     }
                 }
                 catch (Exception ex)
@@ -852,8 +850,7 @@ namespace Ivr.DbServices
                 {
                     using (IDbConnection db = _connection.OpenDbConnection())
                     {
-                        BuisnessHour buisnessHour = db.GetByIdOrDefault<BuisnessHour>(Id);
-                        return buisnessHour;
+                        return db.GetByIdOrDefault<BuisnessHour>(Id);
                     }
                 }
                 catch (Exception ex)
@@ -982,8 +979,7 @@ namespace Ivr.DbServices
                         if (item.Type == PType.File)
                         {
                             PromptHelper promptHelper = new PromptHelper();
-                            string Path = promptHelper.CreateFilePath(name, language);
-                            retVal.PathOrText = Path;
+                            retVal.PathOrText = promptHelper.CreateFilePath(name, language);
                             retVal.Type = PType.File;
                         }
                         else if (item.Type == PType.Text)
@@ -1215,8 +1211,7 @@ namespace Ivr.DbServices
                         // Certificate stays unset.
                         if (!string.IsNullOrEmpty(sipInterface.CertThunbPrint))
                         {
-                            X509Certificate2 certificate = SipTrunkCertificatesService.GetCertByThambprint(sipInterface.CertThunbPrint);
-                            sipInterfaceAndCert.Certificate = certificate;
+                            sipInterfaceAndCert.Certificate = SipTrunkCertificatesService.GetCertByThambprint(sipInterface.CertThunbPrint);
                         }
                         sipInterfaceAndCert.SipInterface = sipInterface;
                         retVal.SipInterfaces.Add(sipInterfaceAndCert);
