@@ -142,8 +142,7 @@ namespace M2FHM
             if (ld == null)
                 ld = new LanguageDetector();
 
-            string result = ld.Detect(input);
-            return result;
+            return ld.Detect(input);
         }
 
         /// <summary>
@@ -264,30 +263,30 @@ namespace M2FHM
         /// </param>
         public TrigramModel(Hashtable trigramsAndCounts)
         {
-            List<string> list = new List<string>();
-            List<int> list2 = new List<int>();
+            List<string> keyList = new List<string>();
+            List<int> countList = new List<int>();
             foreach (string key in trigramsAndCounts.Keys)
             {
-                list.Add(key);
+                keyList.Add(key);
 
                 //  trigramsAndCounts[key] <-- this is important. Otherwise the basic ordering  
                 // from the  hashed structure would be preserved - and it is not well defined.
-                list2.Add((int)trigramsAndCounts[key]);
+                countList.Add((int)trigramsAndCounts[key]);
             }
-            string[] items = list.ToArray();
-            int[] array2 = list2.ToArray();
+            string[] items = keyList.ToArray();
+            int[] counts = countList.ToArray();
             // Sorting counts ascending moves the keys with them. Reversing then gives descending
             // order, so counts {ab:3, cd:7} become cd:7, ab:3. Array.Sort is not stable, so equal
             // counts come out in no defined order.
-            Array.Sort<int, string>(array2, items);
+            Array.Sort<int, string>(counts, items);
             Array.Reverse(items);
-            Array.Reverse(array2);
-            List<Trigram> list3 = new List<Trigram>();
+            Array.Reverse(counts);
+            List<Trigram> trigramList = new List<Trigram>();
             for (int j = 0; j < items.Length; j++)
             {
-                list3.Add(new Trigram(items[j], array2[j]));
+                trigramList.Add(new Trigram(items[j], counts[j]));
             }
-            this.trigrams = list3.ToArray();
+            this.trigrams = trigramList.ToArray();
         }
 
         /// <summary>
@@ -298,27 +297,27 @@ namespace M2FHM
         /// </param>
         public TrigramModel(string[] tgrams)
         {
-            List<string> list = new List<string>();
-            List<int> list2 = new List<int>();
-            int num = 0;
+            List<string> keyList = new List<string>();
+            List<int> scoreList = new List<int>();
+            int position = 0;
             foreach (string item in tgrams)
             {
-                list.Add(item);
+                keyList.Add(item);
                 // Here the score is the array position. After the reverse the last input comes
                 // first, so ["a","b","c"] becomes c:2, b:1, a:0.
-                list2.Add(num++);
+                scoreList.Add(position++);
             }
-            string[] items = list.ToArray();
-            int[] array2 = list2.ToArray();
-            Array.Sort<int, string>(array2, items);
+            string[] items = keyList.ToArray();
+            int[] scores = scoreList.ToArray();
+            Array.Sort<int, string>(scores, items);
             Array.Reverse(items);
-            Array.Reverse(array2);
-            List<Trigram> list3 = new List<Trigram>();
+            Array.Reverse(scores);
+            List<Trigram> trigramList = new List<Trigram>();
             for (int j = 0; j < items.Length; j++)
             {
-                list3.Add(new Trigram(items[j], array2[j]));
+                trigramList.Add(new Trigram(items[j], scores[j]));
             }
-            this.trigrams = list3.ToArray();
+            this.trigrams = trigramList.ToArray();
         }
 
         #endregion
