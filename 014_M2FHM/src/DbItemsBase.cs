@@ -332,9 +332,9 @@ namespace M2FHM
 
             // The placeholder is "@" plus the column name, the same name GetParameter gives the
             // parameter, so each value binds to its placeholder.
-            var val = "@" + cell.CellName.ToString();
+            var placeholder = "@" + cell.CellName.ToString();
 
-            builder.Append(val);
+            builder.Append(placeholder);
 
             cmd.Parameters.Add(GetParameter(cell));
         }
@@ -372,23 +372,23 @@ namespace M2FHM
                 builder.Append(",");
             }
 
-            var val = "@" + cell.CellName.ToString();
+            var placeholder = "@" + cell.CellName.ToString();
 
             builder.Append("[");
             builder.Append(cell.CellName.ToString());
             builder.Append("]");
             builder.Append("=");
-            builder.Append(val);
+            builder.Append(placeholder);
 
-            var par = new SQLiteParameter(val, cell.CellType);
+            var par = new SQLiteParameter(placeholder, cell.CellType);
             par.Value = cell.CellValue;
             cmd.Parameters.Add(par);
         }
 
         protected SQLiteParameter GetParameter(string name, DbType type, object value)
         {
-            var nam = F2MHelper.Utils.FormatString("@{0}", name);
-            var par = new SQLiteParameter(nam, type);
+            var placeholder = F2MHelper.Utils.FormatString("@{0}", name);
+            var par = new SQLiteParameter(placeholder, type);
             par.Value = value;
             return par;
         }
@@ -682,8 +682,7 @@ namespace M2FHM
                 }
                 logger.Info("Start to create the table: {0}.", Table);
 
-                var ret = Execute(DbAction.Create);
-                return ret;
+                return Execute(DbAction.Create);
             }
             catch (Exception exc)
             {
