@@ -576,8 +576,7 @@ namespace M2FHM
                     return true;
                 }
 
-                string html = msg.HTMLBody;
-                return HasBody(html);
+                return HasBody(msg.HTMLBody);
             }
             catch { }
             return true;
