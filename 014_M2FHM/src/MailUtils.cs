@@ -287,15 +287,15 @@ namespace M2FHM
                     return null;
                 }
 
-                string hostNumber = mailAddress.Host;
-                if (string.IsNullOrEmpty(hostNumber))
+                string host = mailAddress.Host;
+                if (string.IsNullOrEmpty(host))
                 {
                     logger.Warn("Failed to get Host from MailAddress by email: {0}.", number_domain);
                     return null;
                 }
 
-                logger.Debug("Fax number: {0} from USER address of the MailAddress by email: {1}.", hostNumber, number_domain);
-                return hostNumber;
+                logger.Debug("Fax number: {0} from USER address of the MailAddress by email: {1}.", host, number_domain);
+                return host;
             }
             catch (Exception ee)
             {
@@ -385,10 +385,10 @@ namespace M2FHM
             }
             if (!string.IsNullOrEmpty(to))
             {
-                char z = ';';
-                if (to.Contains(z))
+                char semicolon = ';';
+                if (to.Contains(semicolon))
                 {
-                    to = to.Replace(z, ',');
+                    to = to.Replace(semicolon, ',');
                 }
             }
             return to;
