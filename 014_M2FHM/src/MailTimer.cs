@@ -26,7 +26,7 @@ namespace M2FHM
         /// <summary>
         /// Minutes; 1440 is one day.
         /// </summary>
-        protected int deleteOldAfter = 1440;
+        protected int deleteOldAfter = DateTimeConstants.MinutesInDay;
 		protected DateTime lastModifiedDateTime = DateTime.Now;
 		/// <summary>
 		/// Upper bound on entries waiting in the converter's folders before new messages are held
