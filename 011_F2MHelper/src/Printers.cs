@@ -135,9 +135,9 @@ namespace F2MHelper
         }
 
         public bool IsPrinterExists(string printerName) {
-            List<string> Printers = GetPrinters();
+            List<string> printers = GetPrinters();
             // Printer names are matched case-insensitively.
-            return Printers.Contains(printerName, StringComparer.OrdinalIgnoreCase);
+            return printers.Contains(printerName, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -221,10 +221,10 @@ namespace F2MHelper
 
             try {
 
-                PrinterSettings PRINTERSETTINGS = new PrinterSettings();
+                PrinterSettings settings = new PrinterSettings();
                 // A new PrinterSettings starts on the system default printer, so IsDefaultPrinter
                 // is normally true here.
-                string printer_name = PRINTERSETTINGS.IsDefaultPrinter ? PRINTERSETTINGS.PrinterName : string.Empty;
+                string printer_name = settings.IsDefaultPrinter ? settings.PrinterName : string.Empty;
 
                 return string.IsNullOrEmpty(printer_name) ? GetDefaultPrinter3() : printer_name;
 
@@ -355,10 +355,8 @@ namespace F2MHelper
                     using (ManagementObject printer = new ManagementObject(str_printer)) {
 
                         printer.Get();
-                        PropertyDataCollection properties = printer.Properties;
 
-                        PrinterStatus stat = (PrinterStatus)(Convert.ToInt32(printer.Properties["PrinterStatus"].Value));
-                        res = stat;
+                        res = (PrinterStatus)(Convert.ToInt32(printer.Properties["PrinterStatus"].Value));
                         error = (PrinterDetectedErrorState)(Convert.ToInt32(printer.Properties["DetectedErrorState"].Value));
 
                     }
@@ -441,9 +439,8 @@ namespace F2MHelper
             try {
 
                 string printerName = _neevia_converter;
-                bool succeeded = SystemPrinters.SetDefaultPrinter(printerName);
 
-                return succeeded;
+                return SystemPrinters.SetDefaultPrinter(printerName);
 
             } catch (Exception ex) {
                 logger.Error("Unable to set default Printer. error : {0}", ex.Message);
