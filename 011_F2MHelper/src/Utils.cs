@@ -1465,8 +1465,7 @@ namespace F2MHelper
           // The pattern is a wildcard such as "*.xml", not a bare extension. A three-letter
           // extension pattern also matches longer extensions, so "*.xml" returns "a.xmlx" as well.
           files = System.IO.Directory.GetFiles(folder, extension, SearchOption.TopDirectoryOnly);
-          int cnt = files.Length;
-          if (cnt > 0)
+          if (files.Length > 0)
           {
             logger.Trace("Get files from: {0}, with extension: {1}  ==  {2}.", folder, extension, FilesToString(files));
           }
@@ -1491,8 +1490,7 @@ namespace F2MHelper
         try
         {
           files = Directory.GetFiles(folder, "*.*", option);
-          int cnt = files.Length;
-          if (cnt > 0)
+          if (files.Length > 0)
           {
             logger.Trace("Get files from: {0}  ==  {1}.", folder, FilesToString(files));
           }
@@ -1704,7 +1702,7 @@ namespace F2MHelper
         }
       }
 
-      logger.Trace("Finished to create  request URL parameters: '{0}'.", result.ToString());
+      logger.Trace("Finished to create  request URL parameters: '{0}'.", result);
       return result;
     }
 
@@ -2371,10 +2369,10 @@ namespace F2MHelper
     {
       try
       {
-        Process[] soffices = GetProcessesByName(processName);
-        if (soffices != null)
+        Process[] processes = GetProcessesByName(processName);
+        if (processes != null)
         {
-          foreach (Process p in soffices)
+          foreach (Process p in processes)
           {
             // A Kill that throws ends the loop, so the remaining processes keep running.
             p.Kill();
@@ -2398,10 +2396,10 @@ namespace F2MHelper
       try
       {
         // The result is null, never an empty array, when nothing matches or the query fails.
-        Process[] soffices = Process.GetProcessesByName(processName);
-        if (soffices != null && soffices.Length > 0)
+        Process[] processes = Process.GetProcessesByName(processName);
+        if (processes != null && processes.Length > 0)
         {
-          return soffices;
+          return processes;
         }
         logger.Warn("Process {0} is not running.", processName);
       }
