@@ -120,10 +120,10 @@ namespace M2FHM
 					if (string.IsNullOrEmpty(fromName))
 					{
 						fromName = source.FromAddress;
-						string[] array = source.FromAddress.Split('@');
-						if (array != null && array.Length > 0)
+						string[] addressParts = source.FromAddress.Split('@');
+						if (addressParts != null && addressParts.Length > 0)
 						{
-							fromName = array[0];
+							fromName = addressParts[0];
 						}
 
 					}
