@@ -58,15 +58,15 @@ namespace M2FHM
             try
             {
                 var lst = DllEnums.GetValues<Tablles>();
-                DbItemsBase instance = null;
+                DbItemsBase table = null;
 
                 foreach (var tab in lst)
                 {
-                    instance = FaxManager.Instance.GetTableInstance(tab);
-                    if (instance != null)
+                    table = FaxManager.Instance.GetTableInstance(tab);
+                    if (table != null)
                     {
                         logger.Info("Start to remove old rows from: {0}.", tab.ToString());
-                        instance.RemoveDates();
+                        table.RemoveDates();
                     }
                 }
             }
