@@ -228,8 +228,7 @@ namespace F2MHelper
             // member's description.
             string defValue = GetString(key);
             string configvalue = DllEnums.GetEnumDescription (name);
-            string resValue = Utils.GetString(defValue, configvalue)  ;
-            return resValue;
+            return Utils.GetString(defValue, configvalue);
         }
         protected override void Init()
         {

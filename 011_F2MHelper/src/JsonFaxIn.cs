@@ -55,8 +55,7 @@ namespace F2MHelper
         /// </summary>
         protected override object ReadData(string content)
         {
-            JsonFaxIn data = new JavaScriptSerializer().Deserialize<JsonFaxIn>(content);
-            return data;
+            return new JavaScriptSerializer().Deserialize<JsonFaxIn>(content);
         }
         /// <summary>
         /// A null input gives null. An object of another type fails the cast; this is logged and

@@ -155,8 +155,7 @@ namespace F2MHelper
                     // Milliseconds since system start. e.g. 5,400,000 ms / 1000 / 60 = 90 minutes,
                     // and integer division drops the leftover seconds.
                     uint ms = unchecked((uint)System.Environment.TickCount);
-                    int minutes = (int)(ms / 1000 / 60);
-                    return minutes;
+                    return (int)(ms / 1000 / 60);
                 }catch(Exception ex) { logger.Error("Failed to get uptime. Error: '{0}'.", ex.Message); }
                 return 0;
             }
