@@ -89,8 +89,7 @@ namespace M2FHM
                 // first.
                 StringBuilder sb = base.GetXmlHead();
                 sb.Append(doc.ToString());
-                string result = sb.ToString();
-                return result;
+                return sb.ToString();
             }
             catch (Exception ex)
             {

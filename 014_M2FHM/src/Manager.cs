@@ -57,8 +57,7 @@ namespace M2FHM
                 PropertyInfo prop = myType.GetProperty("Instance");
                 if (prop != null)
                 {
-                    SSimpleTimer obj =  (SSimpleTimer)prop.GetValue(null, null);
-                    return obj;
+                    return (SSimpleTimer)prop.GetValue(null, null);
                 }
             }
             catch (Exception ex)

@@ -74,16 +74,14 @@ namespace M2FHM
         {
             lock (_lockObject)
             {
-                bool ret = _WebAdmin.DeleteFaxOut(id);
-                return ret;
+                return _WebAdmin.DeleteFaxOut(id);
             }
         }
         public bool DeleteFaxOutChild(long id)
         {
             lock (_lockObject)
             {
-                bool ret = _WebAdmin.DeleteFaxOutChild(id);
-                return ret;
+                return _WebAdmin.DeleteFaxOutChild(id);
             }
         }
 
