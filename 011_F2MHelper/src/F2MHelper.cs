@@ -531,18 +531,18 @@ namespace F2MHelper
         /// </summary>
         public virtual void Handle()
         {
-            DirectoryInfo[] diArray2 = null;
+            DirectoryInfo[] emailDirs = null;
             ErrorItem ei;
 
             lock (_lockDir)
             {
                 // The directory list is a snapshot taken under _lockDir. Folders created after it
                 // are picked up on the next call. Each directory name is used as the email ID.
-                diArray2 = Utils.GetDirectoriesInfo(this.Folder, null);
+                emailDirs = Utils.GetDirectoriesInfo(this.Folder, null);
             }
-            if (diArray2 != null && diArray2.Length > 0)
+            if (emailDirs != null && emailDirs.Length > 0)
             {
-                foreach (DirectoryInfo di in diArray2)
+                foreach (DirectoryInfo di in emailDirs)
                 {
                     EmailEventState result = EmailEventState.RETRYING;
                     EmailData data = new EmailData(this.Folder, di.Name);
@@ -956,9 +956,9 @@ namespace F2MHelper
         {
             try
             {
-                var New = new System.Web.Script.Serialization.JavaScriptSerializer()
+                var json = new System.Web.Script.Serialization.JavaScriptSerializer()
                 .Serialize(JsonEmail);
-                F2MHelper.FoldersBase.WriteAllText(FilePath, New);
+                F2MHelper.FoldersBase.WriteAllText(FilePath, json);
                 logger.Trace("Update email from: {0}. Values: {1}", FilePath, JsonEmail.ToString());
             }
             catch (Exception ex)
