@@ -323,13 +323,13 @@ namespace M2FHM
                 }
                 // When neither matched, ConfigFolders(null, null) leaves every folder null, so
                 // validation fails.
-                ConfigFolders cf2 = new ConfigFolders(def_out, neevia_out);
-                FolderIn = cf2.FolderIn;
-                FolderInTemp = cf2.FolderInTmp;
-                FolderOut = cf2.FolderOut;
-                FolderOutTemp = cf2.FolderOutTmp;
-                FolderError = cf2.FolderErr;
-                FolderOrig = cf2.FolderOrig;
+                ConfigFolders combined = new ConfigFolders(def_out, neevia_out);
+                FolderIn = combined.FolderIn;
+                FolderInTemp = combined.FolderInTmp;
+                FolderOut = combined.FolderOut;
+                FolderOutTemp = combined.FolderOutTmp;
+                FolderError = combined.FolderErr;
+                FolderOrig = combined.FolderOrig;
             }
             catch (Exception ex)
             {
@@ -515,19 +515,19 @@ namespace M2FHM
             string fullInPath = Utils.Combine(pathIN, hmAttFilename);
             try
             {
-                int L = fullInPath.Length;
-                if (L > 259)
+                int length = fullInPath.Length;
+                if (length > 259)
                 {
-                    logger.Warn("Length == {0} of Neevia path: {1}", L, fullInPath);
-                    logger.Warn("Length == {0} more than 259. FAILURE", L);
+                    logger.Warn("Length == {0} of Neevia path: {1}", length, fullInPath);
+                    logger.Warn("Length == {0} more than 259. FAILURE", length);
                     return false;
                 }
-                logger.Info("Length == {0} of Neevia path: {1}", L, fullInPath);
+                logger.Info("Length == {0} of Neevia path: {1}", length, fullInPath);
                 // Building a FileInfo lets the framework reject invalid path characters. The
                 // exception is caught below, and the attachment then fails.
                 FileInfo inInfo = new FileInfo(fullInPath);
                 string inOriFile = inInfo.FullName;
-                logger.Info("VALID length of Neevia path: {1}", L, fullInPath);
+                logger.Info("VALID length of Neevia path: {1}", length, fullInPath);
                 return true;
             }
             catch
