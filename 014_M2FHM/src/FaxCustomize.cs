@@ -252,12 +252,12 @@ namespace M2FHM
         private string CutBodyByDisplay(string body, bool failed)
         {
             string result = body;
-            CutBetweenClasses cut1 = failed ? CutBetweenClasses.sentFailedResultsBody : CutBetweenClasses.sentOkResultsBody  ;
-            result = CutBodyByDisplay(body, cut1);
-            CutBetweenClasses cut = failed ? CutBetweenClasses.faxToFailedBody : CutBetweenClasses.faxToOkBody;
-            result = CutBodyByDisplay(result, cut);
-            CutBetweenClasses cut2 = failed ? CutBetweenClasses.metadataFailedBody : CutBetweenClasses.metadataOkBody;
-            result = CutBodyByDisplay(result, cut2);
+            CutBetweenClasses resultsCut = failed ? CutBetweenClasses.sentFailedResultsBody : CutBetweenClasses.sentOkResultsBody  ;
+            result = CutBodyByDisplay(body, resultsCut);
+            CutBetweenClasses faxToCut = failed ? CutBetweenClasses.faxToFailedBody : CutBetweenClasses.faxToOkBody;
+            result = CutBodyByDisplay(result, faxToCut);
+            CutBetweenClasses metadataCut = failed ? CutBetweenClasses.metadataFailedBody : CutBetweenClasses.metadataOkBody;
+            result = CutBodyByDisplay(result, metadataCut);
             return result;
         }
 
