@@ -254,13 +254,13 @@ namespace M2FHM
 			string file_name = info.Name;
 
 			string str_id = "";
-			string num    = "";
+			string number = "";
 
-			Utils.SplitFileName(file_name, ref str_id, ref num);
+			Utils.SplitFileName(file_name, ref str_id, ref number);
 
 			long id = Utils.GetLong(str_id, 0);
 			
-			if (id == 0 || string.IsNullOrEmpty(num))
+			if (id == 0 || string.IsNullOrEmpty(number))
 			{
 				return;
 			}
@@ -308,10 +308,10 @@ namespace M2FHM
 			string remote_id    = Utils.GetNodeValue(full_name, XmlNodes.faxoutinfo, Columns.remoteid);
 			remote_id = string.IsNullOrEmpty(remote_id) ? "" : remote_id;
 			
-			logger.Info("Got remote Id = {0}, from fax receiver of id = {1} and number = {2}", remote_id, id, num);
+			logger.Info("Got remote Id = {0}, from fax receiver of id = {1} and number = {2}", remote_id, id, number);
 			
 			// responsecode always gets the OK code; error and faxErrorText carry the actual outcome.
-			UpdateData.Instance.Update(id, num, new Dictionary<Columns, object>()
+			UpdateData.Instance.Update(id, number, new Dictionary<Columns, object>()
 			                           {
 			                           	{Columns.error, o_error.Error},
 			                           	{Columns.faxErrorText, o_error.Note},
