@@ -159,7 +159,7 @@ namespace F2MHelper
                 if (!string.IsNullOrEmpty(_ServiceName))
                 {
                     this.ProcessPath = RegUtil.GetServiceExePath(_ServiceName);
-                    DateTime START_TIME=DateTime.MinValue;
+                    DateTime startTime=DateTime.MinValue;
                     try
                     {
                         _INFO = FileVersionInfo.GetVersionInfo(ProcessPath);
@@ -179,7 +179,7 @@ namespace F2MHelper
                              ProcessID = proc.Id;
                              logger.Info("File {0} process ID: '{1}'. Name: {2}", ProcessPath, ProcessID, ProcessOriginalName);
 
-                             START_TIME = GetProcessTime(proc);
+                             startTime = GetProcessTime(proc);
                          }
                          else
                          {
@@ -192,7 +192,7 @@ namespace F2MHelper
                     }
                     // This is assigned outside the try, so any failure above resets StartTime to
                     // MinValue and UpTime then reports "0".
-                    this.StartTime = START_TIME;
+                    this.StartTime = startTime;
                 } 
             }
         }
