@@ -10,7 +10,7 @@ namespace F2MHelper.Tests
             public TestHttpServer(int port) { Create("test", "127.0.0.1", port); }
         }
 
-        /// <summary>A service as 004/006/014 build one: it reports each load step it runs.</summary>
+        /// <summary>A service as F2MWatchDog/FaxToEmail/M2FHM build one: it reports each load step it runs.</summary>
         class ChainService : AServiceBase
         {
             public readonly List<string> Steps = new List<string>();

@@ -42,7 +42,7 @@ namespace F2MWatchDog.Tests
 
             string bin = Path.Combine(Root, "bin");
             Directory.CreateDirectory(bin);
-            foreach (var file in Directory.GetFiles(Path.Combine(Repo, "004_F2MWatchDog/bin/Debug")))
+            foreach (var file in Directory.GetFiles(Path.Combine(Repo, "F2MWatchDog/bin/Debug")))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             string exeConfig = Path.Combine(bin, "F2MWatchDog.exe.config");
             var app = XDocument.Load(exeConfig);

@@ -387,7 +387,7 @@ namespace Ivr.Tests
             Assert.True(record.CallEndTime >= record.AgentAnswerTime && record.AgentAnswerTime >= record.Add2QueueTime,
                 record.Add2QueueTime.ToString("o") + " " + record.AgentAnswerTime.ToString("o") + " " + record.CallEndTime.ToString("o"));
 
-            // 012's reports service reads the same store.
+            // IvrReportsService's reports service reads the same store.
             using (var reports = new IvrReportsService.Tests.ReportsService("00:05", ivr.Mongo))
             {
                 var reported = Newtonsoft.Json.Linq.JArray.Parse(reports.PostRange("api/reports/cdr", DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1)));

@@ -81,7 +81,7 @@ namespace IvrLogMonitor.Tests
             config.AddRule(LogLevel.Trace, LogLevel.Fatal, memory);
             LogManager.Configuration = config;
 
-            // A line in the console layout that 016 ships, which 003 asks for ("CopyFromTarget:console").
+            // A line in the console layout that Ivr ships, which IvrLogMonitor asks for ("CopyFromTarget:console").
             var ivrLayout = new XmlLoggingConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ivr.NLog.config")).FindTargetByName<ConsoleTarget>("console").Layout;
             string ivrLine = ivrLayout.Render(LogEventInfo.Create(LogLevel.Info, "Ivr.CdrHandler", "cdr written"));
             int udpPort = FreeUdpPort();

@@ -44,7 +44,7 @@ namespace IvrReportsService.Tests
             Db.Start();
 
             string testFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            string buildFolder = Path.Combine(testFolder, "../../../../012_IvrReportsService/bin", Path.GetFileName(testFolder));
+            string buildFolder = Path.Combine(testFolder, "../../../../IvrReportsService/bin", Path.GetFileName(testFolder));
             Directory.CreateDirectory(Folder);
             foreach (string file in Directory.GetFiles(buildFolder))
             {

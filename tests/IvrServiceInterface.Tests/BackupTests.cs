@@ -27,7 +27,7 @@ namespace IvrServiceInterface.Tests
 
             host.Ok("POST", "agents", Agent("after"));
             host.Ok("POST", "restore/" + key);
-            // 016 restarts after a restore; the backup handler's start puts the restored data in place.
+            // Ivr restarts after a restore; the backup handler's start puts the restored data in place.
             new BackupHandler("IvrTests").Start();
 
             var recovery = host.Ok("GET", "recovery/isFinished");

@@ -13,7 +13,7 @@ namespace IvrServiceInterface.Tests
 {
     /// <summary>
     /// Starts the DB context, the backup handler and the REST host with the calls and in the order
-    /// 016's Application.Start uses, in a fresh working folder, on a free loopback port.
+    /// Ivr's Application.Start uses, in a fresh working folder, on a free loopback port.
     /// </summary>
     public class IvrHost : RestClient, IDisposable
     {
@@ -23,7 +23,7 @@ namespace IvrServiceInterface.Tests
 
         public IvrHost()
         {
-            // 016 runs in its own folder (the prompts folder is taken beside the assemblies); the
+            // Ivr runs in its own folder (the prompts folder is taken beside the assemblies); the
             // data of an earlier run is removed first.
             var dir = Path.GetDirectoryName(new Uri(typeof(Context).Assembly.CodeBase).LocalPath);
             Environment.CurrentDirectory = dir;
@@ -36,7 +36,7 @@ namespace IvrServiceInterface.Tests
             listener.Stop();
             BaseUrl = "http://127.0.0.1:" + port + "/";
 
-            // As 016's InitLanguageAndVoice: the installed language and voice become the defaults.
+            // As Ivr's InitLanguageAndVoice: the installed language and voice become the defaults.
             using (var synthesizer = new Microsoft.Speech.Synthesis.SpeechSynthesizer())
             {
                 var voice = synthesizer.GetInstalledVoices()[0].VoiceInfo;

@@ -18,7 +18,7 @@ namespace IvrServiceInterface.Tests
             {
                 var port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
                 udp.Client.ReceiveTimeout = 10000;
-                // The form 003_IvrLogMonitor posts.
+                // The form IvrLogMonitor posts.
                 host.Ok("POST", "ivrs/addUdpLogTarget/?format=json", "Port=" + port + "&Layout=CopyFromTarget:console&level=Debug", "application/x-www-form-urlencoded");
 
                 var from = new IPEndPoint(IPAddress.Any, 0);

@@ -43,7 +43,7 @@ namespace M2FHM.Tests
             File.Copy(Path.Combine(Repo, "stubs/WebAdmin/data/faxUsers.xml"), Path.Combine(WebAdminData, "faxUsers.xml"));
 
             string bin = Path.Combine(Root, "bin");
-            CopyFolder(Path.Combine(Repo, "014_M2FHM/bin/Debug"), bin);
+            CopyFolder(Path.Combine(Repo, "M2FHM/bin/Debug"), bin);
             string exeConfig = Path.Combine(bin, "M2FHM.exe.config");
             var app = XDocument.Load(exeConfig);
             foreach (var add in app.Descendants("add"))

@@ -1,5 +1,5 @@
 // Stand-in for the fax "web admin" HTTP API, another server that is not in the repo. The fax
-// services (011 WebRequestManager) send GET ?method=NAME&... and read <rsp stat="ok|fail">...</rsp>.
+// services (F2MHelper WebRequestManager) send GET ?method=NAME&... and read <rsp stat="ok|fail">...</rsp>.
 // A method is answered by a handler in src/Methods (one file per method, a static method of the
 // partial class Api named like the API method), else by the data file data/NAME.xml, which holds
 // the whole answer. Unknown methods get stat="fail".

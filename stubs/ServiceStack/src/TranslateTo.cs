@@ -1,4 +1,4 @@
-// Part of the ServiceStack v3 stand-in, the members the IVR server (016) calls:
+// Part of the ServiceStack v3 stand-in, the members the IVR server (Ivr) calls:
 // TranslateTo (a new object of another type with the same-named properties copied over).
 using System;
 using System.Linq;

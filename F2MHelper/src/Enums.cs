@@ -288,7 +288,7 @@ namespace F2MHelper
          DB_ROW_SENDING_MAIL_TIMEOUT,
          [System.ComponentModel.Description(@"138")]
          FOLDER_DIALED_ID_ERROR,
-         // The lowest failure code of the fax sender (up to fs_9): 014 reports a failed fax's
+         // The lowest failure code of the fax sender (up to fs_9): M2FHM reports a failed fax's
          // requestState in this range as it is. 0 is what a missing requestState reads as.
          [System.ComponentModel.Description(@"1")]
          FOLDER_READY_ERROR,
