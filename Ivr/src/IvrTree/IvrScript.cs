@@ -141,7 +141,7 @@ namespace Ivr.IvrTree
             else
             {
                 _debugPort = 0;
-                _engine = new V8ScriptEngine(V8ScriptEngineFlags.EnableDebugging);
+                _engine = new V8ScriptEngine(V8ScriptEngineFlags.None);
             }
             WeakReferenceTracker.Add(_engine, "V8ScriptEngine", CallSession.Id);
 
