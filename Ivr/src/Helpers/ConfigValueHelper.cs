@@ -108,10 +108,10 @@ namespace Ivr.Helpers {
             foreach (KeyValuePair<string, Dictionary<string, ConfigValueObject>> dicts in src.StringDictDict) {
               Dictionary<string, ConfigValueObject> innerDict = new Dictionary<string, ConfigValueObject>(dicts.Value.Count);
               foreach (KeyValuePair<string, ConfigValueObject> kvp in dicts.Value) {
-                // Each inner entry is rebuilt from its StringVal alone through the string overload
-                // of Create, so anything else an inner value held is not carried over.
+                // String entries are rebuilt from their expanded StringVal; entries of other types
+                // are carried over as they are.
                 string value = VarExpander.Expand(kvp.Value.StringVal, replacements);
-                innerDict.Add(kvp.Key, ConfigValueObjectHelper.Create(value));
+                innerDict.Add(kvp.Key, kvp.Value.ValueType == ConfigValueTypes.StringVal ? ConfigValueObjectHelper.Create(value) : kvp.Value);
               }
               finalDict.Add(dicts.Key, innerDict);
             }
