@@ -135,6 +135,22 @@ namespace Ivr.Tests
         }
 
         [Fact]
+        public void ExpandingAMenuChoiceKeepsItsEntriesThatAreNotText()
+        {
+            var choice = new Dictionary<string, Ivr.Common.IvrConfig.ConfigValueObject>
+            {
+                ["NextId"] = Ivr.Common.IvrConfig.ConfigValueObjectHelper.Create("${Target}"),
+                ["SilencePrompt"] = Ivr.Common.IvrConfig.ConfigValueObjectHelper.Create(new List<string> { ":direct-text:Still there?" }),
+            };
+            var choices = new Dictionary<string, Dictionary<string, Ivr.Common.IvrConfig.ConfigValueObject>> { ["1"] = choice };
+
+            var expanded = Ivr.Helpers.ConfigValueHelper.Expand(Ivr.Common.IvrConfig.ConfigValueObjectHelper.Create(choices),
+                new Dictionary<string, string> { ["Target"] = "next" }).StringDictDict["1"];
+            Assert.Equal("next", expanded["NextId"].StringVal);
+            Assert.Equal(new[] { ":direct-text:Still there?" }, expanded["SilencePrompt"].StringList);
+        }
+
+        [Fact]
         public void AMessageIsRecordedToAFileUntilTheTerminationKey()
         {
             var uri = ivr.CallsUri("record");
@@ -455,6 +471,34 @@ namespace Ivr.Tests
                 caller.WaitForEvent("IvrStartNode", "NodeName=failed");
             }
             Assert.Contains("webCallbackFails", ivr.Ok("GET", "status/scriptErr").ToString());
+        }
+
+        [Fact]
+        public void AScriptNodeWithNoDebuggerPortOpensNoDebugger()
+        {
+            var scripts = System.IO.Path.Combine(Environment.CurrentDirectory, "Scripts");
+            System.IO.Directory.CreateDirectory(scripts);
+            // The V8 debugger answers on port 9222 when it is turned on without a port.
+            System.IO.File.WriteAllText(System.IO.Path.Combine(scripts, "debugger.js"),
+                "ivr.SetScriptAsync();\n" +
+                "ivr.CreateWebRequest('http://127.0.0.1:9222/json/list', 5000, 10000, true).Get(function (err, resp) {\n" +
+                "  if (!err) debuggerListens();\n" +
+                "  ivr.SetScriptSuccess();\n" +
+                "});");
+            var uri = ivr.CallsUri("debugger");
+            ivr.AddIvr("debugger", new[]
+            {
+                Node("answer", "Accept", new { NextId = Str("script") }),
+                Node("script", "Script", new { ScriptFile = Str("debugger.js"), NextId = Str("closed"), ErrorNextId = Str("listening") }),
+                Node("closed", "Disconnect", new { }),
+                Node("listening", "Disconnect", new { }),
+            }, uri);
+
+            using (var caller = new Caller("sip:walt@far.test"))
+            {
+                caller.Call(uri);
+                caller.WaitForEvent("IvrStartNode", "NodeName=closed");
+            }
         }
 
         static void Publish(Caller agent, Microsoft.Rtc.Collaboration.Presence.PresenceAvailability availability)
