@@ -79,11 +79,11 @@ namespace Ivr.ServiceInterface
             }
             finally
             {
-                // The temporary copy is removed whether the check passes or fails.
-                filesHelper.DeleteFile(checkFilePath);
-
                 if(wmaFileSource!=null)
                     wmaFileSource.Close();
+
+                // The temporary copy is removed, once closed, whether the check passes or fails.
+                filesHelper.DeleteFile(checkFilePath);
             }
         }
 
