@@ -180,8 +180,8 @@ namespace F2MWatchDog
                     {
                         sw.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
                         sw.WriteLine(@"<faxoutinfo>");
-                        sw.WriteLine(@"<callednum>" + from + @"</callednum>");
-                        sw.WriteLine(@"<callingnum>" + to + @"</callingnum>");
+                        sw.WriteLine(@"<callednum>" + to + @"</callednum>");
+                        sw.WriteLine(@"<callingnum>" + from + @"</callingnum>");
                         sw.WriteLine(@"<retry>0</retry>");
                         sw.WriteLine(@"<localid>AC Test</localid>");
                         sw.WriteLine(@"<destinationip>" + destinationip + @"</destinationip>");

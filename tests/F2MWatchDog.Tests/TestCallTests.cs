@@ -42,12 +42,17 @@ namespace F2MWatchDog.Tests
         [Fact]
         public void AcceptedTestFaxIsCheckedAndMailedAsSucceeded()
         {
-            using (var run = new WatchdogRun(Quick))
+            var settings = new Dictionary<string, string>(Quick) { { "TEST_FAXSENDER_FROM", "5550100" }, { "TEST_FAXSENDER_TO", "5550199" } };
+            using (var run = new WatchdogRun(settings))
             {
                 StartFaxReceiver(run, true);
                 WatchdogRun.WaitFor(() => run.Smtp.Messages.Count > 0 && ResultLog(run).Contains(" OK"), 60);
 
                 Assert.Equal("?method=faxsendstart", run.FaxSenderRequests.First());
+                // The test fax's XML, written at the start, is dialed to the recipient from the sender.
+                string xml = File.ReadAllText(Path.Combine(run.Root, "bin/test_fax.xml"));
+                Assert.Contains("<callednum>5550199</callednum>", xml);
+                Assert.Contains("<callingnum>5550100</callingnum>", xml);
                 Assert.Contains("Subject: Fax Watchdog Service: Succeeded to test the fax.", run.Smtp.Messages[0]);
                 Assert.Empty(Directory.GetFiles(Path.Combine(run.Root, "faxsender/success")));
             }
