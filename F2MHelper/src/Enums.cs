@@ -445,7 +445,7 @@ namespace F2MHelper
              /// <summary>
              /// Tokens of the form %PH_name% match members of PlaceHolders.
              /// </summary>
-             [System.ComponentModel.Description("Hello %PH_display_name%. \r\nThis fax has been received from: %PH_from% on %PH_pages% page(s).")]
+             [System.ComponentModel.Description("Hello %PH_DISPLAYNAME%. \r\nThis fax has been received from: %PH_from% on %PH_pages% page(s).")]
          EMAIL_BODY,
         [System.ComponentModel.Description("Hello Administrator. \r\nThis failed to send fax has been received from: %PH_from% to %PH_to, on %PH_pages% page(s)")]
          EMAIL_ADMIN_BODY,
