@@ -180,17 +180,17 @@ namespace M2FHM
 					}
 				}
 				
-				// The folder and the fax-out row are removed before the result e-mail. An
-				// exception while sending is only logged by the catch below.
-				RemoveFolder(id);
-
-				UpdateData.Instance.DeleteFaxOut(id);
-				
                 // Merges in numbers that failed before reaching this folder, so the e-mail lists
                 // every number once.
                 AdddFailedNumbers(ref list_sent_failed, id, dict_sent_failed, list_sent_failed_numbers);
 
 				Email.Instance.SendEmailResult(id, list_sent_ok, list_sent_failed);
+
+				// The folder and the fax-out row are removed after the result e-mail. An
+				// exception while sending leaves them for the next pass.
+				RemoveFolder(id);
+
+				UpdateData.Instance.DeleteFaxOut(id);
 			}
 			catch (Exception err)
 			{
