@@ -65,6 +65,7 @@ namespace F2MHelper
                 Stream requestStream = request.GetRequestStream();
 
                 requestStream.Write(bodyBuffer, 0, bodyBuffer.Length);
+                requestStream.Close();
 
                 WebResponse response = request.GetResponse();
 
@@ -75,6 +76,10 @@ namespace F2MHelper
 
                 string something = reader.ReadToEnd();
                 logger.Info("StreamReader ReadToEnd result: {0}", something);
+
+                reader.Close();
+                dataStream.Close();
+                response.Close();
             }
             catch (Exception ex)
             {

@@ -112,12 +112,19 @@ namespace F2MHelper.Tests
             {
                 var received = Task.Run(() =>
                 {
-                    var context = listener.GetContext();
-                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    context.Response.Close();
-                    return context.Request.HttpMethod + " " + context.Request.ContentType + " " + body;
+                    string first = null;
+                    // Several alarms in a row each reach the server.
+                    for (int i = 0; i < 3; i++)
+                    {
+                        var context = listener.GetContext();
+                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                        context.Response.Close();
+                        first = first ?? context.Request.HttpMethod + " " + context.Request.ContentType + " " + body;
+                    }
+                    return first;
                 });
-                new AlarmHttpRequest(AlarmNameEnum.acVaSysActionFailedEvent, AlarmSeverityEnum.Major, AlarmTypeEnum.Event) { Text = "merge failed" }.Send(url);
+                for (int i = 0; i < 3; i++)
+                    new AlarmHttpRequest(AlarmNameEnum.acVaSysActionFailedEvent, AlarmSeverityEnum.Major, AlarmTypeEnum.Event) { Text = "merge failed" }.Send(url);
 
                 Assert.True(received.Wait(10000));
                 Assert.StartsWith("POST application/json", received.Result);
