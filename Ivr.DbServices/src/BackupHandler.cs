@@ -859,18 +859,23 @@ namespace Ivr.DbServices
                     _timer.Stop();
                 }
             }
-            if (AppConfig.Instance.SystemConfig.enableBackup)
+            try
             {
-                string backUpFileName = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + "_IvrBackup_Auto.zip";
-                PerformBackup(backUpFileName);
-            }
-
-            lock (_sync)
-            {
-                if (_timer != null)
+                if (AppConfig.Instance.SystemConfig.enableBackup)
                 {
-                    _timer.Interval = GetNextInterval();
-                    _timer.Start();
+                    string backUpFileName = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + "_IvrBackup_Auto.zip";
+                    PerformBackup(backUpFileName);
+                }
+            }
+            finally
+            {
+                lock (_sync)
+                {
+                    if (_timer != null)
+                    {
+                        _timer.Interval = GetNextInterval();
+                        _timer.Start();
+                    }
                 }
             }
         }

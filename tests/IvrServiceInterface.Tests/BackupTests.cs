@@ -36,5 +36,25 @@ namespace IvrServiceInterface.Tests
             Assert.Contains("before", names);
             Assert.DoesNotContain("after", names);
         }
+
+        [Fact]
+        public void AScheduledBackupThatFailsLeavesTheTimerRunning()
+        {
+            var handler = new BackupHandler("IvrTests");
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var timer = (System.Timers.Timer)typeof(BackupHandler).GetField("_timer", flags).GetValue(handler);
+            // A restore in progress makes the backup throw.
+            BackupHandler.IsRestoreRunning = 1;
+            try
+            {
+                Assert.Throws<System.Reflection.TargetInvocationException>(() => typeof(BackupHandler).GetMethod("_timer_Elapsed", flags).Invoke(handler, new object[] { timer, null }));
+                Assert.True(timer.Enabled);
+            }
+            finally
+            {
+                BackupHandler.IsRestoreRunning = 0;
+                handler.Stop();
+            }
+        }
     }
 }
