@@ -41,7 +41,7 @@ namespace IvrReportsService.Tests
 
                 DateTime end = yesterday.AddHours(23);
                 Assert.False(File.Exists(oldCacheFile));
-                Assert.True(File.Exists(Path.Combine(service.Folder, "Reports", $"QueueReport_{yesterday.Year}_{yesterday.Month}_{yesterday.Day}.json")));
+                Assert.True(File.Exists(Path.Combine(service.Folder, "Reports", $"QueueReport_{yesterday:yyyy_M_d}_000000_{yesterday:yyyy_M_d}_235959.json")));
                 Assert.Equal(1, Assert.Single(Read<QueueCallsProcessedRecord>((f, o) => service.Db.ProcessQueueCallsProcessedRange(yesterday, end, f, o))).numCalls);
                 Assert.Equal(1, Assert.Single(Read<AgentCallsProcessedRecord>((f, o) => service.Db.ProcessAgentsCallsProcessedRange(yesterday, end, f, o))).numAnswered);
                 Assert.Equal(60, Assert.Single(Read<AgentPresenceProcessedRecord>((f, o) => service.Db.ProcessAgentsPresenceProcessedRange(yesterday, end, f, o))).totalTimeBusy);

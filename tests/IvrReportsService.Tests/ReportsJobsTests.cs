@@ -65,6 +65,7 @@ namespace IvrReportsService.Tests
             var presences = JObject.Parse(_service.ReadFile(_service.PostRange("api/reports/agentsPresenceFile", day, day.AddHours(23))));
             _service.Db.AddCdr(AnsweredCall("sales", "sip:ann@x", day.AddHours(11)));
             var cached = JObject.Parse(_service.ReadFile(_service.PostRange("api/reports/queuesReportFile", day, day.AddHours(23))));
+            var morning = JObject.Parse(_service.ReadFile(_service.PostRange("api/reports/queuesReportFile", day, day.AddHours(9).AddMinutes(30))));
 
             var daily = (JObject)Assert.Single(queues["queueDailyCalls"]);
             Assert.Equal(2, (int)daily["numCalls"]);
@@ -73,6 +74,7 @@ namespace IvrReportsService.Tests
             Assert.Equal(new[] { 1, 1 }, agents["agentCalls"].OrderBy(a => (string)a["agent"]).Select(a => (int)a["numCalls"]));
             Assert.Equal(120, (double)Assert.Single(presences["agentPresences"])["totalTimeBusy"]);
             Assert.Equal(2, (int)cached["queueDailyCalls"][0]["numCalls"]);
+            Assert.Equal(1, (int)morning["queueDailyCalls"][0]["numCalls"]);
         }
 
         [Fact]

@@ -163,7 +163,7 @@ namespace IvrReportsService.ServerLogic
         public string GetQueuesReportFile(ReportRequest report, bool bIsDailyAutoProcess)
         {
             log.Info(",CdrReports: GetQueuesReportFile starting");
-            string sFilePath = BuildReportFilePath(ServerLogicDefs.QueueReportNameTemplate, report.StartDate);
+            string sFilePath = BuildReportFilePath(ServerLogicDefs.QueueReportNameTemplate, report.StartDate, report.EndDate);
             Dictionary<string, QueueReportData> reportData = new Dictionary<string, QueueReportData>();
             lock (_syncRoot)
             {
@@ -238,7 +238,7 @@ namespace IvrReportsService.ServerLogic
         public string GetAgentsReportFile(ReportRequest report, bool bIsDailyAutoProcess)
         {
             log.Info(",CdrReports: GetAgentsReportFile starting");
-            string sFilePath = BuildReportFilePath(ServerLogicDefs.AgentsReportNameTemplate, report.StartDate);
+            string sFilePath = BuildReportFilePath(ServerLogicDefs.AgentsReportNameTemplate, report.StartDate, report.EndDate);
             Dictionary<string, AgentReportData> reportData = new Dictionary<string, AgentReportData>();
             lock (_syncRoot)
             {
@@ -302,7 +302,7 @@ namespace IvrReportsService.ServerLogic
         public string GetAgentsPresenceReportFile(ReportRequest report, bool bIsDailyAutoProcess)
         {
             log.Info(",CdrReports: GetAgentsPresenceReportFile starting");
-            string sFilePath = BuildReportFilePath(ServerLogicDefs.AgentsPresenceReportNameTemplate, report.StartDate);
+            string sFilePath = BuildReportFilePath(ServerLogicDefs.AgentsPresenceReportNameTemplate, report.StartDate, report.EndDate);
             lock (_syncRoot)
             {
                 try
@@ -1178,11 +1178,11 @@ namespace IvrReportsService.ServerLogic
             log.Info(",CdrReports: AgeoutCacheFilesFromDisk end remove old cache files from disk");
         }
 
-        private string BuildReportFilePath(string reportNameTemplate, DateTime date)
+        private string BuildReportFilePath(string reportNameTemplate, DateTime date, DateTime endDate)
         {
-            // Year, month and day are not zero-padded, so month 3, day 5 yields a name ending
-            // "_3_5". There is one cache file per report type and start date.
-            string reportName = string.Format("{0}_{1}_{2}", date.Year, date.Month, date.Day);
+            // Year, month and day are not zero-padded, so month 3, day 5 yields "_3_5" before
+            // the time. There is one cache file per report type and requested range.
+            string reportName = string.Format("{0:yyyy_M_d_HHmmss}_{1:yyyy_M_d_HHmmss}", date, endDate);
             return Path.Combine(Environment.CurrentDirectory, ServerLogicDefs.ReportCacheFolder, string.Format(reportNameTemplate, reportName));
         }
 
