@@ -75,6 +75,14 @@ namespace IvrReportsService.Tests
             Assert.Equal(120, (double)Assert.Single(presences["agentPresences"])["totalTimeBusy"]);
             Assert.Equal(2, (int)cached["queueDailyCalls"][0]["numCalls"]);
             Assert.Equal(1, (int)morning["queueDailyCalls"][0]["numCalls"]);
+
+            // A range that reaches today is built again on each request.
+            var yesterday = DateTime.Today.AddDays(-1);
+            _service.Db.AddCdr(AnsweredCall("support", "sip:ann@x", yesterday.AddHours(9)));
+            _service.ReadFile(_service.PostRange("api/reports/queuesReportFile", yesterday, DateTime.Today.AddHours(23)));
+            _service.Db.AddCdr(AnsweredCall("support", "sip:ann@x", yesterday.AddHours(10)));
+            var rebuilt = JObject.Parse(_service.ReadFile(_service.PostRange("api/reports/queuesReportFile", yesterday, DateTime.Today.AddHours(23))));
+            Assert.Equal(2, (int)rebuilt["queueDailyCalls"][0]["numCalls"]);
         }
 
         [Fact]

@@ -170,8 +170,8 @@ namespace IvrReportsService.ServerLogic
                 //check if file already on disk
                 if (File.Exists(sFilePath))
                 {
-                    // need to recalculate only for today report
-                    if (bIsDailyAutoProcess || report.StartDate.Date == DateTime.Now.Date)
+                    // need to recalculate only for a report that reaches today
+                    if (bIsDailyAutoProcess || report.EndDate.Date >= DateTime.Now.Date)
                     {
                         File.Delete(sFilePath);
                         log.Info(",CdrReports: GetQueuesReportFile file {0} exists - need to delete it", sFilePath);
@@ -245,8 +245,8 @@ namespace IvrReportsService.ServerLogic
                 //check if file already on disk
                 if (File.Exists(sFilePath))
                 {
-                    // need to recalculate only for today report
-                    if (bIsDailyAutoProcess || report.StartDate.Date == DateTime.Now.Date)
+                    // need to recalculate only for a report that reaches today
+                    if (bIsDailyAutoProcess || report.EndDate.Date >= DateTime.Now.Date)
                     {
                         File.Delete(sFilePath);
                         log.Info(",CdrReports: GetAgentsReportFile file {0} exists - need to delete it", sFilePath);
@@ -310,8 +310,8 @@ namespace IvrReportsService.ServerLogic
                     //check if file already on disk
                     if (File.Exists(sFilePath))
                     {
-                        // need to recalculate only for today report
-                        if (bIsDailyAutoProcess || report.StartDate.Date == DateTime.Now.Date)
+                        // need to recalculate only for a report that reaches today
+                        if (bIsDailyAutoProcess || report.EndDate.Date >= DateTime.Now.Date)
                         {
                             File.Delete(sFilePath);
                             log.Info(",CdrReports: GetAgentsPresenceReportFile file {0} exists - need to delete it", sFilePath);
